@@ -1,0 +1,122 @@
+using System;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace LELTAR_WPF
+{
+    /// <summary>
+    /// A tulajdonossal rendelkező ablakokat a tulajdonos ablak területén belül középre igazítja
+    /// és méretüket annak méretéhez korlátozza. A WindowStartupLocation.CenterOwner a WPF-ben csak
+    /// megnyitáskor működik, ezért a tartalomváltás utáni méretkövetéshez a SizeChanged is igazít.
+    /// </summary>
+    internal static class TulajdonosonBeluliAblakKezelo
+    {
+        private const double KulsoMargo = 12;
+
+        internal static void VisszaadFokusztBezaraskor(Window ablak)
+        {
+            var visszaadFokuszt = false;
+            Window? tulajdonos = null;
+            ablak.Closing += delegate(object? _, CancelEventArgs _)
+            {
+                visszaadFokuszt = ablak.IsActive;
+                tulajdonos = ablak.Owner;
+            };
+            // Az aktiváció a Closed után fut külön, ezért a fő ablakot nem az ablak saját eseményéből,
+            // hanem a Dispatcher aktuális állapotából kell (újra) előtérbe hozni.
+            ablak.Closed += delegate(object? _, EventArgs _)
+            {
+                if (!visszaadFokuszt || tulajdonos == null ||
+                    tulajdonos.Dispatcher.HasShutdownStarted ||
+                    tulajdonos.Dispatcher.HasShutdownFinished)
+                    return;
+                tulajdonos.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(delegate
+                {
+                    if (!tulajdonos.IsVisible || !tulajdonos.IsEnabled ||
+                        tulajdonos.WindowState == WindowState.Minimized)
+                        return;
+                    tulajdonos.Activate();
+                }));
+            };
+        }
+
+        internal static void Beallit(Window ablak, bool kovetTartalomMeretet = false)
+        {
+            if (ablak == null)
+                return;
+
+            KorlatozMeretet(ablak);
+            ablak.Loaded += delegate(object sender, RoutedEventArgs e)
+            {
+                KorlatozMeretet(ablak);
+                IgazitTulajdonoshoz(ablak);
+            };
+
+            if (!kovetTartalomMeretet)
+                return;
+
+            var igazitasFolyamatban = false;
+            ablak.SizeChanged += delegate(object sender, SizeChangedEventArgs e)
+            {
+                if (!ablak.IsLoaded || igazitasFolyamatban)
+                    return;
+                igazitasFolyamatban = true;
+                try
+                {
+                    IgazitTulajdonoshoz(ablak);
+                }
+                finally
+                {
+                    igazitasFolyamatban = false;
+                }
+            };
+        }
+
+        private static void KorlatozMeretet(Window? ablak)
+        {
+            var tulajdonos = ablak?.Owner;
+            if (tulajdonos == null || tulajdonos.ActualWidth <= 0 || tulajdonos.ActualHeight <= 0)
+                return;
+
+            var kovetkezoMaxSzelesseg = Math.Max(1, tulajdonos.ActualWidth - 24);
+            var kovetkezoMaxMagassag = Math.Max(1, tulajdonos.ActualHeight - 24);
+            ablak!.MinWidth = Math.Min(ablak.MinWidth, kovetkezoMaxSzelesseg);
+            ablak.MinHeight = Math.Min(ablak.MinHeight, kovetkezoMaxMagassag);
+            ablak.MaxWidth = kovetkezoMaxSzelesseg;
+            ablak.MaxHeight = kovetkezoMaxMagassag;
+            if (!double.IsNaN(ablak.Width) && ablak.Width > kovetkezoMaxSzelesseg)
+                ablak.Width = kovetkezoMaxSzelesseg;
+            if (!double.IsNaN(ablak.Height) && ablak.Height > kovetkezoMaxMagassag)
+                ablak.Height = kovetkezoMaxMagassag;
+        }
+
+        private static void IgazitTulajdonoshoz(Window ablak)
+        {
+            var tulajdonos = ablak?.Owner;
+            if (tulajdonos == null || tulajdonos.ActualWidth <= 0 || tulajdonos.ActualHeight <= 0)
+                return;
+
+            ablak!.UpdateLayout();
+            var szelesseg = Math.Min(ablak.ActualWidth, Math.Max(1, tulajdonos.ActualWidth - 24));
+            var magassag = Math.Min(ablak.ActualHeight, Math.Max(1, tulajdonos.ActualHeight - 24));
+            var bal = tulajdonos.Left + KulsoMargo;
+            var jobb = tulajdonos.Left + tulajdonos.ActualWidth - KulsoMargo - szelesseg;
+            var felso = tulajdonos.Top + KulsoMargo;
+            var also = tulajdonos.Top + tulajdonos.ActualHeight - KulsoMargo - magassag;
+            var koztepeX = tulajdonos.Left + (tulajdonos.ActualWidth - szelesseg) / 2;
+            var koztepeY = tulajdonos.Top + (tulajdonos.ActualHeight - magassag) / 2;
+
+            ablak.WindowStartupLocation = WindowStartupLocation.Manual;
+            ablak.Left = Korlatoz(koztepeX, bal, jobb);
+            ablak.Top = Korlatoz(koztepeY, felso, also);
+        }
+
+        private static double Korlatoz(double ertek, double minimum, double maximum)
+        {
+            if (maximum < minimum)
+                return minimum;
+            return Math.Max(minimum, Math.Min(maximum, ertek));
+        }
+    }
+}

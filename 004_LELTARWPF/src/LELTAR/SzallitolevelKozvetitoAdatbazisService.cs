@@ -1,0 +1,4 @@
+namespace LELTAR_WPF
+{
+    internal sealed record SzallitolevelAtveteliEredmeny(int SzallitolevelId, bool Uj);
+}

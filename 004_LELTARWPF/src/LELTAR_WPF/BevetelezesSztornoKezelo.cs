@@ -1,0 +1,14 @@
+using LELTAR.Shared;
+using LELTAR.Szamlazas;
+using Microsoft.Data.Sqlite;
+using NAV.Core;
+
+namespace LELTAR_WPF;
+
+internal sealed class BevetelezesSztornoEredmeny
+{
+    internal bool Sikeres { get; set; }
+    internal bool Hiba { get; set; }
+    internal string Uzenet { get; set; } = "";
+    internal string Cim { get; set; } = "Bevételezés érvénytelenítése";
+}

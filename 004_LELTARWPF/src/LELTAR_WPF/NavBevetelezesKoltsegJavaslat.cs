@@ -1,0 +1,5 @@
+namespace LELTAR_WPF
+{
+    internal sealed record NavBevetelezesKoltsegJavaslat(
+        int Sorszam, string Nev, decimal Netto, decimal Afa, decimal Brutto, decimal AfaSzazalek);
+}

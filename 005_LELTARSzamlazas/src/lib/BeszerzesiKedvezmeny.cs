@@ -1,0 +1,27 @@
+namespace LELTAR.Szamlazas;
+
+/// <summary>
+/// Beszerzési sor kedvezményének számítása összegből vagy arányból.
+/// </summary>
+public static class BeszerzesiKedvezmeny
+{
+    /// <summary>
+    /// Visszaadja a kedvezménnyel csökkentett nettó egységárat és a sor teljes kedvezményét.
+    /// Megadott kedvezményösszeg elsőbbséget élvez az aránnyal szemben.
+    /// </summary>
+    public static (decimal EgysegarNetto, decimal SorKedvezmeny) Szamol(
+        decimal mennyiseg,
+        decimal nettoEgysegar,
+        decimal? kedvezmenyOsszeg,
+        decimal? kedvezmenyArany)
+    {
+        if (mennyiseg <= 0m) throw new ArgumentOutOfRangeException(nameof(mennyiseg));
+        if (nettoEgysegar < 0m) throw new ArgumentOutOfRangeException(nameof(nettoEgysegar));
+        if (kedvezmenyArany is < 0m or > 1m) throw new ArgumentOutOfRangeException(nameof(kedvezmenyArany));
+        var kedvezmeny = kedvezmenyOsszeg ?? mennyiseg * nettoEgysegar * kedvezmenyArany.GetValueOrDefault();
+
+        var nettoem = nettoEgysegar - (kedvezmeny / mennyiseg);
+        if (nettoem < 0m) throw new ArgumentOutOfRangeException(nameof(kedvezmenyOsszeg));
+        return (nettoem, kedvezmeny);
+    }
+}

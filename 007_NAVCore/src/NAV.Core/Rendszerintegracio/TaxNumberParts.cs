@@ -1,0 +1,1 @@
+internal readonly record struct TaxNumberParts(string TaxpayerId, string VatCode, string CountyCode);

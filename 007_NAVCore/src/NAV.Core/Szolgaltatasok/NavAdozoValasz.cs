@@ -1,0 +1,10 @@
+using System.Text.Json;
+
+namespace LELTAR.NAV;
+
+public sealed record NavAdozoValasz(
+    JsonElement Adat,
+    DateTimeOffset Letoltve,
+    string KeresAzonosito,
+    DateOnly? Zaronap
+);

@@ -1,0 +1,3 @@
+namespace LELTAR.NAV;
+
+public sealed record NavNyugtaReszlet(string Id, string Statusz, NavNyugtaOsszesites Osszesites);
