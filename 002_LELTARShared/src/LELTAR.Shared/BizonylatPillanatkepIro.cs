@@ -334,7 +334,7 @@ public static class BizonylatPillanatkepIro
     public static void RairFejlecOsszegeket(
         DataSet adatbazis, DataRow fejlecSor, string bizonylatTipus, int bizonylatId,
         string fizetesiMod, int szabalyVerzio = AktualisSzabalyVerzio,
-        bool ellenorizdALezarasElottiOsszeget = true, decimal? jovahagyottBrutto = null)
+        bool sorokbolSzamol = true, decimal? jovahagyottBrutto = null)
     {
         if (!IrhatoSor(fejlecSor))
         {
@@ -345,7 +345,7 @@ public static class BizonylatPillanatkepIro
         decimal netto = befagyasztottak.Sum(sor => Decimalis(sor, "netto_sorosszeg") ?? 0m);
         decimal afa = befagyasztottak.Sum(sor => Decimalis(sor, "afa_osszeg") ?? 0m);
         decimal brutto = befagyasztottak.Sum(sor => Decimalis(sor, "brutto_sorosszeg") ?? 0m);
-        if (ellenorizdALezarasElottiOsszeget)
+        if (sorokbolSzamol)
         {
             EllenorizJovahagyottBruttot(
                 jovahagyottBrutto ?? Decimalis(fejlecSor, "brutto_vegosszeg"),

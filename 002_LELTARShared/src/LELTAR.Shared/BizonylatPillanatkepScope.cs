@@ -80,7 +80,7 @@ public sealed class BizonylatPillanatkepScope : IDisposable
         int? szabalyVerzio = null)
     {
         toroltTetelek.AddRange(BizonylatPillanatkepIro.TorolKorabbiTeteleket(
-            adatbazis, celTipus, celAzonosito, bevetelezes: false));
+            adatbazis, celTipus, celAzonosito, navDijakatMegoriz: false));
         letrehozottTetelek.AddRange(BizonylatPillanatkepIro.BefagyasztEllentettTeteleket(
             adatbazis, lancForrasok, celTipus, celAzonosito));
 

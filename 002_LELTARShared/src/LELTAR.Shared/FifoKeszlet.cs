@@ -413,7 +413,7 @@ public static class FifoKeszletErtekelo
                     erték = BizonylatSorOsszevono.BeszerzesiSorErtekek(
                         reteg.Mennyiseg,
                         reteg.Ar.Value,
-                        0m).Netto;
+                        0m, false).Netto;
                     ismert += erték.Value;
                 }
                 else

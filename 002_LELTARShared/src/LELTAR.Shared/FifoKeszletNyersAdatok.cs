@@ -80,7 +80,7 @@ internal sealed class FifoNyersTabla
     }
     internal int Pozicio(string nev) => poziciok[nev];
 
-    internal static FifoNyersTabla Rogzit(System.Data.DataTable tabla, string[] oszlopok)
+    internal static FifoNyersTabla Rogzit(System.Data.DataTable tabla, params string[] oszlopok)
     {
         var poziciok = new Dictionary<string, int>(StringComparer.Ordinal);
         var tipusok = new Type?[oszlopok.Length];

@@ -6,15 +6,6 @@ using LELTAR.Szamlazas;
 
 namespace LELTAR.Shared;
 
-public sealed class NavKimenoMentettTetel(int sorszam, int termekId, decimal mennyiseg, string me, int tranzakcioId, string sha)
-{
-    public int Sorszam { get; } = sorszam;
-    public int TermekId { get; } = termekId;
-    public decimal Mennyiseg { get; } = mennyiseg;
-    public string Mertekegyseg { get; } = me;
-    public int TranzakcioId { get; } = tranzakcioId;
-    public string ForrasTetelSha256 { get; } = sha;
-}
 public static class NavKimenoKeszletKezelo
 {
     public const string FejlecTabla = "nav_kimeno_keszletek", TetelTabla = "nav_kimeno_tetelkotesek",
@@ -72,7 +63,7 @@ public static class NavKimenoKeszletKezelo
             ujSorok.Add((k, r, valtozas));
         }
         bool korrigalobizt = korrekcio && forras.KotegIndex > 1 &&
-            (forras.Tipus is OfflineBizonylatTipus.SzamlazoVisszaru or OfflineBizonylatTipus.SzamlazoNyugtaSztorno) &&
+            (forras.Tipus is OfflineBizonylatTipus.SzamlaVisszaru or OfflineBizonylatTipus.NyugtaSztorno) &&
             KeresFejlecet(db, forras) == null;
         if (ujSorok.Count == 0 && !korrigalobizt) return 0;
         var idopont = most ?? DateTime.Now;
@@ -162,7 +153,7 @@ public static class NavKimenoKeszletKezelo
         var fejlecKulcsok = new Dictionary<(string, string, string, int), DataRow>();
         var korrekciosFejlecek = new Dictionary<int, DataRow>();
         var revenueAzonositok = new HashSet<(string, string, string)>();
-        if (kertForras?.Tipus is OfflineBizonylatTipus.SzamlazoSzamla or OfflineBizonylatTipus.SzamlazoNyugta)
+        if (kertForras?.Tipus is OfflineBizonylatTipus.Szamla or OfflineBizonylatTipus.Nyugta)
             revenueAzonositok.Add((kertForras.NaploKornyezet, kertForras.KibocsatoAdoszam, kertForras.Szamlaszam));
         foreach (var f in AktivSorok(fejlec))
         {
@@ -231,7 +222,7 @@ public static class NavKimenoKeszletKezelo
             if (!fejlecKulcsok.TryGetValue((origKornyezet, adotorzs, eredetiBizonylatszam, 0), out var eredeti))
                 throw Hiba("Először az eredeti SZÁMLÁZÓ-bizonylatot kell átvenni.");
             var eredetiMozgas = OfflineSzamlaKeszletAtvetel.OlvasMozgast(eredeti);
-            if (eredetiMozgas.Tipus != (revenueDoc ? OfflineBizonylatTipus.SzamlazoNyugta : OfflineBizonylatTipus.SzamlazoSzamla) ||
+            if (eredetiMozgas.Tipus != (revenueDoc ? OfflineBizonylatTipus.Nyugta : OfflineBizonylatTipus.Szamla) ||
                 eredetiMozgas.Adotorzs != adotorzs || eredetiMozgas.Szamlaszam != eredetiBizonylatszam)
                 throw Hiba("Az eredeti SZÁMLÁZÓ-bizonylat azonossága nem igazolható.");
             EllenorizAzonosForrast(eredeti, OfflineSzamlaKeszletAtvetel.Forras(eredetiMozgas, kornyezet));
