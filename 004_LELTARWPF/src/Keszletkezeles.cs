@@ -8,7 +8,6 @@ using System.Data;
 using System.Reflection.Metadata;
 using LELTAR.Shared;
 using LELTAR_WPF.Levelezes;
-using LELTAR_WPF.UzletiTranzakciok;
 
 namespace LELTAR_WPF
 {

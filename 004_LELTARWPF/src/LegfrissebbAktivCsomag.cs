@@ -20,7 +20,7 @@ internal static class LegfrissebbAktivCsomag
             var valtozat = JsonSerializer.Deserialize<LegfrissebbValtozat>(dokumentum.RootElement)
                 ?? throw new InvalidDataException("Ismeretlen Legfrissebb indítóleíró.");
             if (valtozat.Formatum != 1) throw new InvalidDataException("Ismeretlen Legfrissebb indítóleíró.");
-            return new ProgramCsomagTarolo(Path.Combine(root, "versions")).Zar(VisszavaltasiFajlok.Azonosito(valtozat.ProgramId));
+            return new ProgramCsomagTarolo(Path.Combine(root, "versions"), LELTAR.Shared.LeltarProgramValtozatKezelo.Felhasznaloi).Zar(VisszavaltasiFajlok.Azonosito(valtozat.ProgramId));
         }
         catch (JsonException ex)
         {
@@ -34,7 +34,7 @@ internal static class LegfrissebbAktivCsomag
         VisszavaltasiFajlok.EllenorizUtat(root);
         Directory.CreateDirectory(root);
         using FileStream lock_ = new(Path.Combine(root, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-        using var multicell = new ProgramCsomagTarolo(Path.Combine(root, "versions")).Zar(programId);
+        using var multicell = new ProgramCsomagTarolo(Path.Combine(root, "versions"), LELTAR.Shared.LeltarProgramValtozatKezelo.Felhasznaloi).Zar(programId);
         if (File.Exists(Path.Combine(root, "current.json")))
         {
             using var aktualis = Olvas(root);

@@ -21,9 +21,9 @@ internal static class LegfrissebbProgramKezelo
                 throw new ArgumentException("Egyetlen, teljes célkönyvtárral megadott Legfrissebb közzétételi argumentum szükséges.");
             if (!LeltarProgramValtozatKezelo.Felhasznaloi) throw new InvalidOperationException("A Legfrissebb csatorna a felhasználói, ÉLES NAV-os változatot indítja.");
             string root = Path.GetFullPath(args[0][Prefix.Length..]);
-            var tarolo = new ProgramCsomagTarolo(Path.Combine(root, "versions"));
+            var tarolo = new ProgramCsomagTarolo(Path.Combine(root, "versions"), LeltarProgramValtozatKezelo.Felhasznaloi);
             string program = tarolo.Megoriz(Path.Combine(AppContext.BaseDirectory, "LELTAR.exe"));
-            var proba = VisszavaltasiProgramIndito.Proba(tarolo, program);
+            var proba = VisszavaltasiProgramIndito.Proba(tarolo, program, null);
             if (!proba.Vegrehajtva || !proba.Felhasznaloi || proba.Architektura != "X86") throw new InvalidDataException("Az új program saját indítási ellenőrzése nem igazolt.");
             using (var csomag = tarolo.Zar(program))
             {

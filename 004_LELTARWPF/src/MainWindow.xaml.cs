@@ -1,6 +1,4 @@
 using ExcelDataReader;
-using LELTAR_WPF.NAV;
-using LELTAR_WPF.Szamlazas;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using System;

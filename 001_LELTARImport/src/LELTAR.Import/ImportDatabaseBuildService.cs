@@ -87,7 +87,7 @@ namespace LELTAR.Import
                 KeszletertekTortenetVizsgalat keszletertekVizsgalat = KeszletertekTortenetVizsgalo.Vizsgal(
                     vonalkodJavitottAdatbazis,
                     DateTime.Now,
-                    referenciaTermekek: buildResult.KeszletertekReferencia);
+                    referencia: buildResult.KeszletertekReferencia);
                 if (keszletertekVizsgalat.Figyelmeztet)
                 {
                     keszletertekFigyelmeztetes = keszletertekVizsgalat.Uzenet;

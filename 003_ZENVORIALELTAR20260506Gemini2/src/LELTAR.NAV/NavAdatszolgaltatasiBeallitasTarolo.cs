@@ -9,7 +9,7 @@ public static class NavAdatszolgaltatasiBeallitasTarolo
     public static NavKornyezet BetoltAktivKornyezet()
     {
         return LeltarProgramValtozatKezelo.Felhasznaloi
-            ? NavKornyezet.Termeles
+            ? NavKornyezet.Eles
             : NavKornyezet.Teszt;
     }
 

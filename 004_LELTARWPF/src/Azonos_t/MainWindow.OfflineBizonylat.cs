@@ -83,22 +83,22 @@ public partial class MainWindow
                     string bizonylat = Path.GetFileName(fajlUt);
                     try
                     {
-                        OfflineKeszletMozgas mozgas =
+                        OfflineSzamlaMozgas mozgas =
                             OfflineSzamlaAtadas.MozgasOlvas(fajlUt);
                         bizonylat =
                             (mozgas.Tipus == OfflineBizonylatTipus.Nyugta
                                 ? "Nyugta "
                                 : mozgas.Tipus ==
-                                  OfflineBizonylatTipus.SztornoNyugta
+                                  OfflineBizonylatTipus.NyugtaSztorno
                                     ? "Sztornónyugta "
                                     : mozgas.Tipus ==
-                                      OfflineBizonylatTipus.ModositoNyugta
+                                      OfflineBizonylatTipus.NyugtaVisszaru
                                         ? "Módosító nyugta "
                                         : mozgas.Tipus ==
-                                          OfflineBizonylatTipus.SztornoSzamla
+                                          OfflineBizonylatTipus.SzamlaSztorno
                                             ? "Sztornószámla "
                                             : mozgas.Tipus ==
-                                              OfflineBizonylatTipus.ModositoSzamla
+                                              OfflineBizonylatTipus.SzamlaVisszaru
                                                 ? "Módosító számla "
                                                 : "Számla ") +
                             mozgas.Szamlaszam;

@@ -7,15 +7,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using LELTAR.Szamlazas;
-using LELTAR.Szamlazas.Wpf.Muveletek;
-using LELTAR_WPF.Fuvar;
 using System.Windows.Threading;
-using LELTAR.Nav.NavOnlineSzamla;
-using LELTAR_WPF.Dialogusok;
-using LELTAR.Szamlazas.Ugyviteli;
-using LELTAR_WPF.Import;
-using LELTAR_WPF.Kimenok;
-using LELTAR_WPF.Nav;
 
 namespace LELTAR_WPF
 {

@@ -13,7 +13,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using UiTipusok = LELTAR_WPF.AppTipusok;
 
 namespace LELTAR_WPF;
 

@@ -347,7 +347,7 @@ return;
 frissites = true;
 try
 {
-adatok.SzamlaVegosszegek = new BevetelezesiVegosszegek(
+adatok.SzamlaVegosszegek = new LELTAR.Shared.BevetelezesSzamlaVegosszegek(
 TryBevetelezesOsszeg(netto.Text, out decimal nettoErtek, out _) ? nettoErtek : null,
 adatok.SzamlaVegosszegek.Brutto);
 }
@@ -368,7 +368,7 @@ return;
 frissites = true;
 try
 {
-adatok.SzamlaVegosszegek = new BevetelezesiVegosszegek(
+adatok.SzamlaVegosszegek = new LELTAR.Shared.BevetelezesSzamlaVegosszegek(
 adatok.SzamlaVegosszegek.Netto,
 TryBevetelezesOsszeg(brutto.Text, out decimal bruttoErtek, out _) ? bruttoErtek : null);
 }

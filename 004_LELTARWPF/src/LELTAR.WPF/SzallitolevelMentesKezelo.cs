@@ -1229,7 +1229,7 @@ namespace LELTAR_WPF
             foreach (DataRow sor in sorok)
                 szamlaTabla.ImportRow(sor);
 
-            return new EladasiMunkalapAdatok(szamlaTabla);
+            return new EladasiMunkalapAdatok(szamlaTabla, Guid.NewGuid().ToString());
         }
 
         public static void VisszagorgetSzallitolevelekOsszevonasat(

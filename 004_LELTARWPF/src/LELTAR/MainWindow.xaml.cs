@@ -8,24 +8,11 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
 using LELTAR.Import;
-using LELTAR.Import.Yuki;
-using LELTAR.Import.BigBuy;
-using LELTAR.Modositasok;
 using LELTAR.NAV;
 using LELTAR.Shared;
-using LELTAR.Show;
 using LELTAR.Szamlazas;
-using LELTAR.Visszajelz_s;
-using LELTAR_WPF.Bevetelez_s;
-using LELTAR.Egyenleg;
-using LELTAR.Export;
-using LELTAR.Export.Model;
 using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
-using NAV.Core;
-using NAV.Core.Model.SoapRequest;
-using NAVadatbazis;
-using NAVadatbazis.SqliteCsv;
 
 namespace LELTAR_WPF
 {

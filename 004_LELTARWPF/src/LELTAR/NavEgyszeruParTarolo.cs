@@ -68,7 +68,7 @@ internal sealed class NavEgyszeruParTarolo
             !valtozatlan.Kizarasok.SequenceEqual(uj.Kizarasok))
         {
             byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(uj);
-            AtomiFajlIro.Ir(fajl, bytes, replace: true);
+            AtomiFajlIro.Ir(fajl, bytes, allowOverwrite: true);
         }
         return uj;
     }

@@ -1,7 +1,6 @@
 using LELTAR.Shared;
 using LELTAR.Szamlazas;
 using Microsoft.Data.Sqlite;
-using NAV.Core;
 
 namespace LELTAR_WPF;
 

@@ -153,7 +153,7 @@ public partial class MainWindow : Window
         mainWindowHwndSource?.AddHook(MainWindow_NativAblakUzenet);
     }
 
-    private void MainWindow_Closed(object? sender, EventArgs e)
+    private void EltavolitNativAblakUzenetKezelot()
     {
         if (mainWindowHwndSource is not null)
         {

@@ -11,7 +11,7 @@ using System.Windows.Threading;
 
 namespace LELTAR_WPF
 {
-    public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector
     {
         private void SzamlazasIdomeresMenu_Click(object sender, RoutedEventArgs e)
         {

@@ -24,7 +24,6 @@ using LELTAR.NAV;
 using LELTAR.Shared;
 using LELTAR.Szamlazas;
 using System.Runtime.InteropServices;
-using NAV.Core;
 using System.Windows.Xps.Serialization;
 using LELTAR.Import;
 using LELTAR_WPF.Lorritra;
@@ -86,6 +85,7 @@ private void NavKimenoFrissitesInditasa() => InditNavKimenoHatterfrissitest(_ada
 private void NavKimenoFrissitesLeallitasa() => navKimenoMegszakitas?.Cancel();
 private void MainWindow_Closed(object? sender, EventArgs e)
 {
+EltavolitNativAblakUzenetKezelot();
 navBejovoMegszakitas?.Cancel();
 navKimenoMegszakitas?.Cancel();
 navBejovoSzamlakNezet?.Leallit();

@@ -9,10 +9,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using LELTAR_WPF.Keszletmozgas;
 using LELTAR.NAV;
-using LELTAR_WPF.Penztar;
-using NAV_Core;
 using LELTAR.Shared;
 using LELTAR.Szamlazas;
 using System.Security.Cryptography;
@@ -71,15 +68,22 @@ namespace LELTAR_WPF
             };
             racsLeheto.Items.Add(torles);
             racs.ContextMenu = racsLeheto;
-            racs.PreviewMouseRightButtonDown += (_, e) => BevetelezesListaSorKijeloleseJobbklikkhez(racs, e);
+            racs.PreviewMouseRightButtonDown += (_, e) =>
+            {
+                DependencyObject? forras = e.OriginalSource as DependencyObject;
+                DataGridRow? sor = forras != null ? ItemsControl.ContainerFromElement(racs, forras) as DataGridRow : null;
+                racs.SelectedItem = sor?.Item;
+            };
+            // Csak félretett (nem lezárt, nem érvénytelenített) bevételezés törölhető.
             racsLeheto.Opened += (_, _) =>
             {
-                torles.IsEnabled = ItemsControlJelenlegiElem(racs) is BevetelezesListaElem elem
-                    && VanKodolhatoBevetelezesIdopont(new BevetelezesJelenlegiValasztas(
-                        elem.BizonylatTipus, elem.BizonylatSzam, elem.BevetelezesId,
-                        elem.AruBeerkezese, elem.Lezart, elem.BeszallitoNev));
+                torles.IsEnabled = racs.SelectedItem is BevetelezesListaElem { Lezart: false, Ervenytelenitve: false };
             };
-            torles.Click += (_, _) => ZartBevetelezesTorlese(racs);
+            torles.Click += (_, _) =>
+            {
+                if (racs.SelectedItem is BevetelezesListaElem { Lezart: false, Ervenytelenitve: false } elem)
+                    FelretettBevetelezesTorleseKerve?.Invoke(elem.BevetelezesId);
+            };
 
             racs.Columns.Add(LetrehozSzovegOszlop("Bizonylatszám", "Bizonylatszam", width: DataGridLength.Auto));
             racs.Columns.Add(LetrehozSzovegOszlop("Állapot", "Allapot", width: DataGridLength.Auto));

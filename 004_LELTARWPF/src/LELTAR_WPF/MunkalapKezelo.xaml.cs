@@ -9,7 +9,6 @@ using MimeKit;
 using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using NAV.Core;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;

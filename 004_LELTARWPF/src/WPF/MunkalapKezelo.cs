@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using LELTAR.Import;
-using LELTAR_WPF.Reporting.Helpers;
 
 namespace LELTAR_WPF
 {

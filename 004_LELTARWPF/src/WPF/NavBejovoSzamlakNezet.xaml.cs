@@ -13,7 +13,6 @@ using LELTAR.NAV;
 using LELTAR.Szamlazas;
 using LELTAR.Shared;
 using Microsoft.Win32;
-using static LELTAR.Shared.SzamlaAjax;
 
 namespace LELTAR_WPF;
 

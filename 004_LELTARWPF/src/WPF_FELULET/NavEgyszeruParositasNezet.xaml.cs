@@ -469,7 +469,7 @@ public partial class NavEgyszeruParositasNezet : UserControl
         }
         catch (Exception ex)
         {
-            LELTAR.Shared.HangtalanMessageBox.Show(Window.GetWindow(this), ex.Message,
+            HangtalanMessageBox.Show(Window.GetWindow(this), ex.Message,
                 "A költségbesorolás nem menthető",
                 MessageBoxButton.OK, MessageBoxImage.Error);
             return;

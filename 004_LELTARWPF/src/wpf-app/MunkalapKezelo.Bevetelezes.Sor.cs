@@ -41,6 +41,9 @@ public partial class MunkalapKezelo
         public Action FrissitGombok;
         public Action MeretezesLezarasa;
         public bool AutomatikusMentesFolyamatban;
+
+        // A szerkesztett név/mértékegység után a termék címkeelőnézeteit újrarajzolja.
+        internal void FrissitTermekCimkeket() => (Tartalom as BevetelezesSorSzerkesztoFelulet)?.Cimkek?.Frissit();
     }
     private sealed class SzallitolevelFizetettsegKonverter : IMultiValueConverter
     {

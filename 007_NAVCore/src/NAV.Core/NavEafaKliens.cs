@@ -17,8 +17,8 @@ public sealed class NavEafaKliens
     private readonly string cim;
     public NavEafaKliens(HttpClient http, NavKornyezet kornyezet, NavHitelesitesiAdatok azonositas, NavSzoftverAdatok szoftver)
     { this.http = http; this.azonositas = azonositas; this.szoftver = szoftver; this.kornyezet = kornyezet;
-        cim = kornyezet switch { NavKornyezet.Teszt => "https://api-test.eafa.nav.gov.hu/analyticsService/v1/",
-            NavKornyezet.Eles => "https://api.eafa.nav.gov.hu/analyticsService/v1/", _ => throw new ArgumentOutOfRangeException(nameof(kornyezet)) };
+        cim = NavAlapCim.Cim(kornyezet switch { NavKornyezet.Teszt => "https://api-test.eafa.nav.gov.hu/analyticsService/v1/",
+            NavKornyezet.Eles => "https://api.eafa.nav.gov.hu/analyticsService/v1/", _ => throw new ArgumentOutOfRangeException(nameof(kornyezet)) });
         if (string.IsNullOrWhiteSpace(azonositas.TechnicalUser) || string.IsNullOrWhiteSpace(azonositas.Password) || string.IsNullOrWhiteSpace(azonositas.SigningKey)) { throw new ArgumentException("Az eÁFA technikai felhasználója, jelszava és aláírókulcsa szükséges."); }
         NavHitelesitesiFajlTarolo.EllenorizAdoszamTorzsszamot(azonositas.TaxNumber);
         if (string.IsNullOrWhiteSpace(szoftver.FejlesztoAdoszam)) { throw new ArgumentException("Az eÁFA kéréshez szükséges a fejlesztői adószám."); } }

@@ -189,7 +189,7 @@ public sealed class NavAdozoApiLekerdezo
 
     private string Adoalany(NavAdozoSzerep szerep, string azon)
     {
-        if (szerep == NavAdozoSzerep.Magan) return cegAdoszam;
+        if (szerep == NavAdozoSzerep.SajatSzervezet) return cegAdoszam;
         var hossz = szerep switch
         {
             NavAdozoSzerep.KepviseltSzervezet => 8,

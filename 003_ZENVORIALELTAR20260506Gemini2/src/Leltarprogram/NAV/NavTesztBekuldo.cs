@@ -457,7 +457,7 @@ public static class NavTesztBekuldo
             return fuggosegek.BeallitasBetolto(kornyezet);
         }, cancellationToken);
         LeltarNavSzamlaAdatok szamlaAdatok = LeltarSzamlaNavAdatKeszito.KeszitSzamlaAdatokat(
-            adatbazis, bizonylatszam, fejlec, null);
+            adatbazis, bizonylatszam, fejlec, null, default);
 
         return await Task.Run(async () =>
         {
@@ -495,7 +495,7 @@ public static class NavTesztBekuldo
                     bekuldes.TransactionId,
                     szamla.InvoiceOperation, "BEKÜLDVE", null,
                     bekuldes.ValaszXml,
-                    RequestId: auth.RequestId)),
+                    requestId: auth.RequestId)),
                 (transactionId, muvelet, technikai, kezdoAllapot, workflowStatusz, maximum, token) =>
                     KovetWorkflowAsync(http, settings, transactionId, muvelet, technikai,
                         kezdoAllapot, workflowStatusz, maximum, token),
@@ -576,7 +576,7 @@ public static class NavTesztBekuldo
                     (bekuldes, auth) => statuszValtozott?.Invoke(
                         new NavTesztStatuszValtozas(
                             bekuldes.TransactionId, muvelet, "BEKÜLDVE", null,
-                            bekuldes.ValaszXml, RequestId: auth.RequestId)),
+                            bekuldes.ValaszXml, requestId: auth.RequestId)),
                     (transactionId, workflowMuvelet, technikai, kezdoAllapot,
                         workflowStatusz, maximum, token) =>
                         KovetWorkflowAsync(http, settings, transactionId, workflowMuvelet,
@@ -812,10 +812,10 @@ public static class NavTesztBekuldo
         return new HttpClient
         {
             Timeout = TimeSpan.FromSeconds(30),
-            BaseAddress = new Uri(
+            BaseAddress = NavAlapCim.Cim(new Uri(
                 kornyezet == NavKornyezet.Eles
                     ? "https://api.onlineszamla.nav.gov.hu/invoiceService/v3/"
-                    : "https://api-test.onlineszamla.nav.gov.hu/invoiceService/v3/"),
+                    : "https://api-test.onlineszamla.nav.gov.hu/invoiceService/v3/")),
             DefaultRequestHeaders =
             {
                 Accept = { new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/xml") }
@@ -1100,7 +1100,7 @@ public static class NavTesztBekuldo
         string? tisztitottAdoszam = null;
         Func<string> adoszam = () => tisztitottAdoszam ??=
             NavHitelesitesiAdatTarolo.EllenorizAdoszamTorzsszamot(settings.TaxNumber);
-        LeltarNavSzoftverAdatok adatok =
+        NavSzoftverAdatok adatok =
             LeltarNavSzoftverAdatKeszito.Keszit(adoszam());
         return NavSzoftverXmlKeszito.Keszit(api, adatok);
     }

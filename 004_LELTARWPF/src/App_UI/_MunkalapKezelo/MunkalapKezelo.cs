@@ -1,8 +1,6 @@
 using LELTAR.Import;
 using LELTAR.NAV;
 using LELTAR.Shared;
-using LELTAR.Shared.Kommunikacio;
-using LELTAR.Nyugta;
 using System.Data;
 using System.Text.Json;
 using System.Windows;

@@ -1,7 +1,6 @@
 using LELTAR.Import;
 using LELTAR.NAV;
 using LELTAR.Szamlazas;
-using LELTAR.Szinterfesz.Windows;
 using Microsoft.Win32;
 using System;
 using System.ComponentModel;
@@ -436,35 +435,35 @@ true,
 "munkalap:keszletkorrekcio:reszletek");
 racs.Columns.Add(LetrehozSzovegOszlop(
 "Termék ID",
-nameof(KeszletKorrekcioTetelSor.TermekId),
+nameof(KeszletKorrekcioTetelElem.TermekId),
 new DataGridLength(90),
 null));
 racs.Columns.Add(LetrehozSzovegOszlop(
 "Termék",
-nameof(KeszletKorrekcioTetelSor.TermekNev),
+nameof(KeszletKorrekcioTetelElem.TermekNev),
 DataGridLength.Auto,
 null));
 racs.Columns.Add(LetrehozSzovegOszlop(
 "Nyilvántartott",
-nameof(KeszletKorrekcioTetelSor.NyilvantartottMennyiseg),
+nameof(KeszletKorrekcioTetelElem.NyilvantartottMennyiseg),
 new DataGridLength(125),
 "{0:0.############################}",
 null));
 racs.Columns.Add(LetrehozSzovegOszlop(
 "Számolt",
-nameof(KeszletKorrekcioTetelSor.SzamoltMennyiseg),
+nameof(KeszletKorrekcioTetelElem.SzamoltMennyiseg),
 new DataGridLength(115),
 "{0:0.############################}",
 null));
 racs.Columns.Add(LetrehozSzovegOszlop(
 "Eltérés",
-nameof(KeszletKorrekcioTetelSor.Keszletvaltozas),
+nameof(KeszletKorrekcioTetelElem.Keszletvaltozas),
 new DataGridLength(115),
 "{0:0.############################}",
 null));
 racs.Columns.Add(LetrehozSzovegOszlop(
 "ME",
-nameof(KeszletKorrekcioTetelSor.Me),
+nameof(KeszletKorrekcioTetelElem.Me),
 new DataGridLength(70),
 null));
 

@@ -21,10 +21,6 @@ using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Media;
 using LELTAR.Import;
-using LELTAR.Nav;
-using LELTAR_WPF.Models;
-using LELTAR_WPF.Printing;
-using LELTAR_WPF.Services;
 using LELTAR.Shared;
 using LELTAR.Szamlazas;
 using Microsoft.Data.Sqlite;
@@ -33,12 +29,6 @@ namespace LELTAR_WPF;
 
 public partial class MunkalapKezelo : UserControl
 {
-    private DataGrid? aktivBevetelezesRacs;
-    private ExcelBevetelezesSorModel? excelTermekKeresoSor;
-    private ComboBox? excelUjTermekAfa;
-    private MunkalapAllapot? aktivMunkalap;
-    private readonly Dictionary<BevetelezesiMunkalapAdatok, Action> jarulekosKoltsegNezetFrissitok = [];
-    private readonly Dictionary<DataRow, BevetelezesSorReszletSzerkesztoAllapot> bevetelezesiSorSzerkesztok = [];
 
     private void MegnyitExcelValoszinuTalalatokat(
         MunkalapAllapot munkalap,

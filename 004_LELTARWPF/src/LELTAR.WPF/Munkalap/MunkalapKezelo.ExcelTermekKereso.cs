@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using LELTAR.Bolt;
 using LELTAR.Import;
 using LELTAR.Shared;
 
@@ -288,7 +287,7 @@ public partial class MunkalapKezelo
         {
             if (racs.SelectedItem is ExcelBevetelezesSorModel sor)
             {
-                ExcelBevetelezesSorKezelo.ModosithatoE(allapot);
+                MutatExcelTermekModositoKartyat(munkalap, allapot, sor, racs, null, false);
             }
         };
         termekKereso.Click += (_, _) =>
@@ -301,26 +300,21 @@ public partial class MunkalapKezelo
         MenuItem ujTetel = new() { Header = "Új tétel" };
         ujTetel.Click += (_, _) =>
         {
-            ExcelBevetelezesSorModel sor = new()
+            // Új termék a kijelölt Excel-sorhoz (a menü eredeti kezelője szerint).
+            if (racs.SelectedItem is not ExcelBevetelezesSorModel sor)
             {
-                ForrasSor = allapot.Sorok.Select(r => r.ForrasSor).DefaultIfEmpty(0).Max() + 1,
-                Tipus = ExcelBevetelezesSorTipus.Termek,
-                TipusSzoveg = ExcelBevetelezesSorModel.TipusNeve(ExcelBevetelezesSorTipus.Termek),
-                TermekNev = "Kézzel hozzáadott tétel",
-                Mertekegyseg = "db",
-                SablonTipus = ExcelBevetelezesSablonTipus.Jo
-            };
-            allapot.UjTetelek++;
-            allapot.Sorok.Add(sor);
-            if (ExcelBevetelezesSorKezelo.HelyenMentes(allapot.Fajl, allapot.Munkalap, sor))
-            {
-                racs.SelectedItem = sor;
-                racs.ScrollIntoView(sor);
+                return;
             }
-            else
+            MutatExcelTermekKeresot(munkalap, allapot, sor, racs, null);
+            DataRow? termekSor = sor.TermekId.HasValue ? allapot.Adatbazis.Tables["leltar"]?.Rows.Find(sor.TermekId.Value) : null;
+            if (sor.TermekId.HasValue && termekSor == null)
             {
-                allapot.Sorok.Remove(sor);
-                allapot.UjTetelek--;
+                return;
+            }
+            MutatExcelUjTermekKartyat(termekSor, true);
+            if (termekSor == null)
+            {
+                excelUjTermekVonalkod.Text = string.Join("; ", sor.MindenVonalkod);
             }
         };
         MenuItem vonalkodUtkozes = new() { Header = "Vonalkódütközés jelzése…" };
@@ -328,7 +322,7 @@ public partial class MunkalapKezelo
         {
             if (racs.SelectedItem is ExcelBevetelezesSorModel sor)
             {
-                ExcelVonalkodUtkozesJelzes.Tovabbit(this, munkalap, allapot, sor);
+                JelezExcelVonalkodUtkozest(munkalap, allapot, sor, racs);
             }
         };
 

@@ -12,6 +12,12 @@ namespace LELTAR_WPF
 {
     public partial class MainWindow
     {
+        private readonly MunkalapAutomatikusMentesKezelo munkalapAutomatikusMentes = new();
+        private System.Windows.Threading.DispatcherTimer excelAutomatikusMentesIdozito;
+        private string piszkozatMentesHiba = "";
+        private DateTime? utolsoPiszkozatMentes;
+        private bool piszkozatHelyreallitasFolyamatban;
+
         private void FrissitPiszkozatMentesAllapotot(bool lathato)
         {
             bool hiba = !string.IsNullOrEmpty(piszkozatMentesHiba);

@@ -15,7 +15,7 @@ namespace LELTAR_WPF
             try
             {
                 DataSet adatbazis = _adatbazis;
-                SzamlakibocsatoBeallitasAdat ceg = SzamlakibocsatoBeallitasTarolo.Betolt();
+                SzamlakibocsatoBeallitasok ceg = SzamlakibocsatoBeallitasTarolo.Betolt();
                 string adoszam = LeltarKibocsatoAdatbazis.Adotorzs(ceg.Adoszam);
                 if (adoszam.Length == 0)
                     throw new ArgumentException("Az adószámla használatához add meg a LELTÁR cégadószámát.");

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using LELTAR_WPF.Dokumentumok;
 using LELTAR.Shared;
 using LELTAR.Szamlazas;
 

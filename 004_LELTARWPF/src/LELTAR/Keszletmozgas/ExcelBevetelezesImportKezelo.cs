@@ -9,11 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using ExcelDataReader;
-using LELTAR_Model.Base;
-using LELTAR_Model.Ceg;
-using LELTAR_Model.Keszletmozgas;
-using LELTAR_Model.Termek;
-using LELTAR_WPF.ShellControl;
 
 namespace LELTAR_WPF
 {

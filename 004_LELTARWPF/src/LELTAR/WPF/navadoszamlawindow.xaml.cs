@@ -39,10 +39,10 @@ namespace LELTAR_WPF
             szerep.ItemsSource = new[]
             {
                 new SzerepValasztas(NavAdozoSzerep.SajatSzervezet, "Saját szervezet"),
-                new SzerepValasztas(NavAdozoSzerep.SajatEgyeniVallalkozas, "Saját egyéni vállalkozás"),
+                new SzerepValasztas(NavAdozoSzerep.EgyeniVallalkozo, "Saját egyéni vállalkozás"),
                 new SzerepValasztas(NavAdozoSzerep.KepviseltSzervezet, "Képviselt szervezet"),
-                new SzerepValasztas(NavAdozoSzerep.KepviseltMagaszemely, "Képviselt magánszemély"),
-                new SzerepValasztas(NavAdozoSzerep.KepviseltEgyeniVallalkozas, "Képviselt egyéni vállalkozás")
+                new SzerepValasztas(NavAdozoSzerep.KepviseltMaganszemely, "Képviselt magánszemély"),
+                new SzerepValasztas(NavAdozoSzerep.KepviseltEgyeniVallalkozo, "Képviselt egyéni vállalkozás")
             };
             szerep.DisplayMemberPath = nameof(SzerepValasztas.Nev);
             szerep.SelectedValuePath = nameof(SzerepValasztas.Ertek);
@@ -310,14 +310,14 @@ namespace LELTAR_WPF
                   + (valasz.Zaronap is null ? ""
                        : " · kért zárónap " + valasz.Zaronap.Value.ToString("yyyy.MM.dd."))
                   + " · " + kivonat.Sorok.Count + " sor";
-            if (kivonat.Keres.Muvelet == NavAdozoMuvelet.Hianylista)
+            if (kivonat.Keres.Muvelet == NavAdozoMuvelet.HianyzoBevallasLista)
             {
                 if (valasz is not null && kivonat.Sorok.Count == 0)
                 {
                     allapot += " · Sikeres, üres hiánylista";
                 }
-                if (profil?.Szerep is NavAdozoSzerep.SajatEgyeniVallalkozas
-                                   or NavAdozoSzerep.KepviseltEgyeniVallalkozas)
+                if (profil?.Szerep is NavAdozoSzerep.EgyeniVallalkozo
+                                   or NavAdozoSzerep.KepviseltEgyeniVallalkozo)
                 {
                     allapot += Environment.NewLine
                         + "Az API az adóazonosító jelhez tartozó hiányokat adja vissza. "

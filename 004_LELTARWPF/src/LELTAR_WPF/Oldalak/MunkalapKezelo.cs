@@ -392,17 +392,17 @@ namespace LELTAR_WPF
                 SorSzerkesztoAdorner.SzerkesztestKiserletMentes(bezar);
                 if (excelImportAllapot != null)
                 {
-                    await ExcelBevetelezesSorokBekuldese(new ExcelBevetelezesVeglegesitesKeres(
-                        excelImportAllapot.BeszallitoId,
-                        excelImportAllapot.SzamlaKelte,
-                        excelImportAllapot.AruBeerkezese,
-                        excelImportAllapot.Szamlaszam,
-                        excelImportAllapot.JarulekosSzallitoltsegA,
-                        excelImportAllapot.JarulekosSzallitoltsegT,
-                        excelImportAllapot.JarulekosRakodasA,
-                        excelImportAllapot.JarulekosRakodasT,
-                        excelImportAllapot.Sorok.Select(s => s.ApiSorLetrehozasa(excelImportAllapot.BeszallitoId)).ToList()
-                    ));
+                    if (excelImportAllapot.MappingNyitva)
+                    {
+                        if (!excelImportAllapot.TryBefejezMappinget(out string mappingHiba))
+                            FelhasznaloiUzenetKerve?.Invoke(mappingHiba, "Excel oszlopegyeztetés", MessageBoxImage.Warning);
+                        else
+                            RajzolAktivMunkalapot();
+                        return;
+                    }
+                    // Az Excel-sorok átadása a bevételezésbe a MainWindow kezelőjén át (ExcelBevetelezesAtadasaKerve).
+                    if (ExcelBevetelezesAtadasaKerve?.Invoke(bevetelezesiAdatok) ?? false)
+                        BeveteliMunkalapBezarasa(munkalap);
                     return;
                 }
                 if (!BevetelezesiKeszenMashovaMutathat(bevetelezesiAdatok))

@@ -148,7 +148,7 @@ internal static class SzallitolevelOsszevonasKezelo
             return SzallitolevelOsszevonasiEredmeny.Hiba(
                 "Az összevonás nem történt meg:\r\n\r\n" + hiba.Message,
                 SzallitolevelOsszevonasiUzenetTipus.Hiba,
-                penzugyBizonytalan: true);
+                frissitesSzukseges: true);
         }
 
         return SzallitolevelOsszevonasiEredmeny.Siker(foSzallitolevelId);

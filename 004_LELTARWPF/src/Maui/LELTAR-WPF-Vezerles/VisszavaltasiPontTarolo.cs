@@ -351,6 +351,7 @@ internal sealed class VisszavaltasiPontTarolo
 
     internal string AktivAdatbazisUt => active;
     private string PontRoot => Path.Combine(root, "Pontok");
+    internal string PontMappa(string id) => Path.Combine(PontRoot, VisszavaltasiFajlok.Azonosito(id));
     private string ProgramJelzo => Path.Combine(root, "utolso-program.json");
     private string AktivJelzo => Path.Combine(root, "aktiv.json");
     private string MigracioJelzo => Path.Combine(root, "migracio.json");

@@ -45,7 +45,7 @@ public partial class MainWindow
         if (ablak.KiigazitasSzamaAzEllenorzesKezdeteKota ==
             ablak.SzerkesztettPartnerek.Count)
         {
-            FrissitSzernokPartnereket();
+            FrissitFuggoNezetekTorzsValtozasUtan();
         }
 
         if (ablak.FrissitesNemSikerult)

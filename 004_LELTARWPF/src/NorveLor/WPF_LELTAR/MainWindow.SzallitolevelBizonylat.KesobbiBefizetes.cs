@@ -31,14 +31,14 @@ public partial class MainWindow
             var befizetesAblak = new SzallitolevelBefizetesWindow(
                 db,
                 szallitolevelId,
-                mentes: () => SqliteAdatbazisService.MentSzallitolevelBefizetestAtomikusan(db),
-                fizetettsegMentes: () => SqliteAdatbazisService.MentSzallitolevelFizetettsegetAtomikusan(db))
+                ment: () => SqliteAdatbazisService.MentSzallitolevelBefizetestAtomikusan(db),
+                mentFizetettseget: () => SqliteAdatbazisService.MentSzallitolevelFizetettsegetAtomikusan(db))
             {
                 Owner = this
             };
             TulajdonosonBeluliAblakKezelo.Beallit(
                 befizetesAblak,
-                torolHelyreallitas: false);
+                kovetTartalomMeretet: false);
             befizetesAblak.ShowDialog();
             if (!befizetesAblak.VoltValtozas)
                 return;

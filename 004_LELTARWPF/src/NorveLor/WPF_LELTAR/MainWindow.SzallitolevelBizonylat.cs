@@ -70,7 +70,7 @@ public partial class MainWindow
         };
         TulajdonosonBeluliAblakKezelo.Beallit(
             valasztoAblak,
-            torolHelyreallitas: false);
+            kovetTartalomMeretet: false);
 
         if (valasztoAblak.ShowDialog() != true)
             return;

@@ -20,7 +20,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System.Windows.Documents;
 using System.Windows.Threading;
-using LELTAR_WPF.Nyomtatas;
 
 namespace LELTAR_WPF
 {

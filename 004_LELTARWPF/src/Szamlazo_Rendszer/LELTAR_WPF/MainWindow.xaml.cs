@@ -23,6 +23,7 @@ using System.Windows.Interop;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using TextBox = System.Windows.Controls.TextBox;
+using Path = System.IO.Path;
 using WindowsApplication = System.Windows.Application;
 
 namespace LELTAR_WPF

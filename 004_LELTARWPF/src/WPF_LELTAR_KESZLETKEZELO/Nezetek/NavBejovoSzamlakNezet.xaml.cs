@@ -1,7 +1,6 @@
 using LELTAR.Import;
 using LELTAR.NAV;
 using LELTAR.Shared;
-using NAV.Core;
 using System;
 using System.Data;
 using System.Linq;

@@ -178,7 +178,7 @@ namespace LELTAR_WPF
         void MegnyitHianyzoTermekKeresot()
         {
             int? ujTermekId = null;
-            try { HianyzoTermekteteltElokeszit(tabla => BevetelezoTermekVivo.Valaszt(this, ujTermekId), true,
+            try { HianyzoTermekteteltElokeszit(tabla => BevetelezoTermekVivo.Valaszt(this, tabla), true,
                 id => id == ujTermekId); }
             catch (Exception ex) { MuveletHiba("Hiányzó terméktétel pótlása", ex); }
         }

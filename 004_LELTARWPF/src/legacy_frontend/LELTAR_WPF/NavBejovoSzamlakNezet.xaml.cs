@@ -9,8 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using LELTAR.NAV;
-using LELTAR_WPF.Szolgaltatasok;
-using LELTAR_WPF.Nezetek;
 
 namespace LELTAR_WPF
 {

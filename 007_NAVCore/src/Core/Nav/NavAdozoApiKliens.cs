@@ -25,12 +25,12 @@ public sealed class NavAdozoApiKliens
         this.fiok = fiok;
         this.ora = ora ?? TimeProvider.System;
         this.naplo = naplo;
-        host = kornyezet switch
+        host = NavAlapCim.Cim(kornyezet switch
         {
             NavKornyezet.Teszt => "https://m2m-dev.nav.gov.hu",
             NavKornyezet.Eles => "https://m2m.nav.gov.hu",
             _ => throw new ArgumentOutOfRangeException(nameof(kornyezet)),
-        };
+        }).TrimEnd('/');
         if (new[] { fiok.ClientId, fiok.ClientSecret, fiok.Username, fiok.Password }.Any(string.IsNullOrWhiteSpace))
             throw new ArgumentException("A NAV M2M kliens és felhasználó adatai szükségesek.");
     }
@@ -66,6 +66,57 @@ public sealed class NavAdozoApiKliens
             // Az idempotens kliens újrapróbálása sikeresen zárul.
         }
         token = null;
+    }
+
+    /// <summary>
+    /// Adózói lekérdezés: GET /rest-api/1.1/NavM2mAdozo/{szolgáltatás}?adoalany=..[&amp;zaronap=yyyy-MM-dd][&amp;adonem=..]
+    /// &amp;requestTime=yyyyMMddHHmmss&amp;signature=.., ahol az aláírás a lekérdezési paraméterekre (requestTime és
+    /// signature nélkül) készül. Siker: resultCode QUERY_SUCCESSFUL, az adat a "data" mezőben. Átmeneti HTTP-hibánál
+    /// (429, 502, 503, 504) a Retry-After szerint legfeljebb háromszor próbálkozik.
+    /// </summary>
+    public async Task<NavAdozoValasz> LekerdezAsync(NavAdozoMuvelet muvelet, string adoalany, DateOnly? zaronap,
+        string? adonem, CancellationToken ct)
+    {
+        var (ut, nev) = muvelet switch
+        {
+            NavAdozoMuvelet.TetelesAdoszamla => ("adoszamlaService/TetelesAdoszamla", "Tételes adószámla"),
+            NavAdozoMuvelet.OsszesitetAdoszamla => ("adoszamlaService/OsszesitettAdoszamla", "Összesített adószámla"),
+            NavAdozoMuvelet.KoztartozasEgyenleg => ("adoszamlaService/KoztartozasEgyenleg", "Köztartozás-egyenleg"),
+            NavAdozoMuvelet.HianyzoBevallasLista => ("bevallasService/HianyzoBevallasLista", "Hiányzó bevallások"),
+            _ => throw new ArgumentOutOfRangeException(nameof(muvelet), "Ezt a lekérdezést az Adózó API nem nyújtja."),
+        };
+        if (string.IsNullOrWhiteSpace(adoalany))
+            throw new ArgumentException("A lekérdezett adóalany azonosítója szükséges.", nameof(adoalany));
+        if (string.IsNullOrWhiteSpace(fiok.AlairoKulcs))
+            throw new InvalidOperationException("A lekérdezéshez előbb aktiváld a NAV M2M-kapcsolatot.");
+        var lekerdezes = "adoalany=" + Uri.EscapeDataString(adoalany.Trim())
+            + (zaronap is { } nap ? "&zaronap=" + nap.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "")
+            + (adonem is null ? "" : "&adonem=" + Uri.EscapeDataString(adonem));
+        for (var probalkozas = 1; ; probalkozas++)
+        {
+            var bearer = await TokenAsync(ct).ConfigureAwait(false);
+            var id = Guid.NewGuid().ToString();
+            var most = ora.GetUtcNow();
+            var cim = "/rest-api/1.1/NavM2mAdozo/" + ut + "?" + lekerdezes
+                + "&requestTime=" + most.UtcDateTime.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)
+                + "&signature=" + Uri.EscapeDataString(Alairas(id, most, fiok.AlairoKulcs, lekerdezes));
+            try
+            {
+                var (koteg, kod) = await KuldAsync(HttpMethod.Get, cim, nev, id, bearer, null, ct).ConfigureAwait(false);
+                if (kod != "QUERY_SUCCESSFUL")
+                    throw new NavAdozoHiba(nev, kod, id);
+                var adat = Mezo(koteg, "data");
+                if (adat.ValueKind is not (JsonValueKind.Object or JsonValueKind.Array)
+                    || (muvelet == NavAdozoMuvelet.HianyzoBevallasLista) != (adat.ValueKind == JsonValueKind.Array)
+                    || !KotelezoMezokErvenyesek(muvelet, adat))
+                    throw new NavAdozoHiba(nev, "HIBAS_VALASZ", id);
+                return new NavAdozoValasz(adat.Clone(), ora.GetUtcNow(), id, zaronap);
+            }
+            catch (NavAdozoHiba hiba) when (hiba.Ujraproba is { } varakozas && probalkozas < 3)
+            {
+                await Task.Delay(varakozas, ora, ct).ConfigureAwait(false);
+            }
+        }
     }
 
     private async Task<string> TokenAsync(CancellationToken ct)
@@ -168,7 +219,7 @@ public sealed class NavAdozoApiKliens
                 var mezo = Mezo(adat, n);
                 return mezo.ValueKind == JsonValueKind.Number && mezo.TryGetDecimal(out _);
             }),
-        NavAdozoMuvelet.HianyzoBevallas => adat.EnumerateArray().All(x =>
+        NavAdozoMuvelet.HianyzoBevallasLista => adat.EnumerateArray().All(x =>
             new[] { "bevallasIdoszak", "bevallasMegnevezes", "bevallasTipus", "eredetiEsedekesseg" }
                 .All(n => !string.IsNullOrWhiteSpace(Szoveg(x, n)))),
         _ => true,

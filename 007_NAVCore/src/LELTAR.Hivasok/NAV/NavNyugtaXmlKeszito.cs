@@ -15,13 +15,15 @@ namespace LELTAR.NAV
             A="http://schemas.nav.gov.hu/NTCA/2.0/common/authservice",P="http://schemas.nav.gov.hu/NTCA/2.0/common/paging",
             Xsi="http://www.w3.org/2001/XMLSchema-instance";
         static readonly CultureInfo Invariant=CultureInfo.InvariantCulture;
+        /// <summary>A kérések és válaszok kódolása: BOM nélküli UTF-8.</summary>
+        internal static readonly System.Text.Encoding Nyelv=new System.Text.UTF8Encoding(false);
 
-        public static Uri AlapCim(NavNyugtaKornyezet kornyezet)=>kornyezet switch
+        public static Uri AlapCim(NavNyugtaKornyezet kornyezet)=>NavAlapCim.Cim(kornyezet switch
         {
             NavNyugtaKornyezet.Teszt=>new Uri("https://bv-receipt-if.enyugta.nav.gov.hu/v1/"),
             NavNyugtaKornyezet.Eles=>new Uri("https://receipt-if.enyugta.nav.gov.hu/v1/"),
             _=>throw new ArgumentOutOfRangeException(nameof(kornyezet))
-        };
+        });
 
         public static string UjKeresAzonosito()=>Convert.ToHexString(RandomNumberGenerator.GetBytes(15));
         public static string UjMuveletAzonosito()=>Guid.NewGuid().ToString("D",Invariant);
@@ -157,5 +159,25 @@ namespace LELTAR.NAV
         static string Penz(decimal value)=>value.ToString("0.00",Invariant);
         static string Datum(DateOnly value)=>value.ToString("yyyy-MM-dd",Invariant);
         static string Xml(XElement root)=>root.ToString(SaveOptions.DisableFormatting);
+
+        /// <summary>A nyugta-válasz gyökere: a várt nevű válasz vagy hibaválasz (error elemmel), a kérés requestId-jával.</summary>
+        internal static XElement ValaszBetoltes(byte[] adat,string id,string valaszNev,bool modositas)
+        {
+            XDocument doc;
+            try
+            {
+                using var olvaso=System.Xml.XmlReader.Create(new System.IO.MemoryStream(adat),
+                    new System.Xml.XmlReaderSettings{DtdProcessing=System.Xml.DtdProcessing.Prohibit,XmlResolver=null});
+                doc=XDocument.Load(olvaso);
+            }
+            catch(System.Xml.XmlException){throw new NavNyugtaProtokollException("Érvénytelen NAV nyugta XML-válasz.",modositas);}
+            var root=doc.Root;
+            if(root==null||root.Name.Namespace!=R||(root.Name.LocalName!=valaszNev&&root.Element(R+"error")==null))
+                throw new NavNyugtaProtokollException("Érvénytelen NAV nyugta XML-válasz.",modositas);
+            var valaszId=root.Element(S+"context")?.Element(S+"requestId")?.Value;
+            if(valaszId!=null&&valaszId!=id)
+                throw new NavNyugtaProtokollException("A NAV nyugta válasza más kéréshez tartozik.",modositas);
+            return root;
+        }
     }
 }

@@ -3,8 +3,8 @@ using System.Net;
 namespace LELTAR.NAV;
 
 /// <summary>A NAV hibás válaszát jelző kivétel.</summary>
-public sealed class NavAdozoHiba( string kod, string keresAzonosito, HttpStatusCode? httpStatusz = null, TimeSpan? ujraproba = null )
-    : Exception( "A NAV nem válaszolt rendesen (" + kod + ")." ) {
+public sealed class NavAdozoHiba( string muvelet, string kod, string keresAzonosito, HttpStatusCode? httpStatusz = null, TimeSpan? ujraproba = null )
+    : Exception( "A NAV nem válaszolt rendesen (" + muvelet + ": " + kod + ")." ) {
 
     /// <summary>A NAV hibakódja.</summary>
     public string Kod { get; } = kod;

@@ -63,7 +63,7 @@ public static class NavKimenoKeszletKezelo
             ujSorok.Add((k, r, valtozas));
         }
         bool korrigalobizt = korrekcio && forras.KotegIndex > 1 &&
-            (forras.Tipus is OfflineBizonylatTipus.SzamlaVisszaru or OfflineBizonylatTipus.NyugtaSztorno) &&
+            (forras.Tipus is OfflineBizonylatTipus.SzamlaSztorno or OfflineBizonylatTipus.NyugtaSztorno) &&
             KeresFejlecet(db, forras) == null;
         if (ujSorok.Count == 0 && !korrigalobizt) return 0;
         var idopont = most ?? DateTime.Now;

@@ -150,7 +150,7 @@ namespace LELTAR.NAV
                         bizonylatszam,
                         kibocsato,
                         adoszam,
-                        elofordulasJelzese: true);
+                        adohatosagiEllenorzesiAdatszolgaltatas: true);
 
                     yield return (bizonylatszam, nav.InvoiceData);
                 }

@@ -202,9 +202,9 @@ internal static class LeltarSzamlaNavAdatKeszito
         string bizonylatKategoria = LELTAR.Shared.SzamlaKategoriaKezelo
             .BizonylatKategoriaja(fejlec);
         LELTAR.NAV.NavSzamlaXmlKeszito.EllenorizKategoriat(
-            bizonylatKategoriaja: bizonylatKategoria,
+            szamlaKategoria: bizonylatKategoria,
             fizetesiMod: fizetesiMod,
-            bizonylatKorrekcio: korrekciosBizonylat);
+            korrekciosBizonylat: korrekciosBizonylat);
         SupplierSettings kibocsatoAdat;
         if (pillanatkeppelEllat)
         {
@@ -231,7 +231,7 @@ internal static class LeltarSzamlaNavAdatKeszito
             teljesitesDatum: teljesitesDatum,
             fizetesiHatarido: fizetesiHatarido,
             fizetesiMod: fizetesiMod,
-            bizonylatKategoriaja: bizonylatKategoria,
+            kategoria: bizonylatKategoria,
             kibocsato: new LELTAR.Szamlazas.SzamlaKibocsatoAdatok(
                 kibocsatoAdat.Nev,
                 kibocsatoAdat.Orszag,
@@ -305,49 +305,49 @@ internal static class LeltarSzamlaNavAdatKeszito
                               StringComparison.OrdinalIgnoreCase) &&
                           Egesz(sor, "kapcsolt_id") == kapcsoltId);
 
-        return LELTAR.Shared.BizonylatSorOsszevono.EladasiSorok(bizonylatsorok)
+        return LELTAR.Shared.BizonylatSorOsszevono.EladasiSorok(bizonylatsorok, LELTAR.Shared.BizonylatPillanatkepIro.LegacySzabalyVerzio)
             .Select(OsszevontTetelAdat)
             .ToList();
     }
 
     private static LELTAR.Szamlazas.SzamlaTetelAdatok BefagyasztottTetelAdat(DataRow tetel) =>
         new(
-            sorszam: Egesz(tetel, "sorszam"),
-            megnevezes: Szoveg(tetel, "termek_nev"),
-            mennyiseg: Decimalis(tetel, "mennyiseg"),
-            me: Szoveg(tetel, "me"),
-            tetelJelleg: NavTetelJelleg(
+            Sorrend: Egesz(tetel, "sorszam"),
+            Megnevezes: Szoveg(tetel, "termek_nev"),
+            Mennyiseg: Decimalis(tetel, "mennyiseg"),
+            MennyisegiEgyseg: Szoveg(tetel, "me"),
+            Jelleg: NavTetelJelleg(
                 LELTAR.Shared.BizonylatTetelJelleg.Normalizal(
                     Szoveg(tetel, "tetel_jelleg"))),
-            afa: Decimalis(tetel, "afa"),
-            focsoportosAfa: string.Equals(
+            AfaSzazalek: Decimalis(tetel, "afa"),
+            ForditottAfa: string.Equals(
                 LELTAR.Szamlazas.AfaJellegSzabalyok.Normalizal(
                     Szoveg(tetel, "afa_jelleg")),
                 "FAD",
                 StringComparison.Ordinal),
-            nettoEgysegar: Decimalis(tetel, "netto_egysegar"),
-            bruttoEgysegar: Decimalis(tetel, "brutto_egysegar"),
-            nettoSorosszeg: Decimalis(tetel, "netto_sorosszeg"),
-            afaOsszeg: Decimalis(tetel, "afa_osszeg"),
-            bruttoSorosszeg: Decimalis(tetel, "brutto_sorosszeg"));
+            NettoEgysegar: Decimalis(tetel, "netto_egysegar"),
+            BruttoEgysegar: Decimalis(tetel, "brutto_egysegar"),
+            NettoSorOsszeg: Decimalis(tetel, "netto_sorosszeg"),
+            AfaOsszeg: Decimalis(tetel, "afa_osszeg"),
+            BruttoSorOsszeg: Decimalis(tetel, "brutto_sorosszeg"));
 
     private static LELTAR.Szamlazas.SzamlaTetelAdatok OsszevontTetelAdat(
         LELTAR.Shared.BizonylatSorOsszevono.OsszevontSor sor) => new(
-            sorszam: sor.Sorrend,
-            megnevezes: sor.TermekNev,
-            mennyiseg: sor.Mennyiseg,
-            me: sor.Me,
-            tetelJelleg: NavTetelJelleg(sor.TetelJelleg),
-            afa: sor.Afa,
-            focsoportosAfa: string.Equals(
+            Sorrend: sor.Sorrend,
+            Megnevezes: sor.TermekNev,
+            Mennyiseg: sor.Mennyiseg,
+            MennyisegiEgyseg: sor.Me,
+            Jelleg: NavTetelJelleg(sor.TetelJelleg),
+            AfaSzazalek: sor.Afa,
+            ForditottAfa: string.Equals(
                 LELTAR.Szamlazas.AfaJellegSzabalyok.Normalizal(sor.AfaJelleg),
                 "FAD",
                 StringComparison.Ordinal),
-            nettoEgysegar: sor.NettoEgysegar,
-            bruttoEgysegar: sor.BruttoEgysegar,
-            nettoSorosszeg: sor.NettoSorosszeg,
-            afaOsszeg: sor.AfaOsszeg,
-            bruttoSorosszeg: sor.BruttoSorosszeg);
+            NettoEgysegar: sor.NettoEgysegar,
+            BruttoEgysegar: sor.BruttoEgysegar,
+            NettoSorOsszeg: sor.NettoSorosszeg,
+            AfaOsszeg: sor.AfaOsszeg,
+            BruttoSorOsszeg: sor.BruttoSorosszeg);
 
     private static LELTAR.Szamlazas.SzamlaTetelJelleg NavTetelJelleg(string tetelJelleg) =>
         tetelJelleg switch
@@ -356,7 +356,7 @@ internal static class LeltarSzamlaNavAdatKeszito
                 LELTAR.Szamlazas.SzamlaTetelJelleg.Termek,
             "SZOLGALTATAS" =>
                 LELTAR.Szamlazas.SzamlaTetelJelleg.Szolgaltatas,
-            _ => LELTAR.Szamlazas.SzamlaTetelJelleg.Altalanos
+            _ => LELTAR.Szamlazas.SzamlaTetelJelleg.Egyeb
         };
 
     private static int KeszitKovetkezoLancSorReferenciat(
@@ -397,28 +397,28 @@ internal static class LeltarSzamlaNavAdatKeszito
         }
 
         return new LELTAR.Szamlazas.SzamlaVevoAdatok(
-            maganszemely: Logikai(partner, "maganszemely"),
-            orszag: Szoveg(partner, "orszag"),
-            iranyitoszam: Szoveg(partner, "irsz"),
-            varos: Szoveg(partner, "varos"),
-            cim: Szoveg(partner, "cim"),
-            nev: Szoveg(partner, "nev"),
-            adoszam: Szoveg(partner, "adoszam"),
-            afaCsoportAdoszam: "",
-            euAdoszam: Szoveg(partner, "eu_adoszam"));
+            Maganszemely: Logikai(partner, "maganszemely"),
+            Orszag: Szoveg(partner, "orszag"),
+            Iranyitoszam: Szoveg(partner, "irsz"),
+            Varos: Szoveg(partner, "varos"),
+            Cim: Szoveg(partner, "cim"),
+            Nev: Szoveg(partner, "nev"),
+            Adoszam: Szoveg(partner, "adoszam"),
+            AfaCsoportAdoszam: "",
+            EuAdoszam: Szoveg(partner, "eu_adoszam"));
     }
 
     private static LELTAR.Szamlazas.SzamlaVevoAdatok KeszitVevoAdatot(
         LELTAR.Shared.SzamlaPillanatkepFejlecAdatok pillanatkep) => new(
-        maganszemely: pillanatkep.VevoMaganszemely,
-        orszag: pillanatkep.VevoOrszag,
-        iranyitoszam: pillanatkep.VevoIranyitoszam,
-        varos: pillanatkep.VevoVaros,
-        cim: pillanatkep.VevoCim,
-        nev: pillanatkep.VevoNev,
-        adoszam: pillanatkep.VevoAdoszam,
-        afaCsoportAdoszam: pillanatkep.VevoAfaCsoportAdoszam,
-        euAdoszam: pillanatkep.VevoEuAdoszam);
+        Maganszemely: pillanatkep.VevoMaganszemely,
+        Orszag: pillanatkep.VevoOrszag,
+        Iranyitoszam: pillanatkep.VevoIranyitoszam,
+        Varos: pillanatkep.VevoVaros,
+        Cim: pillanatkep.VevoCim,
+        Nev: pillanatkep.VevoNev,
+        Adoszam: pillanatkep.VevoAdoszam,
+        AfaCsoportAdoszam: pillanatkep.VevoAfaCsoportAdoszam,
+        EuAdoszam: pillanatkep.VevoEuAdoszam);
 
     private static SupplierSettings KeszitPillanatkepKibocsatot(
         LELTAR.Shared.SzamlaPillanatkepFejlecAdatok pillanatkep) => new()

@@ -1,4 +1,3 @@
-using LELTAR.NAV.Feldolgozo;
 namespace LELTAR_WPF.Licenc;
 /// <summary>Licenc ellenőrzés eredménye alkalmazásindításra.</summary>
 internal sealed record LicencAllapot(LicencEllenorzes Ellenorzes, LicencJogosultsag? Jogosultsag = null,

@@ -110,9 +110,10 @@ namespace LELTAR_WPF
         internal Grid belsoAtmeretezoFogantyuk;
 
         /// <summary>
-        /// A főablak elemeinek felépítése és eseménykezelőinek bekötése.
+        /// A főablak elemeinek felépítése és eseménykezelőinek bekötése
+        /// (a MainWindow.xaml-ből generált InitializeComponent után hívja a konstruktor).
         /// </summary>
-        private void InitializeComponent()
+        private void FelepitElemeket()
         {
             Loaded += Window_Loaded;
 

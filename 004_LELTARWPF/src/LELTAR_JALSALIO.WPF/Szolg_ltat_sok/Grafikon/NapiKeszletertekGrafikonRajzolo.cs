@@ -87,7 +87,7 @@ public sealed class NapiKeszletertekGrafikonRajzolo : FrameworkElement
         {
             decimal ertek = sor.IsmertNettoErtek;
             double nyers = Normalizal(ertek, min, max);
-            var pont = new RajzPont(sor, ertek, sor.NettoErtek is null || sor.Adatallapot != KeszletAdatallapot.Teljes,
+            var pont = new RajzPont(sor, ertek, sor.NettoErtek is null || sor.Adatallapot != NapiKeszletertekAdatallapot.Teljes,
                                     new Point(terulet.Left + (napok == 0 ? .5 : (sor.Nap - sorok[0].Nap).TotalDays / napok) * terulet.Width,
                                               terulet.Bottom - nyers * terulet.Height));
             pontok.Add(pont);

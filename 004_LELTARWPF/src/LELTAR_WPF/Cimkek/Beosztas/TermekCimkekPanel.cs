@@ -1,4 +1,3 @@
-using LELTAR_WPF.Szamlazas;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using Microsoft.Web.WebView2.Core;
 using LELTAR.Import;
 using LELTAR.Shared;
 using LELTAR.Szamlazas;
-using static LELTAR.Szamlazas.NavSzamlazasKezelo;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
 using System.Windows.Controls.Primitives;

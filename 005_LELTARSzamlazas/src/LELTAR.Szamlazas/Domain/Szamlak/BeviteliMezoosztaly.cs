@@ -21,4 +21,29 @@ public enum BeviteliMezoosztaly
     /// 3.
     /// </summary>
     Szazalek,
+
+    // A WPF-felület ugyanezeket az osztályokat ezeken a neveken is használja.
+    Menny = Mennyiseg,
+    DarabMennyiseg = Mennyiseg,
+    PozitivMennyiseg = Mennyiseg,
+    ValosSzam = Mennyiseg,
+    Ar = Egysegar,
+    TetelAr = Egysegar,
+    EladasiAr = Egysegar,
+    Nettoar = Egysegar,
+    AlapertelmezettÁr = Egysegar,
+    MaxHuszonotTizedes = Egysegar,
+    Alap = Egysegar,
+    Alapertelmezett = Egysegar,
+    Osszeg = Penzosszeg,
+    Penz = Penzosszeg,
+    Penzertek = Penzosszeg,
+    PenzugyiErtek = Penzosszeg,
+    PenzIntegerTort = Penzosszeg,
+    AruArOsszeg = Penzosszeg,
+    Ertek = Penzosszeg,
+    MaxKetTizedes = Penzosszeg,
+    Kedvezmeny = Szazalek,
+    Tization = Szazalek,
+    PozitivDecimalis = Szazalek,
 }

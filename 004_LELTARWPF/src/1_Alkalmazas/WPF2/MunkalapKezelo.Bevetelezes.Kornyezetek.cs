@@ -1,0 +1,83 @@
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Data;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace LELTAR_WPF;
+
+// A bevételezési munkalap lambdáinak kiemelt környezetei (xx: járulékos költségek szerkesztője,
+// vf: sorrészlet-szerkesztő, BevetelezesMunkalapNezet: a munkalap gombjai és figyelői).
+// A metódusaik más fájlokban állnak; itt a közösen elért változóik.
+public partial class MunkalapKezelo
+{
+    private sealed partial class xx
+    {
+        public MunkalapKezelo gni = null!;
+        public BevetelezesiMunkalapAdatok adatok = null!;
+        public TextBox[] nettoMezok = Array.Empty<TextBox>();
+        public ComboBox[] afaMezok = Array.Empty<ComboBox>();
+        public string[] nevek = Array.Empty<string>();
+        public TextBlock hiba = null!;
+        public bool kulsoFrissites;
+        public Action? valtozas;
+        public EventHandler? hibaValtozas;
+        public Action? nezetFrissit;
+        public Func<bool>? elfogad;
+    }
+
+    private sealed partial class vf
+    {
+        public MunkalapKezelo gdq = null!;
+        public MunkalapAllapot munkalap = null!;
+        public BevetelezesSorReszletSzerkesztoAllapot allapot = null!;
+        public TextBox mennyiseg = null!;
+        public TextBox netto = null!;
+        public TextBlock hiba = null!;
+        public Action<decimal, decimal, int>? gds;
+        public Action gea = null!;
+    }
+
+    private sealed partial class BevetelezesMunkalapNezet
+    {
+        public MunkalapKezelo grd = null!;
+        public MunkalapAllapot munkalap = null!;
+        public BevetelezesiMunkalapAdatok bevetelezesiAdatok = null!;
+        public bool lezartJavitas;
+        public ExcelBevetelezesImportAllapot? excelImportAllapot;
+        public DataGrid tetelRacs = null!;
+        public DataTable tetelTabla = null!;
+        public DataTable? fadTorzs;
+        public Button bezar = null!;
+        public Button kijeloltTetelModositasa = null!;
+        public Button kijeloltTetelTorlese = null!;
+        public Button valtozasokElvetese = null!;
+        public TextBlock fadAllapot = null!;
+        public HashSet<ExcelBevetelezesSorModel> fadFigyeltSorok = new();
+        public AlnezetVisszateresiCel? visszateresiCel;
+        public Action? frissitFejlecAllapot;
+        public Action frissitJavitasGomb = null!;
+        public Action frissitMuveletGombAllapot = null!;
+        public Action frissitVegosszegAllapot = null!;
+        public Action frissitSzamlaEllenorzest = null!;
+        public Action frissitExcelImportGombAllapot = null!;
+        public Action szinkronizalFadFigyelest = null!;
+        public PropertyChangedEventHandler? excelFadValtozas;
+        public NotifyCollectionChangedEventHandler? excelSorokValtozas;
+        public DataRowChangeEventHandler? tetelValtozas;
+        public DataRowChangeEventHandler? torzsValtozas;
+        public EventHandler? koltsegValtozas;
+        public EventHandler? vegosszegValtozas;
+    }
+
+    private static T? KeresSzulo<T>(DependencyObject? elem) where T : DependencyObject
+    {
+        while (elem is not null and not T)
+        {
+            elem = elem is Visual ? VisualTreeHelper.GetParent(elem) : LogicalTreeHelper.GetParent(elem);
+        }
+
+        return elem as T;
+    }
+}

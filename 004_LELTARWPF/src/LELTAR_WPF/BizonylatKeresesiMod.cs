@@ -1,0 +1,9 @@
+namespace LELTAR_WPF;
+
+internal enum BizonylatKeresesiMod
+{
+    Minden,
+    Bizonylatszam,
+    Partner,
+    Termek
+}

@@ -1,0 +1,8 @@
+namespace LELTAR_WPF;
+
+internal enum AutomatikusNullazasVisszavonasUzenetSzint
+{
+    Informacio,
+    Figyelmeztetes,
+    Hiba
+}

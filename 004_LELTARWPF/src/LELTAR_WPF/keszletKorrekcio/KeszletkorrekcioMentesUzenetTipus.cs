@@ -1,0 +1,8 @@
+namespace LELTAR_WPF;
+
+internal enum KeszletkorrekcioMentesUzenetTipus
+{
+    Informacio,
+    Figyelmeztetes,
+    Hiba
+}

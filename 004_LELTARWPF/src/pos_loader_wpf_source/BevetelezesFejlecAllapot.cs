@@ -1,0 +1,10 @@
+namespace LELTAR_WPF;
+
+internal enum BevetelezesFejlecAllapot
+{
+    Ervenyes,
+    Hianyos,
+    Hiba,
+    FelretettUtkozes,
+    LezartUtkozes
+}
