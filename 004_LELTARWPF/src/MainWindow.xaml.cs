@@ -160,7 +160,7 @@ namespace LELTAR_WPF
 
         void FeliratkozikVonalkodBevitelre() => new VonalkodBevitelKezelo(this,
             this.Vk_esemeny,
-            this.btt);
+            () => this.IsActive && this.IsEnabled);
 
         private void Vk_esemeny(string beolvasottVonalkod)
         {
@@ -197,7 +197,7 @@ namespace LELTAR_WPF
             if (this.munkalapKezelo.AktivExcelBevetelezesLatszik)
             {
                 Application.Current.Dispatcher.InvokeAsync(() =>
-                    AdatbazisHserKereseshezBetoltes(beolvasottVonalkod));
+                    this.munkalapKezelo.KezelAktivExcelVonalkodBeolvasast(this._adatbazis, beolvasottVonalkod));
                 return;
             }
 
@@ -227,7 +227,7 @@ namespace LELTAR_WPF
             {
                 if (this.munkalapKezelo.AktivNyitottBevetelezesLatszik)
                     this.munkalapKezelo.MutatBeolvasottTermekTetelAdatbevitelt(találatok[0]);
-                else Application.Current.Dispatcher.InvokeAsync(() => TermekValaszto_Modositas(találatok[0]));
+                else Application.Current.Dispatcher.InvokeAsync(() => MegnyitTermekModositoKartyat(találatok[0]));
             }
         }
         private void VonalkodDiagnosztikaMenu_Click(object sender, RoutedEventArgs e)

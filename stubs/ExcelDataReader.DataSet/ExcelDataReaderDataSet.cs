@@ -16,15 +16,15 @@ public class ExcelDataSetConfiguration
 /// <summary>Settings of one sheet's table.</summary>
 public class ExcelDataTableConfiguration
 {
-    /// <summary>Column name prefix where the header gives none (Column0, Column1, ...).</summary>
-    public string EmptyColumnNamePrefix { get; set; } = "Column";
-
     /// <summary>The first row gives the column names.</summary>
     public bool UseHeaderRow { get; set; }
 }
 
 public static class ExcelDataReaderExtensions
 {
+    // Column name where the header gives none (Column0, Column1, ...), as the package names them.
+    private const string EmptyColumnNamePrefix = "Column";
+
     /// <summary>Reads every sheet into a DataTable of the returned DataSet.</summary>
     public static DataSet AsDataSet(this IExcelDataReader reader, ExcelDataSetConfiguration? configuration = null)
     {
@@ -59,7 +59,7 @@ public static class ExcelDataReaderExtensions
                 for (var i = 0; i < reader.FieldCount; i++)
                 {
                     var name = Convert.ToString(reader.GetValue(i));
-                    AddColumn(table, string.IsNullOrEmpty(name) ? configuration.EmptyColumnNamePrefix + i : name);
+                    AddColumn(table, string.IsNullOrEmpty(name) ? EmptyColumnNamePrefix + i : name);
                 }
 
                 continue;
@@ -86,7 +86,7 @@ public static class ExcelDataReaderExtensions
             var values = rows[r];
             while (table.Columns.Count < values.Length)
             {
-                AddColumn(table, configuration.EmptyColumnNamePrefix + table.Columns.Count);
+                AddColumn(table, EmptyColumnNamePrefix + table.Columns.Count);
             }
 
             var row = table.NewRow();

@@ -13,7 +13,7 @@ public sealed class OnlineSzamlaSzolgaltatas
     internal static readonly XNamespace Common = "http://schemas.nav.gov.hu/NTCA/1.0/common";
     internal static readonly XNamespace Base = "http://schemas.nav.gov.hu/OSA/3.0/base";
     private const int OldalMeret = 100;
-    private static readonly TimeSpan FeldolgozasiIdo = TimeSpan.FromSeconds(3);
+    private static readonly TimeSpan FeldolgozasiIdo = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan TokenErvenyesseg = TimeSpan.FromMinutes(5);
 
     private readonly NavCsereAdatok adatok;
@@ -319,7 +319,7 @@ public sealed class OnlineSzamlaSzolgaltatas
                         new XElement(Base + "number", a.Hazszam))))));
     }
 
-    // ---- feldolgozás: RECEIVED, majd (első státuszlekérdezés vagy 3 s után) DONE / ABORTED ----
+    // ---- feldolgozás: RECEIVED, majd (első státuszlekérdezés vagy 10 s után) DONE / ABORTED ----
 
     private void Elorehalad(DateTime most)
     {

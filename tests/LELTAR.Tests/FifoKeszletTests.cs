@@ -86,4 +86,23 @@ public sealed class FifoKeszletTests : IDisposable
         Assert.Empty(jelentes.Termekek[0].Adathianyok);
         Assert.Equal(10m * 100m + 5m * 120m, jelentes.NettoErtek);
     }
+
+    [Fact]
+    public void Visszavont_pozitiv_keszletkorrekcio_nem_hagy_ismeretlen_aru_reteget()
+    {
+        DataSet db = TesztAdatbazis.Uj();
+        TesztAdatbazis.Termek(db, 1, 10m);
+        TesztAdatbazis.Bevetelezes(db, 1, new DateTime(2024, 1, 10));
+        TesztAdatbazis.Tranzakcio(db, 1, 1, "bevetelezes", 1, new DateTime(2024, 1, 10), 10m, 100m);
+        TesztAdatbazis.Sor(db, "keszletkorrekciok", ("keszletkorrekcio_id", 1), ("letrehozva", new DateTime(2024, 2, 1)));
+        TesztAdatbazis.Sor(db, "keszletkorrekciok", ("keszletkorrekcio_id", 2), ("letrehozva", new DateTime(2024, 2, 2)),
+            ("visszavonja_keszletkorrekcio_id", 1));
+        TesztAdatbazis.Tranzakcio(db, 2, 1, "keszletkorrekcio", 1, new DateTime(2024, 2, 1), 5m);
+        TesztAdatbazis.Tranzakcio(db, 3, 1, "keszletkorrekcio", 2, new DateTime(2024, 2, 2), -5m);
+
+        FifoKeszletJelentes jelentes = FifoKeszletJelentesKezelo.Szamol(FifoKeszletAdatKeszito.Keszit(db));
+
+        Assert.Empty(jelentes.Termekek[0].Adathianyok);
+        Assert.Equal(1000m, jelentes.NettoErtek);
+    }
 }

@@ -91,6 +91,8 @@ public sealed class ImportTests : IDisposable
         Assert.Equal(new[] { 4m, 6m }, db.Tables["tranzakciok"]!.Rows.Cast<DataRow>()
             .Select(sor => sor.Field<decimal>("keszletvaltozas")).OrderBy(v => v));
         Assert.Equal(1, eredmeny.BuildResult!.OpeningStockTransactionCount);
+        Assert.Equal(new[] { new DateTime(2024, 2, 29), new DateTime(2024, 3, 1) }, db.Tables["bevetelezesek"]!.Rows.Cast<DataRow>()
+            .Select(sor => sor.Field<DateTime>("aru_beerkezese")).OrderBy(d => d));
         Assert.Equal("Győr", Assert.Single(db.Tables["partnerek"]!.Rows.Cast<DataRow>()).Field<string>("varos"));
     }
 

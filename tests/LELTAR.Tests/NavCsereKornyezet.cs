@@ -22,7 +22,8 @@ public sealed class NavCsereKornyezet : IDisposable
         Szerver = new NavCsereSzerver(NavCsereSzerver.SzabadPort());
         Szerver.Indit();
         Environment.SetEnvironmentVariable(NavAlapCim.KornyezetiValtozo, Szerver.AlapCim);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Mappa, "config"));
+        // A felhasználói beállításmappa (ApplicationData) csak létező mappaként számít.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Mappa, "config")).FullName);
         NavHitelesitesiAdatTarolo.Ment(NavKornyezet.Eles, new NavHitelesitesiAdatok
         {
             TaxNumber = Adoszam + "-2-41",

@@ -36,12 +36,13 @@ public sealed class OfflineAtadasTests : IDisposable
             : mozgas with { EredetiSzamlaszam = eredeti.Szamlaszam, EredetiSzamlaKelte = eredeti.SzamlaKelte };
     }
 
-    private int Atvesz(DataSet db, string fajl, out bool mentve)
+    /// <summary>Úgy veszi át az átadófájlt, ahogy a program: beolvasás, könyvelés, mentés jelzése.</summary>
+    private static int Atvesz(DataSet db, string fajl, out bool mentve)
     {
-        bool m = false;
-        int db2 = OfflineSzamlaKeszletAtvetel.Atvesz(db, OfflineSzamlaAtadas.MozgasOlvas(fajl), Hatokor, Adotorzs, () => m = true);
-        mentve = m;
-        return db2;
+        bool mentes = false;
+        int tetelek = OfflineSzamlaKeszletAtvetel.Atvesz(db, OfflineSzamlaAtadas.MozgasOlvas(fajl), Hatokor, Adotorzs, () => mentes = true);
+        mentve = mentes;
+        return tetelek;
     }
 
     [Fact]
@@ -162,7 +163,7 @@ public sealed class OfflineAtadasTests : IDisposable
         File.Copy(fajl, atnevezett);
         Assert.Throws<InvalidDataException>(() => OfflineSzamlaAtadas.MozgasOlvas(atnevezett));
 
-        File.WriteAllText(fajl, File.ReadAllText(fajl).Replace("\"Verzio\":1", "\"Verzio\":2"));
+        File.WriteAllText(fajl, File.ReadAllText(fajl).Replace("\"Sha256\":\"", "\"Sha256\":\"0"));
         Assert.Throws<InvalidDataException>(() => OfflineSzamlaAtadas.MozgasOlvas(fajl));
     }
 

@@ -34,34 +34,53 @@ public sealed class SharedAdatbazisTests : IDisposable
     public void Regebbi_adatbazis_atvetele_a_regisztralt_migraciokkal_53_ra_lep()
     {
         string ut = teszt.Ut;
-        DataSet regi = SqliteDataSetTarolo.KeszitMentendoMasolatot(AdatbazisSemaKezelo.CreateDatabaseBuildTarget());
-        regi.Tables["beszallitok"]!.Rows.Add(1, "Alfa Kft.", "12345678-2-42");
-        SqliteDataSetTarolo.Ment(regi, ut);
-        // A 46-os séma: ami a 47..53 lépésekkel került be, az még nincs meg.
+        DataSet regi = TesztAdatbazis.Uj();
+        TesztAdatbazis.Sor(regi, "beszallitok", ("beszallito_id", 1), ("beszallito_nev", "Alfa Kft."));
+        TesztAdatbazis.Termek(regi, 1, 10m);
+        TesztAdatbazis.Bevetelezes(regi, 1, new DateTime(2024, 1, 10));
+        TesztAdatbazis.Tranzakcio(regi, 1, 1, "bevetelezes", 1, new DateTime(2024, 1, 10), 10m, 100m);
+        SqliteDataSetTarolo.Ment(SqliteDataSetTarolo.KeszitMentendoMasolatot(regi), ut);
+        // A 30-as séma: ami a 31..53 lépésekkel került be, az még nincs meg; a leltar táblában még van ertek oszlop.
         Sql(ut, """
-            ALTER TABLE beszallitok DROP COLUMN partner_id;
-            ALTER TABLE bizonylat_tetelek DROP COLUMN nav_tetel_forras;
-            ALTER TABLE bevetelezes_tetelek DROP COLUMN nav_forras_adat;
-            ALTER TABLE bevetelezesek DROP COLUMN nav_eloleg_levonasok_json;
-            ALTER TABLE partnerek DROP COLUMN rovid_nev;
+            ALTER TABLE leltar ADD COLUMN ertek TEXT; ALTER TABLE leltar DROP COLUMN cimkek_json;
+            ALTER TABLE szallitolevelek DROP COLUMN osszevonas_elozmeny_json;
+            ALTER TABLE tranzakciok DROP COLUMN csomag_mennyiseg; ALTER TABLE tranzakciok DROP COLUMN csomag_netto_egysegar;
+            ALTER TABLE tranzakciok DROP COLUMN csomag_darabszam; ALTER TABLE tranzakciok DROP COLUMN csomag_azonosito;
+            ALTER TABLE bevetelezes_tetelek DROP COLUMN csomag_mennyiseg; ALTER TABLE bevetelezes_tetelek DROP COLUMN csomag_netto_egysegar;
+            ALTER TABLE bevetelezes_tetelek DROP COLUMN csomag_darabszam; ALTER TABLE bevetelezes_tetelek DROP COLUMN csomag_azonosito;
+            DROP TABLE napi_keszletertek; DROP TABLE munkalap_piszkozatok; DROP TABLE szallitolevel_befizetesek;
             DROP TABLE nav_kimeno_keszletek; DROP TABLE nav_kimeno_tetelkotesek;
             DROP TABLE kibocsato; DROP TABLE offline_szallitolevel_atvetelek;
-            UPDATE __leltar_meta SET sema_verzio = 46;
+            ALTER TABLE bevetelezesek DROP COLUMN szallitasi_dij_netto; ALTER TABLE bevetelezesek DROP COLUMN szallitasi_dij_afa;
+            ALTER TABLE bevetelezesek DROP COLUMN csomagolasi_dij_netto; ALTER TABLE bevetelezesek DROP COLUMN csomagolasi_dij_afa;
+            ALTER TABLE bevetelezesek DROP COLUMN egyeb_jarulekos_koltseg_netto; ALTER TABLE bevetelezesek DROP COLUMN egyeb_jarulekos_koltseg_afa;
+            ALTER TABLE bevetelezesek DROP COLUMN szamla_szerinti_netto_vegosszeg; ALTER TABLE bevetelezesek DROP COLUMN szamla_szerinti_brutto_vegosszeg;
+            ALTER TABLE bevetelezesek DROP COLUMN nav_eloleg_levonasok_json;
+            ALTER TABLE nyugtak DROP COLUMN korrekcio_teljes_brutto; ALTER TABLE nyugtak DROP COLUMN korrekcio_korabban_fizetett;
+            ALTER TABLE szamlak DROP COLUMN korrekcio_teljes_brutto; ALTER TABLE szamlak DROP COLUMN korrekcio_korabban_fizetett;
+            ALTER TABLE nyugtak DROP COLUMN korabban_fizetett_osszeg; ALTER TABLE szamlak DROP COLUMN korabban_fizetett_osszeg;
+            ALTER TABLE leltar DROP COLUMN minimum_keszlet; ALTER TABLE leltar DROP COLUMN nem_kivanatos;
+            ALTER TABLE beszallitok DROP COLUMN adoszam; ALTER TABLE beszallitok DROP COLUMN partner_id;
+            ALTER TABLE bizonylat_tetelek DROP COLUMN nav_forras_kulcs; ALTER TABLE bizonylat_tetelek DROP COLUMN nav_tetel_forras;
+            ALTER TABLE bevetelezes_tetelek DROP COLUMN nav_forras_adat;
+            ALTER TABLE partnerek DROP COLUMN partner_tipus; ALTER TABLE partnerek DROP COLUMN rovid_nev;
+            UPDATE __leltar_meta SET sema_verzio = 30;
             """);
 
         AdatbazisMigraciosTerv terv = AdatbazisMigracioKezelo.KeszitTerv(
             SqliteDataSetTarolo.OlvasSemaVerziot(ut), AdatbazisSemaVerziok.Aktualis, AdatbazisSemaVerziok.RegisztraltMigraciok);
         AdatbazisMigracioKezelo.Vegrehajt(ut, terv, AdatbazisSemaKezelo.CreateDatabaseBuildTarget());
 
-        Assert.Equal(7, terv.Lepesek.Count);
+        Assert.Equal(23, terv.Lepesek.Count);
         Assert.Equal(53, SqliteDataSetTarolo.OlvasSemaVerziot(ut));
         Assert.Null(SqliteDataSetTarolo.KeresFizikaiSemaElterest(ut, AdatbazisSemaKezelo.CreateDatabaseBuildTarget()));
         DataSet atvett = SqliteDataSetTarolo.Betolt(ut);
         Assert.Null(AdatbazisSemaKezelo.KeresKompatibilitasiHibat(atvett));
-        DataRow beszallito = atvett.Tables["beszallitok"]!.Rows[0];
+        DataRow termek = atvett.Tables["leltar"]!.Rows[0];
+        Assert.Equal((false, "[]", 100m), (termek["nem_kivanatos"], termek["cimkek_json"], termek["netto"]));
         DataRow partner = atvett.Tables["partnerek"]!.Rows.Cast<DataRow>().Single();
-        Assert.Equal(partner["sorszam"], beszallito["partner_id"]);
-        Assert.Equal("beszallito", partner["partner_tipus"]);
+        Assert.Equal(("Alfa Kft.", "beszallito"), (partner["nev"], partner["partner_tipus"]));
+        Assert.Equal(partner["sorszam"], atvett.Tables["beszallitok"]!.Rows[0]["partner_id"]);
     }
 
     [Fact]

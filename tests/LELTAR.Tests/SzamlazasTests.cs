@@ -43,6 +43,22 @@ public class SzamlazasTests
         Assert.Equal((vartNetto, vartAfa, vartBrutto), (sor.Netto, sor.Afa, sor.Brutto));
     }
 
+    [Fact]
+    public void Szamla_afacsoportjai_es_vegosszege_a_sorertekekbol()
+    {
+        OsszesitendoSor Sor(decimal mennyiseg, decimal brutto, decimal afa, bool forditott = false) =>
+            new(afa, forditott, SzamitasiLanc.EladasiSor(mennyiseg, brutto, afa, forditott));
+
+        IReadOnlyList<AfaCsoportOsszesites> csoportok = BizonylatOsszesito.AfaCsoportok(
+            [Sor(1, 1270, 27), Sor(2, 104, 5), Sor(1, 1000, 27), Sor(1, 500, 27, forditott: true)]);
+        BizonylatVegosszegek vegosszeg = BizonylatOsszesito.Vegosszegek(csoportok);
+
+        Assert.Equal([(5m, false, 198.10m, 9.90m), (27m, false, 1787.40m, 482.60m), (27m, true, 500m, 0m)],
+            csoportok.Select(c => (c.AfaSzazalek, c.ForditottAfa, c.Netto, c.Afa)));
+        Assert.Equal((2485.50m, 492.50m, 2978m), (vegosszeg.Netto, vegosszeg.Afa, vegosszeg.Brutto));
+        Assert.Equal(2980m, FizetesiSzabalyok.KiszamitFizetendoOsszeget(vegosszeg.Brutto, FizetesiSzabalyok.Keszpenz));
+    }
+
     [Theory]
     [InlineData(0, "nulla forint")]
     [InlineData(2, "kettő forint")]

@@ -20,7 +20,7 @@ internal sealed partial class NavAutomatikusParKereso
     {
         this.db = db;
         hianyzoTermekek = new(db);
-        vonalkodok = NavBejovoVonalkodFelismero.OlvasVonalkodokat(db).ToLookup(k => k.TermekId, k => k.Vonalkod).ToDictionary(g => g.Key, g => g.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
+        vonalkodok = NavBejovoVonalkodFelismero.OlvasVonalkodokat(db).ToLookup(k => k.TermekId, k => k.Kod).ToDictionary(g => g.Key, g => g.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
         ismertVonalkodok = vonalkodok.Values.SelectMany(k => k).ToHashSet(StringComparer.OrdinalIgnoreCase);
         tortenetiVonalkodok = vonalkodok.SelectMany(p => p.Value.Select(k => (Kod: VonalkodKezelo.Normalizal(k), p.Key))).ToLookup(p => p.Kod, p => p.Key, StringComparer.OrdinalIgnoreCase);
         cikkszamok = db.Tables["termek_cikkszamok"].AsEnumerable().Where(r => r.RowState is not (DataRowState.Detached or DataRowState.Deleted)).ToLookup(r => (TermekId: r.Field<int>("termek_id"), BeszallitoId: r.Field<int?>("beszallito_id")), r => r.Field<string>("eredeti_cikkszam")?.Trim() ?? "");
@@ -56,7 +56,7 @@ internal sealed partial class NavAutomatikusParKereso
             var bal = szamla.Tetelek.Select(t =>
             {
                 var kedv = kedvezmenyek.GetValueOrDefault(t.Sorszam);
-                var sor = new NavBejovoTetelSor(t, szamla.Penznem, _ => { }, kozos) { KedvezmenyOsszeg = kedv.Osszeg, KedvezmenyArany = kedv.Arany };
+                var sor = new NavBejovoTetelSor(t, szamla.Penznem, _ => { }, kozos) { KedvezmenyOsszeg = kedv.Osszeg, KedvezmenyArany = kedv.Szazalek };
                 sor.FrissitVonalkodokat(ismertVonalkodok, null);
                 return sor;
             }).ToArray();
@@ -140,7 +140,7 @@ internal sealed partial class NavAutomatikusParKereso
             kesz = (nav.Szamla.Tetelek.Select(t =>
             {
                 var kedv = kedvezmenyek.GetValueOrDefault(t.Sorszam);
-                var sor = new NavBejovoTetelSor(t, nav.Szamla.Penznem, _ => { }, kozosKodok) { KedvezmenyOsszeg = kedv.Osszeg, KedvezmenyArany = kedv.Arany };
+                var sor = new NavBejovoTetelSor(t, nav.Szamla.Penznem, _ => { }, kozosKodok) { KedvezmenyOsszeg = kedv.Osszeg, KedvezmenyArany = kedv.Szazalek };
                 sor.FrissitVonalkodokat(ismertVonalkodok, NevbeliKod(t, forras));
                 return sor;
             }).ToArray(), kedvezmenyek);
@@ -290,6 +290,46 @@ internal sealed partial class NavAutomatikusParKereso
         var nev = NavBejovoTetelSor.NevetMegjelenit(tetel.Nev).TrimStart();
         return kodok.FirstOrDefault(k => nev.StartsWith(k, StringComparison.OrdinalIgnoreCase)
             && (nev.Length == k.Length || char.IsWhiteSpace(nev[k.Length]) || nev[k.Length] == ':'));
+    }
+
+    /// <summary>Egy NAV-számla bevételezési párjelöltjei: a NAV-beszállítóhoz egyértelműen kötött beszerzési forrás
+    /// azonos keltű és végösszegű (vagy azonos számlaszámú, vagy már kapcsolt) bevételezései a második szintű
+    /// (tételes) tervvel, ha az elkészíthető; a forrás nélküli történeti bevételezések; és a több bevételezésre
+    /// megosztott számla.</summary>
+    internal IEnumerable<NavAutomatikusParJavaslat> Jeloltek(NavAutomatikusSzamla nav, IEnumerable<BevetelezesListaElem> bevetelezesek,
+        NavBevetelezesKapcsolatok? kapcsolatok)
+    {
+        if (nav.Koltseg) yield break;
+        var navKulcs = NavBejovoTarolo.SzamlaKulcs(nav.Kivonat);
+        var link = kapcsolatok?.Kapcsolatok.FirstOrDefault(k => k.NavSzamlaKulcs == navKulcs);
+        var foglalt = kapcsolatok?.Kapcsolatok.Where(k => k.NavSzamlaKulcs != navKulcs).Select(k => k.BevetelezesId).ToHashSet() ?? [];
+        var receipts = bevetelezesek.Where(b => b is { Ervenytelenitve: false } && !foglalt.Contains(b.BevetelezesId)).ToArray();
+        var forrasok = BeszerzesiForrasAdoszamKezelo.Keres(db, nav.Szamla.BeszallitoAzonositoAdoszam ?? "");
+        if (forrasok.Count != 1) yield break;
+        var forras = forrasok[0];
+        foreach (var receipt in receipts)
+        {
+            if (receipt.BeszallitoId is null)
+            {
+                if (TortenetiForrasNelkul(nav, receipt, forras) is { } torteneti) yield return torteneti;
+                continue;
+            }
+            if (receipt.BeszallitoId != forras) continue;
+            var azonosSzam = !string.IsNullOrWhiteSpace(receipt.Szamlaszam) && string.Equals(receipt.Szamlaszam.Trim(),
+                nav.Szamla.Bizonylatszam.Trim(), StringComparison.OrdinalIgnoreCase);
+            var kapcsolat = link?.BevetelezesId == receipt.BevetelezesId ? link : null;
+            var fejlec = AzonosFejlec(nav.Szamla, receipt, forras);
+            if (!fejlec && !azonosSzam && kapcsolat is null) continue;
+            var terv = KeszitMasodikSzintet(nav, receipt, forras, out _, out var tetelek, kapcsolat?.KihagyottTetelek, kapcsolat, azonosSzam);
+            yield return new NavAutomatikusParJavaslat(nav, receipt, forras, terv!, tetelek, fejlec)
+            {
+                BizonyitekPrioritas = azonosSzam || kapcsolat is not null ? 2 : 1
+            };
+        }
+        var megosztott = MegosztottBevetelezesek(nav, forras,
+            [.. receipts.Where(r => AzonosNapEsForras(nav.Szamla, r, forras))]);
+        if (megosztott.Length > 0)
+            yield return new NavAutomatikusParJavaslat(nav, megosztott[0], forras, null!, null, false, megosztott);
     }
 
     internal static bool EgyetlenJelolt(IEnumerable<NavAutomatikusParJavaslat> jeloltek, int prioritas)

@@ -68,7 +68,7 @@ public partial class MainWindow
             {
                 string hatokor = NavAdatbazisHatokor.Olvas(
                     adatbazisUt,
-                    mikorFn: null);
+                    gyoker: null);
                 if (!ReferenceEquals(offlineTermektorTabla?.DataSet, db) ||
                     hatokor != offlineTermektorHatokor)
                 {
@@ -142,9 +142,9 @@ public partial class MainWindow
                                 hatokor,
                                 adotorzs,
                                 () =>
-                                    KeszitFuggoNezetekTorzsValtozasUtan(
-                                        out _,
-                                        out _));
+                                    SqliteAdatbazisService.MentOfflineSzallitoleveletAtomikusan(
+                                        db,
+                                        adatbazisUt));
                         if (atvetel.Uj)
                             ujSzallitolevelAzonositok.Add(
                                 atvetel.SzallitolevelId);

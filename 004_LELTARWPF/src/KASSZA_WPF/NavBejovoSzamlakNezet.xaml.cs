@@ -230,7 +230,7 @@ public partial class NavBejovoSzamlakNezet
         {
             try
             {
-                javitottSor = BetoltBevetelezesiJavitasiSort(jobb, true).Sor;
+                javitottSor = BetoltBevetelezesiJavitasiSort(jobb, true).sor;
             }
             catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or OverflowException)
             {

@@ -160,7 +160,8 @@ namespace LELTAR_WPF
                             KeszletKorrekcioKezelo
                                 .TermekBoolErteke(
                                     sor,
-                                    "leltarozando");
+                                    "leltarozando",
+                                    false);
                         return keszletkezelesElter
                                || jelenlegiLeltarozandoAllapot !=
                                kivantLeltarozandoAllapot;
@@ -741,7 +742,7 @@ namespace LELTAR_WPF
                 return "a termék már nem található";
             }
 
-            if (KeszletKorrekcioKezelo.TermekBoolErteke(termekSor, "hasznalva"))
+            if (KeszletKorrekcioKezelo.TermekBoolErteke(termekSor, "hasznalva", false))
             {
                 return "a termék már használva volt";
             }

@@ -576,7 +576,7 @@ namespace LELTAR_WPF
                     _adatbazis,
                     vizsgalat.TorolhetoTermekAzonositok,
                     KeszitTermekTorlesVedelmet(tovabbiVedettTermekek),
-                    () => MentTermekTorlest(tovabbiVedettTermekek),
+                    () => MentTorlesekAtomikusan(),
                     null);
                 FrissitTermekTorlesUtan(teljesNezetFrissites);
                 FelhasznaloiUzenetMegjelenitese(

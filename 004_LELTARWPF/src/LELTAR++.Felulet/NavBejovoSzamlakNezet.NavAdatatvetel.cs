@@ -36,12 +36,12 @@ partial class NavBejovoSzamlakNezet
     private readonly Action<DataSet> forrasKapcsolatMentese;
     private readonly Action<DataSet> ujForrasMentese;
     private CancellationTokenSource forrasAdozoKereses;
-    private (object, object, NavBejovoTarolo, long)? szamlaJelolesBemenet;
-    private (NavBejovoSzamlaListaSor, LELTAR.NAV.NavBejovoSzamla) kivalasztottSzamlaJelolese;
+    private (object Szamlak, object Forrasok, NavBejovoTarolo Tarolo, long Revizio)? szamlaJelolesBemenet;
+    private (NavBejovoSzamlaListaSor Sor, LELTAR.NAV.NavBejovoSzamla Szamla) kivalasztottSzamlaJelolese;
     private int szamlaBesorolasVerzio;
     private bool forrasSzuroFrissites;
     private NavParositasSzuro aktivParositasSzuro;
-    private (NavBevetelezesParositasTarolo, int, string)? kovetettKeziKapcsolat;
+    private (NavBevetelezesParositasTarolo Tarolo, int BevetelezesId, string SzamlaKulcs)? kovetettKeziKapcsolat;
     private readonly string listaNezetBeallitasFajlUt;
     private NavKategoriaFenyudvarAdorner kategoriaFenyudvar;
     private (DataRow, string)? elavultNavPiszkozat;
@@ -52,7 +52,7 @@ partial class NavBejovoSzamlakNezet
     private readonly Action<DataSet, bool> partnerMentes;
     private NavKoltsegTarolo koltsegTarolo;
     private NavKoltsegAllapot koltsegAllapot;
-    private (object, string, long?)? koltsegJelolesBemenet;
+    private (object Szamlak, string Azonossag, long? Revizio)? koltsegJelolesBemenet;
     private readonly Action<DataSet> koltsegPotlasMentese;
     private Action<IEnumerable<BevetelezesTetelElem>> frissitDijMezoket;
     private readonly Action mentestKovetoFrissites;
@@ -86,7 +86,7 @@ partial class NavBejovoSzamlakNezet
     private const string BevetelezesiNettoArOszlop = "Nettó beszerzési ár";
     private const string BevetelezesiUjArOszlop = "Új bruttó eladási ár";
     private NavBejovoSzamlakNezet.NyitottSorSzerkeszto nyitottSorSzerkeszto;
-    private (BevetelezesTetelElem, NavBejovoSzamlakNezet.SorBevitel, string[][])? osszezartSorBevitel;
+    private (BevetelezesTetelElem Elem, NavBejovoSzamlakNezet.SorBevitel Bevitel, string[][] Cikkszamok)? osszezartSorBevitel;
     private NavBejovoSzamlakNezet.ArraVaroMentes arraVaroMentes;
     private NavBejovoSzamlakNezet.TermekJavitas termekJavitas;
     private NavBevetelezesKapcsolat tetelkotesEllenorzesLink;

@@ -195,7 +195,7 @@ public partial class NavBejovoSzamlakNezet
         if (csomag != null)
         {
             var csomagErtekek = CsomagBontas.Szamol(csomag.Mennyiseg, csomag.NettoEgysegar, csomag.Darabszam);
-            if (csomagErtekek.Egysegmennyiseg != kijelolt.Mennyiseg || csomagErtekek.Egysegar != kijelolt.NettoEgysegar)
+            if (csomagErtekek.Mennyiseg != kijelolt.Mennyiseg || csomagErtekek.Egysegar != kijelolt.NettoEgysegar)
             {
                 csomag = null;
             }
@@ -221,7 +221,7 @@ public partial class NavBejovoSzamlakNezet
             ? Csomagolas.Szamol(aktualisMennyiseg, aktualisAr, aranyszam)
             : CsomagBontas.Szamol(aktualisMennyiseg, aktualisAr, aranyszam);
         var veglegesSorErtekek = BizonylatSorOsszevono.BeszerzesiSorErtekek(
-            ujErtekek.Egysegmennyiseg,
+            ujErtekek.Mennyiseg,
             ujErtekek.Egysegar,
             kijelolt.Afa,
             kijelolt.AfaJelleg == "FAD");
@@ -237,7 +237,7 @@ public partial class NavBejovoSzamlakNezet
         var megorzottForrasEgyezik = forras != null && kozvetlenPar.Length == 1 &&
             NavMentettForrasParosito.KotottForrasEgyezik(forras.Kulcs, szamla, tetelSorok[kozvetlenPar[0].Bal].Tetel.Sorszam,
                 KivalasztottKotegIndex, kijelolt.TermekId);
-        sor[BevetelezesiMennyisegOszlop] = ujErtekek.Egysegmennyiseg;
+        sor[BevetelezesiMennyisegOszlop] = ujErtekek.Mennyiseg;
         sor[BevetelezesiNettoArOszlop] = ujErtekek.Egysegar;
         BevetelezesCsomagAdatok.Ir(sor, csomagolas ? null : csomag is null
             ? new BevetelezesCsomagAdatok(aktualisMennyiseg, aktualisAr, aranyszam)
@@ -246,7 +246,7 @@ public partial class NavBejovoSzamlakNezet
         {
             BevetelezesNavForras.Ir(sor, forras! with
             {
-                Mennyiseg = ujErtekek.Egysegmennyiseg,
+                Mennyiseg = ujErtekek.Mennyiseg,
                 NettoEgysegar = ujErtekek.Egysegar,
                 Csomag = BevetelezesCsomagAdatok.Olvas(sor)
             });

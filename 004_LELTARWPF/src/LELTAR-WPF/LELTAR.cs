@@ -167,7 +167,7 @@ public partial class MunkalapKezelo : UserControl
         return gyoker;
     }
 
-    private static TextBlock LetrehozOldalCim(string szoveg, double alsoMargo)
+    private static TextBlock LetrehozOldalCim(string szoveg, double alsoMargo = 12)
     {
         var cim = new TextBlock { Text = szoveg, Margin = new Thickness(0, 0, 0, alsoMargo) };
         KotiSzovegSzinCsoporthoz(cim, "Cim");
@@ -175,10 +175,10 @@ public partial class MunkalapKezelo : UserControl
     }
 
     private static DataGridColumn LetrehozSzovegOszlop(string fejlec, string kotottMezo,
-        DataGridLength szelesseg, string? formatum = null, string? rendezoMezo = null)
+        DataGridLength? szelesseg = null, string? formatum = null, string? rendezoMezo = null)
     {
         if (string.Equals(formatum, "{0:#,0.############################} Ft", StringComparison.Ordinal))
-            return PenzErtekOszlopKezelo.Letrehoz(fejlec, kotottMezo, szelesseg, rendezoMezo, "Ft");
+            return PenzErtekOszlopKezelo.Letrehoz(fejlec, kotottMezo, szelesseg ?? DataGridLength.Auto, rendezoMezo, "Ft");
 
         var binding = new Binding(kotottMezo);
         if (!string.IsNullOrWhiteSpace(formatum))
@@ -191,7 +191,7 @@ public partial class MunkalapKezelo : UserControl
             Header = fejlec,
             Binding = binding,
             SortMemberPath = string.IsNullOrWhiteSpace(rendezoMezo) ? kotottMezo : rendezoMezo,
-            Width = szelesseg
+            Width = szelesseg ?? DataGridLength.Auto
         };
     }
 
@@ -305,7 +305,7 @@ public partial class MunkalapKezelo : UserControl
     {
         var munkalap = munkalapok.FirstOrDefault(m => m.Tipus == MunkalapTipus.NavBevetelezes
             && m.NavBevetelezes?.BevetelezesId == id);
-        return munkalap != null && ElfogadAktivMunkalapSzerkesztest() && AktivMunkalapKivalasztasa(munkalap, szerkesztestKerdez: false);
+        return munkalap != null && ElfogadAktivMunkalapSzerkesztest() && AktivMunkalapKivalasztasa(munkalap, kijeloletlenulIsMaradhat: false);
     }
 
     internal bool MegnyitNavBevetelezesMunkalapot(int id, string navKulcs, string cim,
@@ -320,7 +320,7 @@ public partial class MunkalapKezelo : UserControl
         {
             return meglevo.NavBevetelezes.NavKulcs == navKulcs
                 && ElfogadAktivMunkalapSzerkesztest()
-                && AktivMunkalapKivalasztasa(meglevo, szerkesztestKerdez: false);
+                && AktivMunkalapKivalasztasa(meglevo, kijeloletlenulIsMaradhat: false);
         }
 
         if (VanBevetelezesMunkalap(id) || !UjMunkalapNyithato() || !ElfogadAktivMunkalapSzerkesztest())
@@ -337,7 +337,7 @@ public partial class MunkalapKezelo : UserControl
             return false;
         munkalapok.Add(uj);
         FrissitUjMunkalapGombokat();
-        return AktivMunkalapKivalasztasa(uj, szerkesztestKerdez: false, valtozoToltottUrlapot: true);
+        return AktivMunkalapKivalasztasa(uj, kijeloletlenulIsMaradhat: false, navNezetElokeszitve: true);
     }
 
     private bool ElokeszitNavMunkalapNezetet(MunkalapAllapot munkalap)
@@ -367,8 +367,8 @@ public partial class MunkalapKezelo : UserControl
         if (aktivVoltA)
         {
             aktivMunkalap = null;
-            if (!AktivMunkalapKivalasztasa(odavalto, szerkesztestKerdez: false))
-                AktivMunkalapKivalasztasa(null, szerkesztestKerdez: true);
+            if (!AktivMunkalapKivalasztasa(odavalto, kijeloletlenulIsMaradhat: false))
+                AktivMunkalapKivalasztasa(null, kijeloletlenulIsMaradhat: true);
         }
         else
         {
@@ -392,7 +392,7 @@ public partial class MunkalapKezelo : UserControl
             aktivMunkalap = null;
         FrissitUjMunkalapGombokat();
         if (navNezetLatszana)
-            AktivMunkalapKivalasztasa(null, szerkesztestKerdez: true);
+            AktivMunkalapKivalasztasa(null, kijeloletlenulIsMaradhat: true);
         else
             RajzolMunkalapGombokat();
     }

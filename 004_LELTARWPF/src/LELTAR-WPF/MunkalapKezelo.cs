@@ -23,7 +23,7 @@ public partial class MunkalapKezelo : UserControl
         var bindingCsoport = new MultiBinding
         {
             Converter = new EladasBruttoErtekConverter(this),
-            ConverterCulture = PenzugyiErtekKezelo.KijelzesiKultura
+            ConverterCulture = LELTAR.Shared.PenzugyiErtekKezelo.KijelzesiKultura
         };
         bindingCsoport.Bindings.Add(new Binding("BRUTTO"));
         bindingCsoport.Bindings.Add(new Binding("mennyiség"));

@@ -11,7 +11,7 @@ internal static class AfaValasztekKezelo
     private static readonly decimal[] Kulcsok = { 0m, 5m, 18m, 27m };
 
     /// <summary>A választható feliratok; a jelenlegi, listán kívüli érték is bekerül, hogy ne vesszen el.</summary>
-    internal static List<string> Valasztek(string? aktualis = null, bool forditottAfaIs = false)
+    internal static IReadOnlyList<string> Valasztek(string? aktualis = null, bool forditottAfaIs = false)
     {
         var lista = Kulcsok.Select(kulcs => AfaJellegKezelo.AfaFelirat(kulcs, AfaJellegKezelo.Normal)).ToList();
         if (forditottAfaIs)

@@ -334,7 +334,23 @@ if (frissites)
 return;
 }
 
-adatok.SzamlaVegosszegek = osszesitoMuvelet.SzamlaVegosszegVisszaalkotas(allapot, elfogad);
+frissites = true;
+try
+{
+BevetelezesSzamlaEllenorzes ellenorzes = BevetelezesSzamlaEllenorzo.Ellenoriz(adatok, termekTabla);
+allapot.Text = ellenorzes.Uzenet;
+allapot.Style = UiStilusEroforrasKezelo.Kotelezo(ellenorzes.Engedelyezett ? typeof(TextBlock) : "UiHibaStilus");
+elfogad.Content = adatok.SzamlaVegosszegek.Netto.HasValue && adatok.SzamlaVegosszegek.Brutto.HasValue
+? "A számlát ellenőriztem, a levezetett kerekítési eltérést elfogadom."
+: "A számlát ellenőriztem.";
+elfogad.ToolTip = ellenorzes.Uzenet;
+elfogad.Visibility = ellenorzes.Jovahagyas == null ? Visibility.Collapsed : Visibility.Visible;
+elfogad.IsChecked = ellenorzes.Jovahagyas != null && ellenorzes.Engedelyezett;
+}
+finally
+{
+frissites = false;
+}
 });
 
 netto.TextChanged += new TextChangedEventHandler(delegate
@@ -381,6 +397,12 @@ valtozas();
 
 RoutedEventHandler kerekitesValasztasValtozott = new RoutedEventHandler(delegate
 {
+if (frissites)
+{
+return;
+}
+adatok.KerekitesJovahagyas = elfogad.IsChecked == true ? BevetelezesSzamlaEllenorzo.Ellenoriz(adatok, termekTabla).Jovahagyas : null;
+frissit();
 if (!adatok.Lezart)
 {
 valtozas();
@@ -401,7 +423,7 @@ TextBox mezo = new TextBox
 Tag = tag,
 MinWidth = 140,
 IsReadOnly = adatok.Lezart,
-Text = ertek is decimal osszeg ? osszesitoMuvelet.OsszegFormatum(osszeg) : string.Empty
+Text = ertek is decimal osszeg ? PenzugyiErtekKezelo.FormazMegjelenitesre(osszeg) : string.Empty
 };
 csoport.Children.Add(mezo);
 mezok.Children.Add(csoport);

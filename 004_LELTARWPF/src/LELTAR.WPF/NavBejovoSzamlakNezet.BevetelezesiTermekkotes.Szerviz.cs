@@ -71,7 +71,7 @@ public partial class NavBejovoSzamlakNezet
         if (navSor.Cikkszamok.Count == 0)
         {
             var link = AktivElsoSzint()!;
-            var sorok = Tetelsorok().Tetelek;
+            var sorok = Tetelsorok().Jobb;
             var par = KeziTetelPar(navSor, termekSor, Array.IndexOf(sorok, termekSor));
             MentKeziTetelKapcsolatokat(link, new[] { par });
             return;

@@ -21,7 +21,7 @@ internal sealed record NavEafaReszletHivatkozas(string Tipus, string Kulcs, stri
     internal static string Nap(DateOnly nap) => nap.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
     internal static bool AdokodLekerdezheto(NavEafaBizonylat? sor, string adoszam)
-        => sor is not null && (sor.Forras == NavEafaForras.Kimeno && sor.Irany != NavEafaIrany.Ismeretlen
+        => sor is not null && (sor.Forras == NavEafaForras.Szamla && sor.Irany != NavEafaIrany.Ismeretlen
             || (sor.Forras == NavEafaForras.Importvam && (sor.Kibocsato == adoszam
                 || (string?)XElement.Parse(sor.NyersXml).Element(NavEafaKliens.Api + "indirectRepresentativeTaxNumber") == adoszam)));
 }

@@ -282,7 +282,7 @@ internal static partial class NavMasodikSzintKezelo
         try
         {
             var ert = BizonylatSorOsszevono.BeszerzesiSorErtekek(
-                helyi.Mennyiseg, helyi.NettoEgysegar, helyi.Afa, false, verzio: 1);
+                helyi.Mennyiseg, helyi.NettoEgysegar, helyi.Afa, false, szabalyVerzio: 1);
             return ert.Netto == helyi.NettoErtek
                 && ert.Afa == helyi.BefagyasztottAfaErtek.Value
                 && ert.Brutto == helyi.BruttoErtek;
@@ -525,7 +525,7 @@ internal static partial class NavMasodikSzintKezelo
             return true;
         }
 
-        if (!NavBevetelezesKoltsegPotlasKezelo.ErtekeketOlvas(szamla, sor, out var potlas, fejlecDij: false))
+        if (!NavBevetelezesKoltsegPotlasKezelo.ErtekeketOlvas(szamla, sor, out var potlas))
             return false;
         osszeg = new(potlas.Netto, potlas.Afa, potlas.Brutto);
         return true;
@@ -669,7 +669,7 @@ internal static partial class NavMasodikSzintKezelo
             var navNetto = egysegar;
             var kozoltKedvezmeny = kedvezmeny.Osszeg * Math.Sign(mennyiseg);
             var becsultKedvezmenyesNavNetto = BeszerzesiKedvezmeny.Szamol(
-                navNettotorles, navNetto, kozoltKedvezmeny, kedvezmeny.Arany).EgysegarKedvezmenyesen;
+                navNettotorles, navNetto, kozoltKedvezmeny, kedvezmeny.Arany).EgysegarNetto;
             var becsultNavNetto = mennyiseg == helyi.Mennyiseg
                 ? becsultKedvezmenyesNavNetto
                 : becsultKedvezmenyesNavNetto * mennyiseg / helyi.Mennyiseg;
@@ -688,7 +688,7 @@ internal static partial class NavMasodikSzintKezelo
             if (!AdoJellegEsKulcsEgyezik(nav, helyi))
                 return false;
             var navBemutatottErtek = BizonylatSorOsszevono.BeszerzesiSorErtekek(
-                mennyiseg, becsultKedvezmenyesNavNetto, helyi.Afa, fad, verzio: 2);
+                mennyiseg, becsultKedvezmenyesNavNetto, helyi.Afa, fad, szabalyVerzio: 2);
             return nav.NettoOsszeg == navBemutatottErtek.Netto
                 && (nav.AfaOsszeg is null || nav.AfaOsszeg == navBemutatottErtek.Afa)
                 && (nav.BruttoOsszeg is null || nav.BruttoOsszeg == navBemutatottErtek.Brutto)
@@ -876,7 +876,7 @@ internal static partial class NavMasodikSzintKezelo
             if (csomagok != nav.Mennyiseg || nav.Mennyiseg * db != helyi.Mennyiseg)
                 return false;
             var csomag = BeszerzesiKedvezmeny.Szamol(csomagok, nav.Egysegar.Value,
-                kedvezmeny.Osszeg, kedvezmeny.Arany).EgysegarKedvezmenyesen;
+                kedvezmeny.Osszeg, kedvezmeny.Arany).EgysegarNetto;
             return EgyezoOsszeg(csomag, csomagEgysegar)
                 || kerekitettErtekElfogadhato
                     && AdoJellegEsKulcsEgyezik(nav, helyi)
@@ -964,18 +964,18 @@ internal static partial class NavMasodikSzintKezelo
                     != helyi.BefagyasztottNettoErtek)
                 return false;
             var csomagNetto = BeszerzesiKedvezmeny.Szamol(nav.Mennyiseg.Value, nav.Egysegar.Value,
-                kedvezmeny.Osszeg, kedvezmeny.Arany).EgysegarKedvezmenyesen;
+                kedvezmeny.Osszeg, kedvezmeny.Arany).EgysegarNetto;
             if (SzamitasiPontossag.Egysegar(helyi.BefagyasztottNettoErtek.Value / helyi.Mennyiseg)
                 != helyi.NettoEgysegar)
                 return false;
             var fad = AfaJellegKezelo.Normalizal(helyi.AfaJelleg) == "FAD";
             var vissza = BizonylatSorOsszevono.BeszerzesiSorErtekek(
-                nav.Mennyiseg.Value, csomagNetto, helyi.Afa, fad, verzio: 2);
+                nav.Mennyiseg.Value, csomagNetto, helyi.Afa, fad, szabalyVerzio: 2);
             if (vissza.Netto != nav.NettoOsszeg || vissza.Afa != nav.AfaOsszeg
                 || Math.Abs(vissza.Brutto - nav.BruttoOsszeg.Value) > 0.01m)
                 return false;
             var helyiErtek = BizonylatSorOsszevono.BeszerzesiSorErtekek(
-                helyi.Mennyiseg, helyi.NettoEgysegar, helyi.Afa, fad, verzio: 2);
+                helyi.Mennyiseg, helyi.NettoEgysegar, helyi.Afa, fad, szabalyVerzio: 2);
             return helyiErtek.Netto == helyi.BefagyasztottNettoErtek
                 && helyiErtek.Afa == helyi.BefagyasztottAfaErtek
                 && helyiErtek.Brutto == helyi.BefagyasztottBruttoErtek;
@@ -994,7 +994,7 @@ internal static partial class NavMasodikSzintKezelo
         try
         {
             var becsultErtek = BizonylatSorOsszevono.BeszerzesiSorErtekek(
-                helyi.Mennyiseg, helyi.NettoEgysegar, 0m, false, verzio: 2);
+                helyi.Mennyiseg, helyi.NettoEgysegar, 0m, false, szabalyVerzio: 2);
             return nav.NettoOsszeg == becsultErtek.Netto;
         }
         catch (OverflowException)
@@ -1021,7 +1021,7 @@ internal static partial class NavMasodikSzintKezelo
                 return false;
             var navNettok = BeszerzesiKedvezmeny.Szamol(
                 nav.Mennyiseg.Value, nav.Egysegar.Value, kedvezmeny.Osszeg, kedvezmeny.Arany)
-                .EgysegarKedvezmenyesen;
+                .EgysegarNetto;
             if (navNettok <= 0m) return false;
             if (!atvalthato)
                 return LELTAR.Szamlazas.CsomagBontas.EgyezoDarabCsomagonkent(

@@ -1365,7 +1365,7 @@ namespace LELTAR_WPF
                             }
                             FrissitNavTesztSort();
                         });
-                    }, intervallumMs: 600, requestKesz: keres =>
+                    }, bekuldesKeresTartositando: keres =>
                     {
                         Dispatcher.Invoke(() =>
                         {
@@ -1373,7 +1373,7 @@ namespace LELTAR_WPF
                                 throw new InvalidOperationException("A NAV-adatszolgáltatás közben másik adatbázis lett aktív.");
                             RogzitNavBekuldesKerestAtomikusan(adatbazis, keres);
                         });
-                    }, manageKesz: valasz =>
+                    }, manageValaszErkezett: valasz =>
                     {
                         Dispatcher.Invoke(() =>
                         {
@@ -1552,7 +1552,7 @@ namespace LELTAR_WPF
                         MentMeglevoNavStatusztAtomikusan(adatbazis, szamlaId, statusz, frissitendo);
                         FrissitNavTesztSort();
                     });
-                }, intervallumMs: 600);
+                });
                 var tenylegesEredmeny = eredmeny;
                 Dispatcher.Invoke(() =>
                 {

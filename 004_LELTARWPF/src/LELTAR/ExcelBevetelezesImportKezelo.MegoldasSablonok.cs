@@ -34,7 +34,7 @@ namespace LELTAR_WPF
                 if (szerep == null)
                     continue;
 
-                var jelolt = KeszitMegjeloltNevMeretet(szerep, meret.Groups["szam"], meret.Groups["egyseg"].Value);
+                var jelolt = MegjeloltMeretKeszitese(szerep, meret.Groups["szam"], meret.Groups["egyseg"].Value, 0);
                 if (jelolt.HasValue)
                     yield return jelolt.Value;
             }
@@ -62,12 +62,12 @@ namespace LELTAR_WPF
                     egyseg = egysegek.SingleOrDefault() ?? "MM";
                 }
 
-                var jelolt = KeszitMegjeloltNevMeretet("atmero", elemek[0].Groups["szam"], egyseg, csoport.Index);
+                var jelolt = MegjeloltMeretKeszitese("atmero", elemek[0].Groups["szam"], egyseg, csoport.Index);
                 if (jelolt.HasValue)
                     yield return jelolt.Value;
             }
         }
-        internal static (Match Csoport, decimal Az, decimal Azn)? EgyetlenKetTaguNevMeret(string nev)
+        internal static (Match Meret, decimal Szelesseg, decimal Hossz)? EgyetlenKetTaguNevMeret(string nev)
         {
             MatchCollection csoportok = NevMeretcsoportMinta.Matches(nev ?? "");
             if (csoportok.Count != 1)

@@ -267,14 +267,14 @@ namespace LELTAR_WPF
             TablaKeresesKezelo.BeallitEgyOszloposRendezest(_jobbTablaView, jobbTablaGrid, e.Column, sort, iranyResult);
             if (_jobbTablaNev == "leltar")
             {
-                BeallitTermekTablaKeresesiOszlopot(e.Column, manualisRendezes: true);
+                BeallitTermekTablaKeresesiOszlopot(e.Column, torol: true);
             }
             else if (_jobbTablaNev == "partnerek")
             {
                 BeallitPartnerTablaKeresesiOszlopot(e.Column);
             }
             GorgetJobbTablaKeresesiTalalatra();
-            FokuszJobbTablaKeresore(markajKijelolest: true);
+            FokuszJobbTablaKeresore(teljesKijeloles: true);
 
             if (kijeloltSor != null
                 && jobbTablaGrid?.Items.Contains(kijeloltSor) == true)

@@ -106,6 +106,19 @@ public partial class TermekAdatSzerkeszto : UserControl
         VonalkodTextBox.Focus();
     }
 
+    /// <summary>Táblán belüli szerkesztésnél a szerkesztőt a beolvasott vonalkód fogadásához láthatóvá teszi.</summary>
+    internal void MutatTablaResztBeolvasottVonalkoddal()
+    {
+        BringIntoView();
+    }
+
+    /// <summary>A beolvasott, már termékhez tartozó vonalkódot a bevitel után írja a vonalkódok közé; az ütközést mentéskor a vonalkód-ellenőrzés dönti el.</summary>
+    internal void TalaloVonalkodBeirasaUtemezve(System.Data.DataRow talalat, string vonalkod)
+    {
+        if (talalat is null || string.IsNullOrWhiteSpace(vonalkod)) return;
+        Dispatcher.BeginInvoke(() => BeirBeolvasottVonalkodot(vonalkod), System.Windows.Threading.DispatcherPriority.Input);
+    }
+
     internal void BeallitTablaElrendezest(DataGrid racs)
     {
         tablaAllapotSzerkesztes = _mod == TermekAblakMod.Modositas;
@@ -115,8 +128,8 @@ public partial class TermekAdatSzerkeszto : UserControl
         var vonalkodok = FeldarabolVonalkodListat(VonalkodTextBox.Text).ToArray();
         ((Panel)CikkTextBox.Parent).Children.Remove(CikkTextBox);
         ((Panel)VonalkodTextBox.Parent).Children.Remove(VonalkodTextBox);
-        cikkszamMezok = new AzonositoMezoLista(cikkszamok, "TermekCikkszam", true, "Cikkszám hozzáadás", CikkTextBox, allapotVezerlok: true, megjelenitettSor: 220);
-        vonalkodMezok = new AzonositoMezoLista(vonalkodok, "TermekKulsoVonalkod", false, "Vonalkód hozzáadás", VonalkodTextBox, allapotVezerlok: true, megjelenitettSor: 220);
+        cikkszamMezok = new AzonositoMezoLista(cikkszamok, "TermekCikkszam", true, "Cikkszám hozzáadás", CikkTextBox, mezoSzelesseg: 220);
+        vonalkodMezok = new AzonositoMezoLista(vonalkodok, "TermekKulsoVonalkod", false, "Vonalkód hozzáadás", VonalkodTextBox, mezoSzelesseg: 220);
         racs.AreRowDetailsFrozen = true;
         cikkszamMezok.MentesKerve = (eredeti, uj) =>
         {

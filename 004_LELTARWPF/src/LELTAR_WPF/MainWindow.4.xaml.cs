@@ -81,7 +81,7 @@ new Dictionary<string, string>(StringComparer.Ordinal)
 ["csomag_mennyiseg"] = "Csomag\nmennyiség", ["csomag_netto_egysegar"] = "Csomag nettó\negységár",
 ["csomag_darabszam"] = "Csomag\ndarabszám", ["csomag_azonosito"] = "Csomag\nazonosító"
 };
-private void NavKimenoFrissitesInditasa() => InditNavKimenoHatterfrissitest(_adatbazis, kerHatarozott: true);
+private void NavKimenoFrissitesInditasa() => InditNavKimenoHatterfrissitest(_adatbazis, ujra: true);
 private void NavKimenoFrissitesLeallitasa() => navKimenoMegszakitas?.Cancel();
 private void MainWindow_Closed(object? sender, EventArgs e)
 {
@@ -149,7 +149,7 @@ _adatbazis, tipus, forrasId, kulcs).ToHashSet());
 }
 private static bool AzonosBevetelezes(BevetelezesiMunkalapAdatok? adatok, int bevetelezesId) =>
 adatok?.BevetelezesId == bevetelezesId;
-private IEnumerable<int> ClosingTerkepSafe(IEnumerable<int> tovabbiVedettTermekek)
+private IEnumerable<int> KeszitTermekTorlesVedelmet(IEnumerable<int> tovabbiVedettTermekek)
 {
 IEnumerable<int> munkalapokTermekei = munkalapKezelo.NyitottMunkalapTermekAzonositok();
 IEnumerable<int> javitasiTermekek = navBejovoSzamlakNezet?
@@ -239,17 +239,18 @@ using NavBejovoLekerdezo lekerdezo =
 NavTesztBekuldo.LetrehozBejovoLekerdezot(kornyezet, adotorzs);
 await new NavBejovoSzinkron(tarolo, lekerdezo.ListaAsync, lekerdezo.ReszletAsync, "Bejövő", null)
 .FuttatAsync(
-kezdet: DateTime.UtcNow,
-figyelo: (aktualisAllapot, uzenet) =>
+mostUtc: DateTime.UtcNow,
+frissites: (aktualisAllapot, uzenet) =>
 {
 utolsoUzenet = uzenet;
+allapot = aktualisAllapot;
 Kozvetit(aktualisAllapot, uzenet, true);
 },
 token,
-szinkronFigyelo: aktualisSzinkron =>
+allapotValtozott: aktualisSzinkron =>
 {
 szinkronAllapot = aktualisSzinkron;
-Kozvetit(szinkronAllapot.Allapot, utolsoUzenet, true);
+Kozvetit(allapot, utolsoUzenet, true);
 })
 .ConfigureAwait(false);
 Kozvetit(allapot, SzinkronUzenet(utolsoUzenet, null), false);

@@ -105,6 +105,10 @@ public partial class MainWindow
         InitializeComponent();
         // A kézzel írt elemfa a menük és gombok eseménykezelőivel.
         FelepitElemeket();
+        // A belső ablakot, a címsort és a méretező fogantyúkat a program maga rajzolja az asztali háttér elé.
+        WindowStyle = WindowStyle.None;
+        ResizeMode = ResizeMode.NoResize;
+        FeliratozElemeket();
         BekotKeretElemeket();
 
         SourceInitialized += MainWindow_SourceInitialized;
@@ -189,6 +193,127 @@ public partial class MainWindow
             kilepes.Click += KilepesMenu_Click;
             beallitasokMenu.Items.Add(kilepes);
         }
+    }
+
+    /// <summary>
+    /// A kézzel írt elemfa feliratai és a kezelők által olvasott Tag-értékek (táblanevek, háttéreltolás lépései),
+    /// az elemfa felépítési sorrendjében.
+    /// </summary>
+    private void FeliratozElemeket()
+    {
+        beallitasokGomb.Content = "Beállítások";
+        string[] beallitasFeliratok =
+        {
+            "Adatimport…", "Kész vagy régebbi adatbázis betöltése…", "Üres adatbázisra váltás…",
+            "Visszaváltás korábbi állapotra…", "Munkalap megjelenése…", "Licenc…", "Offline bizonylatok átvétele",
+            "Készletérték", "Készletérték árvisszakereséssel (FIFO)", "Napi készletérték-grafikon",
+            "LORRITRA-összehasonlítás", "Offline terméktörzs frissítése", "Levelezés…", "Nyomtatók…",
+            "ÁFA-beállítások", "Számlakibocsátó adatai…", "NAV-kapcsolat…", "NAV eÁFA…", "NAV adószám-lekérdezés…",
+            "Adóhatósági ellenőrzési adatszolgáltatás…", "Technikai érvénytelenítés…", "Biztonsági mentés helye…",
+            "Vonalkód-diagnosztika…", "Számlázási időmérés"
+        };
+        if (beallitasokGomb.ContextMenu is { } beallitasokMenu)
+        {
+            for (int i = 0; i < beallitasFeliratok.Length && i < beallitasokMenu.Items.Count; i++)
+            {
+                if (beallitasokMenu.Items[i] is MenuItem elem)
+                    elem.Header = beallitasFeliratok[i];
+            }
+        }
+
+        szamlazasIdomeresMenu.IsCheckable = true;
+        (string Felirat, string Ertek)[] hatterLepesek =
+        {
+            ("Feljebb 1 px", "-1"), ("Lejjebb 1 px", "1"), ("Feljebb 10 px", "-10"), ("Lejjebb 10 px", "10"),
+            ("Felülre", "set:0"), ("Középre", "set:50"), ("Alulra", "set:100")
+        };
+        for (int i = 0; i < hatterLepesek.Length && i < hatterFuggolegesHelyMenu.Items.Count; i++)
+        {
+            if (hatterFuggolegesHelyMenu.Items[i] is MenuItem elem)
+            {
+                elem.Header = hatterLepesek[i].Felirat;
+                elem.Tag = hatterLepesek[i].Ertek;
+                elem.StaysOpenOnClick = true;
+            }
+        }
+
+        (RadioButton Gomb, string Felirat)[] fejlecGombok =
+        {
+            (fejlecMunkalapGomb, "Munkalap"), (fejlecSzallitolevelekGomb, "Szállítólevelek"),
+            (fejlecBevetelezesekGomb, "Bevételezések"), (fejlecNavBejovoGomb, "NAV bejövő"),
+            (fejlecNyugtakGomb, "Nyugták"), (fejlecSzamlakGomb, "Számlák"), (fejlecNavKiolvasasGomb, "NAV kiolvasás"),
+            (fejlecLeltarozasGomb, "Leltározás"), (fejlecTablakGomb, "Táblák"), (fejlecCimkesablonokGomb, "Címkesablonok")
+        };
+        foreach ((RadioButton gomb, string felirat) in fejlecGombok)
+        {
+            gomb.Content = felirat;
+            gomb.GroupName = "Fejlec";
+        }
+
+        FontFamily ablakGombBetu = new("Segoe MDL2 Assets");
+        string[] ablakGombJelek = { "\uE921", "\uE922", "\uE8BB" };
+        Button[] ablakGombok = ablakKezeloGombok.Children.OfType<Button>().ToArray();
+        for (int i = 0; i < ablakGombJelek.Length && i < ablakGombok.Length; i++)
+        {
+            ablakGombok[i].FontFamily = ablakGombBetu;
+            ablakGombok[i].Content = ablakGombJelek[i];
+        }
+
+        string[] balTablak = { "beszallitok", "kategoria", "partnerek", "koltsegpartnerek", "bevetelezesek", "szamlak", "nyugtak" };
+        Button[] balTablaGombok = balTablaGombokPanel.Children.OfType<Button>().ToArray();
+        for (int i = 0; i < balTablak.Length && i < balTablaGombok.Length; i++)
+        {
+            balTablaGombok[i].Tag = balTablak[i];
+            balTablaGombok[i].Content = balTablak[i] switch
+            {
+                "beszallitok" => "Beszállítók",
+                "koltsegpartnerek" => "Költségpartnerek",
+                string nev => char.ToUpperInvariant(nev[0]) + nev[1..]
+            };
+        }
+
+        string[] csoportosFeliratok =
+        {
+            "Kategóriaváltás…", "ÁFA beállítása…", "FAD bekapcsolása", "FAD kikapcsolása", "Mértékegység beállítása…",
+            "Készletkezelés bekapcsolása", "Készletkezelés kikapcsolása", "Minimumkészlet…", "Nem kívánatos",
+            "Nem kívánatos jelölés törlése", "Beszállító beállítása…", "Alternatív beszállító hozzáadása…",
+            "Logikai termék létrehozása…", "Logikai termékhez rendelés…", "Leválasztás a logikai termékről",
+            "Logikai termék törlése", "Aktiválás", "Inaktiválás", "Törlés"
+        };
+        if (termekCsoportosMuveletekGomb.ContextMenu is { } csoportosMenu)
+        {
+            for (int i = 0; i < csoportosFeliratok.Length && i < csoportosMenu.Items.Count; i++)
+            {
+                if (csoportosMenu.Items[i] is MenuItem elem)
+                    elem.Header = csoportosFeliratok[i];
+            }
+        }
+
+        (CheckBox Szuro, string Felirat)[] termekSzurok =
+        {
+            (termekTranzakcioSohaSzuroCheck, "Soha nem mozgott"), (termekTranzakcioIdoszakonKivulSzuroCheck, "Időszakon kívül"),
+            (termekTranzakcioIdoszakbanSzuroCheck, "Időszakban"), (termekLeltarozandoSzuroCheck, "Leltározandó")
+        };
+        foreach ((CheckBox szuro, string felirat) in termekSzurok)
+            szuro.Content = felirat;
+        if (termekSzuroPanel.Child is Panel szuroPanel && szuroPanel.Children.OfType<Button>().FirstOrDefault() is { } szuresTorlese)
+            szuresTorlese.Content = "Szűrés törlése";
+        if (tablaKeresoPanel.Child is Panel keresoPanel
+            && keresoPanel.Children.OfType<Button>().FirstOrDefault(gomb => gomb != tablaTorzsFelvitelGomb && gomb != termekCsoportosMuveletekGomb) is { } rendelesiJavaslat)
+            rendelesiJavaslat.Content = "Rendelési javaslat";
+        if (mentetlenMunkalapPopup.Child is Panel mentetlenPanel && mentetlenPanel.Children.OfType<Button>().FirstOrDefault() is { } ertem)
+            ertem.Content = "Értem";
+        if (navTortenetiAllapotKartya.Child is Panel navAllapotPanel && navAllapotPanel.Children.OfType<Button>().FirstOrDefault() is { } navAllapotBezaras)
+            navAllapotBezaras.Content = "Bezárás";
+
+        jobbTablaFulek.Items.Add(new TabItem { Header = "Termékek", Tag = "leltar" });
+        jobbTablaFulek.Items.Add(new TabItem { Header = "Partnerek", Tag = "partnerek" });
+        termekTablaKeresesCimke.Text = "Keresés:";
+        partnerTablaKeresesCimke.Text = "Keresés:";
+        csakBeszallitokKapcsolo.Content = "Csak beszállítók";
+        termekCsoportosMuveletekGomb.Content = "Csoportos műveletek";
+        kontrasztosNezetGomb.Content = "Kontrasztos nézet";
+        oszlopSzelessegAutoKapcsolo.Content = "Oszlopszélesség - Fix";
     }
 
     /// <summary>Induláskor megnyitott visszaváltás (a --visszavaltas indítás): a főablak nem jelenik meg előtte.</summary>

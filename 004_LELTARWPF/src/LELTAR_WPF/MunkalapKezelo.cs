@@ -85,18 +85,18 @@ namespace LELTAR_WPF
                     FelretettBevetelezesTorleseKerve?.Invoke(elem.BevetelezesId);
             };
 
-            racs.Columns.Add(LetrehozSzovegOszlop("Bizonylatszám", "Bizonylatszam", width: DataGridLength.Auto));
-            racs.Columns.Add(LetrehozSzovegOszlop("Állapot", "Allapot", width: DataGridLength.Auto));
-            racs.Columns.Add(LetrehozSzovegOszlop("Azonosító", "BevetelezesId", width: DataGridLength.Auto));
-            DataGridColumn beszallitoNevOszlop = LetrehozSzovegOszlop("Beszállító", "BeszallitoMegjelenitettNev", width: DataGridLength.Auto);
+            racs.Columns.Add(LetrehozSzovegOszlop("Bizonylatszám", "Bizonylatszam", szelesseg: DataGridLength.Auto));
+            racs.Columns.Add(LetrehozSzovegOszlop("Állapot", "Allapot", szelesseg: DataGridLength.Auto));
+            racs.Columns.Add(LetrehozSzovegOszlop("Azonosító", "BevetelezesId", szelesseg: DataGridLength.Auto));
+            DataGridColumn beszallitoNevOszlop = LetrehozSzovegOszlop("Beszállító", "BeszallitoMegjelenitettNev", szelesseg: DataGridLength.Auto);
             DataGridOszlopSorrendKezelo.SetOszlopKulcs(beszallitoNevOszlop, "BeszallitoNev");
             racs.Columns.Add(beszallitoNevOszlop);
-            racs.Columns.Add(LetrehozSzovegOszlop("Számlaszám", "Szamlaszam", width: DataGridLength.Auto));
-            racs.Columns.Add(LetrehozSzovegOszlop("Áru beérkezése", "AruBeerkezese", width: DataGridLength.Auto, formatum: "{0:yyyy:MM:dd}"));
-            racs.Columns.Add(LetrehozSzovegOszlop("Számla kelte", "SzamlaKelte", width: DataGridLength.Auto, formatum: "{0:yyyy:MM:dd}"));
-            racs.Columns.Add(LetrehozSzovegOszlop("Módosítva", "Modositva", width: DataGridLength.Auto, formatum: "{0:yyyy:MM:dd HH:mm}"));
-            racs.Columns.Add(LetrehozSzovegOszlop("Tételek", "Tetelszam", width: DataGridLength.Auto));
-            racs.Columns.Add(LetrehozSzovegOszlop("Bruttó végösszeg", "BruttoOsszeg", width: DataGridLength.Auto, formatum: "{0:#,0.############################} Ft"));
+            racs.Columns.Add(LetrehozSzovegOszlop("Számlaszám", "Szamlaszam", szelesseg: DataGridLength.Auto));
+            racs.Columns.Add(LetrehozSzovegOszlop("Áru beérkezése", "AruBeerkezese", szelesseg: DataGridLength.Auto, formatum: "{0:yyyy:MM:dd}"));
+            racs.Columns.Add(LetrehozSzovegOszlop("Számla kelte", "SzamlaKelte", szelesseg: DataGridLength.Auto, formatum: "{0:yyyy:MM:dd}"));
+            racs.Columns.Add(LetrehozSzovegOszlop("Módosítva", "Modositva", szelesseg: DataGridLength.Auto, formatum: "{0:yyyy:MM:dd HH:mm}"));
+            racs.Columns.Add(LetrehozSzovegOszlop("Tételek", "Tetelszam", szelesseg: DataGridLength.Auto));
+            racs.Columns.Add(LetrehozSzovegOszlop("Bruttó végösszeg", "BruttoOsszeg", szelesseg: DataGridLength.Auto, formatum: "{0:#,0.############################} Ft"));
 
             string keresettMezo = bevetelezesKeresoOszlop;
             string keresettSzoveg = bevetelezesKeresoSzoveg;
@@ -150,7 +150,7 @@ namespace LELTAR_WPF
                 {
                     BevetelezesTermekSzuresAzonosito = null;
                     BevetelezesTermekSzuresFelirat = null;
-                    MunkalapotBevetelezesListaraAllit(bevetelezesFelretettListaAktiv);
+                    MutatBevetelezesekListat(bevetelezesFelretettListaAktiv);
                 };
             }
 
@@ -189,7 +189,6 @@ namespace LELTAR_WPF
             {
                 bevetelezesKeresoSzoveg = keresoSzoveg.Text ?? "";
                 nezet.Refresh();
-                FrissitBevetelezesListaAllapotsor(oldal);
             };
 
             oszlopKivalaszto.SelectionChanged += (_, _) =>
@@ -198,14 +197,12 @@ namespace LELTAR_WPF
                     ? oszlop.SortMemberPath
                     : null;
                 nezet.Refresh();
-                FrissitBevetelezesListaAllapotsor(oldal);
             };
 
             racs.Sorting += (_, e) => oldal.Dispatcher.BeginInvoke(new Action(() =>
             {
                 bevetelezesKeresoOszlop = e.Column?.SortMemberPath;
                 nezet.Refresh();
-                FrissitBevetelezesListaAllapotsor(oldal);
             }), DispatcherPriority.Background);
 
             if (osszesGomb != null)
@@ -231,7 +228,7 @@ namespace LELTAR_WPF
             {
                 BevetelezesTermekSzuresAzonosito = null;
                 BevetelezesTermekSzuresFelirat = null;
-                MunkalapotBevetelezesListaraAllit(!felretettLista);
+                MutatBevetelezesekListat(!felretettLista);
             };
             alsoGombok.Children.Add(felretettGomb);
 

@@ -426,7 +426,7 @@ namespace LELTAR_WPF
                     "Az éppen szerkesztett érték még nem menthető.";
                 if (hiba == null && mentendoNavPiszkozatok.ContainsKey(JavitasiParja(termekJavitas)))
                     hiba = "A javítás piszkozata még nem menthető.";
-                hiba ??= JavitasMenteseAkadaly() ?? ElsoBevetelezesiArHiba().hiba;
+                hiba ??= JavitasMenteseAkadaly() ?? ElsoBevetelezesiArHiba().Hiba;
                 BevetelezesKerekitesJovahagyas jovahagyas = null;
                 if (hiba is null && termekJavitas.Adatok.Lezart)
                 {

@@ -25,7 +25,7 @@ internal sealed class NavAutomatikusFuggosegIndex
         tranzakciok = Sorok("tranzakciok").Where(r => string.Equals(r.Field<string>("kapcsolt_tipus"), "bevetelezes", StringComparison.OrdinalIgnoreCase)).ToLookup(r => r.Field<int?>("kapcsolt_id") ?? 0);
         cikkszamok = Sorok("termek_cikkszamok").ToLookup(r => r.Field<int>("termek_id"));
         kodTulajdonosok = cikkszamok.SelectMany(g => g).ToLookup(r => r.Field<string>("eredeti_cikkszam")?.Trim() ?? "", StringComparer.OrdinalIgnoreCase);
-        vonalkodok = NavBejovoVonalkodFelismero.OlvasVonalkodokat(db).ToLookup(r => r.Vonalkod, StringComparer.OrdinalIgnoreCase);
+        vonalkodok = NavBejovoVonalkodFelismero.OlvasVonalkodokat(db).ToLookup(r => r.Kod, StringComparer.OrdinalIgnoreCase);
         vonalkodSorok = Sorok("vonalkod").Where(r => !r.IsNull("sorsz")).ToLookup(r => r.Field<int>("sorsz"));
         forrasSorok = Sorok("beforr").Where(r => !r.IsNull("sorsz")).ToLookup(r => r.Field<int>("sorsz"));
     }

@@ -31,6 +31,9 @@ namespace LELTAR_WPF
             FrissitFeliratot();
         }
 
+        /// <summary>A legutóbb egérrel kattintott sor adatelem (dupla kattintás előtt a kijelölés még a régi lehet).</summary>
+        internal object? KattintottSor => utolsoKattintottSor?.Item;
+
         /// <summary>A kézzel választott keresési oszlop.</summary>
         internal DataGridColumn? KivalasztottOszlop { get; private set; }
 

@@ -219,7 +219,7 @@ internal static class NavEafaEgyeztetes
                 return (NavEafaAllapot.Elter, "Eltérő számlapénznem.");
             try
             {
-                if (BizonylatOsszesito.KiegeszitForrasOsszegeket(netto, afa).Brutto != brutto)
+                if (BizonylatOsszesito.KiegeszitForrasOsszegeket(netto, afa, null).Brutto != brutto)
                     return (NavEafaAllapot.Elter, "Eltérő bruttó összeg.");
             }
             catch (OverflowException)

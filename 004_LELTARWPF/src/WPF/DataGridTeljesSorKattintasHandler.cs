@@ -14,7 +14,7 @@ public static class DataGridTeljesSorKattintas
 {
     public static readonly DependencyProperty AktivProperty =
         DependencyProperty.RegisterAttached(
-            nameof(Aktiv),
+            "Aktiv",
             typeof(bool),
             typeof(DataGridTeljesSorKattintas),
             new PropertyMetadata(false, AktivValtozott));

@@ -19,7 +19,7 @@ public static class DatePickerSzovegStilusKezelo
 
     public static readonly DependencyProperty AktivProperty =
         DependencyProperty.RegisterAttached(
-            nameof(Aktiv),
+            "Aktiv",
             typeof(bool),
             typeof(DatePickerSzovegStilusKezelo),
             new FrameworkPropertyMetadata(false, AktivValtozott));

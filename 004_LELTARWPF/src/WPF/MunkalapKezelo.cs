@@ -290,7 +290,7 @@ namespace LELTAR_WPF
             {
                 if (e.Handled || !Keyboard.IsKeyUp(Key.Down) && !Keyboard.IsKeyUp(Key.Up)
                     && !Keyboard.IsKeyUp(Key.Home) && !Keyboard.IsKeyUp(Key.End)) return;
-                DataGridGorgetes.KezelBillentyu(racs, FokuszalBevetelezesSorReszletSzerkesztore, e);
+                KezelSorReszletBillentyut(racs, e);
             };
             afa.KeyDown += (_, e) =>
             {

@@ -113,9 +113,4 @@ public partial class NavBejovoSzamlakNezet : UserControl
         string ElofeltetelAkadaly,
         bool Betoltve,
         SorBevitel Eredeti);
-
-    private sealed partial record ArraVaroMentes(
-        TermekJavitas Javitas,
-        BevetelezesTetelElem Sor,
-        Func<string, bool> Jovahagy);
 }

@@ -175,7 +175,7 @@ public static class RendelesiJavaslatKezelo
                 return;
 
             string? megjelenitettNev = beszallitoId.HasValue
-                ? megjelenitettNevek.GetValueOrDefault(beszallitoId.Value).DokumentumNev
+                ? megjelenitettNevek.GetValueOrDefault(beszallitoId.Value).Rovid
                 : null;
             var forras = new RendelesiJavaslatForras(
                 beszallitoId, nev, datum, megjelenitettNev);

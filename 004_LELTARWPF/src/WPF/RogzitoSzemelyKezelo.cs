@@ -40,7 +40,7 @@ internal sealed class SorSzerkesztoMezo
     internal string OszlopNev { get; init; }
     internal SorSzerkesztoMezoTipus Tipus { get; init; }
     internal BeviteliMezoosztaly Mezoosztaly { get; init; } = BeviteliMezoosztaly.Alap;
-    internal object? KezdetiErtek { get; init; }
+    internal object? KezdetiErtek { get; set; }
     internal bool CsakOlvashato { get; init; }
     internal Func<object?>? AktualisErtekOlvaso { get; init; }
     internal IReadOnlyList<string>? Valasztekok { get; init; }

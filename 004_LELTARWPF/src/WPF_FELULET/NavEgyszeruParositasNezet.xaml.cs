@@ -196,7 +196,7 @@ public partial class NavEgyszeruParositasNezet : UserControl
         var kotott = (allapot?.Parok ?? []).Where(p => bev.ContainsKey(p.BevetelezesId))
             .ToDictionary(p => p.SzamlaKulcs, p => bev[p.BevetelezesId].Bizonylatszam);
         HashSet<string> valasztasraVar = tarolo is null ? [] : [.. NavEgyszeruParosito
-            .Jeloltek(Aruszamlak, bevetelezesek, allapot!.Parok).Select(j => j.Par.SzamlaKulcs)];
+            .Jeloltek(Aruszamlak, bevetelezesek, allapot!.Parok, allapot.Kizarasok).Select(j => j.Par.SzamlaKulcs)];
         SzamlaSor[] osszesSor = [.. szamlak.Select(s =>
         {
             bool parositott = !s.NavSor.Koltsegszamla && kotott.TryGetValue(s.Szamla.Kulcs, out _);
@@ -295,7 +295,7 @@ public partial class NavEgyszeruParositasNezet : UserControl
         || bevetelezesekLista.SelectedItem is not BevetelezesSor bevetelezesSor
             ? null
             : NavEgyszeruParosito.Jeloltek([szamlaSor.Szamla],
-                [bevetelezesSor.Bizonylat], allapot!.Parok)
+                [bevetelezesSor.Bizonylat], allapot!.Parok, [])
                 .SingleOrDefault();
 
     private void FrissitMuveleteket()

@@ -20,6 +20,8 @@ namespace LELTAR_WPF
             DataRow eladasSor,
             DataGrid racs)
         {
+            // A mező a tranzakció utáni készletet mutatja; a beírt számolt készletet Enterre vagy
+            // fókuszvesztéskor készletkorrekcióként rögzíti, Esc elveti a bevitelt.
             Grid gyoker = new() { DataContext = eladasSor };
             TextBox mezo = new()
             {
@@ -36,121 +38,135 @@ namespace LELTAR_WPF
             bool frissit = false;
             bool ment = false;
 
-            // A mező szövegét a sor készletértékéből frissíti.
-            void Frissit()
+            void FrissitMezot()
             {
+                if (ment || eladasSor.RowState == DataRowState.Detached || eladasSor.RowState == DataRowState.Deleted)
+                    return;
+
+                DataRow? termekSor = termekTabla?.Rows.Find(eladasSor["sorsz"]);
+                decimal? keszlet = EladasKeszletKezelo.TranzakcioUtaniKeszlet(termekSor, munkalap.EladasiAdatok, szerkesztettEladasSor, szerkesztettEladasMennyiseg);
+                mezo.IsEnabled = keszlet.HasValue;
+
+                bool ellenorzott = keszlet.HasValue
+                    && termekSor != null
+                    && munkalap.EllenorzottEladasKeszletek.TryGetValue(eladasSor, out var rogzitett)
+                    && rogzitett.TermekId == Convert.ToInt32(termekSor["azonosito"])
+                    && rogzitett.Mennyiseg == keszlet.Value;
+                if (!ellenorzott)
+                    munkalap.EllenorzottEladasKeszletek.Remove(eladasSor);
+
+                string szoveg = munkalap.EladasKeszletBevitelek.TryGetValue(eladasSor, out string? bevitel)
+                    ? bevitel
+                    : ellenorzott
+                        ? PenzugyiSzabalyok.FormazMennyisegetMegjelenitesre(keszlet!.Value)
+                        : "";
+
                 frissit = true;
-                if (!ment && !DataGridSzerkesztese.ReferenciasModositasFolyamatban)
+                try
                 {
-                    mezo.Text = eladasSor[EladasiLapSemaAllando.Keszlet]?.ToString() ?? "";
+                    if (mezo.Text != szoveg)
+                        mezo.Text = szoveg;
                 }
-                frissit = false;
+                finally
+                {
+                    frissit = false;
+                }
             }
 
-            void MezoValtozott(object? forras, TextChangedEventArgs esemeny)
+            void MentBevitelt()
             {
-                if (frissit || DataGridSzerkesztese.ReferenciasModositasFolyamatban)
+                if (ment
+                    || aktivMunkalap != munkalap
+                    || !mezo.IsEnabled
+                    || eladasSor.RowState == DataRowState.Detached
+                    || eladasSor.RowState == DataRowState.Deleted)
+                    return;
+
+                if (string.IsNullOrWhiteSpace(mezo.Text))
                 {
+                    munkalap.EladasKeszletBevitelek.Remove(eladasSor);
+                    munkalap.EllenorzottEladasKeszletek.Remove(eladasSor);
+                    FrissitMezot();
                     return;
                 }
 
-                try
-                {
-                    DataGridSzerkesztese.ModositsReferenciakat(() =>
-                    {
-                        eladasSor[EladasiLapSemaAllando.Keszlet] = mezo.Text;
-                        MunkalapUzletiLogika.KeszletDbMennyisegBeallitasaVaGyujto(eladasSor, "KELL");
-                    });
-                    munkalap.Modositva = true;
-                    if (munkalap.SzallitolevelBizonylatLezarasNyitva)
-                    {
-                        munkalap.SzallitolevelLezarasiStatusz = MunkalapSzallitolevelLezarasStatusz.NemMentett;
-                    }
-                    FrissitSzallitolevelOsszegFeliratokat();
-                    FrissitLezarasiGombAllapot();
-                }
-                catch (Exception ex)
-                {
-                    AppNaplozo.Hiba("A leltározás beviteli tömbe nem rögzíthető.", ex);
-                }
-            }
+                if (!munkalap.EladasKeszletBevitelek.ContainsKey(eladasSor))
+                    return;
 
-            void MezoVeglegesitve(object? forras, RoutedEventArgs esemeny)
-            {
-                if (ment || DataGridSzerkesztese.ReferenciasModositasFolyamatban)
+                string bevittSzoveg = mezo.Text;
+                if (!BeviteliPontossag.ErvenyesTizedesszam(bevittSzoveg, BeviteliMezoosztaly.Mennyiseg) || !TryParseDecimalBevitel(bevittSzoveg, out decimal mennyiseg))
                 {
+                    FelhasznaloiUzenetKerve?.Invoke("Adj meg érvényes mennyiséget (legfeljebb 3 tizedesjegy).", "Készletkorrekció", MessageBoxImage.Warning);
                     return;
                 }
 
                 ment = true;
                 try
                 {
-                    munkalap.Modositva = true;
-                    if (munkalap.SzallitolevelBizonylatLezarasNyitva)
+                    if (!ElfogadAktivEladasTetelSzerkesztoket(munkalap.EladasiAdatok))
+                        return;
+
+                    int termekId = Convert.ToInt32(eladasSor["sorsz"]);
+                    DataTable tetelek = MunkalapUzletiLogika.LetrehozKeszletkorrekcioTetelTablat();
+                    DataRow sor = tetelek.NewRow();
+                    sor["termek_id"] = termekId;
+                    sor["Számolt készlet"] = mennyiseg - EladasKeszletKezelo.FuggoKeszletvaltozas(munkalap.EladasiAdatok, termekTabla?.DataSet?.Tables["tranzakciok"], termekId, null, null);
+                    tetelek.Rows.Add(sor);
+
+                    eladasKeszletMentesFolyamatban = true;
+                    bool rogzitve;
+                    try
                     {
-                        munkalap.SzallitolevelLezarasiStatusz = MunkalapSzallitolevelLezarasStatusz.NemMentett;
+                        rogzitve = KeszletkorrekcioRogziteseKerve?.Invoke(tetelek, "Eladás közbeni leltárkorrekció") ?? false;
                     }
-                    FrissitSzallitolevelOsszegFeliratokat();
-                    FrissitLezarasiGombAllapot();
+                    finally
+                    {
+                        eladasKeszletMentesFolyamatban = false;
+                    }
+
+                    if (!rogzitve)
+                        return;
+
+                    munkalap.EladasKeszletBevitelek.Remove(eladasSor);
+                    decimal? ujKeszlet = EladasKeszletKezelo.TranzakcioUtaniKeszlet(termekTabla?.Rows.Find(termekId), munkalap.EladasiAdatok, szerkesztettEladasSor, szerkesztettEladasMennyiseg);
+                    if (ujKeszlet.HasValue)
+                        munkalap.EllenorzottEladasKeszletek[eladasSor] = (termekId, ujKeszlet.Value);
                 }
                 finally
                 {
                     ment = false;
                 }
+
+                frissitEladasKeszletPanelt?.Invoke();
             }
 
-            void MezoBillentyuLeut(object? forras, KeyEventArgs esemeny)
+            mezo.TextChanged += (_, _) =>
             {
-                if (esemeny.Key != Key.Enter)
+                if (!frissit && !ment)
+                    munkalap.EladasKeszletBevitelek[eladasSor] = mezo.Text;
+            };
+            mezo.LostKeyboardFocus += (_, _) => MentBevitelt();
+            mezo.KeyDown += (_, e) =>
+            {
+                if (e.Key == Key.Enter)
                 {
-                    return;
+                    MentBevitelt();
+                    e.Handled = true;
                 }
-
-                if (mezo.GetBindingExpression(TextBox.TextProperty) is BindingExpression kotes)
+                else if (e.Key == Key.Escape)
                 {
-                    kotes.UpdateSource();
+                    munkalap.EladasKeszletBevitelek.Remove(eladasSor);
+                    FrissitMezot();
+                    e.Handled = true;
                 }
-                MezoVeglegesitve(forras, esemeny);
-                int sorIndex = racs.Items.IndexOf(((FrameworkElement)gyoker.Parent).DataContext);
-                if (sorIndex >= 0)
-                {
-                    int oszlopIndex = sorIndex == 0 || munkalap.EladasiBizonylatTipus == "Szállítólevél" ? 4 : 5;
-                    if (racs.Columns.Count > oszlopIndex)
-                    {
-                        racs.Focus();
-                        racs.SelectedIndex = sorIndex;
-                        racs.CurrentCell = new DataGridCellInfo(racs.Items[sorIndex], racs.Columns[oszlopIndex]);
-                        _ = racs.Dispatcher.BeginInvoke(
-                            System.Windows.Threading.DispatcherPriority.Input,
-                            new Action(() =>
-                            {
-                                racs.ScrollIntoView(racs.Items[sorIndex]);
-                                racs.BeginEdit();
-                                if (GykKivalasztasa(gyoker) is DependencyObject cella
-                                    && Keresfa.KeresGyermekBenneOsElemet<TextBox>(cella) is TextBox szerkeszto)
-                                {
-                                    _ = szerkeszto.Focus();
-                                    if (!string.IsNullOrEmpty(szerkeszto.Text))
-                                    {
-                                        szerkeszto.SelectAll();
-                                    }
-                                }
-                            }));
-                    }
-                }
-                esemeny.Handled = true;
-            }
-
-            mezo.TextChanged += MezoValtozott;
-            mezo.LostKeyboardFocus += MezoVeglegesitve;
-            mezo.KeyDown += MezoBillentyuLeut;
-            Frissit();
+            };
+            FrissitMezot();
 
             return new EladasKeszletSorVezerlo
             {
                 Gyoker = gyoker,
                 Mezo = mezo,
-                Frissit = Frissit
+                Frissit = FrissitMezot
             };
         }
 
@@ -210,16 +226,7 @@ namespace LELTAR_WPF
                 VerticalAlignment = VerticalAlignment.Center,
                 Visibility = partneradat ? Visibility.Visible : Visibility.Hidden
             };
-            partnerKeresGomb.Click += (_, _) =>
-            {
-                if (PartnerValasztoDialogus.LetrehozKivalasztandoPartnerTextBoxot(munkalap, munkalap.EladasiAdatok) is not TextBox partnerTextBox)
-                {
-                    return;
-                }
-
-                Tartalom = PartnerAblakTartalom(munkalap, munkalap.VisszateresiCel);
-                _ = partnerTextBox.Focus();
-            };
+            partnerKeresGomb.Click += (_, _) => MutatPartnerKeresot(munkalap);
             Grid.SetRow(partnerKeresGomb, 0);
             Grid.SetColumn(partnerKeresGomb, 2);
             felsoReszSzervezo.Children.Add(partnerKeresGomb);
@@ -277,10 +284,9 @@ namespace LELTAR_WPF
             Grid.SetRow(megjegyzesMezo, 2);
             megjegyzesMezo.TextChanged += (_, _) =>
             {
-                EladasSorFrissitodott(munkalap.EladasiBizonylatTipus == "Számla");
                 if (fejlecAdatok != null)
                 {
-                    FejlecValtozasMentese(TermekEladasEseteben.SzallitolevelMegjegyzesModositasa, fejlecAdatok, fejlecAdatok.PartnerId);
+                    fejlecAdatok.SzallitolevelMegjegyzes = megjegyzesMezo.Text;
                 }
                 if (ReferenceEquals(munkalap, aktivMunkalap))
                 {
@@ -288,7 +294,7 @@ namespace LELTAR_WPF
                     FrissitLezarasiGombAllapot();
                 }
             };
-            megjegyzesMezo.LostKeyboardFocus += (_, _) => MegjegyzesVeglegesitve();
+            megjegyzesMezo.LostKeyboardFocus += (_, _) => FrissitLezarasiGombAllapot();
             megjegyzesPanel.Children.Add(megjegyzesMezo);
             if (munkalap.SzallitolevelBizonylatLezarasNyitva)
             {
@@ -321,33 +327,20 @@ namespace LELTAR_WPF
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Top
             };
-            Button termekHozzaadasGomb = LetrehozEladasMuveletGomb("Termék hozzáadása", munkalap, () =>
-            {
-                szallitolevelTehetkEmeltMuveletReferenciatBenneHagyni = false;
-                szerkesztettEladasOsszeg = null;
-                DataRow ujTetel = MunkalapUzletiLogika.UjEladasTetel(munkalap.EladasiAdatok);
-                racs.SelectedItem = ujTetel;
-                racs.CurrentCell = new DataGridCellInfo(ujTetel, racs.Columns[1]);
-                _ = racs.Focus();
-                racs.BeginEdit();
-                EladasSorFrissitodott(munkalap.EladasiBizonylatTipus == "Számla");
-            });
+            Button termekHozzaadasGomb = LetrehozEladasMuveletGomb("Termék hozzáadása", munkalap, () => MutatTermekKeresot(munkalap, false));
             Button kijeloltTetelTorleseGomb = null!;
             kijeloltTetelTorleseGomb = LetrehozEladasMuveletGomb("Kijelölt tétel törlése", munkalap, () =>
             {
-                szallitolevelTehetkEmeltMuveletReferenciatBenneHagyni = false;
-                TetelTorlese(munkalap, racs);
-                EladasSorFrissitodott(munkalap.EladasiBizonylatTipus == "Számla");
-                FrissitKijeloltTetelTorlesGombAllapotot(kijeloltTetelTorleseGomb, racs);
-                if (racs.Items.Count == 0)
+                DataRow? kijeloltSor = KijeloltTetelSor(racs);
+                if (kijeloltSor == null || !MunkalapUzletiLogika.TorolNyitottEladasTetelt(munkalap.EladasiAdatok, kijeloltSor))
                 {
-                    aktivEladasiTartalomAblak?.Close();
-                    ForrasTablaDsHozzaad(munkalap);
-                    munkalap.EladasiAdatok = null;
-                    munkalap.Modositva = false;
-                    ErosegesitLapot(munkalap);
-                    Tartalom = LapValaszto();
+                    return;
                 }
+                JelezEladasSorOsszegValtozast();
+                FrissitEladasOsszegFeliratokat();
+                FrissitKijeloltTetelTorlesGombAllapotot(kijeloltTetelTorleseGomb, racs);
+                FrissitLezarasiGombAllapot();
+                frissitEladasKeszletPanelt?.Invoke();
             });
             if (szallitolevelSzerkesztesVanFenntartva)
             {
@@ -361,25 +354,16 @@ namespace LELTAR_WPF
             {
                 bool mentetlenSzallitolevelValtozasVan = MunkalapUzletiLogika.VanMentetlenSzallitolevelValtozas(munkalap.EladasiAdatok);
                 Button felretesz = LetrehozEladasMuveletGomb("Félretesz", munkalap, () =>
-                {
-                    Tartalom = LapValaszto();
-                    if (munkalap.VisszateresiCel == nyelvTesztFunkcioBizonylatGeneralasVisszateresiCel)
-                    {
-                        ErosegesitAblak();
-                    }
-                });
+                    SzallitolevelRogziteseKerve?.Invoke(munkalap.EladasiAdatok));
                 felretesz.IsEnabled = true;
                 if (szallitolevelBizonylatLezarasNyitva && !mentetlenSzallitolevelValtozasVan)
                 {
                     HozzaadEladasMuveletGombot(alsoGombok, TeteltIgenyloEladasMuveletGomb(LetrehozEladasMuveletGomb("Megtekintés / nyomtatás", munkalap, () =>
-                    {
-                        szallitolevelTehetkEmeltMuveletReferenciatBenneHagyni = false;
-                        MegnyitMegtekintesNyomtatas(munkalap);
-                    })));
+                        TaroltSzallitolevelMegjeleniteseKerve?.Invoke(munkalap.EladasiAdatok!.SzallitolevelId!.Value))));
                 }
                 if (szallitolevelBizonylatLezarasNyitva)
                 {
-                    HozzaadEladasMuveletGombot(alsoGombok, LetrehozEladasMuveletGomb("Befizetés", munkalap, nyelvTesztFunkcioBefizetesMegnyitVisszateresiCel.Indit));
+                    HozzaadEladasMuveletGombot(alsoGombok, LetrehozEladasMuveletGomb("Befizetés", munkalap, () => SzallitolevelBefizeteseKerve?.Invoke(munkalap.EladasiAdatok)));
                 }
                 HozzaadEladasMuveletGombot(alsoGombok, felretesz);
                 Border szallitolevelLezarasiJaratPanel = LetrehozJobbOldaliLezarasKeretet(munkalap);
@@ -405,42 +389,26 @@ namespace LELTAR_WPF
                 KotiPanelSzinCsoporthoz(osszegKereteslet);
                 szallitolevelLezarasiPanel.Children.Add(osszegKereteslet);
                 FrissitSzallitolevelOsszegFeliratokat();
-                Button szallitolevelNyugtaGomb = LetrehozEladasMuveletGomb("Lezárás nyugtával", munkalap, async () =>
+                Button szallitolevelNyugtaGomb = LetrehozEladasMuveletGomb("Lezárás nyugtával", munkalap, () =>
                 {
-                    szallitolevelTehetkEmeltMuveletReferenciatBenneHagyni = false;
-                    VezerloRendszer? aktivVezerlo = MunkabaAllitasVezerlo(munkalap);
-                    if (aktivVezerlo != null)
-                    {
-                        LELTAR_WPF.VezerloFuttatasKezelo.VezerloFragostFuttat(aktivVezerlo);
-                        return;
-                    }
-
                     if (aktivMunkalap != null)
                     {
                         aktivMunkalap.SzallitolevelLezarasiStatusz = MunkalapSzallitolevelLezarasStatusz.ErtekesitesFolyamatban;
                     }
                     FrissitLezarasiGombAllapot();
-                    await SzallitolevelBizonylatZarasNyugtaval(munkalap);
+                    SzallitolevelNyugtaKesziteseKerve?.Invoke(munkalap.EladasiAdatok);
                 });
                 szallitolevelNyugtaGomb.HorizontalAlignment = HorizontalAlignment.Stretch;
                 szallitolevelNyugtaGomb.Margin = new Thickness(0, 0, 0, 8);
                 szallitolevelLezarasaGombok.Add(szallitolevelNyugtaGomb);
                 Button szallitolevelSzamlakeszitesGomb = LetrehozEladasMuveletGomb("Számlakészítés", munkalap, () =>
                 {
-                    szallitolevelTehetkEmeltMuveletReferenciatBenneHagyni = false;
-                    VezerloRendszer? aktivVezerlo = MunkabaAllitasVezerlo(munkalap);
-                    if (aktivVezerlo != null)
-                    {
-                        LELTAR_WPF.VezerloFuttatasKezelo.VezerloFragostFuttat(aktivVezerlo);
-                        return;
-                    }
-
                     if (aktivMunkalap != null)
                     {
                         aktivMunkalap.SzallitolevelLezarasiStatusz = MunkalapSzallitolevelLezarasStatusz.BizonylatKeszitesFolyamatban;
                     }
                     FrissitLezarasiGombAllapot();
-                    SzallitolevelBizonylatZarasSzamlaval(munkalap);
+                    SzallitolevelSzamlaKesziteseKerve?.Invoke(munkalap.EladasiAdatok);
                 });
                 szallitolevelSzamlakeszitesGomb.HorizontalAlignment = HorizontalAlignment.Stretch;
                 szallitolevelSzamlakeszitesGomb.Margin = new Thickness(0);
@@ -469,7 +437,7 @@ namespace LELTAR_WPF
                 SorSzerkesztoAdorner.SetSzerkesztestElfogadoKattintas(visszateresGomb, true);
                 visszateresGomb.Margin = new Thickness(EladasMuveletGombKoz, 0, 0, 0);
                 JobbFelsoAkadalytKeruloPanel.SetJobbraIgazitott(visszateresGomb, true);
-                visszateresGomb.Click += (_, _) => AktiveltApplikacioAblakVilagosMasodikreAllit(Munkalapok.AblakvilagosModositas.SikeresBefejezes);
+                visszateresGomb.Click += (_, _) => visszateresiCel.Visszater();
                 alsoGombok.Children.Add(visszateresGomb);
             }
             if (!szallitolevelSzerkesztesVanFenntartva)
@@ -478,7 +446,13 @@ namespace LELTAR_WPF
                 Button mentetlenEladasiTevekenységVisszalepesGomb = LetrehozMuveletGomb(mentetlenEladasiTevekenységVisszalepesFelirat);
                 mentetlenEladasiTevekenységVisszalepesGomb.Margin = new Thickness(EladasMuveletGombKoz, 0, 0, 0);
                 JobbFelsoAkadalytKeruloPanel.SetJobbraIgazitott(mentetlenEladasiTevekenységVisszalepesGomb, true);
-                mentetlenEladasiTevekenységVisszalepesGomb.Click += (_, _) => AktiveltApplikacioAblakVilagosMasodikreAllit(Munkalapok.AblakvilagosModositas.MegszakitasNelkulNyersSugasOsszegVisszaallitasaNelkul);
+                mentetlenEladasiTevekenységVisszalepesGomb.Click += (_, _) =>
+                {
+                    if (mentetlenTervezetVolt)
+                        EladasElveteseKerve?.Invoke(munkalap.EladasiAdatok);
+                    else
+                        EladasMunkalapBezarasaKerve?.Invoke(munkalap.EladasiAdatok);
+                };
                 alsoGombok.Children.Add(mentetlenEladasiTevekenységVisszalepesGomb);
             }
             if (szallitolevelSzerkesztesVanFenntartva)
@@ -487,17 +461,7 @@ namespace LELTAR_WPF
                 szallitolevelTorlesGomb.Style = UiStilusEroforrasKezelo.Kotelezo("UiVeszelyesGombSzinStilus");
                 szallitolevelTorlesGomb.Margin = new Thickness(EladasMuveletGombKoz, 0, 0, 0);
                 JobbFelsoAkadalytKeruloPanel.SetJobbraIgazitott(szallitolevelTorlesGomb, true);
-                szallitolevelTorlesGomb.Click += async (_, _) =>
-                {
-                    if (MessageBox.Show("Biztosan törli a szállítólevelet?", LELTAR.Szotar.Get("app.title"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
-                    {
-                        return;
-                    }
-
-                    munkalap.EladasiAdatok!.BirtokkalTorlesZaratva = true;
-                    await new HatteresinekEreszteDB(new MunkalapMentesFolyamat()).Inditas((folyamat, megszakitas) => Task.Run(() => munkalap.EladasiAdatok!.Torol(folyamat, megszakitas, MentesBeallitas.Szoveges, "Szállítólevél törlése", MunkalapUzletiLogika.BizonylatBefolyasuSzallitolevelTetelek(munkalap.EladasiAdatok), new BefolyasuPannaMetszo((sor, oszlop) => true, true), true, true, false, false), entitasok => Task.FromResult(entitasok)), 1);
-                    AktiveltApplikacioAblakVilagosMasodikreAllit(Munkalapok.AblakvilagosModositas.SikeresBefejezes);
-                };
+                szallitolevelTorlesGomb.Click += (_, _) => SzallitolevelTorleseKerve?.Invoke(munkalap.EladasiAdatok);
                 alsoGombok.Children.Add(szallitolevelTorlesGomb);
             }
             Grid.SetRow(alsoSavTartalma, 2);
@@ -507,6 +471,25 @@ namespace LELTAR_WPF
             FrissitTeteltIgenyloEladasMuveletGombAllapot();
             FrissitPartnerNelkulFigyelmeztetoEladasElemeket();
             return eladasiGyoker;
+        }
+
+        /// <summary>A fejléc partnerdoboza: név, cím és adószám, vagy figyelmeztetés, ha nincs partner.</summary>
+        private void FrissitPartnerFejlecSzovegeket(MunkalapAllapot munkalap, StackPanel partnerSzovegek)
+        {
+            partnerSzovegek.Children.Clear();
+            var partnerAdat = MunkalapUzletiLogika.KeszitPartnerMegjelenitesiAdatokat(
+                KeresPartnert(munkalap.EladasiAdatok?.PartnerId));
+            if (!partnerAdat.VanPartner)
+            {
+                partnerSzovegek.Children.Add(new TextBlock { Text = "Nincs kiválasztott partner.", TextWrapping = TextWrapping.Wrap });
+                return;
+            }
+
+            partnerSzovegek.Children.Add(new TextBlock { Text = partnerAdat.Nev, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+            if (!string.IsNullOrWhiteSpace(partnerAdat.Cim))
+                partnerSzovegek.Children.Add(new TextBlock { Text = partnerAdat.Cim, TextWrapping = TextWrapping.Wrap });
+            if (!string.IsNullOrWhiteSpace(partnerAdat.Adoszam))
+                partnerSzovegek.Children.Add(new TextBlock { Text = "Adószám: " + partnerAdat.Adoszam, TextWrapping = TextWrapping.Wrap });
         }
 
         /// <summary>A jobb oldali lezárási terület kártyáját hozza létre.</summary>

@@ -38,7 +38,7 @@ namespace LELTAR_WPF
             return adatok.TetelTabla.Rows.Cast<DataRow>()
                 .Where(sor => sor.RowState != DataRowState.Deleted && !sor.IsNull("termek_id"))
                 .Select(sor => (sor, TetelHiba(sor, termekek.Rows.Find(Convert.ToInt32(sor["termek_id"])))))
-                .Where(tetel => !string.IsNullOrEmpty(tetel.Uzenet));
+                .Where(tetel => !string.IsNullOrEmpty(tetel.Item2));
         }
 
         internal static string MunkalapHiba(BevetelezesiMunkalapAdatok adatok, DataTable termekek)

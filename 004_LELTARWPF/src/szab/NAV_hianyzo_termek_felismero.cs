@@ -12,7 +12,7 @@ namespace LELTAR_WPF
         private readonly DataSet db;
         private readonly ILookup<string, int> vonalkodok;
         private readonly Dictionary<int, ILookup<string, int>> cikkszamok = new();
-        internal NavHianyzoTermekFelismero(DataSet db) { this.db = db; vonalkodok = NavBejovoVonalkodFelismero.OlvasVonalkodokat(db).ToLookup(r => r.Vonalkod, r => r.TermekId, StringComparer.OrdinalIgnoreCase); }
+        internal NavHianyzoTermekFelismero(DataSet db) { this.db = db; vonalkodok = NavBejovoVonalkodFelismero.OlvasVonalkodokat(db).ToLookup(r => r.Kod, r => r.TermekId, StringComparer.OrdinalIgnoreCase); }
         internal int? Felismer(NavBejovoTetelSor sor, int forras)
         {
             if (sor.Tetel.Jelleg == "SERVICE" || NavBevetelezesKoltsegPotlasKezelo.FejlecDijTipusa(sor.Tetel) != null)

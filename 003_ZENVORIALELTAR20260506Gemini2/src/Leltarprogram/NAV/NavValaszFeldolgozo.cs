@@ -10,7 +10,7 @@ namespace LELTAR.NAV;
 /// A NAV Online Számla v3 válaszainak olvasása. A válasz akkor sikeres, ha a gyökér common:result/funcCode
 /// értéke OK vagy WARN; ERROR esetén (GeneralErrorResponse) a hívó a saját hibáját dobja.
 /// </summary>
-internal static class NavValaszFeldolgozo
+public static class NavValaszFeldolgozo
 {
     private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
@@ -19,7 +19,7 @@ internal static class NavValaszFeldolgozo
         bool Technikai, string Eredmenykod, string Hibakod, string Uzenet, IReadOnlyList<string> PointerMezok);
 
     /// <summary>DTD nélküli, biztonságos XML-olvasás; hibás XML esetén XmlException.</summary>
-    internal static XDocument OlvasXml(string? szoveg)
+    public static XDocument OlvasXml(string? szoveg)
     {
         if (string.IsNullOrWhiteSpace(szoveg)) throw new XmlException("Üres NAV-válasz.");
         using var olvaso = XmlReader.Create(new StringReader(szoveg),
@@ -92,7 +92,7 @@ internal static class NavValaszFeldolgozo
 
     /// <summary>queryInvoiceDigest: lapozási adat és kivonatok. <paramref name="szallitoPartner"/> esetén a
     /// partner a szállító (bejövő, illetve a saját kibocsátás azonosítása), különben a vevő.</summary>
-    internal static NavSzamlaKivonatOldal FeldolgozQueryInvoiceDigestValaszt(XDocument valasz, bool szallitoPartner = false)
+    public static NavSzamlaKivonatOldal FeldolgozQueryInvoiceDigestValaszt(XDocument valasz, bool szallitoPartner = false)
     {
         XElement eredmeny = Leszarmazott(valasz, "invoiceDigestResult")
             ?? throw new InvalidOperationException("A NAV-válasz nem tartalmaz invoiceDigestResult elemet.");

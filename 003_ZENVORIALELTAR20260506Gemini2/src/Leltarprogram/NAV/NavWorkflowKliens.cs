@@ -92,19 +92,17 @@ internal static class NavWorkflowKliens
         Action<NavWorkflowStatuszValtozas>? statuszValtozott,
         int maximumStatuszLekerdezes,
         Func<string, CancellationToken, Task<NavWorkflowStatuszValasz>> statuszLekerdezo,
-        Func<TimeSpan, CancellationToken, Task>? varakozas = null,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(transactionId))
             throw new ArgumentException("A követéshez transactionId szükséges.", nameof(transactionId));
         EllenorizMaximumStatuszLekerdezest(maximumStatuszLekerdezes);
-        varakozas ??= Task.Delay;
         string allapot = kezdoAllapot ?? "";
         IReadOnlyList<string> uzenetek = Array.Empty<string>();
         string valaszXml = "";
         for (int sorszam = 1; sorszam <= maximumStatuszLekerdezes; sorszam++)
         {
-            await varakozas(StatuszLekerdezesVarakozasa(sorszam), cancellationToken).ConfigureAwait(false);
+            await Task.Delay(StatuszLekerdezesVarakozasa(sorszam), cancellationToken).ConfigureAwait(false);
             NavWorkflowStatuszValasz statusz = await statuszLekerdezo(transactionId, cancellationToken)
                 .ConfigureAwait(false);
             string uj = Allapot(statusz, technikaiErvenytelenites);

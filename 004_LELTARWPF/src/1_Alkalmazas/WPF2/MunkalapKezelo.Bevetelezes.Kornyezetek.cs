@@ -71,6 +71,32 @@ public partial class MunkalapKezelo
         public EventHandler? vegosszegValtozas;
     }
 
+    // Számla-végösszeg bevitele: üres mező = nincs megadva; különben nemnegatív, legfeljebb két tizedesjegyű összeg.
+    private static bool TryBevetelezesOsszeg(string? szoveg, out decimal ertek, out string hiba)
+    {
+        hiba = "";
+        ertek = 0m;
+        if (!TryParseDecimalBevitel(szoveg, out ertek) || ertek < 0m || decimal.Round(ertek, 2) != ertek)
+        {
+            hiba = "A számla végösszegeibe nemnegatív számot kell írni, legfeljebb két tizedesjeggyel.";
+            return false;
+        }
+
+        return true;
+    }
+
+    private static decimal? bvo(TextBox mezo)
+    {
+        if (string.IsNullOrWhiteSpace(mezo.Text))
+        {
+            return null;
+        }
+
+        return TryBevetelezesOsszeg(mezo.Text, out decimal ertek, out string hiba)
+            ? ertek
+            : throw new FormatException(hiba);
+    }
+
     private static T? KeresSzulo<T>(DependencyObject? elem) where T : DependencyObject
     {
         while (elem is not null and not T)

@@ -148,9 +148,9 @@ public partial class MunkalapKezelo
             keszletkorrekcioSzerkesztesLatszik = true;
             aktivMunkalapHost.Content = LetrehozKeszletkorrekcioSzerkesztot();
             if (allapot.InputTermekId.HasValue)
-                MutatTermekTetelAdatbevitelt(null, force: true,
-                    bejovoTermekSor: termekTabla?.Rows.Find(allapot.InputTermekId.Value),
-                    bejovoTetelSor: allapot.InputSor >= 0 ? keszletkorrekcioTetelTabla.Rows[allapot.InputSor] : null);
+                MutatTermekTetelAdatbevitelt(null, keszletkorrekciohoz: true,
+                    termek: termekTabla?.Rows.Find(allapot.InputTermekId.Value),
+                    szerkesztettSor: allapot.InputSor >= 0 ? keszletkorrekcioTetelTabla.Rows[allapot.InputSor] : null);
             VisszaallitPiszkozatMezoket(allapot.Mezok);
             folytatandoKeszletkorrekcioPiszkozat = null;
             RajzolMunkalapGombokat();
@@ -186,7 +186,7 @@ public partial class MunkalapKezelo
             if (munkalap.PiszkozatEladasReszletSor >= 0 && aktivEladasRacs != null)
             {
                 aktivEladasRacs.SelectedItem = KeresSorNezetet(aktivEladasRacs, munkalap.EladasiAdatok.TetelTabla.Rows[munkalap.PiszkozatEladasReszletSor]);
-                NyitEladasSorReszletSzerkesztot(munkalap, aktivEladasRacs);
+                NyitEladasSorReszletSzerkesztot(munkalap, aktivEladasRacs, null);
             }
             if (munkalap.PiszkozatEladasGyorsSor >= 0 && aktivEladasRacs != null)
             {
@@ -199,9 +199,9 @@ public partial class MunkalapKezelo
                             szoveg.Text = par.Value;
             }
             if (munkalap.PiszkozatInputTermekId.HasValue)
-                MutatTermekTetelAdatbevitelt(munkalap, force: false,
-                    bejovoTermekSor: termekTabla?.Rows.Find(munkalap.PiszkozatInputTermekId.Value),
-                    bejovoTetelSor: munkalap.PiszkozatInputSor >= 0
+                MutatTermekTetelAdatbevitelt(munkalap, keszletkorrekciohoz: false,
+                    termek: termekTabla?.Rows.Find(munkalap.PiszkozatInputTermekId.Value),
+                    szerkesztettSor: munkalap.PiszkozatInputSor >= 0
                         ? (munkalap.EladasiAdatok?.TetelTabla ?? munkalap.BevetelezesiAdatok.TetelTabla).Rows[munkalap.PiszkozatInputSor]
                         : null);
             if (_aktivEladasSorReszletSzerkeszto != null)

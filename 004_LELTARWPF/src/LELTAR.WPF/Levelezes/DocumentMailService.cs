@@ -82,7 +82,7 @@ public sealed class DocumentMailService
             Timestamp = DateTimeOffset.UtcNow,
             AttachmentRevision = request.Attachment?.RevisionHash,
             AttachmentHash = request.Attachment?.ContentHash,
-            Outcome = MailOutcome.Uncertain
+            Outcome = MailOutcome.Intended
         };
 
         try

@@ -142,7 +142,7 @@ public partial class MunkalapKezelo
         excelTermekKeresoRacs.MouseDoubleClick += (_, e) =>
         {
             if (SorSzerkesztoAdorner.KeresKattintottAdatCellat(e.OriginalSource) is null) return;
-            if (excelTermekKeresoOszlop!.KattintottSor is DataRowView kattintottSor &&
+            if ((e.OriginalSource as FrameworkElement)?.DataContext is DataRowView kattintottSor &&
                 excelTermekKeresoRacs.Items.Contains(kattintottSor))
             {
                 excelTermekKeresoRacs.SelectedItem = kattintottSor;
@@ -245,6 +245,16 @@ public partial class MunkalapKezelo
         excelTermekKeresoView = null;
         excelUjTermekKartyaAllapot = null;
         return panel;
+    }
+
+    private static void HozzaadTermekKeresoOszlopot(
+        DataGrid racs,
+        string fejlec,
+        string kotottMezo,
+        DataGridLength szelesseg,
+        string? formatum = null)
+    {
+        racs.Columns.Add(LetrehozSzovegOszlop(fejlec, kotottMezo, szelesseg, formatum));
     }
 
     private static Thumb LetrehozExcelKeresoFogantyut(string tag, System.Windows.Input.Cursor kurzor)

@@ -52,7 +52,7 @@ internal sealed class GyorsBevetelezesWindow : Window
             Margin = new Thickness(0, 4, 0, 10)
         };
         TextSearch.SetTextPath(beszallito, nameof(GyorsBevetelezesKezelo.Beszallito.KeresesiNev));
-        BeszallitoValasztoKereses.Csatol(beszallito, f => f.TeljesNev, f => f.MegjelenitettNev);
+        BeszallitoValasztoKereses.Csatol<GyorsBevetelezesKezelo.Beszallito>(beszallito, f => f.TeljesNev, f => f.MegjelenitettNev);
         var alap = GyorsBevetelezesKezelo.EgyetlenBeszallito(adatbazis, termekId);
         beszallito.SelectedItem = beszallitok.First(f => f.Id == alap);
         panel.Children.Add(beszallito);

@@ -250,9 +250,9 @@ namespace LELTAR_WPF
             NapiKeszletertekAdatallapot.Teljes => "Teljes",
             NapiKeszletertekAdatallapot.Reszleges => "Részleges",
             NapiKeszletertekAdatallapot.ForraslefedettsegIsmeretlen => "Forráslefedettség ismeretlen",
-            NapiKeszletertekEredet.Rekonstrualt => "Történeti napvégi rekonstrukció",
-            NapiKeszletertekEredet.Megfigyelt => "Reggeli megfigyelés, előző napi dátummal",
-            NapiKeszletertekEredet.Atvitt => "Továbbvitt",
+            NapiKeszletertekEredet.Torteneti => "Történeti napvégi rekonstrukció",
+            NapiKeszletertekEredet.Napi => "Reggeli megfigyelés, előző napi dátummal",
+            NapiKeszletertekEredet.Tovabbvitt => "Továbbvitt",
             _ => ertek?.ToString() ?? ""
         };
 

@@ -187,15 +187,7 @@ public partial class NavBejovoSzamlakNezet : UserControl
             bevetelezesFrissites = eredetiFrissites;
         }
     }
-    private async void FrissitElolegUgyleteket()
-    {
-        var ujAllapot = ugyletTarolo is not null && UgyletHatokorErvenyes
-            ? await NavBevetelezesElolegKivalasztoAblak.TolthetoKapcsolatokAsync(ugyletTarolo,
-                new HuntessAlapertekSzerver(string.Empty))
-            : null;
-        if (!ReferenceEquals(ujAllapot?.Hatokor, ugyletTarolo)) return;
-        ugyletAllapot = ujAllapot; MutatElolegUgyletet();
-    }
+    // FrissitElolegUgyleteket: a teljes változat a LELTAR_WPF/NavBejovoSzamlakNezet.3.xaml.cs-ben (itt ismétlés volt).
 
     private bool UgyletHatokorErvenyes => !bezarva && ReferenceEquals(adatbazis, forras()) && tarolo is not null &&
                                           (ugyletTarolo?.AzonosHatokor(tarolo.Azonossag, adatbazisKulcsLekero()) ?? false);

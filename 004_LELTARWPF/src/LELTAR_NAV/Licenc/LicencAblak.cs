@@ -88,7 +88,7 @@ internal sealed class LicencAblak : Window
             LicencEllenorzes.Ervenyes => $"Érvényes {(licencAllapot.Jogosultsag?.Probalicenc == true ? "próbalicenc" : "licenc")}. Lejárat {lejarat}.",
             LicencEllenorzes.Lejart => $"A {(licencAllapot.Jogosultsag?.Probalicenc == true ? "próbalicenc" : "licenc")} lejárt ({lejarat}).",
             LicencEllenorzes.BeallitasiHiba => "Hiányzik vagy hibás a kiadás licencellenőrző kulcskészlete.",
-            LicencEllenorzes.Nincs => "A program aktiválásra vár.",
+            LicencEllenorzes.NincsLicenc => "A program aktiválásra vár.",
             LicencEllenorzes.OraElteres => OraElteresUzenet,
             _ => "A helyi licenc jelenleg nem ellenőrizhető. Kérd le ismét a licencet."
         };

@@ -34,6 +34,41 @@ internal sealed class LicencEllenorzo
         if (kulcsok.Count == 0) throw new FormatException();
     }
 
+    /// <summary>
+    /// Egy kompakt JWS licenctoken (fejléc.payload.aláírás, base64url) ellenőrzése: a fejléc kid-je szerinti
+    /// megbízható kulccsal PS256/RS256 aláírás, majd az állítások a gép lenyomatára és az adott időpontra.
+    /// </summary>
+    internal LicencAllapot Ellenoriz(string token, string gephash, DateTimeOffset most)
+    {
+        try
+        {
+            if (string.IsNullOrEmpty(token) || token.Length > LicencFormatum.MaxTokenHossz)
+                return new(LicencEllenorzes.HibasFormatum, null);
+            var reszek = token.Split('.');
+            if (reszek.Length != 3)
+                return new(LicencEllenorzes.HibasFormatum, null);
+            using var fejlec = JsonDocument.Parse(LicencFormatum.Base64UrlBajtok(reszek[0]), LicencFormatum.JsonBeallitas);
+            var alg = LicencFormatum.Szoveg(fejlec.RootElement, "alg");
+            var kid = LicencFormatum.Szoveg(fejlec.RootElement, "kid");
+            if (alg is not ("PS256" or "RS256") || kid is null || !kulcsok.TryGetValue(kid, out var kulcs))
+                return new(LicencEllenorzes.HibasFormatum, null);
+            var alairas = LicencFormatum.Base64UrlBajtok(reszek[2]);
+            var alairt = System.Text.Encoding.ASCII.GetBytes(reszek[0] + "." + reszek[1]);
+            using (var rsa = RSA.Create(kulcs))
+            {
+                if (!rsa.VerifyData(alairt, alairas, HashAlgorithmName.SHA256,
+                        alg == "PS256" ? RSASignaturePadding.Pss : RSASignaturePadding.Pkcs1))
+                    return new(LicencEllenorzes.HibasFormatum, null);
+            }
+            using var payload = JsonDocument.Parse(LicencFormatum.Base64UrlBajtok(reszek[1]), LicencFormatum.JsonBeallitas);
+            return EllenorizAllitasokat(payload.RootElement, gephash, most.ToUnixTimeSeconds());
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException or CryptographicException or KeyNotFoundException)
+        {
+            return new(LicencEllenorzes.HibasFormatum, null);
+        }
+    }
+
     private static LicencAllapot EllenorizAllitasokat(JsonElement payload, string gephash, long most)
     {
         if (!LicencFormatum.MezoLista(payload,

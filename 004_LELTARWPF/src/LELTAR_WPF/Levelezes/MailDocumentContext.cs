@@ -80,7 +80,7 @@ namespace LELTAR_WPF.Levelezes
         internal void CopyPdf(string destination)
         {
             var attachment = Attachment();
-            MailLocalFiles.WriteAtomic(destination, Archive.ReadVerifiedBytes(attachment), overwrite: true);
+            MailLocalFiles.WriteAtomic(destination, Archive.ReadVerifiedBytes(attachment), replace: true);
         }
 
         internal MailAttachment HistoryAttachment(MailLogEntry entry) =>

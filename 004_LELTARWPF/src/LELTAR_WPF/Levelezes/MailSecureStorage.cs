@@ -54,7 +54,7 @@ namespace LELTAR_WPF.Levelezes
             try
             {
                 MailLocalFiles.WriteAtomic(path, ProtectedData.Protect(plain, Entropy,
-                    DataProtectionScope.CurrentUser), overwrite: true);
+                    DataProtectionScope.CurrentUser), replace: true);
             }
             finally
             {

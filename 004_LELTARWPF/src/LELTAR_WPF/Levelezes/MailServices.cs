@@ -10,8 +10,8 @@ namespace LELTAR_WPF.Levelezes
         public static string Hash(byte[] bytes) =>
             Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
-        public static void WriteAtomic(string path, byte[] bytes, bool overwrite) =>
-            AtomiFajlIro.Ir(path, bytes, overwrite);
+        public static void WriteAtomic(string path, byte[] bytes, bool replace) =>
+            AtomiFajlIro.Ir(path, bytes, replace);
 
         public static void CheckHash(string hash)
         {

@@ -266,7 +266,7 @@ namespace LELTAR_WPF
                     System.ComponentModel.PropertyChangedEventManager.AddHandler(ertesitettSor, SorErtekeValtozott, figyeltTulajdonsag);
                 }
 
-                legnagyobb = Math.Max(legnagyobb, PenzErtekMegjelenito.TizedesjegyekSzama(OlvasErteket(sor)));
+                legnagyobb = Math.Max(legnagyobb, PenzErtekMegjelenito.TizedesjegyekSzama(OlvasErteket(sor) as decimal?));
             }
 
             foreach (var regiSor in figyeltSorok)

@@ -54,6 +54,27 @@ internal static class TermekModositasKezelo
             .ToList();
     }
 
+    /// <summary>
+    /// A termék egy külső vonalkódjának mentése az azonosítólistából: üres új értéknél törli az eredetit,
+    /// eredeti nélkül hozzáadja az újat az ütközésellenőrzéssel (VonalkodUtkozesTerv), egyébként cseréli.
+    /// </summary>
+    internal static void MentTermekVonalkodot(DataSet adatbazis, int termekId, string? eredeti, string? uj)
+    {
+        ArgumentNullException.ThrowIfNull(adatbazis);
+        DataRow termek = adatbazis.Tables["leltar"]?.Rows.Find(termekId)
+            ?? throw new InvalidOperationException("A termék már nem található.");
+        if (!string.IsNullOrWhiteSpace(eredeti))
+            TermekAzonositoSzerkesztesKezelo.TorolVonalkodot(termek, eredeti,
+                () => SqliteAdatbazisService.MentTermekModositastAtomikusan(adatbazis));
+        if (string.IsNullOrWhiteSpace(uj))
+            return;
+
+        UjTermekAdatok adatok = KeszitKezdetiAdatokat(adatbazis, termek);
+        adatok.Vonalkod = uj;
+        new VonalkodUtkozesTerv(adatbazis, adatok, termekId).Ment(() =>
+            SqliteAdatbazisService.MentTeljesTermekModositastAtomikusan(adatbazis, false, false));
+    }
+
     private static string Szoveg(DataRow sor, string oszlop)
     {
         return sor.Table!.Columns.Contains(oszlop) && !sor.IsNull(oszlop) ? Convert.ToString(sor[oszlop]) ?? "" : "";

@@ -40,7 +40,7 @@ public partial class MainWindow
             Owner = this
         };
         TulajdonosonBeluliAblakKezelo.Beallit(
-            ablak, torolHelyreallitas: false);
+            ablak, kovetTartalomMeretet: false);
         ablak.ShowDialog();
         if (ablak.KiigazitasSzamaAzEllenorzesKezdeteKota ==
             ablak.SzerkesztettPartnerek.Count)

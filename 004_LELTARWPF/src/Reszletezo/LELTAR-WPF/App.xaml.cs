@@ -19,14 +19,18 @@ public partial class App : Application
     private EgyPeldanyosAlkalmazasZar? egyPeldanyosZar;
     private FutasAllapotJelzo? futasAllapotJelzo;
 
-    /// <summary>A következő (belső) indulás ezt az adatbázist teszi aktívvá; null esetén az aktív adatbázis marad.</summary>
+    /// <summary>A visszaváltáskor kiválasztott pont szerkesztett adatbázisa a következő (belső) induláshoz.</summary>
     internal static string? IndulasiAdatbazisCelutvonalPeldanya { get; set; }
 
-    /// <summary>A főablak bezárása után a belső újraindítás az <see cref="IndulasiAdatbazisCelutvonalPeldanya"/> adatbázisra vált.</summary>
+    /// <summary>A főablak bezárása után a program ugyanebben a folyamatban újraindul (<see cref="RestartApplicationInline"/>).</summary>
     internal static bool VisszavaltasiAdatbazisCseret { get; set; }
 
-    /// <summary>Automatikus NAV-, levelező- és egyéb hálózati kapcsolat csak a napi munkára szánt futásban indulhat.</summary>
-    internal static bool AutomatikusKulsoKapcsolatEngedelyezve { get; private set; } = !LeltarProgramValtozatKezelo.ImportKiserlet;
+    /// <summary>
+    /// Automatikus NAV-, levelező- és egyéb hálózati kapcsolat csak a felhasználói, napi munkára szánt változatban indulhat;
+    /// a fejlesztői (helyreállított adatokkal dolgozó) és az importkísérleti változat nem kapcsolódik magától.
+    /// </summary>
+    internal static bool AutomatikusKulsoKapcsolatEngedelyezve { get; } =
+        LeltarProgramValtozatKezelo.Felhasznaloi && !LeltarProgramValtozatKezelo.ImportKiserlet;
 
     internal bool? ElozoFutasSzabalyosanZarult => futasAllapotJelzo?.ElozoFutasSzabalyosanZarult;
 
@@ -103,6 +107,7 @@ public partial class App : Application
 
         MainWindow foablak = new();
         MainWindow = foablak;
+        foablak.Closed += Foablak_Closed;
         if (visszavaltasMegnyitasa)
         {
             foablak.MegnyitVisszavaltastIndulaskor();
@@ -120,17 +125,20 @@ public partial class App : Application
         string? legfrissebbKulcs = Environment.GetEnvironmentVariable(LegfrissebbIndulasiJelzes.Kornyezet);
         if (!string.IsNullOrWhiteSpace(legfrissebbKulcs))
             LegfrissebbIndulasiJelzes.FigyelMegjelenest(foablak, legfrissebbKulcs);
-        foablak.Closed += Foablak_Closed;
         foablak.Show();
         return true;
     }
 
     private void Foablak_Closed(object? sender, EventArgs e)
     {
-        // A visszaváltás a bezárás után jelzi az újraindítást; a döntés ezért a bezárási események után születik.
+        // A visszaváltás a bezárási eseményekben jelzi az újraindítást; a döntés ezért utánuk születik.
         Dispatcher.BeginInvoke(() =>
         {
-            if (ReferenceEquals(sender, MainWindow) && !VisszavaltasiAdatbazisCseret)
+            if (MainWindow is not null && !ReferenceEquals(MainWindow, sender))
+                return;
+            if (VisszavaltasiAdatbazisCseret)
+                RestartApplicationInline();
+            else
                 Shutdown();
         }, System.Windows.Threading.DispatcherPriority.Background);
     }
@@ -169,7 +177,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Ugyanebben a folyamatban új főablakkal indul újra (a visszaváltási adatbázis-cserével, ha kérték).
+    /// Ugyanebben a folyamatban új főablakkal indul újra, miután az előző főablak bezárult.
     /// </summary>
     internal static void RestartApplicationInline()
     {

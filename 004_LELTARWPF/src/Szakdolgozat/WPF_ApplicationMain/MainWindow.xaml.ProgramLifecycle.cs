@@ -99,7 +99,7 @@ namespace LELTAR_WPF
             var meta = BevetelezesListaKezelo.KeszitMetaadatot(adatbazis, id);
             if (meta == null || meta.Lezart || meta.Ervenytelenitve) return null;
             return MunkalapPiszkozatKapcsolatKezelo.KulcsokForrashoz(
-                    adatbazis, "NavBevetelezesJavitas", id).Length == 0
+                    adatbazis, "NavBevetelezesJavitas", id, null!).Length == 0
                 ? null
                 : "Ehhez a bevételezéshez mentett NAV-szerkesztés tartozik. A helyi NAV-számlatár még " +
                   "betöltésre vár; utána a saját munkalapján folytatható.";
@@ -109,7 +109,7 @@ namespace LELTAR_WPF
         {
             if (db == null || closeAnimationPlayed) return;
             string adotorzs;
-            NavAdatszolgaltatasiKornyezet kornyezet;
+            NavKornyezet kornyezet;
             try
             {
                 adotorzs = AktivKibocsatoAdotorzse();
@@ -145,56 +145,7 @@ namespace LELTAR_WPF
             navBejovoUzenet = "Helyi NAV-számlatár betöltése…";
             FrissitBejovoNavNezeteket();
 
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    var tarTelepitve = BejovoNavSzamlatar.Telepitve(adotorzs, kornyezet);
-                    BejovoNavSzamlatar tar;
-                    try { tar = BejovoNavSzamlatarKezelo.Megnyit(adotorzs, kornyezet); }
-                    catch (Exception ex) when ((ex is IOException || ex is InvalidDataException
-                        || ex is UnauthorizedAccessException) && tarTelepitve)
-                    {
-                        tar = BejovoNavSzamlatarKezelo.MegnyitMemoriaban(adotorzs, kornyezet);
-                    }
-                    if (tar.Szamlak.Count == 0 && !token.IsCancellationRequested)
-                    {
-                        Dispatcher.Invoke(() =>
-                        {
-                            if (ReferenceEquals(navBejovoMegszakitas, keres) && !closeAnimationPlayed)
-                                navBejovoUzenet =
-                                    NavBejovoBetoltesUzenete(tar.Hatokor.Phase, true);
-                        });
-                    }
-                    var allapot = NavBejovoSzamlaallapotLetoltoSzolgaltatas.Betolt(tar);
-                    await Dispatcher.InvokeAsync(() =>
-                    {
-                        if (!ReferenceEquals(navBejovoMegszakitas, keres)
-                            || !ReferenceEquals(navBejovoAdatbazis, db))
-                        {
-                            return;
-                        }
-                        navBejovoTarolo = tar;
-                        navBejovoAllapot = allapot;
-                        navBejovoUzenet = allapot.UiUzenetenFelulirasaSzukseges
-                            ? NavBejovoBetoltesUzenete(tar.Hatokor.Phase, tar.Szamlak.Count == 0)
-                            : allapot.Uzenet;
-                        navBejovoFolyamatban = false;
-                        FrissitBejovoNavNezeteket();
-                    });
-                }
-                catch (Exception ex)
-                {
-                    await Dispatcher.InvokeAsync(() =>
-                    {
-                        if (!ReferenceEquals(navBejovoMegszakitas, keres)) return;
-                        if (navBejovoTarolo == null) UritBejovoNavAllapotot();
-                        navBejovoFolyamatban = false;
-                        navBejovoUzenet = RovidHibaUzenet(ex);
-                        FrissitBejovoNavNezeteket();
-                    });
-                }
-            });
+            _ = FrissitNavBejovotHatterben(db, keres, adotorzs, kornyezet, token);
         }
 
         private void FrissitBejovoNavNezeteket()
@@ -297,8 +248,9 @@ namespace LELTAR_WPF
                 hatter.AllapotValtozott -= FrissitNavEafaHatterAllapotot;
                 hatter.Felfuggeszt();
             }
+            var profilMappa = LeltarKozosUtvonalak.HelyiAdatKonyvtarCelUt;
             navEafaAktivProfil = () =>
-                DefaultAdatKonyvtar.Utvonal == (_konfig.HelyiAdatKonyvtar ?? "").Trim() || closeAnimationPlayed;
+                profilMappa == LeltarKozosUtvonalak.HelyiAdatKonyvtarCelUt || closeAnimationPlayed;
             navEafaHatter = new NavEafaHatterfeltoltes(LeltarKozosUtvonalak.HelyiAdatKonyvtarCelUt,
                 hatokor, navEafaAktivProfil);
             navEafaHatter.AllapotValtozott += FrissitNavEafaHatterAllapotot;
@@ -559,7 +511,7 @@ namespace LELTAR_WPF
         {
             if (db == null || closeAnimationPlayed) return;
             string tax;
-            NavAdatszolgaltatasiKornyezet kornyezet;
+            NavKornyezet kornyezet;
             try
             {
                 tax = AktivKibocsatoAdotorzse();
@@ -596,67 +548,40 @@ namespace LELTAR_WPF
 
             _ = Task.Run(async () =>
             {
-                try
-                {
-                    var tar = KimenoNavSzamlatarKezelo.Megnyit(tax, kornyezet);
-                    var adatok = tar.Szamlak
-                        .Select(r => new NavKimenoListaAdat(
-                            r.Azonosito, r.AdatszolgaltatasAzonosito,
-                            r.RendeltetesiEgyseg, r.TermekKodsor,
-                            r.ModositasAzonosito, r.TermeszetesKod, r.Tarolas,
-                            r.Raktarezes, r.Bizonylatszam, r.Telephely, r.MunkalapNev,
-                            r.Cikkszam, r.Termek, r.AdattartalomHash, r.RogzitesIdeje,
-                            r.KeszitesIdeje,
-                            r.Nev, r.Adoszam, r.KozossegiAdoszam, r.Kozvetett,
-                            r.BizonylatSorszam, r.BizonylatTipus, r.Tranzakcioazonosito,
-                            r.OsszegiAdat?.Netto ?? r.OsszegiAdat?.Brutto, r.Devizanem, r.Arfolyam,
-                            r.Allapot, r.TeljesitesIdeje, r.BejelentesHatarideje, r.LezarvaEll,
-                            r.KeszletProfilCsatolas, r.FunkcionalisAzonosito,
-                            r.FunkcionalisAllapot, r.FunkcionalisAllapotIdejenek, r.FunkcionalisHiba,
-                            r.FunkcionalisHibaKod,
-                            r.FizetesiModKod, r.FizetesiModMuvelet))
-                        .ToArray();
-                    if (adatok.Length == 0 && !token.IsCancellationRequested)
-                    {
-                        Dispatcher.Invoke(() =>
-                        {
-                            if (ReferenceEquals(navKimenoMegszakitas, keres)
-                                && ReferenceEquals(navKimenoAdatbazis, db)
-                                && EgyezoCelterKeszitoAllapot(db, tax, kornyezet,
-                                    tar.Hatokor.Phase))
-                            {
-                                navKimenoUzenet =
-                                    NavKimenoBetoltesUzenete(tar.Hatokor.Phase, true);
-                            }
-                        });
-                    }
-                    await Dispatcher.InvokeAsync(() =>
-                    {
-                        if (!ReferenceEquals(navKimenoMegszakitas, keres)
-                            || !ReferenceEquals(navKimenoAdatbazis, db)
-                            || !EgyezoCelterKeszitoAllapot(db, tax, kornyezet,
-                                tar.Hatokor.Phase))
-                        {
-                            return;
-                        }
-                        navKimenoAdatok = adatok;
-                        navKimenoUzenet = NavKimenoBetoltesUzenete(
-                            tar.Hatokor.Phase, adatok.Length == 0);
-                        navKimenoFut = false;
-                        MutatNavKimenoAdatokat();
-                    });
-                }
-                catch (Exception ex)
-                {
-                    await Dispatcher.InvokeAsync(() =>
+                void Kozvetit(IReadOnlyList<NavKimenoListaAdat>? adatok, string uzenet, bool fut)
+                    => Dispatcher.BeginInvoke(new Action(() =>
                     {
                         if (!ReferenceEquals(navKimenoMegszakitas, keres)
                             || !ReferenceEquals(navKimenoAdatbazis, db)) return;
-                        navKimenoAdatok = Array.Empty<NavKimenoListaAdat>();
-                        navKimenoFut = false;
-                        navKimenoUzenet = ex.Message;
+                        if (adatok != null) navKimenoAdatok = adatok;
+                        navKimenoUzenet = uzenet;
+                        navKimenoFut = fut;
                         MutatNavKimenoAdatokat();
-                    });
+                    }), DispatcherPriority.Background);
+                try
+                {
+                    var tarolo = new NavBejovoTarolo(
+                        Path.Combine(LeltarKozosUtvonalak.GyokerKonyvtarUt, "NAV-kimeno"), tax, kornyezet);
+                    var kezdoAdatok = NavKimenoHattermunka.Betolt(tarolo, tax);
+                    Kozvetit(kezdoAdatok, "A helyi számlák betöltve. NAV-frissítés…", true);
+                    token.ThrowIfCancellationRequested();
+                    using NavBejovoLekerdezo lekerdezo = NavTesztBekuldo.LetrehozKimenoLekerdezot(kornyezet, tax);
+                    string utolsoUzenet = "";
+                    await new NavKimenoHattermunka(tarolo, tax, lekerdezo.ListaAsync, lekerdezo.ReszletAsync, kezdoAdatok)
+                        .FuttatAsync(DateTime.UtcNow, (adatok, uzenet) =>
+                        {
+                            utolsoUzenet = uzenet;
+                            Kozvetit(adatok, uzenet, true);
+                        }, token).ConfigureAwait(false);
+                    Kozvetit(null, utolsoUzenet, false);
+                }
+                catch (OperationCanceledException) when (token.IsCancellationRequested)
+                {
+                    Kozvetit(null, "A mentett számlák megmaradtak.", false);
+                }
+                catch (Exception ex)
+                {
+                    Kozvetit(null, ex.Message, false);
                 }
             });
         }

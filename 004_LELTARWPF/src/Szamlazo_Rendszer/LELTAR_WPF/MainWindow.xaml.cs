@@ -352,50 +352,8 @@ namespace LELTAR_WPF
             DataSet adatbazis = keszletErtekFigyeltAdatbazis;
             NapiKeszletertekGrafikonWindow tortenetiAblak = napiKeszletertekGrafikonAblak;
             KeszlettortenetWindow mennyisegiAblak = keszlettortenetAblak;
-            Action frissites = () =>
-            {
-                if (fifo)
-                {
-                    try
-                    {
-                        var bejovo = GetBejovoSzamlak();
-                        foreach (FifoKeszletErtekWindow ablak in ablakok)
-                        {
-                            if (ablak?.IsVisible == true)
-                            {
-                                ablak.SetNavSzamlakAdatok(bejovo);
-                            }
-                        }
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-
-                if (torteneti)
-                {
-                    NapiKeszletertekFeldolgozo feldolgozo = NapiKeszletertekFeldolgozo;
-                    if (tortenetiAblak?.IsVisible == true)
-                    {
-                        feldolgozo.AdatbazisValtott(adatbazis);
-                        tortenetiAblak.FrissitNavAdatokKesleltetve();
-                    }
-                }
-
-                if (mennyisegi
-                    && mennyisegiAblak?.IsVisible == true
-                    && keszlettortenetFeldolgozo?.Kesz == true)
-                {
-                    keszlettortenetFeldolgozo.MennyisegiVizsgalat = null;
-                    keszlettortenetFeldolgozo.Elavult = true;
-                    mennyisegiAblak.AlkalmazAllapotot(
-                        null,
-                        keszlettortenetFeldolgozo.Fut,
-                        true,
-                        keszlettortenetFeldolgozo.Hiba);
-                    mennyisegiAblak.FrissitNavAdatokKesleltetve();
-                }
-            };
+            Action frissites = () => KeszletertekAblakokErtesitese(
+                adatbazis, torteneti, tortenetiAblak, mennyisegi, mennyisegiAblak, fifo, ablakok);
 
             if (Dispatcher.CheckAccess())
             {

@@ -27,8 +27,8 @@ internal static class NavBejovoTermekFelvitel
         if (bal.Vonalkodok.Count > 0)
         {
             var kodok = bal.Vonalkodok.ToHashSet(StringComparer.OrdinalIgnoreCase);
-            foreach (var vonalkod in OlvasVonalkodokat(db).Where(t => kodok.Contains(t.Vonalkod)))
-                yield return (vonalkod.TermekId, vonalkod.Vonalkod, "vonalkód");
+            foreach (var vonalkod in OlvasVonalkodokat(db).Where(t => kodok.Contains(t.Kod)))
+                yield return (vonalkod.TermekId, vonalkod.Kod, "vonalkód");
         }
     }
 

@@ -279,7 +279,7 @@ internal sealed partial class AsztaliLicenc
                     ? LicencEllenorzes.NincsLicenc
                     : LicencEllenorzes.MasikGep,
                 null,
-                Probaaktivalt: true);
+                VanFuggoAktivalas: true);
         }
 
         if (tarolt.Hitelesito is not null && tarolt.Hitelesito.GepLenyomat != gep)
@@ -398,7 +398,7 @@ internal sealed partial class AsztaliLicenc
         };
         return new AsztaliLicenc(
             tar,
-            new LicencHttpKliens(http, new Uri("https://license-server.example/api/v1/licenses/")),
+            new LicencHttpKliens(http, LicencSzerverCim(new Uri("https://license-server.example/api/v1/licenses/"))),
             OlvasBeagyazottKulcsokat(),
             LicencGep.Lenyomat,
             TimeProvider.System,

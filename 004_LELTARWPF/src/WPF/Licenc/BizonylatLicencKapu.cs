@@ -123,7 +123,7 @@ internal sealed class BizonylatLicencKapu
             : 0;
         return new LicencHasznalatiAllapot(
             nap > 0 && hatralevo > 0
-                ? LicencHasznalatiMod.LejartTurelmiIdo
+                ? LicencHasznalatiMod.TurelmiIdo
                 : LicencHasznalatiMod.CsakOlvashato,
             nap,
             hatralevo,

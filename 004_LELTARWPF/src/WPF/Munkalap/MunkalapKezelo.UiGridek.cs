@@ -329,7 +329,7 @@ public partial class MunkalapKezelo
             return;
         }
 
-        KerSzallitolevelMegnyitast(szallitolevel.SzallitolevelId);
+        KerSzallitolevelMegnyitast(szallitolevel.SzallitolevelId, KeszitSzallitolevelListaVisszateresiCelt());
     }
 
     private void MutatLezartSzallitolevelReszleteket(SzallitolevelListaElem szallitolevel)
@@ -473,6 +473,28 @@ public partial class MunkalapKezelo
         animacio.Completed += (sender, e) => reteg.Remove(villano);
 
         villano.Ecset.BeginAnimation(SolidColorBrush.ColorProperty, animacio);
+    }
+
+    /// <summary>
+    /// Az elem egy ecsettulajdonságát a felületszín-csoportjához köti az elemzésben, ha az elem
+    /// csoporthoz kötött és a tulajdonság értéke nem az alapértelmezett.
+    /// </summary>
+    private static void HozzaadEcsetBekotest(UiSzinBekotesElemzes eredmeny, DependencyObject elem,
+        DependencyProperty tulajdonsag, Brush? ecset, string tulajdonsagNev)
+    {
+        if (ecset == null)
+        {
+            return;
+        }
+
+        string? csoportKulcs = UiSzinBekotes.GetCsoportKulcs(elem);
+        if (string.IsNullOrWhiteSpace(csoportKulcs)
+            || DependencyPropertyHelper.GetValueSource(elem, tulajdonsag).BaseValueSource == BaseValueSource.Default)
+        {
+            return;
+        }
+
+        eredmeny.Hozzaad(csoportKulcs, tulajdonsagNev);
     }
 
     private UiSzinBekotesElemzes ElemezUiSzinBekotest(FrameworkElement elem)

@@ -297,8 +297,8 @@ public partial class NavBejovoSzamlakNezet : System.Windows.Controls.UserControl
     internal void MegjelenitReszleteket(NavBejovoSzamla invoice)
     {
         szamla = invoice; MutatElolegUgyletet(); szamlaFejlec.Text = invoice.Bizonylatszam + " · " + invoice.Penznem + (invoice.EredetiSzamlaszam.Length == 0 ? "" : " · Eredeti számla: " + invoice.EredetiSzamlaszam);
-        var esetlegesTetelek = invoice.Tetelek.Count(r => !NavBejovoTarolo.TetelKiesik(r));
-        string Penz(decimal? erteke) => !erteke.HasValue ? "-" : erteke.Value.ToString("N2", NavBejovoTetelSor.MagyarForma) + " " + invoice.Penznem;
+        var esetlegesTetelek = invoice.Tetelek.Count(r => !NavMasodikSzintKezelo.NullaFejlecDij(r));
+        string Penz(decimal? erteke) => !erteke.HasValue ? "-" : erteke.Value.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("hu-HU")) + " " + invoice.Penznem;
         string bruttoPenzRovidben = Penz(invoice.BruttoOsszeg);
         szamlaFejlec.Text += $" · Nettó: {Penz(invoice.NettoOsszeg)} · ÁFA: {Penz(invoice.AfaOsszeg)} · Bruttó: {bruttoPenzRovidben} · {esetlegesTetelek} tétel";
         szamlaVegosszegFejlec.Text = "Számla bruttó végösszege · " + bruttoPenzRovidben;
@@ -324,14 +324,19 @@ public partial class NavBejovoSzamlakNezet : System.Windows.Controls.UserControl
         if (elolegSzoveg.Length > 0 && !invoice.Tetelek.Any(NavElolegFelismero.ElolegLevonas))
             szamlaFejlec.Text += " · " + elolegSzoveg;
         var kozosKodok = NavBejovoTetelSor.KozosKodok(invoice.Tetelek);
-        var tetelAdatok = invoice.Tetelek.Select(r => new NavBejovoTetelSor(r)).ToArray();
+        var tetelAdatok = invoice.Tetelek.Select(r => new NavBejovoTetelSor(r, invoice.Penznem, _ => FrissitTetelEgyezeseket(), kozosKodok)
+        {
+            KedvezmenyOsszeg = szamlaKedvezmenyek?.GetValueOrDefault(r.Sorszam).Item1,
+            KedvezmenyArany = szamlaKedvezmenyek?.GetValueOrDefault(r.Sorszam).Item2
+        }).ToArray();
         FrissitTetelVonalkodokat(tetelAdatok);
         tetelLista.ItemsSource = tetelAdatok;
         kedvezmenyAranyOszlop.Visibility = tetelAdatok.Any(r => r.KedvezmenyArany.GetValueOrDefault() != 0)
             ? Visibility.Visible : Visibility.Collapsed;
         kedvezmenyOsszegOszlop.Visibility = tetelAdatok.Any(r => r.KedvezmenyOsszeg.GetValueOrDefault() != 0)
             ? Visibility.Visible : Visibility.Collapsed;
-        tetelLista.Items.Filter = SzamlatetelAlapbolLathato;
+        tetelLista.Items.Filter = elem => elem is not NavBejovoTetelSor s
+            || (SzamlatetelAlapbolLathato(s) && !szurtSzamlatetelek.Contains(s));
         MutatNavDijMezoket();
         FrissitBeszallitokat(); ValasztForrasJavaslatot();
         FrissitKoteseket(); FrissitReszletPanelMeretet(true);

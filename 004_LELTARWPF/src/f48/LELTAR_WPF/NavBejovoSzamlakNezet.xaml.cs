@@ -34,7 +34,7 @@ public partial class NavBejovoSzamlakNezet : UserControl
             kivalasztott.Tetel, out NavBevetelezesKoltsegJavaslat dij, false) ||
             bal.Count(r => r.Tetel.Sorszam == kivalasztott.Tetel.Sorszam) != 1 ||
             NavBevetelezesKoltsegPotlasKezelo.FejlecDijTipusa(
-                kivalasztott.Tetel, NavMasodikSzintKezelo.Kihagyas(kivalasztott.Tetel)) !=
+                kivalasztott.Tetel, [NavMasodikSzintKezelo.Kihagyas(kivalasztott.Tetel)]) !=
                 NavKoltsegMezo.Egyeb)
             return "A tétel díjként átvehető összege, áfája vagy azonossága nem igazolható.";
         if (bal.Any(r => AktivFejlecDijTipusa(r.Tetel) == NavKoltsegMezo.Egyeb &&
@@ -326,14 +326,14 @@ public partial class NavBejovoSzamlakNezet : UserControl
         var reszlet = receipt.Bizonylat;
         var nav = new NavAutomatikusSzamla(statement, szamla, false);
         var javaslat = new NavAutomatikusParKereso(adatbazis)
-            .Jeloltek(nav, reszlet, kapcsolatok)
+            .Jeloltek(nav, [reszlet], kapcsolatok)
             .SingleOrDefault();
         if (javaslat?.MasodikSzint is not { } javasoltMasodikSzint ||
             javaslat.Tetelek?.TeljesTermekAzonossag != true ||
             TomegesVedettBevetelezesek().Contains(link.BevetelezesId) &&
             !TomegesPiszkozatMellettKothet(javaslat))
             return null;
-        var kodUtkozesIndex = KeszitKodUtkozesIndexet(kapcsolatok, javaslat);
+        var kodUtkozesIndex = KeszitKodUtkozesIndexet(kapcsolatok, [javaslat]);
         return RogzitAutomatikusMasodikSzintet(parositasTarolo, link,
             javasoltMasodikSzint, kodUtkozesIndex);
     }

@@ -308,7 +308,7 @@ namespace LELTAR_WPF
                          OsszesBevetelezessor.Where(BevetelezesEgyezik)))))
             {
                 AlkalmazForrasSzurot(
-                    aktivForrasSzuro, frissit: true);
+                    aktivForrasSzuro, ujraszur: true);
             }
             FrissitKozosNezetetHaValtozott();
             FrissitTetelEgyezeseket();

@@ -130,4 +130,5 @@ internal sealed class NavKimenoHattermunka
 internal sealed record NavKimenoListaAdat(NavSzamlaKivonat Kivonat, NavBejovoSzamla? Reszlet, string Hiba = "")
 {
     internal string IgazoltNavAllapot { get; init; } = "";
+    internal string Azonosito => NavBejovoTarolo.SzamlaKulcs(Kivonat);
 }

@@ -53,7 +53,7 @@ namespace LELTAR_WPF
                 termekId, bevetelezesTetelForras);
             var vonalkodok = NavBejovoVonalkodFelismero.TermekVonalkodok(
                 adatbazis, new HashSet<int> { termekId });
-            foreach (var t in Tetelsorok().jobb.Where(t =>
+            foreach (var t in Tetelsorok().Jobb.Where(t =>
                 t.TermekId == termekId && BevetelezesiTetelAlapbolLathato(t)))
             {
                 t.FrissitNavAzonositokat(forrasCikkszamok,
@@ -75,8 +75,7 @@ namespace LELTAR_WPF
             foreach (NavBejovoTetelSor sor in bal)
             {
                 sor.JelolKihagyast(kihagyottak.Any(k =>
-                    NavKihagyasAzonosito.EgyezikASorral(k, sor.Sorszam, sor.ForkintositotSorszam,
-                        sor.TartalomAzonosito)));
+                    k == NavMasodikSzintKezelo.Kihagyas(sor.Tetel)));
             }
             bool azonosForras = forrasok.Count == 1
                 && forrasok[0] == bevetelezesTetelForras;
@@ -95,17 +94,19 @@ namespace LELTAR_WPF
             {
                 int[] marad = Enumerable.Range(0, bal.Length)
                     .Except(kihagyottBalIndexek).ToArray();
-                tetelParok = NavTetelParosito.TetelPárok(
-                    marad.Select(i => bal[i]), jobb)
-                        .Select(p => new NavTetelPar(p.Bal == -1 ? p.Bal : marad[p.Bal], p.Jobb)).ToArray();
+                tetelParok = NavTetelParosito.Parok(
+                    marad.Select(i => bal[i]).ToArray(), jobb, azonosForras, arOsszevetheto, [])
+                        .Select(p => p with { Bal = p.Bal == -1 ? p.Bal : marad[p.Bal] }).ToArray();
             }
             else tetelParok = kapcsolat?.TortenetiForrasId is { } tortenetiForrasId
                 && kapcsolat.MasodikSzintMentve
                 && AzonositottForras() == tortenetiForrasId
                     ? NavTetelParosito.IgazoltTortenetiBizonylatParok(szamla, bal, jobb)
-                        ?? NavTetelParosito.TetelPárok(bal, jobb)
-                    : NavTetelParosito.TetelPárok(bal, jobb);
-            NavTetelParosito.Jelol(bal, jobb, tetelParok, kihagyottIndexek);
+                        ?? NavTetelParosito.Egyeztet(szamla, (szamlaLista.SelectedValue as NavSzamlaKivonat)?.KotegIndex,
+                            bal, jobb, azonosForras, arOsszevetheto, kapcsolat, kihagyottIndexek!)
+                    : NavTetelParosito.Egyeztet(szamla, (szamlaLista.SelectedValue as NavSzamlaKivonat)?.KotegIndex,
+                        bal, jobb, azonosForras, arOsszevetheto, kapcsolat, kihagyottIndexek!);
+            NavTetelParosito.Jelol(bal, jobb, tetelParok);
             FrissitMasodikSzintGombot(bal, jobb);
             FrissitElteroTetelszurot(bal, jobb);
             IgazitBevetelezesiTetelsorrendet(jobb);
@@ -264,7 +265,7 @@ namespace LELTAR_WPF
                 {
                     if (nyitottSor.ElofeltetelAkadaly != null)
                         return false;
-                    MutatSorSzerkesztoHibat(nyitottSor.Panel);
+                    MutatSorSzerkesztoHibat(nyitottSor.Panel, null);
                     RogzitKibontottBevetelezesiSort(nyitottSor.Panel);
                     if (nyitottSor.Panel.Hiba.Visibility == Visibility.Visible)
                         return false;
@@ -283,14 +284,14 @@ namespace LELTAR_WPF
                 || e == null || e.OriginalSource != lista || e.RemovedItems.Count == 0
                 || !lista.Items.Contains(e.RemovedItems[0]))
                 return true;
-            if (!(bevetelezesTetelLista.Items.IsEditingItem
+            if (!(bevetelezesTetelLista.Items is System.ComponentModel.IEditableCollectionView { IsEditingItem: true }
                 || nyitottSorSzerkeszto is { Betoltve: true, Panel.IsVisible: true }
                     && VanNavSorBeviteliValtozas(nyitottSorSzerkeszto.Panel,
                         nyitottSorSzerkeszto.Eredeti)))
                 return true;
             object kovetkezo = lista.SelectedItem;
             int kovetkezoIndex = lista == bevetelezesTetelLista
-                ? Tetelsorok().jobb.ToList().IndexOf(kovetkezo as BevetelezesTetelElem) : -1;
+                ? Tetelsorok().Jobb.ToList().IndexOf(kovetkezo as BevetelezesTetelElem) : -1;
             bizonylatValtasMentese = true;
             try
             {
@@ -304,7 +305,7 @@ namespace LELTAR_WPF
                     return false;
                 }
                 lista.SelectedItem = kovetkezoIndex >= 0
-                    ? Tetelsorok().jobb.ElementAtOrDefault(kovetkezoIndex)
+                    ? Tetelsorok().Jobb.ElementAtOrDefault(kovetkezoIndex)
                     : kovetkezo;
                 return true;
             }
@@ -316,7 +317,7 @@ namespace LELTAR_WPF
 
         internal Action<DataRow, IReadOnlyList<TermekCimke>> TermekCimkekMentese { get; set; }
         internal MunkalapKezelo BevetelezesiTermekKezelo { get; set; }
-        (DataRow Tetel, string Üzenet) ElsoBevetelezesiArHiba()
+        (DataRow Tetel, string Hiba) ElsoBevetelezesiArHiba()
         {
             if (!JavitasAktivParhozTartozik() || !termekJavitas.Adatok.Lezart)
                 return default;

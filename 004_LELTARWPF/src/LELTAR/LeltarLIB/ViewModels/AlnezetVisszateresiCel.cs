@@ -8,14 +8,14 @@ public sealed class AlnezetVisszateresiCel
 {
     private readonly Action visszateres;
 
-    internal AlnezetVisszateresiCel(string kulcs, string gombFelirat, Action visszateres)
+    internal AlnezetVisszateresiCel(string fonezetKulcs, string gombFelirat, Action visszateres)
     {
-        Kulcs = kulcs;
+        FonezetKulcs = fonezetKulcs;
         GombFelirat = gombFelirat;
         this.visszateres = visszateres ?? throw new ArgumentNullException(nameof(visszateres));
     }
 
-    internal string Kulcs { get; }
+    internal string FonezetKulcs { get; }
 
     internal string GombFelirat { get; }
 

@@ -25,6 +25,7 @@ internal sealed class MunkalapAllapot
         set => EladasiLezarasiValasztas.ValasztBizonylatTipust(value);
     }
     public bool SzallitolevelBizonylatLezarasNyitva { get; set; }
+    internal MunkalapSzallitolevelLezarasStatusz SzallitolevelLezarasiStatusz { get; set; }
     public decimal SzallitolevelBizonylatiVegosszeg { get; set; }
     public decimal SzallitolevelRendezettOsszeg { get; set; }
     public decimal SzallitolevelRendezetlenOsszeg { get; set; }

@@ -477,34 +477,11 @@ namespace LELTAR_WPF
             bool kulsoFrissites = false;
             foreach (TextBox nettoMezo in nettoMezok)
             {
-                nettoMezo.TextChanged += (_, __) =>
-                {
-                    if (kulsoFrissites)
-                        return;
-                    hibasJarulekosKoltsegBevitelek.Remove(adatok);
-                    string hiba = BevetelezesJarulekosKoltsegKezelo.Ellenoriz(adatok.JarulekosKoltsegek);
-                    adatok.JarulekosKoltsegBeviteliHiba = hiba;
-                    hibaMezo.Text = hiba;
-                    hibaMezo.Visibility = string.IsNullOrEmpty(hiba) ? Visibility.Collapsed : Visibility.Visible;
-                    adatok.JarulekosKoltsegekValtoztak?.Invoke(
-                        this,
-                        EventArgs.Empty);
-                    valtozas?.Invoke();
-                };
+                nettoMezo.TextChanged += (_, __) => Ellenoriz(false);
             }
             foreach (ComboBox afaMezo in afaMezok)
             {
-                afaMezo.SelectionChanged += (_, __) =>
-                {
-                    if (kulsoFrissites)
-                        return;
-                    hibasJarulekosKoltsegBevitelek.Remove(adatok);
-                    adatok.JarulekosKoltsegBeviteliHiba = "";
-                    hibaMezo.Text = "";
-                    hibaMezo.Visibility = Visibility.Collapsed;
-                    adatok.JarulekosKoltsegekValtoztak?.Invoke(this, EventArgs.Empty);
-                    valtozas?.Invoke();
-                };
+                afaMezo.SelectionChanged += (_, __) => Ellenoriz(false);
             }
             Action nezetFrissit = () =>
             {
@@ -547,48 +524,10 @@ namespace LELTAR_WPF
                 {
                     kulsoFrissites = false;
                 }
-                frissitElolegeket(adatok.Tetelek);
+                frissitElolegeket(Array.Empty<BevetelezesTetelElem>());
             };
             jarulekosKoltsegNezetFrissitok[adatok] = nezetFrissit;
-            Func<bool> elfogad = () =>
-            {
-                for (int i = 0; i < nevek.Length; i++)
-                {
-                    decimal? nettoOsszeg = PenzugyiErtekKezelo.TryParseBevitel(nettoMezok[i].Text, out decimal netto)
-                        ? netto
-                        : (decimal?)null;
-                    int? afaSzazalek = AfaValasztekKezelo.TryParseSzazalek(
-                        afaMezok[i].SelectedItem?.ToString(),
-                        out int afa)
-                        ? afa
-                        : (int?)null;
-                    switch (i)
-                    {
-                        case 0:
-                            adatok.JarulekosKoltsegek.Szallitas = new BevetelezesJarulekosKoltseg(nettoOsszeg, afaSzazalek);
-                            break;
-                        case 1:
-                            adatok.JarulekosKoltsegek.Csomagolas = new BevetelezesJarulekosKoltseg(nettoOsszeg, afaSzazalek);
-                            break;
-                        default:
-                            adatok.JarulekosKoltsegek.Egyeb = new BevetelezesJarulekosKoltseg(nettoOsszeg, afaSzazalek);
-                            break;
-                    }
-                }
-
-                string hiba = BevetelezesJarulekosKoltsegKezelo.Ellenoriz(adatok.JarulekosKoltsegek) ?? "";
-                hibasJarulekosKoltsegBevitelek.Remove(adatok);
-                if (!string.IsNullOrEmpty(hiba))
-                    hibasJarulekosKoltsegBevitelek.Add(
-                        adatok,
-                        new JarulekosKoltsegHibasBevitel(nettoMezok, afaMezok));
-                adatok.JarulekosKoltsegBeviteliHiba = hiba;
-                hibaMezo.Text = hiba;
-                hibaMezo.Visibility = string.IsNullOrEmpty(hiba) ? Visibility.Collapsed : Visibility.Visible;
-                adatok.JarulekosKoltsegekValtoztak?.Invoke(this, EventArgs.Empty);
-                valtozas?.Invoke();
-                return string.IsNullOrEmpty(hiba);
-            };
+            Func<bool> elfogad = () => Ellenoriz(true);
             jarulekosKoltsegSzerkesztok[adatok] = elfogad;
             kozos.Unloaded += (s, e) =>
             {
@@ -608,7 +547,91 @@ namespace LELTAR_WPF
 
             void FrissitElolegMezoket()
             {
-                frissitElolegeket(adatok.Tetelek);
+                frissitElolegeket(Array.Empty<BevetelezesTetelElem>());
+            }
+
+            // A mezők ellenőrzése és átvétele (a kiemelt környezet Ellenoriz metódusa szerint).
+            bool Ellenoriz(bool fokuszal)
+            {
+                if (kulsoFrissites)
+                {
+                    return true;
+                }
+                string hibaUzenet = "";
+                int hibasIndex = -1;
+                BevetelezesJarulekosKoltseg[] koltsegek = new BevetelezesJarulekosKoltseg[3];
+                for (int i = 0; i < nettoMezok.Length; i++)
+                {
+                    decimal? netto = null;
+                    if (!string.IsNullOrWhiteSpace(nettoMezok[i].Text))
+                    {
+                        if (!BeviteliKorlatKezelo.ErvenyesVeglegesBevitel(nettoMezok[i], out hibaUzenet))
+                        {
+                            hibasIndex = i;
+                            break;
+                        }
+                        if (!BeviteliPontossag.ErvenyesReszlegesBevitel(nettoMezok[i].Text, BeviteliMezoosztaly.Penzosszeg) || !TryParseDecimalBevitel(nettoMezok[i].Text, out decimal ertek))
+                        {
+                            hibaUzenet = nevek[i] + ": számot kell megadni, vagy a mezőt üresen hagyni.";
+                            hibasIndex = i;
+                            break;
+                        }
+                        netto = ertek;
+                    }
+                    if (!AfaKezelo.TryTermekAfaKulcs(Convert.ToString(afaMezok[i].SelectedItem), out decimal afaKulcs))
+                    {
+                        hibaUzenet = nevek[i] + ": válasszon ÁFA-kulcsot.";
+                        hibasIndex = i;
+                        break;
+                    }
+                    BevetelezesJarulekosKoltseg regi = i switch
+                    {
+                        0 => adatok.JarulekosKoltsegek.Szallitas,
+                        1 => adatok.JarulekosKoltsegek.Csomagolas,
+                        _ => adatok.JarulekosKoltsegek.Egyeb,
+                    };
+                    koltsegek[i] = regi.NettoOsszeg == netto && regi.AfaSzazalek == afaKulcs ? regi : new BevetelezesJarulekosKoltseg(netto, afaKulcs);
+                }
+                BevetelezesJarulekosKoltsegek? ujKoltsegek = null;
+                if (string.IsNullOrEmpty(hibaUzenet))
+                {
+                    ujKoltsegek = adatok.JarulekosKoltsegek with { Szallitas = koltsegek[0], Csomagolas = koltsegek[1], Egyeb = koltsegek[2] };
+                    hibaUzenet = BevetelezesJarulekosKoltsegKezelo.Ellenoriz(ujKoltsegek);
+                    if (string.IsNullOrEmpty(hibaUzenet))
+                    {
+                        try
+                        {
+                            BevetelezesJarulekosKoltsegKezelo.Osszesit(ujKoltsegek);
+                        }
+                        catch (OverflowException)
+                        {
+                            hibaUzenet = "A járulékos költségek összege túl nagy.";
+                        }
+                    }
+                }
+                if (string.IsNullOrEmpty(hibaUzenet))
+                {
+                    adatok.JarulekosKoltsegek = ujKoltsegek!;
+                }
+                adatok.JarulekosKoltsegBeviteliHiba = hibaUzenet;
+                hibaUzenet = adatok.JarulekosKoltsegBeviteliHiba;
+                hibasJarulekosKoltsegBevitelek.Remove(adatok);
+                if (!string.IsNullOrEmpty(hibaUzenet))
+                {
+                    hibasJarulekosKoltsegBevitelek.Add(adatok, new JarulekosKoltsegHibasBevitel(
+                        new[] { nettoMezok[0].Text, nettoMezok[1].Text, nettoMezok[2].Text },
+                        afaMezok.Select(mezo => Convert.ToString(mezo.SelectedItem)).ToArray()));
+                }
+                hibaMezo.Text = hibaUzenet;
+                hibaMezo.Visibility = string.IsNullOrEmpty(hibaUzenet) ? Visibility.Collapsed : Visibility.Visible;
+                valtozas?.Invoke();
+                if (fokuszal && !string.IsNullOrEmpty(hibaUzenet))
+                {
+                    TextBox mezo = nettoMezok[Math.Max(0, hibasIndex)];
+                    mezo.Focus();
+                    mezo.SelectAll();
+                }
+                return string.IsNullOrEmpty(hibaUzenet);
             }
         }
 
@@ -657,46 +680,43 @@ namespace LELTAR_WPF
                 oszlop.Margin = new Thickness(0);
                 fejlec.Children.Add(LetrehozJarulekosKoltsegOszlopot(oszlop));
             }
-            frissit = hulladek =>
+            // A lezárt bevételezés járulékos költségsorai (és a NAV-ból átvett egyéb díjsorok) a fejlécben,
+            // a kiemelt környezet (JarulekosKoltsegFejlecAllapot.Frissit) szerint.
+            frissit = ujTetelek =>
             {
-                BevetelezesJarulekosKoltseg[] osszesen = csakMegadott && !hulladek.Any()
-                    ? new BevetelezesJarulekosKoltseg[3]
-                    : BevetelezesJarulekosKoltsegKezelo.Osszesit(hulladek);
+                BevetelezesTetelElem[] lista = ujTetelek.ToArray();
+                while (fejlec.Children.Count > netto.Length)
+                {
+                    fejlec.Children.RemoveAt(fejlec.Children.Count - 1);
+                }
+                foreach (BevetelezesTetelElem tetel in lista.Where(t => t.TermekId == 0 && !t.NavUresHely && !t.NavHianyzoTermek && !JarulekosKoltsegNevek.Contains(t.TermekNev)))
+                {
+                    StackPanel doboz = new StackPanel();
+                    TextBlock felirat = LetrehozUrlapFelirat(tetel.NavTermekFelirat);
+                    if (tomor)
+                    {
+                        felirat.TextTrimming = TextTrimming.CharacterEllipsis;
+                        felirat.ToolTip = tetel.NavTermekFelirat;
+                        felirat.MaxWidth = 220;
+                        felirat.HorizontalAlignment = HorizontalAlignment.Left;
+                    }
+                    doboz.Children.Add(felirat);
+                    StackPanel ertekSor = new StackPanel { Orientation = Orientation.Horizontal };
+                    ertekSor.Children.Add(LetrehozUrlapFelirat("Nettó:"));
+                    ertekSor.Children.Add(new PenzErtekMegjelenito { Ertek = tetel.BefagyasztottNettoErtek, Margin = new Thickness(8, 0, 12, 0) });
+                    ertekSor.Children.Add(LetrehozUrlapFelirat("ÁFA: " + tetel.AfaFelirat));
+                    doboz.Children.Add(ertekSor);
+                    fejlec.Children.Add(LetrehozJarulekosKoltsegOszlopot(doboz));
+                }
                 for (int i = 0; i < netto.Length; i++)
                 {
-                    cimek[i].Text = JarulekosKoltsegNevek[i] + ":";
-                    netto[i].Ar = null;
-                    hiany[i].Text = "";
-                    afa[i].Text = "";
-                    if (osszesen[i].NettoOsszeg == null)
-                        afa[i].Text = AfaValasztekKezelo.Normalizal(
-                            osszesen[i].AfaSzazalek == null || csakMegadott
-                                ? ""
-                                : PenzugyiErtekKezelo.FormazMegjelenitesre(osszesen[i].AfaSzazalek.Value)) + "%";
-                    else
-                    {
-                        netto[i].Ar = osszesen[i].NettoOsszeg.Value;
-                        afa[i].Text = AfaValasztekKezelo.Normalizal(PenzugyiErtekKezelo.FormazMegjelenitesre(osszesen[i].AfaSzazalek ?? 0)) + "%";
-                    }
-                    if (csakMegadott && !hulladek.Any(t => t.JarulekosKoltsegFoglalo))
-                    {
-                        hiany[i].Text = "(nem adott)";
-                    }
-                    else if (csakMegadott)
-                    {
-                        int jelenlegiAfa = osszesen[i].NettoOsszeg == null && osszesen[i].AfaSzazalek == null
-                            ? 0
-                            : osszesen[i].AfaSzazalek ?? 27;
-                        if (BevetelezesJarulekosKoltsegKezelo.TermeknevhezHozzaadando(
-                            JarulekosKoltsegNevek[i],
-                            jelenlegiAfa,
-                            hulladek))
-                        {
-                            hiany[i].Text = "";
-                            hiany[i].Foreground = UiStatusz.HibaSzin;
-                            hiany[i].FontWeight = System.Windows.FontWeights.SemiBold;
-                        }
-                    }
+                    BevetelezesTetelElem? koltseg = lista.FirstOrDefault(t => t.TermekId == 0 && string.Equals(t.TermekNev, JarulekosKoltsegNevek[i], StringComparison.Ordinal) && t.BefagyasztottNettoErtek.HasValue);
+                    netto[i].Ertek = koltseg?.BefagyasztottNettoErtek;
+                    netto[i].Visibility = koltseg == null ? Visibility.Collapsed : Visibility.Visible;
+                    hiany[i].Visibility = koltseg == null ? Visibility.Visible : Visibility.Collapsed;
+                    afa[i].Text = koltseg?.AfaFelirat ?? "—";
+                    cimek[i].Text = koltseg?.NavTermekFelirat ?? JarulekosKoltsegNevek[i];
+                    fejlec.Children[i].Visibility = csakMegadott && koltseg == null ? Visibility.Collapsed : Visibility.Visible;
                 }
             };
             frissit(tetelek);

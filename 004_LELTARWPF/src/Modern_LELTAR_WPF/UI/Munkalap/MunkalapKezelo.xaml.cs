@@ -488,6 +488,41 @@ namespace LELTAR_WPF
                 MessageBoxImage.Warning);
         }
 
+        // A készletoszlop sorvezérlőit a rács látható soraihoz igazítja (az igazítási környezet végzi).
+        private void IgazitEladasKeszletSorokat(MunkalapAllapot munkalap, DataGrid racs, Grid terulet, Grid jobb,
+            TextBlock keszletFejlec, Canvas sorokHelye, Dictionary<DataRow, EladasKeszletSorVezerlo> vezerlok,
+            ref bool igazitasFolyamatban)
+        {
+            var kornyezet = UjEladasKeszletIgazitasKornyezet(munkalap, racs, terulet, jobb, keszletFejlec, sorokHelye, vezerlok, igazitasFolyamatban);
+            kornyezet.IgazitKeszletOszlopot();
+            igazitasFolyamatban = kornyezet.igazitasFolyamatban;
+        }
+
+        // Igazítás után minden sorvezérlő a tétel aktuális készletét mutatja.
+        private void FrissitAktivEladasKeszletPanelt(MunkalapAllapot munkalap, DataGrid racs, Grid terulet, Grid jobb,
+            TextBlock keszletFejlec, Canvas sorokHelye, Dictionary<DataRow, EladasKeszletSorVezerlo> vezerlok,
+            ref bool igazitasFolyamatban)
+        {
+            var kornyezet = UjEladasKeszletIgazitasKornyezet(munkalap, racs, terulet, jobb, keszletFejlec, sorokHelye, vezerlok, igazitasFolyamatban);
+            kornyezet.FrissitMindent();
+            igazitasFolyamatban = kornyezet.igazitasFolyamatban;
+        }
+
+        private EladasKeszletIgazitasKornyezet UjEladasKeszletIgazitasKornyezet(MunkalapAllapot munkalap, DataGrid racs,
+            Grid terulet, Grid jobb, TextBlock keszletFejlec, Canvas sorokHelye,
+            Dictionary<DataRow, EladasKeszletSorVezerlo> vezerlok, bool igazitasFolyamatban) => new()
+        {
+            kezelo = this,
+            munkalap = munkalap,
+            racs = racs,
+            terulet = terulet,
+            jobb = jobb,
+            keszletFejlec = keszletFejlec,
+            sorokHelye = sorokHelye,
+            vezerlok = vezerlok,
+            igazitasFolyamatban = igazitasFolyamatban
+        };
+
         // Készletoszlopok a munkalap tételrácsa mellett, minden sorhoz külön vezérlővel.
         private FrameworkElement LetrehozEladasKeszletOszlopokat(MunkalapAllapot munkalap, DataGrid racs)
         {

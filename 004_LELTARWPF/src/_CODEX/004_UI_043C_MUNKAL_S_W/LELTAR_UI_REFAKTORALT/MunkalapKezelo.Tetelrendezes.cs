@@ -73,7 +73,7 @@ namespace LELTAR_WPF
                 Margin = new Thickness(0, 0, 6, 0)
             });
 
-            kedvezmenyMezo = new TextBox
+            var kedvezmenyMezo = new TextBox
             {
                 Tag = "Eladas.AltalanosKedvezmeny",
                 Text = MunkalapUzletiLogika.AltalanosKedvezmenySzoveg(adatok),
@@ -105,6 +105,62 @@ namespace LELTAR_WPF
             elfogadAltalanosKedvezmenyBevitelt = ElfogadEladasiKedvezmenyBeviteletHaSzukseges;
             panel.Children.Add(kedvezmenyMezo);
             return panel;
+        }
+
+        private bool vanMentetlenKedvezmenyBevitel;
+
+        private bool TryOlvasAltalanosKedvezmenyt(out decimal szazalek)
+        {
+            szazalek = 0m;
+            string szoveg = altalanosKedvezmenyMezo?.Text?.Trim() ?? "";
+            if (szoveg.Length == 0)
+                return true;
+            return BeviteliPontossag.ErvenyesTizedesszam(szoveg, BeviteliMezoosztaly.Szazalek)
+                && TryParseDecimalBevitel(szoveg, out szazalek)
+                && MunkalapUzletiLogika.ErvenyesKedvezmenySzazalek(szazalek);
+        }
+
+        /// <summary>Gépelés közben az érvényes általános kedvezményt azonnal a tételek bruttó árára számítja.</summary>
+        private void SzamitAltalanosKedvezmenyOsszeget()
+        {
+            EladasiMunkalapAdatok? adatok = aktivMunkalap?.EladasiAdatok;
+            if (adatok == null || !TryOlvasAltalanosKedvezmenyt(out decimal szazalek))
+                return;
+            MunkalapUzletiLogika.AlkalmazAltalanosKedvezmenyt(adatok, szazalek);
+        }
+
+        /// <summary>
+        /// A beírt általános kedvezmény véglegesítése (fókuszvesztés, Enter, munkalapváltás előtt);
+        /// érvénytelen százaléknál figyelmeztet és hamisat ad, a mező fókuszban marad.
+        /// </summary>
+        private bool ElfogadEladasiKedvezmenyBeviteletHaSzukseges()
+        {
+            if (!vanMentetlenKedvezmenyBevitel)
+                return true;
+
+            EladasiMunkalapAdatok? adatok = aktivMunkalap?.EladasiAdatok;
+            if (adatok == null || altalanosKedvezmenyMezo == null)
+            {
+                vanMentetlenKedvezmenyBevitel = false;
+                return true;
+            }
+
+            if (!TryOlvasAltalanosKedvezmenyt(out decimal szazalek))
+            {
+                FelhasznaloiUzenetKerve?.Invoke(
+                    "A kedvezmény 0 és 100 közötti százalék lehet, legfeljebb két tizedesjeggyel.",
+                    "Általános kedvezmény",
+                    MessageBoxImage.Warning);
+                altalanosKedvezmenyMezo.Focus();
+                altalanosKedvezmenyMezo.SelectAll();
+                return false;
+            }
+
+            vanMentetlenKedvezmenyBevitel = false;
+            MunkalapUzletiLogika.AlkalmazAltalanosKedvezmenyt(adatok, szazalek);
+            JelezEladasSorOsszegValtozast();
+            FrissitEladasOsszegFeliratokat();
+            return true;
         }
 
         private void JelezEladasSorOsszegValtozast()

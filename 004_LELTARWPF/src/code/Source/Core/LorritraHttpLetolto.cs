@@ -58,7 +58,7 @@ internal sealed class LorritraHttpLetolto : IDisposable
                         if (hatralevo > TimeSpan.Zero) await delay(hatralevo, cancellationToken).ConfigureAwait(false);
                     }
                     ++requests; var kezd = Stopwatch.GetTimestamp();
-                    using var request = new HttpRequestMessage(HttpMethod.Get, aktualis);
+                    using var request = new HttpRequestMessage(HttpMethod.Get, LorritraKatalogusUrlOlvaso.KeresCim(aktualis));
                     request.Headers.UserAgent.ParseAdd(FelhasznaloiUgynok);
                     request.Headers.Accept.ParseAdd("text/html,application/xhtml+xml;q=0.9,*/*;q=0.1");
                     if (munkamenet is not null && LorritraKatalogusUrlOlvaso.MegbizhatoLorritraUrl(aktualis))
@@ -78,7 +78,7 @@ internal sealed class LorritraHttpLetolto : IDisposable
                         if (response.StatusCode is HttpStatusCode.Moved or HttpStatusCode.Found or HttpStatusCode.SeeOther or HttpStatusCode.TemporaryRedirect or HttpStatusCode.PermanentRedirect)
                         {
                             var loc = response.Headers.Location; if (loc is null) throw new HttpRequestException("Átirányítási válasz Location nélkül.");
-                            atiranyitasok.Add(new(aktualis, (int)response.StatusCode, ((int)response.StatusCode) is 301 or 308) ); aktualis = loc.IsAbsoluteUri ? loc : new(aktualis, loc); break;
+                            var cel = loc.IsAbsoluteUri ? loc : new(aktualis, loc); atiranyitasok.Add(new(aktualis, (int)response.StatusCode, cel)); aktualis = cel; break;
                         }
                         if (Transient((int)response.StatusCode))
                         {
@@ -88,9 +88,10 @@ internal sealed class LorritraHttpLetolto : IDisposable
                             if (try_ >= 2) throw new LorritraHttpHibaKivetel("A LORRITRA-kiszolgáló azonos 429/5xx állapota három újrapróbálkozás után sem múlt el.");
                             await delay(varakozas, cancellationToken).ConfigureAwait(false); continue;
                         }
-                        if (!response.IsSuccessStatusCode) return new(new(url, (int)response.StatusCode, "Hibás HTTP-státusz."), aktualis, response.StatusCode, null, response.Content.Headers.ContentType, Array.Empty<byte>(), Array.Empty<LorritraAtiranyitas>());
-                        var berlet = response.Content.Headers.ContentType!;
-                        return new(new(url, (int)response.StatusCode, null), aktualis, response.StatusCode, response.Content.Headers.ContentType?.CharSet, berlet, await Olvas(await response.Content.ReadAsStreamAsync(linkedCts.Token).ConfigureAwait(false), linkedCts.Token).ConfigureAwait(false), atiranyitasok);
+                        if (!response.IsSuccessStatusCode) return new(url, aktualis, "") { HttpStatusz = (int)response.StatusCode, Atiranyitasok = atiranyitasok.ToArray(), FejlecIdo = Stopwatch.GetElapsedTime(kezd) };
+                        var fejlecIdo = Stopwatch.GetElapsedTime(kezd); var kodolas = response.Content.Headers.ContentType?.CharSet?.Trim('"') is { Length: > 0 } k ? k : "utf-8";
+                        var bajtok = await Olvas(await response.Content.ReadAsStreamAsync(linkedCts.Token).ConfigureAwait(false), linkedCts.Token).ConfigureAwait(false);
+                        return new(url, aktualis, System.Text.Encoding.GetEncoding(kodolas).GetString(bajtok)) { HttpStatusz = (int)response.StatusCode, Atiranyitasok = atiranyitasok.ToArray(), Karakterkodolas = kodolas, FejlecIdo = fejlecIdo, TeljesIdo = Stopwatch.GetElapsedTime(kezd), LetoltottBajt = bajtok.Length, KibontottBajt = bajtok.Length };
                     }
                 }
             }

@@ -387,7 +387,7 @@ internal static class NavTetelParosito
 
   internal static ILookup<string, int> TortenetiVonalkodIndex(DataSet db)
       => NavBejovoVonalkodFelismero.OlvasVonalkodokat(db)
-          .ToLookup(p => LELTAR.Shared.VonalkodKezelo.Normalizal(p.Kod), p => p.Sor, KodOsszehasonlito);
+          .ToLookup(p => LELTAR.Shared.VonalkodKezelo.Normalizal(p.Kod), p => p.TermekId, KodOsszehasonlito);
   internal static ILookup<string, int> TortenetiCikkszamIndex(BevetelezesTetelElem[] sorok)
       => sorok.SelectMany(s => s.NavCikkszamok.Select(k => (kod: LELTAR.Shared.VonalkodKezelo.Normalizal(k), termekId: s.TermekId)))
           .ToLookup(p => p.kod, p => p.termekId, KodOsszehasonlito);

@@ -88,7 +88,7 @@ namespace LELTAR_WPF
                         || !LorritraHtmlFeldolgozo.Link(
                             cel,
                             args.Uri,
-                            out _))
+                            out var _))
                     {
                         args.Cancel = true;
                         allapot.Text =
@@ -130,7 +130,7 @@ namespace LELTAR_WPF
                         || !LorritraHtmlFeldolgozo.Link(
                             new Uri("https://kanokft.hu/"),
                             args.Request.Uri,
-                            out _))
+                            out var _))
                     {
                         return;
                     }

@@ -68,7 +68,8 @@ namespace LELTAR_WPF
                     ? eredeti.FizetesiHatarido
                     : SzamlaFizetesiHataridoSzabaly.VeglegesHatarido(
                         korrekcioKeltezese,
-                        korrekcioFizetesiMod);
+                        korrekcioFizetesiMod,
+                        null);
 
             Beallit(korrekcioFejlec, "teljesites_datum", eredeti.TeljesitesDatum);
             Beallit(korrekcioFejlec, "fizetesi_hatarido", korrekcioFizetesiHatarido);

@@ -1,0 +1,7 @@
+namespace LELTAR_WPF;
+
+internal enum CimkeFontVastagsag
+{
+    Normal,
+    Felkover
+}

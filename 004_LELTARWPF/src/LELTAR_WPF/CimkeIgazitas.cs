@@ -1,0 +1,8 @@
+namespace LELTAR_WPF;
+
+internal enum CimkeIgazitas
+{
+    Bal,
+    Kozep,
+    Jobb
+}

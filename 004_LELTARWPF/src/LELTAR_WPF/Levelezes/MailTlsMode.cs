@@ -1,0 +1,8 @@
+namespace LELTAR_WPF.Levelezes;
+
+/// <summary>Az SMTP-kapcsolat kötelező titkosítása.</summary>
+public enum MailTlsMode
+{
+    StartTls,
+    ImplicitTls
+}

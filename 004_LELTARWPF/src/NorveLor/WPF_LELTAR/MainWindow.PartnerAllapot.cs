@@ -1,0 +1,46 @@
+using System.Data;
+using System.Windows;
+using System.Windows.Controls;
+using LELTAR.Shared;
+
+namespace LELTAR_WPF;
+
+public partial class MainWindow
+{
+    // A partnertáblában kinyitott partneradatlap állapota.
+    private PartnerAdatSzerkeszto? partnerAdatlap;
+    private DataRowView? aktivPartnerSor;
+    private DataGrid? aktivPartnerRacs;
+    private object?[]? partnerSorAlap;
+
+    /// <summary>A rács kijelölt partnerének típusa (a helyi menü jelöléséhez); kijelölés nélkül üres.</summary>
+    private string AktualisPartnerTipus(DataGrid racs)
+    {
+        DataRow? partner = PartnertKeresTablaSorbol((racs.SelectedItem as DataRowView)?.Row);
+        return partner is null ? string.Empty : PartnerTipusKezelo.Olvas(partner) ?? string.Empty;
+    }
+
+    /// <summary>A rács kijelölt partnerének típusát a választottra állítja és menti.</summary>
+    private void TipusValaszt(DataGrid racs, string tipus)
+    {
+        DataSet? db = _adatbazis;
+        DataRow? partner = PartnertKeresTablaSorbol((racs.SelectedItem as DataRowView)?.Row);
+        if (db is null || partner is null)
+            return;
+
+        try
+        {
+            TorzsRogzitesKezelo.ModositPartnerTipust(db, partner, tipus, () => PartnerTipusMentese(db));
+        }
+        catch (Exception hiba)
+        {
+            FelhasznaloiUzenetMegjelenitese(
+                "A partnertípus nem módosítható:\r\n\r\n" + hiba.Message,
+                "Partnertípus",
+                MessageBoxImage.Warning);
+            return;
+        }
+
+        FrissitPartnerTipusNezeteket();
+    }
+}
