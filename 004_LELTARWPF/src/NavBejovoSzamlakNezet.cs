@@ -262,40 +262,26 @@ namespace LELTAR_WPF
             var kapcsoltSzamlak = kapcsolatok.Kapcsolatok
                 .ToLookup(k => k.BevetelezesId, k => k.NavSzamlaKulcs);
             var kivonatok = new Lazy<ILookup<string, NavSzamlaKivonat>>(() => MegorzesLofogo.Kezel(() =>
-                NavAdatbazis.OlvasOsszesSzamlaKivonat(),
+                tarolo.Betolt().Kivonatok.Select(NavBejovoTarolo.Kivonat).ToLookup(NavBejovoTarolo.SzamlaKulcs),
                 Array.Empty<NavSzamlaKivonat>().ToLookup(_ => "")));
-            var szamlak = new Dictionary<NavSzamlaKivonat, NavBejovoSzamla>();
-            return (bevetelezesId, kozvetettForrasId, azonosito) =>
+            var szamlak = new Dictionary<NavSzamlaKivonat, NavBejovoSzamla?>();
+            // A mentett tételforrás kulcsa: kézi kötésnél a termék előtagja + a NAV-tétel forráskulcsa.
+            return (bevetelezesId, termekId, azonosito) =>
             {
                 if (!kapcsoltSzamlak.Contains(bevetelezesId)) return "";
                 foreach (var kulcs in kapcsoltSzamlak[bevetelezesId])
                 {
                     if (!kivonatok.Value.Contains(kulcs)) continue;
-                    var sorok = kivonatok.Value[kulcs];
-                    NavBejovoSzamla szamlaAdat;
-                    if (sorok.Count() == 1)
+                    var kivonat = kivonatok.Value[kulcs].First();
+                    if (!szamlak.TryGetValue(kivonat, out var szamlaAdat))
                     {
-                        var kivonat = sorok.First();
-                        if (!szamlak.TryGetValue(kivonat, out szamlaAdat!))
-                        {
-                            szamlaAdat = NavAdatbazis.KonvertalKivonatbol(kivonat);
-                            szamlak[kivonat] = szamlaAdat;
-                        }
+                        szamlaAdat = MegorzesLofogo.Kezel(
+                            () => tarolo.VanReszlet(kivonat) ? tarolo.Reszlet(kivonat) : null, (NavBejovoSzamla?)null);
+                        szamlak[kivonat] = szamlaAdat;
                     }
-                    else
-                    {
-                        szamlaAdat = MegorzesLofogo.Kezel(() => NavAdatbazis.OlvasSzamla(kulcs), (NavBejovoSzamla?)null) ?? new NavBejovoSzamla();
-                    }
-                    var ablak = szamlaAdat is { Kezdet: not null, Veg: not null, Tetelek.Count: > 0 }
-                        ? $"{szamlaAdat.Kezdet.Value:yyyy-MM-dd}/{szamlaAdat.Veg.Value:yyyy-MM-dd}"
-                        : "";
-                    var kulcsAzonosito = NavHivasAzonositasi.SzamlaKeresesiKulcs(
-                        kulcs, azonosito);
-                    if (kulcsAzonosito is null) continue;
-                    var (kulcsTermek, sorszam) = kulcsAzonosito.Value;
-                    var mentettek = NavTermekNevMintak.MentettEsetleges(adatbazis, bevetelezesId,
-                        kozvetettForrasId, kulcsTermek, sorszam, ablak);
-                    if (mentettek.Count > 0) return string.Join("\n", mentettek);
+                    var tetel = szamlaAdat?.Tetelek.FirstOrDefault(t => azonosito == NavMentettForrasParosito.KeziForrasKulcs(
+                        szamlaAdat, t.Sorszam, kivonat.KotegIndex, termekId));
+                    if (tetel is not null) return tetel.Nev;
                 }
                 return "";
             };

@@ -11,7 +11,7 @@ namespace LorritraCsere;
 public sealed class LorritraCsereSzerver : IDisposable
 {
     internal const string Gyoker = "termekek-es-szolgaltatasok";
-    internal const string MunkamenetSuti = "PHPSESSID";
+    public const string MunkamenetSuti = "PHPSESSID";
     private static readonly NumberFormatInfo ArFormatum = new() { NumberGroupSeparator = " ", NumberDecimalSeparator = "," };
     private readonly HttpListener figyelo = new();
     private readonly LorritraKatalogus katalogus;

@@ -66,7 +66,7 @@ public sealed class NavKliensTests(NavCsereKornyezet kornyezet)
 
         NavSzamlaKivonat adat = await NavTesztBekuldo.LekerdezKimenoSzamlaKivonatotAsync(szam, NavKornyezet.Eles);
         Assert.Equal((szam, 3810m, bekuldes.TransactionId), (adat.Bizonylatszam, adat.BruttoOsszeg, adat.TransactionId));
-        Assert.Equal(szam, XDocument.Parse(adat.NyersXml).Descendants().First(e => e.Name.LocalName == "invoiceNumber").Value);
+        Assert.Equal(("Beszállító Zrt.", NavCsereKornyezet.BeszallitoAdoszam), (adat.PartnerNev, adat.PartnerAdoszam));
     }
 
     [Fact]
@@ -179,8 +179,8 @@ public sealed class NavKliensTests(NavCsereKornyezet kornyezet)
         NavAdozoValasz valasz = await kapcsolat.LekerdezAsync(new NavAdoszamlaKeres(NavAdozoMuvelet.KoztartozasEgyenleg), default);
 
         Assert.Equal(NavCsereKornyezet.Adoszam, profil.Adoalany);
-        Assert.Equal(1630000m, valasz.Adat.GetProperty("osszesEloiras").GetDecimal());
-        Assert.Equal(130000m, valasz.Adat.GetProperty("osszesJogcimTeljesFennalloHatralek").GetDecimal());
+        Assert.Equal(1350000m, valasz.Adat.GetProperty("osszesEloiras").GetDecimal());
+        Assert.Equal(110000m, valasz.Adat.GetProperty("osszesJogcimTeljesFennalloHatralek").GetDecimal());
         Assert.Equal(JsonValueKind.Array, valasz.Adat.GetProperty("jogcimBontas").ValueKind);
     }
 

@@ -348,10 +348,10 @@ namespace LELTAR_WPF
 
             if (cimkeSablonSzerkesztoPanel == null)
             {
-                cimkeSablonSzerkesztoPanel = CimkeSablonPanelFactory(Database);
+                cimkeSablonSzerkesztoPanel = CimkeSablonPanelFactory(_adatbazis);
             }
 
-            cimkeSablonSzerkesztoPanel.FrissitAdatbazist(Database);
+            cimkeSablonSzerkesztoPanel.FrissitAdatbazist(_adatbazis);
             if (cimkeSablonSzerkesztoPanelHost.Content == null)
             {
                 cimkeSablonSzerkesztoPanelHost.Content = cimkeSablonSzerkesztoPanel;

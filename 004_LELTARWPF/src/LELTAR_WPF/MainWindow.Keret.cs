@@ -644,11 +644,11 @@ public partial class MainWindow
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetCursorPos(out KepernyoPont pont);
+    internal static extern bool GetCursorPos(out KepernyoPont pont);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetCursorPos(int x, int y);
+    internal static extern bool SetCursorPos(int x, int y);
 
     [DllImport("user32.dll")]
     private static extern int GetSystemMetrics(int index);

@@ -552,7 +552,7 @@ namespace LELTAR_WPF
                                     ? TermekCimkekJsonModell.Deserializal(
                                         termek[TermekTablaNev.CimkekOszlop].ToString())
                                     : [])
-                        .FindIndex(cimke => cimke.Azonosito == id);
+                        .FindIndex(cimke => cimke.SablonAzonosito == id);
                     if (index >= 0)
                     {
                         mentes(termek, new EgyCimkeEltavolitasa(index).Alkalmaz(
@@ -569,5 +569,8 @@ namespace LELTAR_WPF
             panel.VerticalAlignment = VerticalAlignment.Top;
             return panel;
         }
+
+        private static decimal? Ossz(string? szoveg)
+            => TryParseDecimalBevitel(szoveg, out var ertek) ? ertek : null;
     }
 }

@@ -276,7 +276,7 @@ namespace LELTAR_WPF
                     // Az adatok már nem felelnek meg a várakozó munkalap pillanatképének.
                     tomegesBemenetVerzio++;
                 }
-                await FuttatTomegesEgyeztetestAsync();
+                await FuttatTomegesEgyeztetesiCiklustAsync();
             }
             catch (Exception hiba)
             {

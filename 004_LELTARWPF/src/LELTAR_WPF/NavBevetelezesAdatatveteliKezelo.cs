@@ -28,7 +28,7 @@ namespace LELTAR_WPF
                     sor.Field<decimal?>("Nettó beszerzési ár") is { } termekBeszerzesiAr)
                 {
                     var normalizalt = NavBevetelezesTermekPotlasKezelo.NormalizalNavTetelt(nav, kedvezmeny,
-                        retrospektiv: true);
+                        csomagAtvaltas: true);
                     if (LELTAR.Szamlazas.CsomagBontas.EgyezoDarabCsomagonkent(
                         navCsomagban.Value, normalizalt.Egysegar!.Value,
                         termekCsomagban.Value, termekBeszerzesiAr) is { } darabban)

@@ -161,7 +161,10 @@ namespace LELTAR_WPF
         {
             if (tabla == null || !tabla.Columns.Contains("nev") || tabla.Columns.Contains(PartnerNevRendezesiOszlop))
                 return;
-            tabla.Columns.Add(new DataColumn(PartnerNevRendezesiOszlop, typeof(string), "TRIM(ISNULL([nev], ''))"));
+            // Számított, nem mentett oszlop: a tároló mentés előtt elhagyja.
+            var oszlop = new DataColumn(PartnerNevRendezesiOszlop, typeof(string), "TRIM(ISNULL([nev], ''))");
+            oszlop.ExtendedProperties[LELTAR.Shared.TermekCikkszamKezelo.NemPerzisztaltOszlopJelolo] = true;
+            tabla.Columns.Add(oszlop);
         }
 
         /// <summary>Szűréshez használt alak: levágott szóközök.</summary>

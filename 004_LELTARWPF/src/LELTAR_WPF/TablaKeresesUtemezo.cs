@@ -54,13 +54,17 @@ namespace LELTAR_WPF
             kereses.Lepesek.Dispose();
         }
 
-        /// <summary>A futó keresést azonnal végigviszi; hamis, ha a keresés közben érvénytelenné vált.</summary>
+        /// <summary>
+        /// A futó keresést azonnal végigviszi, hogy a kijelölés a keresett sor legyen; ha a keresés közben
+        /// érvénytelenné vált, egyszerűen elmarad, és a jelenlegi kijelölés érvényes.
+        /// </summary>
         internal static bool BefejezMost(DataGrid? racs)
         {
             if (racs == null || !futok.TryGetValue(racs, out Kereses? kereses))
                 return true;
             kereses.Muvelet?.Abort();
-            return Futtat(kereses, int.MaxValue);
+            Futtat(kereses, int.MaxValue);
+            return true;
         }
 
         private static void Lep(Kereses kereses)

@@ -21,13 +21,13 @@ public partial class NavBejovoSzamlakNezet : UserControl
         EllenorizAdatbazisCseret(true);
         TermekJavitas javitas = termekJavitas;
         DataSet db = adatbazis;
-        MunkalapPiszkozatSzerializalo.EllenorizForrasUjjlenyomatot(
+        EllenorizForrasUjjlenyomatot(
                 db, javitas);
         BevetelezesSzamlaVegosszegek ellenorzettVegosszegek = null;
         if (veglegesit)
         {
             if (!JovahagyCsomagArJavaslatokat()) return false;
-            MunkalapPiszkozatSzerializalo.EllenorizForrasUjjlenyomatot(
+            EllenorizForrasUjjlenyomatot(
                     db, javitas);
             (NavBejovoTetelSor[] balSorok,
                     BevetelezesTetelElem[] jobbSorok) = Tetelsorok();
@@ -107,7 +107,7 @@ public partial class NavBejovoSzamlakNezet : UserControl
                     if (!jovahagy(kerekitesEllenorzes.Uzenet
                             + "\n\nEllenőrizted a számlát, és jóváhagyod a mentést?"))
                         return false;
-                    MunkalapPiszkozatSzerializalo.EllenorizForrasUjjlenyomatot(
+                    EllenorizForrasUjjlenyomatot(
                             db, javitas);
                     mentettAdatok.KerekitesJovahagyas =
                             kerekitesEllenorzes.Jovahagyas;

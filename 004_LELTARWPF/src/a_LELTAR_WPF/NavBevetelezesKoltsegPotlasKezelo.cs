@@ -71,6 +71,16 @@ internal static class NavBevetelezesKoltsegPotlasKezelo
                 ? NavKoltsegMezo.Egyeb : null);
     }
 
+    /// <summary>A helyi díjsor ugyanazt a NAV-fejlécdíjat hordozza: a NAV-sor díjként azonosítható, és nettó
+    /// (ha közölt, bruttó) összege a helyi sor összegével egyezik.</summary>
+    internal static bool AzonosDij(
+        NavBejovoTetel nav, BevetelezesTetelElem helyi, IReadOnlyCollection<NavKihagyottTetel>? keziDijak = null)
+        => FejlecDijTipusa(nav, keziDijak) is not null
+           && nav.NettoOsszeg is { } netto
+           && SzamitasiPontossag.Penzosszeg(netto) == SzamitasiPontossag.Penzosszeg(helyi.NettoErtek)
+           && (nav.BruttoOsszeg is not { } brutto
+               || SzamitasiPontossag.Penzosszeg(brutto) == SzamitasiPontossag.Penzosszeg(helyi.BruttoErtek));
+
     internal static BevetelezesJarulekosKoltsegek AtveszFejlecDijakat(
         NavBejovoSzamla invoice, IEnumerable<NavBejovoTetel> sorok,
         BevetelezesJarulekosKoltsegek koltsegek, ICollection<string> hibak, int? kotegIndex = null,

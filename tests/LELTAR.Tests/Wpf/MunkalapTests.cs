@@ -216,6 +216,23 @@ public sealed class MunkalapTests : IDisposable
         Assert.Null(KeszletInvariansKezelo.KeresHibat(rendezett));
     }
 
+    [Fact]
+    public void Partnerkereses_a_nev_kezdetere_szur_es_a_rendezo_segedoszlop_nem_kerul_mentesre()
+    {
+        DataSet db = AktivAdatbazis();
+        TesztAdatbazis.Sor(db, "partnerek", ("sorszam", 2), ("nev", "Alfa Bt."));
+        DataTable partnerek = db.Tables["partnerek"]!;
+        var nezet = new DataView(partnerek);
+
+        MunkalapUzletiLogika.FrissitPartnerKeresest(nezet, partnerek, "vev");
+
+        Assert.Equal(1, Convert.ToInt32(Assert.Single(nezet.Cast<DataRowView>())["sorszam"]));
+        SqliteAdatbazisService.MentUjPartnertAtomikusan(db);
+        DataSet mentett = Betolt();
+        Assert.Equal(2, mentett.Tables["partnerek"]!.Rows.Count);
+        Assert.False(mentett.Tables["partnerek"]!.Columns.Contains(TablaKeresesKezelo.PartnerNevRendezesiOszlop));
+    }
+
     [Theory]
     [InlineData(1270, "10", true, 127)]
     [InlineData(999.99, "100", true, 999.99)]

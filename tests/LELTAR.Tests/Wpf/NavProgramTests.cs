@@ -8,7 +8,8 @@ namespace LELTAR.Tests;
 /// <summary>
 /// A program NAV-munkái a nem-UI osztályain át, a 127.0.0.1-en futó NAV csere-szerver (stubs/NavCsere) ellen:
 /// bejövő számla a helyi számlatárba és párosítás a bevételezéssel, kimenő számla a sorból DONE állapotig a
-/// nav_tranzakciok táblában, kimenő egyeztetés (mindkét oldalon egy hiányzó számla), eÁFA-szinkron mentése,
+/// nav_tranzakciok táblában, technikai érvénytelenítés, kimenő egyeztetés (mindkét oldalon egy hiányzó számla),
+/// eÁFA-szinkron mentése,
 /// partner frissítése az adózólekérdezésből, és a NAV hibaválasza hibás szinkronállapotként.
 /// </summary>
 [Collection("NAV csere-szerver")]
@@ -120,6 +121,31 @@ public sealed class NavProgramTests(NavCsereKornyezet kornyezet) : IDisposable
     }
 
     [Fact]
+    public async Task Technikai_ervenytelenites_a_NAV_es_a_nyomtatott_formatum_elterese_utan()
+    {
+        string szam = NavCsereKornyezet.UjSzamlaszam();
+        Assert.True((await NavTesztBekuldo.BekuldEsKovetAsync(NavCsereKornyezet.Szamla(szam, Kelte), szam,
+            NavKornyezet.Eles, maximumStatuszLekerdezes: 5)).Siker);
+        NavSzamlaKivonat kivonat = await NavTesztBekuldo.LekerdezKimenoSzamlaKivonatotAsync(szam, NavKornyezet.Eles);
+
+        // A NAV-nál NORMAL, a vevőnek egyszerűsített számla került átadásra: a technikai érvénytelenítés indítható.
+        Assert.True(TechnikaiErvenytelenitesSzabaly.NavEsNyomtatottKategoriaElter(kivonat.SzamlaKategoria, "SIMPLIFIED"));
+        NavTesztBekuldesEredmeny annul = await NavTesztBekuldo.BekuldTechnikaiErvenytelenitestAsync(szam,
+            "A NAV-adatszolgáltatás adattartalma hibás.", NavKornyezet.Eles, maximumStatuszLekerdezes: 5);
+
+        Assert.Equal(("ANNUL", "VERIFICATION_DONE"), (annul.Muvelet, annul.Allapot));
+    }
+
+    [Theory]
+    [InlineData("NORMAL", "SIMPLIFIED", true)]
+    [InlineData(" simplified ", "NORMAL", true)]
+    [InlineData("NORMAL", "normal", false)]
+    [InlineData("AGGREGATE", "SIMPLIFIED", false)]
+    [InlineData("NORMAL", "", false)]
+    public void Technikai_ervenytelenites_csak_eltero_ismert_szamlaformatumnal(string nav, string nyomtatott, bool indithato)
+        => Assert.Equal(indithato, TechnikaiErvenytelenitesSzabaly.NavEsNyomtatottKategoriaElter(nav, nyomtatott));
+
+    [Fact]
     public async Task EAFA_szinkron_a_lezart_honapot_es_az_adokodot_menti()
     {
         DateTime honapElso = new(Kelte.Year, Kelte.Month, 1);
@@ -186,7 +212,7 @@ public sealed class NavProgramTests(NavCsereKornyezet kornyezet) : IDisposable
             new NavBejovoSzinkron(tarolo, lekerdezo.ListaAsync, lekerdezo.ReszletAsync)
                 .FuttatAsync(DateTime.UtcNow, (_, _) => { }, default, a => utolso = a));
 
-        Assert.Contains("NAV hiba", hiba.Message);
+        Assert.Contains("INVALID_REQUEST_SIGNATURE", hiba.Message);
         Assert.Equal(NavSzamlaSzinkronEredmeny.Sikertelen, utolso?.Eredmeny);
         Assert.Empty(tarolo.Betolt().Kivonatok);
     }

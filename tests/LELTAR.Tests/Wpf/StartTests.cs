@@ -51,7 +51,7 @@ public sealed class StartTests : IDisposable
     [Theory]
     [InlineData(52, "régebbi")]
     [InlineData(54, "újabb")]
-    public void Mas_semaverziojú_aktiv_adatbazist_nem_tolt_be(int semaVerzio, string irany)
+    public void Mas_semaverzioju_aktiv_adatbazist_nem_tolt_be(int semaVerzio, string irany)
     {
         string ut = UresAktivAdatbazis();
         Sql(ut, $"UPDATE __leltar_meta SET sema_verzio = {semaVerzio};");

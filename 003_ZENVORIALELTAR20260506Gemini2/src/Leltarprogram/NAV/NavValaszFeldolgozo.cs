@@ -56,7 +56,7 @@ public static class NavValaszFeldolgozo
         }
     }
 
-    internal static NavTranzakcioVizsgalatEredmeny FeldolgozTranzakcioVizsgalatValaszt(
+    public static NavTranzakcioVizsgalatEredmeny FeldolgozTranzakcioVizsgalatValaszt(
         string transactionId, NavKornyezet kornyezet, XDocument valasz, string valaszXml,
         Func<string, string> statuszNormalizalo, Func<XElement?, IReadOnlyList<string>> validaciosUzenetek)
     {

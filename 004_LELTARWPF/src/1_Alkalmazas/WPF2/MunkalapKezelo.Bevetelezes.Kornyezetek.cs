@@ -39,37 +39,7 @@ public partial class MunkalapKezelo
         public Action gea = null!;
     }
 
-    private sealed partial class BevetelezesMunkalapNezet
-    {
-        public MunkalapKezelo grd = null!;
-        public MunkalapAllapot munkalap = null!;
-        public BevetelezesiMunkalapAdatok bevetelezesiAdatok = null!;
-        public bool lezartJavitas;
-        public ExcelBevetelezesImportAllapot? excelImportAllapot;
-        public DataGrid tetelRacs = null!;
-        public DataTable tetelTabla = null!;
-        public DataTable? fadTorzs;
-        public Button bezar = null!;
-        public Button kijeloltTetelModositasa = null!;
-        public Button kijeloltTetelTorlese = null!;
-        public Button valtozasokElvetese = null!;
-        public TextBlock fadAllapot = null!;
-        public HashSet<ExcelBevetelezesSorModel> fadFigyeltSorok = new();
-        public AlnezetVisszateresiCel? visszateresiCel;
-        public Action? frissitFejlecAllapot;
-        public Action frissitJavitasGomb = null!;
-        public Action frissitMuveletGombAllapot = null!;
-        public Action frissitVegosszegAllapot = null!;
-        public Action frissitSzamlaEllenorzest = null!;
-        public Action frissitExcelImportGombAllapot = null!;
-        public Action szinkronizalFadFigyelest = null!;
-        public PropertyChangedEventHandler? excelFadValtozas;
-        public NotifyCollectionChangedEventHandler? excelSorokValtozas;
-        public DataRowChangeEventHandler? tetelValtozas;
-        public DataRowChangeEventHandler? torzsValtozas;
-        public EventHandler? koltsegValtozas;
-        public EventHandler? vegosszegValtozas;
-    }
+    // BevetelezesMunkalapNezet mezői: 1_Alkalmazas/WPF2/MunkalapKezelo.Bevetelezes.xaml.cs (az eredeti zb környezet).
 
     // Számla-végösszeg bevitele: üres mező = nincs megadva; különben nemnegatív, legfeljebb két tizedesjegyű összeg.
     private static bool TryBevetelezesOsszeg(string? szoveg, out decimal ertek, out string hiba)

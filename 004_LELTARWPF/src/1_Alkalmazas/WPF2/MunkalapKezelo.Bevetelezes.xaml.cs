@@ -438,7 +438,8 @@ public partial class MunkalapKezelo : UserControl
         }
     }
 
-    private sealed partial class zb
+    // zb: a bevételezési munkalap (LetrehozBevetelezesMunkalapot) környezete = BevetelezesMunkalapNezet
+    private sealed partial class BevetelezesMunkalapNezet
     {
         public MunkalapKezelo grd;
         public BevetelezesiMunkalapAdatok bevetelezesiAdatok;

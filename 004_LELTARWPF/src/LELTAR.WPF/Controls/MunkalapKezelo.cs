@@ -209,7 +209,7 @@ public partial class MunkalapKezelo : UserControl
                 gorgeto.UpdateLayout();
                 if (sorHelyzete is not null && kijelolt is not null)
                 {
-                    if ((ReferenceEquals(celRacs, Egyenertekuso(kijelolt)) || ReferenceEquals(celRacs, kijelolt))
+                    if ((ReferenceEquals(celRacs, (kijelolt as ExcelBevetelezesSorModel)?.SzerkesztesiSor) || ReferenceEquals(celRacs, kijelolt))
                         && racs.ItemContainerGenerator.ContainerFromItem(kijelolt) is DataGridRow ujSor)
                     {
                         var helyzet = ujSor.TransformToAncestor(racs).Transform(new Point()).Y;
@@ -406,7 +406,7 @@ public partial class MunkalapKezelo : UserControl
 
     private static object? KeresBevetelezesSzerkesztoSorNezetet(DataGrid racs, DataRow sor)
     {
-        return racs.Items.OfType<ExcelBevetelezesSorModel>()
+        return (object?)racs.Items.OfType<ExcelBevetelezesSorModel>()
                    .FirstOrDefault(e => ReferenceEquals(e.SzerkesztesiSor, sor))
                ?? KeresSorNezetet(racs, sor);
     }

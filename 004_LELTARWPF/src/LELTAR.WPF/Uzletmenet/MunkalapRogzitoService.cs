@@ -1497,7 +1497,7 @@ namespace LELTAR_WPF
 
         internal static bool ErvenyesMennyisegBeviteliSzoveg(string szoveg)
         {
-            return szoveg != null && BeviteliPontossag.ErvenyesReszlegesBevitel(szoveg);
+            return szoveg != null && BeviteliPontossag.ErvenyesReszlegesBevitel(szoveg, BeviteliMezoosztaly.Mennyiseg);
         }
 
         internal static string LeendoSzoveg(TextBox mezo, string ujSzoveg)
@@ -1527,9 +1527,9 @@ namespace LELTAR_WPF
                 return false;
             }
 
-            if (!BeviteliPontossag.ErvenyesTizedesszam(normalizalt))
+            if (!BeviteliPontossag.ErvenyesTizedesszam(normalizalt, BeviteliMezoosztaly.Mennyiseg))
             {
-                hibaUzenet = BeviteliPontossag.TulSokTizedesUzenet();
+                hibaUzenet = BeviteliPontossag.TulSokTizedesUzenet(BeviteliMezoosztaly.Mennyiseg);
                 return false;
             }
 

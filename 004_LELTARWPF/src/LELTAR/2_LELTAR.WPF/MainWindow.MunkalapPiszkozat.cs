@@ -14,6 +14,7 @@ namespace LELTAR_WPF
     {
         private readonly MunkalapAutomatikusMentesKezelo munkalapAutomatikusMentes = new();
         private System.Windows.Threading.DispatcherTimer excelAutomatikusMentesIdozito;
+        private readonly ExcelBevetelezesAutomatikusMentesKezelo excelAutomatikusMentes = new();
         private string piszkozatMentesHiba = "";
         private DateTime? utolsoPiszkozatMentes;
         private bool piszkozatHelyreallitasFolyamatban;

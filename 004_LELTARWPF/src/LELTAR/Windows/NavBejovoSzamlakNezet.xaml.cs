@@ -32,11 +32,11 @@ public partial class NavBejovoSzamlakNezet : UserControl
         ujMunkalap.SzamlaVegosszegek = new BevetelezesSzamlaVegosszegek(vegosszegek.Netto, vegosszegek.Brutto);
         var kedvezmenyek = NavBejovoSzamlaOlvaso.OlvasTetelekKedvezmenyeit(szamla, javaslat.Nav.Kivonat.KotegIndex);
         var munkasorok = new Dictionary<int, DataRow>();
-        foreach (var par in tetelek.Parok.Where(p => !tetelek.Jobb[p.Jobb].Visszatartott))
+        foreach (var par in tetelek.Parok.Where(p => tetelek.Jobb[p.Jobb].TermekId > 0))
         {
             var jobb = tetelek.Jobb[par.Jobb];
             var munkasor = ujMunkalap.TetelTabla.AsEnumerable()
-                .Where(sor => Convert.ToInt32(sor[ElolegTerkep.Alapertek]) == jobb.TermekId)
+                .Where(sor => Convert.ToInt32(sor["termek_id"]) == jobb.TermekId)
                 .Take(2)
                 .ToArray();
             if (munkasor.Length != 1 || munkasorok.Values.Contains(munkasor[0])) return null;
@@ -44,10 +44,10 @@ public partial class NavBejovoSzamlakNezet : UserControl
         }
 
         if (munkasorok.Count == 0 || munkasorok.Count != ujMunkalap.TetelTabla.Rows.Count ||
-            munkasorok.Count != tetelek.Jobb.Count(jobb => !jobb.Visszatartott)) return null;
+            munkasorok.Count != tetelek.Jobb.Count(jobb => jobb.TermekId > 0)) return null;
         var helyettesitok = new NavHianyzoTermekFelismero(adatbazis).Potlandok(tetelek, javaslat.ForrasId);
         if (helyettesitok is null) return null;
-        foreach (var par in tetelek.Parok.Where(par => !tetelek.Jobb[par.Jobb].Visszatartott))
+        foreach (var par in tetelek.Parok.Where(par => tetelek.Jobb[par.Jobb].TermekId > 0))
         {
             var munkasor = munkasorok[par.Jobb];
             var konyvesor = tetelek.Bal[par.Bal].Tetel;
@@ -95,12 +95,12 @@ public partial class NavBejovoSzamlakNezet : UserControl
         }
 
         var diagnosztika = new List<string>();
-        var termekkentParositott = tetelek.Parok.Where(par => !tetelek.Jobb[par.Jobb].Visszatartott)
+        var termekkentParositott = tetelek.Parok.Where(par => tetelek.Jobb[par.Jobb].TermekId > 0)
             .Select(par => par.Bal)
             .ToHashSet();
         termekkentParositott.UnionWith(ujtetelek.Keys);
-        var regiDijak = tetelek.Jobb.Where(jobb => jobb.Visszatartott)
-            .Select(jobb => jobb.Line)
+        var regiDijak = tetelek.Jobb.Where(jobb => jobb.TermekId <= 0)
+            .Select(jobb => jobb.TermekNev)
             .ToHashSet();
         var konyvesorAzonositok = tetelek.Bal.Where((sor, index) => !termekkentParositott.Contains(index))
             .Select(sor => sor.Tetel)
@@ -111,7 +111,7 @@ public partial class NavBejovoSzamlakNezet : UserControl
             BevetelezesFejlecEllenorzesKezelo.Ellenoriz(adatbazis, ujMunkalap).TetelFelviheto is false) return null;
         var ujTetelek = tetelek.Jobb
             .Select((jobb, jobbSor) => munkasorok.TryGetValue(jobbSor, out var munkasor) ? JavitasiElonezet(munkasor) : jobb)
-            .Where(sor => !sor.Visszatartott)
+            .Where(sor => sor.TermekId > 0)
             .ToList();
         var parositasok = new List<NavTetelPar>();
         foreach (var (terminalsor, ujtetel) in ujtetelek)
@@ -121,15 +121,15 @@ public partial class NavBejovoSzamlakNezet : UserControl
         }
         ujTetelek.AddRange(BevetelezesJarulekosKoltsegKezelo.BizonylatiSorok(ujMunkalap.JarulekosKoltsegek, 2)
             .Select(sor => JavitasiElonezet(sor)));
-        foreach (var par in tetelek.Parok.Where(par => !tetelek.Jobb[par.Jobb].Visszatartott))
+        foreach (var par in tetelek.Parok.Where(par => tetelek.Jobb[par.Jobb].TermekId > 0))
         {
-            parositasok.Add(new(par.Bal, tetelek.Jobb.Take(par.Jobb).Count(jobb => !jobb.Visszatartott), par.Egyezes));
+            parositasok.Add(new(par.Bal, tetelek.Jobb.Take(par.Jobb).Count(jobb => jobb.TermekId > 0), par.Egyezes));
         }
         foreach (var (bal, balsor) in tetelek.Bal.Select((sor, index) => (sor, index))
-                     .Where(indexelt => !termekkentParositott.Contains(indexelt.index) && !regiDijak.Contains(indexelt.sor.Tetel.Megnevezes1)))
+                     .Where(indexelt => !termekkentParositott.Contains(indexelt.index) && !regiDijak.Contains(indexelt.sor.Tetel.Nev)))
         {
             var dijSor = ujTetelek.Select((elem, index) => (elem, index))
-                .Where(indexelt => indexelt.elem.Line == bal.Tetel.Megnevezes1)
+                .Where(indexelt => indexelt.elem.TermekNev == bal.Tetel.Nev)
                 .Take(2)
                 .ToArray();
             if (dijSor.Length != 1) return null;
@@ -200,7 +200,7 @@ public partial class NavBejovoSzamlakNezet : UserControl
         var key = NavBejovoTarolo.SzamlaKulcs(digest);
         var current = ugyletBizonylatok.FirstOrDefault(row => row.Kulcs == key);
         if (!(ugyletAllapot?.ElolegUgyletek.Any(row => row.ElolegKulcs == key || row.VegszamlaKulcs == key) == true) &&
-            NavElolegFelismero.Felismer(szamla, digest.KotegIndex) == NavElolegFelismero.SzamlaAllapot.Nincs) return;
+            NavElolegFelismero.Felismer(szamla, digest.KotegIndex) == NavElolegJeloles.Nincs) return;
         ugyletPanel.Visibility = Visibility.Visible;
         if (ugyletHiba is not null)
         {
@@ -215,20 +215,21 @@ public partial class NavBejovoSzamlakNezet : UserControl
                 var other = ugyletBizonylatok.FirstOrDefault(row => row.Kulcs == otherKey);
                 var button = new Button { Content = other?.Felirat ?? "Kapcsolt bizonylat még nincs letöltve", Margin = new Thickness(5, 2, 0, 2),
                     IsEnabled = other is not null };
-                button.Click += (_, _) => ugyletTarolo?.Tolt(otherKey);
+                button.Click += (_, _) => MegnyitUgyletBizonylatot(otherKey);
                 ugyletPanel.Children.Add(button);
                 var bontas = new Button { Content = "Kapcsolat bontása", Margin = new Thickness(5, 2, 0, 2) };
-                bontas.Click += async (_, _) =>
+                bontas.Click += (_, _) =>
                 {
-                    try { await ugyletTarolo!.KapcsolatBontasaAsync(link); szamlaLista.SelectedValue = link.VegszamlaKulcs; }
+                    try { MentUgyletValtozast(link, false); }
                     catch (Exception ex) { ugyletHiba = ex.Message; MutatElolegUgyletet(); }
                 };
                 ugyletPanel.Children.Add(bontas);
             }
             var fuzesGomb = new Button { Content = current.Eloleg ? "Végszámla kapcsolása…" : "Előlegszámla kapcsolása…", Margin = new Thickness(5, 2, 0, 2) };
-            fuzesGomb.Click += (_, _) => NavUgyletKapcsolasAblak.Megnyit(this, adatbazis, ugyletTarolo!, digest);
+            fuzesGomb.Click += (_, _) => ValasztUgyletBizonylatot(current);
             ugyletPanel.Children.Add(fuzesGomb);
-            foreach (var tipus in szamla.Tetelek.Select(tetel => tetel.Tipus).Distinct().Where(tipus => tipus.StartsWith("P55") && !tipus.StartsWith("P55-KULONBSEG-EL")))
+            foreach (var tipus in szamla.Tetelek.Where(tetel => tetel.Eloleg).Select(tetel => tetel.ElolegSzamlaszam).Distinct()
+                         .Where(szam => szam.Length > 0 && !ugyletBizonylatok.Any(b => b.Szamla.Bizonylatszam == szam)))
             {
                 ugyletPanel.Children.Add(new TextBlock { Text = " Hivatkozott előlegszámla még nincs letöltve: " + tipus, VerticalAlignment = VerticalAlignment.Center });
             }

@@ -26,6 +26,7 @@ namespace LELTAR_WPF
             var bevetelezesiAdatok = munkalap.BevetelezesiAdatok;
             var lezartJavitas = bevetelezesiAdatok.Lezart;
             var excelImportAllapot = bevetelezesiAdatok.ExcelImportAllapot;
+            var nezet = new BevetelezesMunkalapNezet { grd = this, munkalap = munkalap, bevetelezesiAdatok = bevetelezesiAdatok, lezartJavitas = lezartJavitas, excelImportAllapot = excelImportAllapot, gyoker = gyoker };
             var tetelHozzaadasa = LetrehozMuveletGomb("Termék hozzáadása");
             var felretesz = LetrehozMuveletGomb("Félretesz");
             var excelImportGomb = LetrehozMuveletGomb("Excelből importálás…");
@@ -41,18 +42,12 @@ namespace LELTAR_WPF
             folytatasGomb.Visibility = Visibility.Collapsed;
             folytatasGomb.HorizontalAlignment = HorizontalAlignment.Left;
             folytatasGomb.Margin = new Thickness(0, 8, 0, 0);
-            folytatasGomb.Click += (_, _) =>
-            {
-                AdottHelyesitettMunkalapKilepesnekPerzser(munkalap);
-                Window.GetWindow(this)?.Close();
-            };
+            folytatasGomb.Click += nezet.FolytatasKattintas;
             Action frissitJavitasGomb = null;
             Action frissitVegosszegAllapot = null;
             var fejlecErvenyes = false;
             var fejlecTiltasUzenet = "";
-            Action frissitExcelImportGombAllapot = () => FrissitMunkalapExcelImportGombAllapotot(
-                                                              excelImportGomb, excelImportAllapot, tetelHozzaadasa,
-                                                              fejlecErvenyes, fejlecTiltasUzenet);
+            Action frissitExcelImportGombAllapot = nezet.ExcelImportGombFrissitese;
             var kartya = LetrehozLebegoMunkalapKartyat(munkalap, new Thickness(18, 14, 18, 16));
             var tartalom = new Grid();
             tartalom.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -113,11 +108,9 @@ namespace LELTAR_WPF
             megjelenitettNevSablon.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(BeveteliForrasValasztekElem.MegjelenitettNev)));
             megjelenitettNevSablon.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
             forrasValaszto.ItemTemplate = new DataTemplate { VisualTree = megjelenitettNevSablon };
-            gyoker.SizeChanged += (_, _) =>
-                FrissitBevetelezesiForrasSzelesseg(forrasFelirat, forrasSor, gyoker, false);
-            forrasFelirat.SizeChanged += (_, _) =>
-                FrissitBevetelezesiForrasSzelesseg(forrasFelirat, forrasSor, gyoker, false);
-            forrasValaszto.SelectionChanged += (_, _) => frissitFejlecAllapot?.Invoke();
+            gyoker.SizeChanged += nezet.GyokerMeretValtozott;
+            forrasFelirat.SizeChanged += nezet.FeliratMeretValtozott;
+            forrasValaszto.SelectionChanged += nezet.ForrasValtozott;
             Grid.SetColumn(forrasValaszto, 0);
             forrasSor.Children.Add(forrasValaszto);
             var ujBeszallitoGomb = new Button
@@ -133,7 +126,7 @@ namespace LELTAR_WPF
             ujBeszallitoGomb.SetResourceReference(Button.TemplateProperty, "BevetelezesBeszallitoHozzaadasSablon");
             ujBeszallitoGomb.SetResourceReference(Button.BackgroundProperty, "BevetelezesBeszallitoHozzaadasHatterEcset");
             AutomationProperties.SetName(ujBeszallitoGomb, "Új beszállító felvétele");
-            ujBeszallitoGomb.Click += (_, _) => OldalMegnyitasMunkalapraKitolve(MunkalapAllapot.UjBeszallito());
+            ujBeszallitoGomb.Click += nezet.UjBeszallitoKattintas;
             Grid.SetColumn(ujBeszallitoGomb, 1);
             forrasSor.Children.Add(ujBeszallitoGomb);
             Grid.SetColumn(forrasSor, 1);
@@ -149,7 +142,7 @@ namespace LELTAR_WPF
                 Margin = new Thickness(8, 0, 20, 0),
                 SelectedDateFormat = DatePickerFormat.Short
             };
-            beerkezesValaszto.SelectedDateChanged += (_, _) => frissitFejlecAllapot?.Invoke();
+            beerkezesValaszto.SelectedDateChanged += nezet.BeerkezesValtozott;
             Grid.SetColumn(beerkezesValaszto, 3);
             urlapSor.Children.Add(beerkezesValaszto);
             var kelteFelirat = LetrehozUrlapFelirat("Számla kelte:");
@@ -163,7 +156,7 @@ namespace LELTAR_WPF
                 Margin = new Thickness(8, 0, 20, 0),
                 SelectedDateFormat = DatePickerFormat.Short
             };
-            kelteValaszto.SelectedDateChanged += (_, _) => frissitFejlecAllapot?.Invoke();
+            kelteValaszto.SelectedDateChanged += nezet.KelteValtozott;
             Grid.SetColumn(kelteValaszto, 5);
             urlapSor.Children.Add(kelteValaszto);
             var szamFelirat = LetrehozUrlapFelirat("Számlaszám:");
@@ -177,7 +170,7 @@ namespace LELTAR_WPF
                 Margin = new Thickness(8, 0, 0, 0),
                 VerticalContentAlignment = VerticalAlignment.Center
             };
-            szamMezo.TextChanged += (_, _) => frissitFejlecAllapot?.Invoke();
+            szamMezo.TextChanged += nezet.SzamlaszamValtozott;
             Grid.SetColumn(szamMezo, 7);
             urlapSor.Children.Add(szamMezo);
             var koltsegMezok = LetrehozBevetelezesJarulekosKoltsegMezoket(
@@ -208,28 +201,9 @@ namespace LELTAR_WPF
                     frissitFejlecAllapot();
                 },
                 out frissitSzamlaEllenorzest,
-                out FrameworkElement fadAllapot,
+                out TextBlock fadAllapot,
                 out var osszegUgyanaz);
-            frissitFejlecAllapot = () =>
-                FrissitBevetelezesFejlecAllapot(
-                    fejlecAllapot,
-                    fejlecCelAllapot,
-                    forrasValaszto,
-                    beerkezesValaszto,
-                    kelteValaszto,
-                    szamMezo,
-                    () => fejlecErvenyes = FrissitBevetelezesMuveletAllapot(
-                              bevetelezesiAdatok,
-                              fejlecAllapot,
-                              folytatasGomb,
-                              forrasValaszto,
-                              beerkezesValaszto,
-                              kelteValaszto,
-                              szamMezo,
-                              szamlaMezok,
-                              frissitSzamlaEllenorzest,
-                              fadAllapot,
-                              out fejlecTiltasUzenet));
+            frissitFejlecAllapot = nezet.FejlecAllapotFrissitese;
             Grid.SetRow(urlapSor, 1);
             Grid.SetColumnSpan(urlapSor, 3);
             if (!lezartJavitas)
@@ -342,31 +316,19 @@ namespace LELTAR_WPF
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = lezartJavitas ? VerticalAlignment.Center : VerticalAlignment.Top
             };
-            tetelHozzaadasa.Click += (_, _) => HozzaadMinimumEgyuttElo(tetelTabla, bevetelezesiAdatok.ExcelBeolvasasForrasa);
+            tetelHozzaadasa.Click += nezet.TetelHozzaadasaKattintas;
             var kijeloltTetelModositasa = LetrehozMuveletGomb("Kijelölt tétel módosítása");
             kijeloltTetelModositasa.Visibility = excelImportAllapot == null || !excelImportAllapot.MappingNyitva
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             kijeloltTetelModositasa.ToolTip = "A szerkesztő a kijelölt sor alatt nyílik meg.";
-            kijeloltTetelModositasa.Click += (_, _) =>
-            {
-                if (tetelRacs is DataGrid racs && racs.SelectedItem is DataRowView rv)
-                {
-                    NyitEgyTetelSzerkesztojet(munkalap, racs, rv.Row);
-                }
-            };
+            kijeloltTetelModositasa.Click += nezet.TetelModositasaKattintas;
             var kijeloltTetelTorlese = LetrehozMuveletGomb("Kijelölt tétel törlése");
             kijeloltTetelTorlese.Visibility = lezartJavitas || excelImportAllapot != null
                 ? Visibility.Collapsed
                 : Visibility.Visible;
             SorSzerkesztoAdorner.SetSzerkesztestMegorzoKattintas(kijeloltTetelTorlese, true);
-            kijeloltTetelTorlese.Click += (_, _) =>
-            {
-                if (tetelRacs is DataGrid racs)
-                {
-                    TorolKijeltTetelt(racs);
-                }
-            };
+            kijeloltTetelTorlese.Click += nezet.TetelTorleseKattintas;
             if (excelImportAllapot == null)
             {
                 tetelRacs.SelectionChanged += (_, _) => FrissitKijeloltTetelModositasGombAllapotot(
@@ -375,176 +337,31 @@ namespace LELTAR_WPF
                                                            false);
                 FrissitKijeloltTetelModositasGombAllapotot(kijeloltTetelModositasa, tetelRacs, false);
             }
-            frissitExcelImportGombAllapot();
-            excelImportGomb.Click += async (_, _) => await ImportalExceltMunkalapon(
-                                                                 excelImportAllapot,
-                                                                 tartalom,
-                                                                 tetelHozzaadasa,
-                                                                 excelImportGomb,
-                                                                 frissitExcelImportGombAllapot);
+            excelImportGomb.Click += nezet.ExcelImportKattintas;
             var bezar = LetrehozMuveletGomb(excelImportAllapot != null
                 ? excelImportAllapot.MappingNyitva ? "Oszlopegyeztetés kész" : "Véglegesít"
                 : lezartJavitas ? "Javítás mentése" : "Véglegesít");
             ToolTipService.SetShowOnDisabled(bezar, true);
-            bezar.Click += async (_, _) =>
-            {
-                gyoker.Focus();
-                SorSzerkesztoAdorner.SzerkesztestKiserletMentes(bezar);
-                if (excelImportAllapot != null)
-                {
-                    if (excelImportAllapot.MappingNyitva)
-                    {
-                        if (!excelImportAllapot.TryBefejezMappinget(out string mappingHiba))
-                            FelhasznaloiUzenetKerve?.Invoke(mappingHiba, "Excel oszlopegyeztetés", MessageBoxImage.Warning);
-                        else
-                            RajzolAktivMunkalapot();
-                        return;
-                    }
-                    // Az Excel-sorok átadása a bevételezésbe a MainWindow kezelőjén át (ExcelBevetelezesAtadasaKerve).
-                    if (ExcelBevetelezesAtadasaKerve?.Invoke(bevetelezesiAdatok) ?? false)
-                        BeveteliMunkalapBezarasa(munkalap);
-                    return;
-                }
-                if (!BevetelezesiKeszenMashovaMutathat(bevetelezesiAdatok))
-                {
-                    gyoker.Focus();
-                    TegyFejlecFolottGorditettHirdetot(kartya, fejlecAllapot,
-                        BevetelezesSzamlaKorhelyUzenet(bevetelezesiAdatok, szamMezo.Text, osszegUgyanaz.IsChecked == true)
-                        ?? BevetelezesKotelezoUzenet(bevetelezesiAdatok)
-                        ?? EllenorizBevetelezesSzamlaOsszeget(bevetelezesiAdatok));
-                    return;
-                }
-                var szamla = ReszletesSzamlaLetrehozasa(bevetelezesiAdatok);
-                var mit = lezartJavitas
-                    ? SzamlaMuveletLetrehozasa(szamla.ErvenyesitettSzamla, SzamlaMeghajto.PlusMinusN, SzamlaMuveletTipusa.Javitas)
-                    : SzamlaMuveletLetrehozasa(szamla.ErvenyesitettSzamla, SzamlaMeghajto.Plusz, SzamlaMuveletTipusa.Rogzites);
-                //a task befejeződése után lezárja ezt az oldalt
-                var megoldottMunkalap = munkalap;
-                OldalMegnyitasMunkalapraUtanFolytatassal(mit, task =>
-                {
-                    if (task.Status == TaskStatus.RanToCompletion && task.Result)
-                    {
-                        AdottHelyesitettMunkalapKilepesnekPerzser(megoldottMunkalap);
-                    }
-                });
-            };
+            bezar.Click += nezet.BezarKattintas;
             var excelImportElvetes = LetrehozMuveletGomb("Exceles tételek elvetése");
             excelImportElvetes.Style = UiStilusEroforrasKezelo.Kotelezo("UiVeszelyesGombSzinStilus");
             excelImportElvetes.Visibility = excelImportAllapot != null ? Visibility.Visible : Visibility.Collapsed;
-            excelImportElvetes.Click += (_, _) =>
-            {
-                gyoker.Focus();
-                SorSzerkesztoAdorner.SzerkesztestKiserletMentes(excelImportElvetes);
-                var valasz = MessageBox.Show(Window.GetWindow(gyoker),
-                                             "Elveteted a betöltött Excel-tételeket? Az új bevételezés üres marad.",
-                                             "Exceles bevételezés elvetése",
-                                             MessageBoxButton.YesNo, MessageBoxImage.Warning);
-                if (valasz == MessageBoxResult.Yes && Window.GetWindow(gyoker) is MunkalapWindow ablak)
-                    OldalMegnyitasMunkalapra(MunkalapAllapot.UjBevetelezes(excelImportAllapot.BeszallitoId));
-            };
+            excelImportElvetes.Click += nezet.ExcelTetelekElveteseKattintas;
             felretesz.Visibility = lezartJavitas ? Visibility.Collapsed : Visibility.Visible;
             SorSzerkesztoAdorner.SetSzerkesztestMegorzoKattintas(felretesz, true);
-            felretesz.Click += (_, _) =>
-            {
-                gyoker.Focus();
-                SorSzerkesztoAdorner.SzerkesztestKiserletMentes(felretesz);
-                felretesz.IsEnabled = false;
-                var fuggoben = FunGyarto.FuggobenTarolojaElojegyezojeN.Felvesz(munkalap);
-                LapValaszok valasz = fuggoben == null ? null : fuggoben.VarjdMegValasz();
-                if (valasz == null || valasz.Adat.MIT.MUVELET == MunkalapMuveletTipusa.ELOJEGYEZES_ONLYSHOW)
-                {
-                    Window.GetWindow(gyoker)?.Close();
-                    return;
-                }
-                Window ablak = Window.GetWindow(gyoker);
-                LapFrissitoUtasitasok.UjMunkalap(valasz, ablak);
-                Window.GetWindow(gyoker)?.Close();
-            };
+            felretesz.Click += nezet.FelretetelKattintas;
             var bevetelezesTorlese = LetrehozMuveletGomb(bevetelezesiAdatok.BevetelezesId.HasValue ? "Bevételezés törlése" : "Elvetés");
             bevetelezesTorlese.Style = UiStilusEroforrasKezelo.Kotelezo("UiVeszelyesGombSzinStilus");
             bevetelezesTorlese.Visibility = lezartJavitas ? Visibility.Collapsed : Visibility.Visible;
             bevetelezesTorlese.Margin = new Thickness(EladasMuveletGombKoz, 0, 0, 0);
             JobbFelsoAkadalytKeruloPanel.SetJobbraIgazitott(bevetelezesTorlese, true);
-            bevetelezesTorlese.Click += (_, _) =>
-            {
-                gyoker.Focus();
-                SorSzerkesztoAdorner.SzerkesztestKiserletMentes(bevetelezesTorlese);
-                var dialogus = new MegbizasMuvelet.VisszateritesDialogus(bevetelezesiAdatok.VisszateresCelTartalma())
-                {
-                    Owner = Window.GetWindow(gyoker)
-                };
-                if (dialogus.ShowDialog() == true)
-                {
-                    var kerdes = new MegerositoKerdesDialogus(
-                        AlkalmazasNev.AlkalmazasNeve,
-                        "A bevételezés sorai törlődnek, a kiválasztott lap visszakerül lekérdezésre. "
-                        + "A visszatérítés végleges, visszavonása saját szabályok szerint működik.",
-                        "Kérlek igazold, hogy a visszatérítés végleges!"
-                    ) { Owner = Window.GetWindow(gyoker) };
-                    if (kerdes.ShowDialog() == true)
-                    {
-                        MegerositettVisszaterites visszaterites =
-                            new MegerositettVisszaterites(dialogus.Tipus, dialogus.Ok, kerdes.Bepipalas);
-                        VisszaterEsLepFeleVisszaterites(visszaterites);
-                    }
-                }
-            };
+            bevetelezesTorlese.Click += nezet.ElvetesKattintas;
             var bevetelezesErvenytelenites = LetrehozMuveletGomb("Bevételezés érvénytelenítése");
             bevetelezesErvenytelenites.Style = UiStilusEroforrasKezelo.Kotelezo("UiVeszelyesGombSzinStilus");
             bevetelezesErvenytelenites.Visibility = lezartJavitas ? Visibility.Visible : Visibility.Collapsed;
             bevetelezesErvenytelenites.Margin = new Thickness(EladasMuveletGombKoz, 0, 0, 0);
             JobbFelsoAkadalytKeruloPanel.SetJobbraIgazitott(bevetelezesErvenytelenites, true);
-            bevetelezesErvenytelenites.Click += async (_, _) =>
-            {
-                gyoker.Focus();
-                SorSzerkesztoAdorner.SzerkesztestKiserletMentes(bevetelezesErvenytelenites);
-                if (!BevetelezesiKeszenMashovaMutathat(bevetelezesiAdatok))
-                {
-                    TegyFejlecFolottGorditettHirdetot(kartya, fejlecAllapot,
-                        BevetelezesSzamlaKorhelyUzenet(bevetelezesiAdatok, szamMezo.Text, osszegUgyanaz.IsChecked == true)
-                        ?? BevetelezesKotelezoUzenet(bevetelezesiAdatok)
-                        ?? EllenorizBevetelezesSzamlaOsszeget(bevetelezesiAdatok));
-                    return;
-                }
-                if (!await SzamlaValtoztathato(
-                        bevetelezesiAdatok.LezartSzamlaMutato(),
-                        MunkalapModositasMutatasa(munkalap)))
-                {
-                    return;
-                }
-                var kerdes = new MegerositoKerdesDialogus(
-                    AlkalmazasNev.AlkalmazasNeve,
-                    "A javító bevételezés érvényes tételei érvénytelenítésre kerülnek. "
-                    + "A nyomtatott dokumentumok tartalma nem módosul, de a szerveren érvénytelenként jelennek meg.",
-                    "Igen, érvénytelenítem a bevételezést."
-                ) { Owner = Window.GetWindow(gyoker) };
-                if (kerdes.ShowDialog() != true)
-                {
-                    return;
-                }
-                var szamla = ReszletesSzamlaLetrehozasa(bevetelezesiAdatok);
-                var mit = SzamlaMuveletLetrehozasa(
-                    szamla.ErvenyesitettSzamla,
-                    SzamlaMeghajto.MinuszVagyPlusz,
-                    SzamlaMuveletTipusa.Erveytelenites);
-                var megoldottMunkalap = munkalap;
-                OldalMegnyitasMunkalapraUtanFolytatassal(mit, task =>
-                {
-                    if (task.Status == TaskStatus.Canceled || (task.IsFaulted && task.Exception?.InnerException is SzamlaOlvasasiHiba))
-                    {
-                        if (bevetelezesiAdatok.BevetelezesId == null)
-                        {
-                            AdottHelyesitettMunkalapKilepesnekPerzser(megoldottMunkalap);
-                        }
-
-                        return;
-                    }
-                    if (task.Status == TaskStatus.RanToCompletion && task.Result == MunkalapTermekKuldemenyValaszEredmeny.Sikeres)
-                    {
-                        AdottHelyesitettMunkalapKilepesnekPerzser(megoldottMunkalap);
-                    }
-                });
-            };
+            bevetelezesErvenytelenites.Click += nezet.SztornoKattintas;
             Button visszateresGomb = null;
             var visszateresiCel = munkalap.VisszateresiCel;
             if (!lezartJavitas && visszateresiCel != null)
@@ -553,30 +370,7 @@ namespace LELTAR_WPF
                 SorSzerkesztoAdorner.SetSzerkesztestElfogadoKattintas(visszateresGomb, true);
                 visszateresGomb.Margin = new Thickness(EladasMuveletGombKoz, 0, 0, 0);
                 JobbFelsoAkadalytKeruloPanel.SetJobbraIgazitott(visszateresGomb, true);
-                visszateresGomb.Click += (_, _) =>
-                {
-                    gyoker.Focus();
-                    SorSzerkesztoAdorner.SzerkesztestKiserletMentes(visszateresGomb);
-                    if (!BevetelezesiKeszenMashovaMutathat(bevetelezesiAdatok))
-                    {
-                        TegyFejlecFolottGorditettHirdetot(kartya, fejlecAllapot,
-                            BevetelezesSzamlaKorhelyUzenet(bevetelezesiAdatok, szamMezo.Text, osszegUgyanaz.IsChecked == true)
-                            ?? BevetelezesKotelezoUzenet(bevetelezesiAdatok)
-                            ?? EllenorizBevetelezesSzamlaOsszeget(bevetelezesiAdatok));
-                        return;
-                    }
-                    var mit = lezartJavitas
-                        ? SzamlaMuveletLetrehozasa(bevetelezesiAdatok.ErvenyesitettSzamla, SzamlaMeghajto.MinuszOsszesenN, SzamlaMuveletTipusa.Javitas)
-                        : SzamlaMuveletLetrehozasa(bevetelezesiAdatok.ErvenyesitettSzamla, SzamlaMeghajto.MinuszOsszesen, SzamlaMuveletTipusa.Rogzites);
-                    var megoldottMunkalap = munkalap;
-                    OldalMegnyitasMunkalapraUtanFolytatassal(mit, task =>
-                    {
-                        if (task.Status == TaskStatus.RanToCompletion && task.Result)
-                        {
-                            AdottHelyesitettMunkalapKilepesnekPerzser(megoldottMunkalap);
-                        }
-                    });
-                };
+                visszateresGomb.Click += nezet.VisszaKattintas;
             }
             tetelHozzaadasa.Margin = new Thickness(0, 0, EladasMuveletGombKoz, 0);
             kijeloltTetelModositasa.Margin = new Thickness(0, 0, EladasMuveletGombKoz, 0);
@@ -591,12 +385,7 @@ namespace LELTAR_WPF
             {
                 valtozasokElvetese = LetrehozMuveletGomb("Változások elvetése");
                 SorSzerkesztoAdorner.SetSzerkesztestElvetoKattintas(valtozasokElvetese, true);
-                valtozasokElvetese.Click += (_, _) =>
-                {
-                    gyoker.Focus();
-                    TietAdottModosithatatlanBevetelezesTxNdsLapValtoztatasaiN(bevetelezesiAdatok.BevetelezesId!.Value);
-                    Window.GetWindow(gyoker)?.Close();
-                };
+                valtozasokElvetese.Click += nezet.ValtozasokElveteseKattintas;
                 HozzaadJavitasiAlsoGombot(javitasiSav, bezar);
                 HozzaadJavitasiAlsoGombot(javitasiSav, valtozasokElvetese);
                 HozzaadJavitasiAlsoGombot(javitasiSav, bevetelezesErvenytelenites);
@@ -615,11 +404,9 @@ namespace LELTAR_WPF
                         MaxWidth = 480,
                         Margin = new Thickness(EladasMuveletGombKoz, 0, EladasMuveletGombKoz, 0)
                     };
-                    void FrissitMentesAllapot(object _, EventArgs __) =>
-                        FrissitExcelBevetelezesAutomatikusMentesAllapotot(mentesAllapot, excelImportAllapot);
-                    FrissitMentesAllapot(null, EventArgs.Empty);
-                    mentesAllapot.Loaded += (_, _) => excelImportAllapot.MentesVerziojaValtozott += FrissitMentesAllapot;
-                    mentesAllapot.Unloaded += (_, _) => excelImportAllapot.MentesVerziojaValtozott -= FrissitMentesAllapot;
+                    var mentesKijelzo = new MentesAllapotKijelzo { mentesAllapot = mentesAllapot, nezet = nezet };
+                    mentesAllapot.Loaded += mentesKijelzo.Betoltve;
+                    mentesAllapot.Unloaded += mentesKijelzo.Kirakva;
                     gombTarto.Children.Add(mentesAllapot);
                 }
                 gombTarto.Children.Add(bevetelezesTorlese);
@@ -629,71 +416,15 @@ namespace LELTAR_WPF
                     gombTarto.Children.Add(visszateresGomb);
                 }
             }
-            Action frissitMuveletGombAllapot = () => FrissitBevetelezesMuveletGombAllapotot(
-                                                                                  bezar, bevetelezesTorlese, munkalap, bevetelezesiAdatok,
-                                                                                  forrasValaszto, beerkezesValaszto, kelteValaszto, szamMezo,
-                                                                                  szamlaMezok, frissitSzamlaEllenorzest, fadAllapot,
-                                                                                  visszateresGomb, visszateresiCel);
-            frissitJavitasGomb = () =>
-            {
-                if (!lezartJavitas || bevetelezesiAdatok.BevetelezesId == null || bevetelezesiAdatok.LezartSzamlaMutato() == null)
-                {
-                    return;
-                }
-                var tetelValtottak = EldontottTetelekValtoztak(bevetelezesiAdatok);
-                var valt = bevetelezesiAdatok.JarulekosKoltsegValtozottA();
-                var allapot = JavitasGombAllapota(
-                    fejlecErvenyes,
-                    fejlecTiltasUzenet,
-                    true,
-                    tetelValtottak,
-                    valt);
-                bezar.IsEnabled = allapot.Engedelyezett;
-                bezar.ToolTip = allapot.Uzenet;
-            };
-            frissitVegosszegAllapot = () =>
-            {
-                osszesitoSorTarto.Visibility = Visibility.Visible;
-                Grid.SetRow(osszesitoSorTarto, lezartJavitas ? 0 : 1);
-                koltsegMezok.Visibility = Visibility.Visible;
-                if (lezartJavitas)
-                {
-                    FrissitLezartJavitasMerethet(
-                        munkalap,
-                        tetelRacs,
-                        fejlecAllapot,
-                        szamlaMezok,
-                        bevetelezesOsszesitoSav,
-                        bevetelezesOsszesitoCimke,
-                        frissitVegosszegAllapot);
-                    return;
-                }
-                tartalom.Measure(new Size(munkalap.SzerkesztoSzélessége, double.PositiveInfinity));
-                var foglaltMagassag = MunkalapKepernyoMarging.Top + MunkalapKepernyoMarging.Bottom
-                    + 2 * MunkalapKartyaBelsoMarging.Top + MunkalapKartyaBelsoMarging.Bottom
-                    + tartalom.DesiredSize.Height
-                    + MunkalapUrlapKomponensMarging
-                    + MunkalapEladasFentiMarging
-                    + MunkalapBelsoReszArany * 2 * EladasMuveletGombMagassag;
-                munkalap.KepernyoMagassag = Math.Clamp(
-                    foglaltMagassag,
-                    munkalap.KepernyoMagassag,
-                    SystemParameters.WorkArea.Height);
-            };
+            Action frissitMuveletGombAllapot = nezet.FrissitMuveletGombokat;
+            frissitJavitasGomb = nezet.FrissitJavitasGombot;
+            frissitVegosszegAllapot = nezet.FrissitOsszesGombot;
             frissitBevetelezesJavitasGomb = frissitJavitasGomb;
-            DataRowChangeEventHandler tetelValtozas = (_, _) =>
-            {
-                FrissitGepiSzamlaEllenorzest();
-                frissitJavitasGomb();
-            };
+            DataRowChangeEventHandler tetelValtozas = nezet.TetelSorValtozott;
             tetelTabla.RowChanged += tetelValtozas;
             tetelTabla.RowDeleted += tetelValtozas;
             var fadTorzs = excelImportAllapot?.Adatbazis?.Tables["leltar"] ?? termekTabla;
-            DataRowChangeEventHandler torzsValtozas = (_, _) =>
-            {
-                FrissitGepiSzamlaEllenorzest();
-                frissitJavitasGomb();
-            };
+            DataRowChangeEventHandler torzsValtozas = nezet.TorzsSorValtozott;
             if (fadTorzs != null) fadTorzs.RowChanged += torzsValtozas;
             EventHandler vegosszegValtozas = (_, _) => frissitVegosszegAllapot();
             EventHandler koltsegValtozas = (_, _) => frissitJavitasGomb();
@@ -743,6 +474,11 @@ namespace LELTAR_WPF
                     excelImportAllapot.AzonositasBefejezodott -= vegosszegValtozas;
                 }
             };
+            (nezet.tetelRacs, nezet.tetelTabla, nezet.fadTorzs, nezet.bezar, nezet.felretesz, nezet.folytatasGomb, nezet.tetelHozzaadasa) = (tetelRacs, tetelTabla, fadTorzs, bezar, felretesz, folytatasGomb, tetelHozzaadasa);
+            (nezet.kijeloltTetelModositasa, nezet.kijeloltTetelTorlese, nezet.valtozasokElvetese, nezet.excelImportGomb, nezet.fejlecAllapot, nezet.fadAllapot) = (kijeloltTetelModositasa, kijeloltTetelTorlese, valtozasokElvetese, excelImportGomb, fejlecAllapot, fadAllapot);
+            (nezet.forrasSor, nezet.forrasFelirat, nezet.forrasValaszto, nezet.beerkezesValaszto, nezet.kelteValaszto, nezet.szamMezo, nezet.visszateresiCel) = (forrasSor, forrasFelirat, forrasValaszto, beerkezesValaszto, kelteValaszto, szamMezo, visszateresiCel);
+            (nezet.frissitFejlecAllapot, nezet.frissitJavitasGomb, nezet.frissitMuveletGombAllapot, nezet.frissitVegosszegAllapot, nezet.frissitSzamlaEllenorzest, nezet.frissitExcelImportGombAllapot) = (frissitFejlecAllapot, frissitJavitasGomb, frissitMuveletGombAllapot, frissitVegosszegAllapot, frissitSzamlaEllenorzest, frissitExcelImportGombAllapot);
+            (nezet.fadFigyeltSorok, nezet.excelFadValtozas, nezet.szinkronizalFadFigyelest, nezet.excelSorokValtozas, nezet.tetelValtozas, nezet.torzsValtozas, nezet.koltsegValtozas, nezet.vegosszegValtozas) = (fadFigyeltSorok, excelFadValtozas, szinkronizalFadFigyelest, excelSorokValtozas, tetelValtozas, torzsValtozas, koltsegValtozas, vegosszegValtozas);
             frissitMuveletGombAllapot();
             if (lezartJavitas)
             {

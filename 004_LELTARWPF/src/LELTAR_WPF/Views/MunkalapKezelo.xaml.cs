@@ -45,6 +45,7 @@ namespace LELTAR_WPF
                 vonalkodLista,
                 termek,
                 true);
+            var kornyezet = new VonalkodSzerkesztoKornyezet { kezelo = this, termek = termek, azonositoMentve = azonositoMentve, vonalkodLista = vonalkodLista, termekId = termekId };
 
             vonalkodLista.MentesKerve = (azonosito, hozzaadando) =>
             {
@@ -62,43 +63,10 @@ namespace LELTAR_WPF
                     return;
                 }
 
-                if (!string.IsNullOrEmpty(hozzaadando)) {
-                    BetoltMunkalapot(
-                        -1,
-                        true,
-                        true,
-                        true,
-                        KivalasztottMunkalap == 3
-                            ? "Ipari sor bevételezve."
-                            : "Bevételezési sor bevételezve.",
-                        false,
-                        false,
-                        false,
-                        false);
-
-                    return;
-                }
-
-                if (idokozbenFrissitesBiztosanAktiv()) {
-                    MezokMentesUtan(new[] { "ISMT_ID" });
-                    return;
-                }
-
-                BetoltMunkalapot(
-                    SorokGridAdatok.SelectedRowIndex,
-                    true);
+                kornyezet.FrissitVonalkodListat();
             };
 
-            panel.Loaded += (s, e) =>
-            {
-                Window ablak = Window.GetWindow(panel);
-
-                if (ablak != null) {
-                    alapVonalkodokLetrehozasaKapcsoltAblak = ablak;
-                }
-
-                vonalkodLista.SzerkesztesTevesPreviewMouse += VonalkodLista_SzerkesztesTevesPreviewMouse;
-            };
+            panel.Loaded += kornyezet.VonalkodListaBetoltve;
 
             panel.Children.Add(new TextBlock
             {
@@ -110,31 +78,7 @@ namespace LELTAR_WPF
                 1);
             panel.Children.Add(vonalkodLista);
 
-            vonalkodLista.HozzaadasKerve += () =>
-            {
-                if (alapVonalkodokLetrehozasaAktiv) {
-                    return;
-                }
-
-                varAzonositoSzerkesztesKeresetLevalasztas();
-
-                TextBox vonalkodTextBox =
-                    vonalkodLista.AktualisSzerkesztesMezo;
-
-                if (vonalkodTextBox == null) {
-                    return;
-                }
-
-                string szerkesztettMezonev =
-                    vonalkodLista.SzerkesztettMezonev;
-
-                vonalkodLista.SzerkesztesKerve(
-                    vonalkodTextBox,
-                    szerkesztettMezonev);
-
-                vonalkodTextBox.Focus();
-                vonalkodTextBox.SelectAll();
-            };
+            vonalkodLista.HozzaadasKerve += kornyezet.BeolvasVonalkodot;
 
             return panel;
         }

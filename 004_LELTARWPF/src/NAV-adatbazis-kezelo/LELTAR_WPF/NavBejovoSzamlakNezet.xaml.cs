@@ -107,6 +107,8 @@ namespace LELTAR_WPF
             adatok.JarulekosKoltsegek = adatok.JarulekosKoltsegek with { NavPotoltDijak = adatok.MentettJarulekosKoltsegek.NavPotoltDijak };
             var tabla = adatok.TetelTabla;
             MunkalapPiszkozatSzerializalo.VisszaallitTablat(tabla, allapot.Tabla);
+            DataRow TablaSora(int index, DataRowState vart) => tabla.Rows[index].RowState == vart
+                ? tabla.Rows[index] : throw new InvalidDataException("A piszkozat tételhivatkozásai sérültek.");
             var javitas = new TermekJavitas(nav.SzamlaKulcs, szamla, adatok, allapot.ForrasUjjlenyomat);
             var kihagyottNavSorok = nav.KihagyottNavSorok ?? Array.Empty<int>();
             var toroltSorok = nav.ToroltSorok ?? new Dictionary<int, int>();
@@ -149,7 +151,7 @@ namespace LELTAR_WPF
             }
             foreach (var (sorszam, kodok) in nav.HozzaadottKodok ?? new Dictionary<int, BevetelezesNavForras.CikkszamKotes[]>())
             {
-                if (!javitas.Potlasok.ContainsKey(sorszam) || kodok == null || kodok.Any(kod => kod.KodId < 0 || kod.MennyisegTomegszazalek <= 0))
+                if (!javitas.Potlasok.ContainsKey(sorszam) || kodok == null || kodok.Any(kod => kod.Id < 0 || string.IsNullOrWhiteSpace(kod.Kod)))
                 {
                     throw new InvalidDataException("A piszkozat cikkszámhivatkozása sérült.");
                 }
@@ -221,7 +223,7 @@ namespace LELTAR_WPF
             }
             var (navSorok, bevetelezesSorok) = Tetelsorok();
             var navTalalatok = navSorok.Where(sor => sor.Vonalkodok.Contains(kod, StringComparer.Ordinal)).ToArray();
-            var bevTalalatok = KoltsegSzuro ? Array.Empty<BevetelezesTetelElem>() : bevetelezesSorok.Where(sor => sor.Vonalkodok.Contains(kod, StringComparer.Ordinal)).ToArray();
+            var bevTalalatok = KoltsegSzuro ? Array.Empty<BevetelezesTetelElem>() : bevetelezesSorok.Where(sor => sor.NavVonalkodok.Contains(kod, StringComparer.Ordinal)).ToArray();
             NavBejovoTetelSor? balSor = navTalalatok.Length == 1 ? navTalalatok[0] : null;
             BevetelezesTetelElem? jobbSor = bevTalalatok.Length == 1 ? bevTalalatok[0] : null;
             if (!KoltsegSzuro)

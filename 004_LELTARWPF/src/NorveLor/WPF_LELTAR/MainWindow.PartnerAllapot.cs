@@ -43,4 +43,34 @@ public partial class MainWindow
 
         FrissitPartnerTipusNezeteket();
     }
+
+    /// <summary>Új beszállító a munkalapról: a név bekérése, majd rögzítés a beszállítók és a partnertörzs közé.</summary>
+    private int? LetrehozUjBeszallitot()
+    {
+        DataSet? db = _adatbazis;
+        if (db is null ||
+            !ProbalSzovegesErteketValasztani("Új beszállító", "Add meg az új beszállító nevét.",
+                Array.Empty<string>(), true, out string nev, partnerNevKereses: true))
+        {
+            return null;
+        }
+
+        int beszallitoId;
+        try
+        {
+            beszallitoId = TorzsRogzitesKezelo.RogzitUjBeszallitot(db, new UjBeszallitoAdatok { Nev = nev },
+                () => SqliteAdatbazisService.MentUjBeszallitotAtomikusan(db));
+        }
+        catch (Exception hiba)
+        {
+            FelhasznaloiUzenetMegjelenitese(
+                "A beszállító mentése nem sikerült:\r\n\r\n" + hiba.Message,
+                "Új beszállító",
+                MessageBoxImage.Error);
+            return null;
+        }
+
+        FrissitPartnerTipusNezeteket();
+        return beszallitoId;
+    }
 }

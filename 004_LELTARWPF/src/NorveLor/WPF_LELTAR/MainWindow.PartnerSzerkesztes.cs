@@ -216,7 +216,7 @@ public partial class MainWindow
                 MutatBalTablat(_balTablaNev);
         }
 
-        navBejovoSzamlakNezet?.EllenorizAdatbazisCseret(ujraGeneralas: true);
+        navBejovoSzamlakNezet?.EllenorizAdatbazisCseret(frissitBevetelezeseket: true);
         navBejovoSzamlakNezet?.FrissitKoltsegBesorolast();
     }
 }

@@ -145,7 +145,7 @@ namespace LELTAR_WPF
             navBejovoUzenet = "Helyi NAV-számlatár betöltése…";
             FrissitBejovoNavNezeteket();
 
-            _ = FrissitNavBejovotHatterben(db, keres, adotorzs, kornyezet, token);
+            _ = Task.Run(() => FrissitNavBejovotHatterben(db, keres, adotorzs, kornyezet, token));
         }
 
         private void FrissitBejovoNavNezeteket()

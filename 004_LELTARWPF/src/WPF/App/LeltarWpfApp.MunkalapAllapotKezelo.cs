@@ -40,7 +40,7 @@ namespace LELTAR_WPF
                 Binding = new Binding("MennyisegEgyseggel"),
                 SortMemberPath = "Mennyiseg",
                 Width = DataGridLength.Auto,
-                ElementStyle = UiStilusEroforrasKezelo.Kotelezo<Style>("BevetelezesReszletMennyisegSzovegStilus")
+                ElementStyle = UiStilusEroforrasKezelo.Kotelezo("BevetelezesReszletMennyisegSzovegStilus")
             });
             tetelRacs.Columns.Add(LetrehozSzovegOszlop("ÁFA", "AfaFelirat", DataGridLength.Auto));
             tetelRacs.Columns.Add(LetrehozSzovegOszlop("Nettó egységár", "NettoEgysegar", DataGridLength.Auto, "{0:#,0.############################} Ft"));
@@ -54,28 +54,20 @@ namespace LELTAR_WPF
             if (!bevetelezes.Ervenytelenitve)
             {
                 Button szerkesztes = LetrehozMuveletGomb("Javítás");
-                szerkesztes.Click += (sender, e) => ModositottMunkalap(
-                    new SzerkesztoMunkalapKeres(bevetelezes.BevetelezesId),
-                    LetrehozSzerkeszthetoLezartBevetelezesOldalt(munkalap));
+                szerkesztes.Click += (sender, e) => KerBevetelezesMegnyitast(bevetelezes.BevetelezesId, munkalap.VisszateresiCel);
                 muveletek.Children.Add(szerkesztes);
             }
             Button vissza = LetrehozMuveletGomb(munkalap.VisszateresiCel.GombFelirat);
-            vissza.Click += (sender, e) => ModositottMunkalap(munkalap.ListakeresesAllapot,
-                munkalap.VisszateresiCel.LetrehozNezet(munkalap.ListakeresesAllapot, this));
+            vissza.Click += (sender, e) => munkalap.VisszateresiCel.Visszater();
             muveletek.Children.Add(vissza);
             Button bezaras = LetrehozMuveletGomb("Munkalap bezárása");
-            bezaras.Click += (sender, e) => BeallitBevetelezesReszletAllapota(munkalap, false);
+            bezaras.Click += (sender, e) => BezarLezartBevetelezesMunkalapot(munkalap);
             muveletek.Children.Add(bezaras);
             ContentControl aru = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch };
             Grid.SetRow(aru, 1);
             gyoker.Children.Add(aru);
             Action<BevetelezesListaElem> frissitTeteleket = bevetelezes.Ervenytelenitve ? _ => { }
-                : BeallitBevetelezesEladasiArSzerkesztest(bevetelezes, tetelRacs, hasznaltBetoltesre => {
-                    if (hasznaltBetoltesre && !munkalap.SzerkesztesVanFolyamatban())
-                    {
-                        BeallitBevetelezesReszletAllapota(munkalap, false);
-                    }
-                }, aru);
+                : BeallitBevetelezesEladasiArSzerkesztest(bevetelezes, tetelRacs, valtozott => munkalap.MentetlenEladasiAr = valtozott, aru);
             Grid fejlecRacs = new Grid();
             fejlecRacs.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             fejlecRacs.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -86,7 +78,7 @@ namespace LELTAR_WPF
             fejlecRacs.Children.Add(fejlec);
             fejlecRacs.Children.Add(muveletek);
             FrameworkElement koltsegFejlec = LetrehozBevetelezesJarulekosKoltsegFejlecet(bevetelezes.Tetelek,
-                out Action frissitKoltsegFejlecet, false, false);
+                out Action<IEnumerable<BevetelezesTetelElem>> frissitKoltsegFejlecet, false, false);
             Grid.SetRow(koltsegFejlec, 1);
             Grid.SetColumnSpan(koltsegFejlec, 2);
             fejlecRacs.Children.Add(koltsegFejlec);
@@ -212,7 +204,7 @@ namespace LELTAR_WPF
                 FrissitBevetelezesEladasiArakat(bevetelezes);
                 tetelRacs.ItemsSource = bevetelezes.Tetelek;
                 frissitTeteleket(bevetelezes);
-                frissitKoltsegFejlecet();
+                frissitKoltsegFejlecet(bevetelezes.Tetelek);
                 FrissitSzamlaVegosszeget(bevetelezes);
                 FrissitOsszesitoket(bevetelezes);
             };

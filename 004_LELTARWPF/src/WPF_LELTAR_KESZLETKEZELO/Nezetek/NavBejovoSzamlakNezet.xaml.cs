@@ -77,6 +77,9 @@ namespace LELTAR_WPF
                 CanUserAddRows = false, CanUserDeleteRows = false,
                 SelectionMode = DataGridSelectionMode.Single,
                 SelectionUnit = DataGridSelectionUnit.FullRow };
+            void HozzaadSzovegesOszlopot(string fejlec, string ut, string? rendezes) =>
+                grid.Columns.Add(new DataGridTextColumn { Header = fejlec, Binding = new Binding(ut),
+                    SortMemberPath = rendezes ?? ut, Width = DataGridLength.Auto });
             HozzaadSzovegesOszlopot("Számlaszám", nameof(NavUgyletValasztoSor.Szamlaszam), null);
             HozzaadSzovegesOszlopot("Kelte", nameof(NavUgyletValasztoSor.Datum), "Kelte");
             foreach (var oszlop in new[]

@@ -33,6 +33,21 @@ namespace LELTAR_WPF
                 EllenorizAdatbazisCseret(false);
                 var (javitas, sor, felvitel) = BetoltBevetelezesiJavitasiSort(jobb);
                 var ertekek = new Dictionary<string, object>();
+                // A szerkesztőmező értéke, ha számként értelmezhető és eltér a sor mentett értékétől;
+                // az opcionális mező üresen hagyható, megadva pozitív.
+                void Az(TextBox mezo, string oszlop, string hiba, bool opcionalis = false)
+                {
+                    var szoveg = mezo.Text.Trim();
+                    object ertek;
+                    if (opcionalis && szoveg.Length == 0)
+                        ertek = DBNull.Value;
+                    else if (SorSzerkesztoAdorner.TryParseDecimal(szoveg, out var szam) && (!opcionalis || szam > 0m))
+                        ertek = szam;
+                    else
+                        throw new InvalidOperationException(hiba);
+                    if (!Equals(ertek, sor[oszlop]))
+                        ertekek[oszlop] = ertek;
+                }
                 Az(panel.Mennyiseg, BevetelezesiMennyisegOszlop,
                     "A mennyiséget számként kell megadni.");
                 Az(panel.Netto, BevetelezesiNettoArOszlop,

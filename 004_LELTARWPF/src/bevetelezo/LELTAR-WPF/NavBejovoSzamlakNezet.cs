@@ -75,7 +75,7 @@ namespace LELTAR_WPF
                 BevetelezesLetoltve(szamla, bevetelezesId);
                 MutatBevetelezesiSort(r => r.NavPotoltSorszam == sorszam, kibontva);
                 if (sorHelye != null)
-                    DataGridGorgetes.Gorgetes(bevetelezesTetelLista, x, y, sorHelye.Value);
+                    VisszaallitBevetelezesiGorgetest(x, y, sorHelye.Value);
             };
         }
 
@@ -129,7 +129,7 @@ namespace LELTAR_WPF
                 else
                 {
                     var link = new Hyperlink(run) { Foreground = navTermekKotesHiba.Foreground, ToolTip = "Termék adatlapjának megnyitása" };
-                    link.Click += (_, _) => UtkozoTermekAdatlapja(utkozes.TermekSor, Window.GetWindow(this), null);
+                    link.Click += (_, _) => UtkozoTermekAdatlapja(db.Tables["leltar"].Rows.Find(utkozes.TermekId), Window.GetWindow(this), null);
                     navTermekKotesHiba.Inlines.Add(link);
                 }
             }
@@ -193,7 +193,7 @@ namespace LELTAR_WPF
             var db = adatbazis;
             var invoice = szamla;
             var receipt = (NavBevetelezesListaSor)bevetelezesLista.SelectedItem;
-            bool modositva = receipt.Bizonylat.Modositva;
+            var modositva = receipt.Bizonylat.Modositva;
             DataRow termek = valaszt(db.Tables["leltar"]);
             if (termek == null) return false;
             var aktualis = KijeloltBevetelezesListaElem();
@@ -201,7 +201,7 @@ namespace LELTAR_WPF
             int termekId = Convert.ToInt32(termek["azonosito"]);
             if (MutatNavKodutkozeseket(bal, bevetelezesTetelForras.Value, termekId))
                 return false;
-            if (ervenyesElemek.Where((s, i) => s.NavSzamlatetel == bal && s.LogikaiId == i).Any())
+            if (ervenyesElemek.Any(s => s.NavSzamlatetel == bal && s.NavParNelkul))
                 throw new InvalidOperationException("Ehhez a termékhez már van pár nélküli bevételezési sor. Ellenőrizd előbb azt a sort.");
             TermekJavitas javitas = BetoltJavitast(aktualis);
             bool ujTermek = !meglevoTermek || (ujTermekkentKivalasztva?.Invoke(termekId) ?? false);
@@ -225,11 +225,12 @@ namespace LELTAR_WPF
             if (cikkszamosKulcs)
             {
                 int forrasId = bevetelezesTetelForras.Value;
+                // A NAV-sor cikkszámai a kiválasztott termékhez kerülnek; a mentés a piszkozattal együtt történik.
                 MentCikkszamosPiszkozatot(javitas, termekId, () =>
-                    SorokatLezartKenIdeiglenesen(true, sorok =>
-                        sorok.Where(r => r.TermekId == termekId && r.Mennyiseg > 0).Select(r => r.SorId)
-                            .Order().SequenceEqual(NavBejovoTermekFelvitel.KodtulajdonosKotejenekSorId(
-                                db, bal, forrasId, termekId))));
+                {
+                    foreach (var kod in bal.Cikkszamok)
+                        NavBejovoCikkszamKotesKezelo.HozzafuzEsMent(db, termekId, kod, forrasId, () => { });
+                });
             }
             termekJavitas = javitas;
             if (!cikkszamosKulcs) ValtozottJavitasiPiszkozat(true);

@@ -69,22 +69,10 @@ namespace LELTAR_WPF
             List<BevetelezesArSorKezelo> kezelok = new List<BevetelezesArSorKezelo>();
             var kulonPanel = new StackPanel();
             kulonSzerkeszto.Content = kulonPanel;
+            var lista = new BevetelezesArSorLista { kezelok = kezelok, kulonPanel = kulonPanel, tulajdonos = this, racs = racs, valtozasJelzese = valtozasJelzese };
             foreach (var tetel in bevetelezes.Tetelek)
-                HozzaadSorKezelot(bevetelezes, tetel);
-            return aktualisBevetelezes =>
-            {
-                foreach (BevetelezesArSorKezelo kezelo in kezelok)
-                    kezelo.Szinkronizal(aktualisBevetelezes);
-            };
-
-            void HozzaadSorKezelot(BevetelezesListaElem elem, BevetelezesTetelElem tetel)
-            {
-                var hely = new ContentControl();
-                kulonPanel.Children.Add(hely);
-                var kezelo = new BevetelezesArSorKezelo(tetel, elem, kulonPanel);
-                kezelok.Add(kezelo);
-                BeallitEgyBevetelezesEladasiArSzerkesztest(elem, racs, valtozasJelzese, hely, kezelo);
-            }
+                lista.HozzaadSort(bevetelezes, tetel);
+            return lista.Frissit;
         }
 
         private Action<BevetelezesListaElem, BevetelezesTetelElem> BeallitEgyBevetelezesEladasiArSzerkesztest(BevetelezesListaElem bevetelezes, DataGrid racs, Action<bool> valtozasJelzese, ContentControl kulonSzerkeszto, BevetelezesArSorKezelo sorKezelo)
@@ -94,78 +82,14 @@ namespace LELTAR_WPF
             reszletTemplate.SetValue(FrameworkElement.TagProperty, BevetelezesSorReszletHelyTag);
             reszletTemplate.SetValue(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch);
             racs.RowDetailsTemplate = new DataTemplate { VisualTree = reszletTemplate };
-            BevetelezesTetelElem aktivTetel = null;
-            BevetelezesTetelElem szerkesztettTetel = null;
-            SorSzerkesztoAdorner szerkeszto = null;
-            ContentControl aktivHely = null;
-
-            racs.Loaded += (s, e) =>
-            {
-                if (szerkesztettTetel != null)
-                    NyitSzerkesztot(szerkesztettTetel, true);
-            };
-
-            racs.LoadingRowDetails += (s, e) =>
-            {
-                if (!ReferenceEquals(sorKezelo.Tetel, e.Row.Item))
-                    return;
-                aktivTetel = sorKezelo.Tetel;
-                aktivHely = e.DetailsElement as ContentControl;
-                kulonSzerkeszto.Content = null;
-                if (ReferenceEquals(szerkesztettTetel, e.Row.Item))
-                {
-                    Dispatcher.BeginInvoke(
-                        () => NyitSzerkesztot(sorKezelo.Tetel, false),
-                        System.Windows.Threading.DispatcherPriority.Input);
-                }
-            };
-
-            racs.UnloadingRowDetails += (s, e) =>
-            {
-                if (ReferenceEquals(e.DetailsElement, aktivHely))
-                {
-                    aktivHely = null;
-                    aktivTetel = null;
-                }
-            };
-
-            racs.AddHandler(Control.MouseDoubleClickEvent, new MouseButtonEventHandler((s, e) =>
-            {
-                DependencyObject elem = e.OriginalSource as DependencyObject;
-                while (elem != null && !(elem is DataGridRow))
-                    elem = elem is Visual ? VisualTreeHelper.GetParent(elem) : LogicalTreeHelper.GetParent(elem);
-                if (!(elem is DataGridRow sor) || !ReferenceEquals(sor.Item, sorKezelo.Tetel))
-                    return;
-                NyitSzerkesztot(sorKezelo.Tetel, false);
-            }), true);
+            var szerkeszto = new BevetelezesArSzerkeszto { tulajdonos = this, bevetelezes = bevetelezes, racs = racs, kulonSzerkeszto = kulonSzerkeszto, valtozasJelzese = valtozasJelzese, sorKezelo = sorKezelo };
+            racs.Loaded += szerkeszto.Racs_Loaded;
+            racs.LoadingRowDetails += szerkeszto.Racs_LoadingRowDetails;
+            racs.UnloadingRowDetails += szerkeszto.Racs_UnloadingRowDetails;
+            racs.PreviewMouseDown += szerkeszto.Racs_PreviewMouseDown;
             if (sorKezelo.Tetel.PiszkozatEladasiArBevitel != null)
-                NyitSzerkesztot(sorKezelo.Tetel, true);
-            return (kijeloltBevetelezes, kijeloltTetel) =>
-            {
-                if (!ReferenceEquals(kijeloltBevetelezes, bevetelezes) || !ReferenceEquals(kijeloltTetel, sorKezelo.Tetel))
-                    return;
-                Dispatcher.BeginInvoke(
-                    () => NyitSzerkesztot(sorKezelo.Tetel, false),
-                    System.Windows.Threading.DispatcherPriority.Input);
-            };
-
-            void NyitSzerkesztot(BevetelezesTetelElem tetel, bool piszkozatbol)
-            {
-                if (szerkeszto == null)
-                {
-                    szerkeszto = SorSzerkesztoAdorner.MutatEgy(racs, tetel, sorKezelo, valtozasJelzese);
-                    if (szerkeszto == null)
-                        return;
-                    szerkesztettTetel = tetel;
-                    szerkeszto.Bezarult += () =>
-                    {
-                        szerkeszto = null;
-                        szerkesztettTetel = null;
-                    };
-                }
-                if (!piszkozatbol)
-                    szerkeszto.Fokuszal();
-            }
+                szerkeszto.Megnyit(sorKezelo.Tetel, true);
+            return szerkeszto.Frissit;
         }
 
         internal void MutatBeolvasottTermekTetelAdatbevitelt(DataRow termek)
@@ -173,7 +97,7 @@ namespace LELTAR_WPF
             vonalkodosBevetelezesiFelvitel = true;
             try
             {
-                MutatTermekTetelAdatbevitelt(termek);
+                MutatTermekTetelAdatbevitelt(aktivMunkalap, false, termek, null);
             }
             finally
             {
@@ -312,10 +236,7 @@ namespace LELTAR_WPF
                 racs,
                 ujSorContainer,
                 mezok,
-                ertek => MunkalapUzletiLogika.ErtekElemzes(
-                    (ertek.TryGetValue(nettoArOszlop, out object netto) ? netto : null)?.ToString(),
-                    "Nettó beszerzési ár",
-                    "Mennyiség"),
+                ertek => MentBevetelezesTetelSzerkesztest(ujSor, ertek),
                 null,
                 new[] { mennyisegOszlop, nettoArOszlop },
                 true,

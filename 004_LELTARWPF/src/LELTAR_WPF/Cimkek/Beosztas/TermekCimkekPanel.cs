@@ -26,6 +26,7 @@ namespace LELTAR_WPF
 
         private readonly DataRow termek;
         private readonly Func<decimal?>? aktualisArLekerdezes;
+        private readonly Action<Guid>? eltavolitasKerve;
         private readonly Action<IReadOnlyList<TermekCimke>> mentes;
         private readonly ICimkeSablonTarolo tarolo;
         private readonly Action<Guid> nyomtatas;
@@ -40,12 +41,14 @@ namespace LELTAR_WPF
         private bool tomorElrendezes;
         private bool kozosMuveletiSor;
 
-        internal TermekCimkekPanel(DataRow termek,Action<IReadOnlyList<TermekCimke>> mentes,Action<Guid> nyomtatas,ICimkeSablonTarolo? tarolo=null,ICimkeNyomtatoKimenet? nyomtato=null,Func<CimkeNyomtatoProfil>? profilLekerdezes=null,Func<CimkeNyomtatoProfil,CimkeMeret,Task<CimkeDriverTerulet>>? driverLekerdezes=null,Func<Visual,Vector>? kepernyoMeretLekerdezes=null,Func<decimal?>? aktualisArLekerdezes=null)
+        internal TermekCimkekPanel(DataRow termek,Action<IReadOnlyList<TermekCimke>> mentes,Action<Guid>? nyomtatas=null,ICimkeSablonTarolo? tarolo=null,ICimkeNyomtatoKimenet? nyomtato=null,Func<CimkeNyomtatoProfil>? profilLekerdezes=null,Func<CimkeNyomtatoProfil,CimkeMeret,Task<CimkeDriverTerulet>>? driverLekerdezes=null,Func<Visual,Vector>? kepernyoMeretLekerdezes=null,Func<decimal?>? aktualisArLekerdezes=null,Action<Guid>? eltavolitasKerve=null,Func<decimal?>? aktualisAr=null)
         {
             this.termek=termek;
-            this.aktualisArLekerdezes=aktualisArLekerdezes;
+            this.aktualisArLekerdezes=aktualisArLekerdezes??aktualisAr;
+            this.eltavolitasKerve=eltavolitasKerve;
             this.mentes=mentes;
-            this.nyomtatas=nyomtatas;
+            // Külön nyomtatási művelet nélkül a program saját címkenyomtató ablaka nyílik (mint a termékszerkesztőben).
+            this.nyomtatas=nyomtatas??(id=>new TermekCimkeNyomtatasWindow(termek,id,mentes,this.tarolo,null,this.nyomtato,this.profilLekerdezes,this.driverLekerdezes,this.aktualisArLekerdezes){Owner=Window.GetWindow(this)}.ShowDialog());
             this.tarolo=tarolo??new CimkeSablonTarolo(null);
             this.kepernyoMeretLekerdezes=kepernyoMeretLekerdezes??CimkeKepernyoMeret.Lekerdez;
             this.nyomtato=nyomtato??new CimkeNyomtatoKezelo();
@@ -187,6 +190,7 @@ namespace LELTAR_WPF
 
         private void Torol(Guid azonosito)=>Muvelet(()=>{
             if(folyamatban)return;
+            if(eltavolitasKerve!=null){eltavolitasKerve(azonosito);Frissit();return;}
             var cimkek=TermekCimkeKezelo.Betolt(termek);
             cimkek.RemoveAll(c=>c.SablonAzonosito==azonosito);
             mentes(cimkek);

@@ -17,7 +17,8 @@ namespace LELTAR_WPF
 {
     public partial class MunkalapKezelo : UserControl
     {
-        private sealed partial class aak
+        // aak: a lezárt bevételezés nézetének környezete (LezartBevetelezesNezet, UGYVITEL/MunkalapKezelo.cs)
+        private sealed partial class LezartBevetelezesNezet
         {
             internal void MentGorgetesiAllapotot()
             {
@@ -126,7 +127,7 @@ namespace LELTAR_WPF
                         gomb.Visibility = lezart.Ervenytelenitve ? Visibility.Collapsed : Visibility.Visible;
                 }
 
-                if (gwb.FrissitBevetelezesEladasiArakat(lezart))
+                if (kezelo.FrissitBevetelezesEladasiArakat(lezart))
                 {
                     var kijelolt = tetelRacs.SelectedItem;
                     tetelRacs.Items.Refresh();
@@ -135,9 +136,9 @@ namespace LELTAR_WPF
 
                 frissitTeteleket(lezart);
                 frissitKoltsegFejlecet(lezart.Tetelek);
-                gwh(lezart);
+                FrissitSzamlaVegosszegeket(lezart);
                 bevetelezes = lezart;
-                gwi(lezart);
+                FrissitOsszesitoErtekeket(lezart);
             }
         }
     }
