@@ -31,10 +31,8 @@ public sealed class M2mSzolgaltatas(NavCsereAdatok adatok)
                     _ => Json(404, "NOT_FOUND")
                 };
             }
-            if (reszek.Length == 4 && reszek[1] == "NavM2mAdozo" && reszek[2] is "adoszamlaService" or "bevallasService"
-                && keres.Metodus == "GET")
-                return Lekerdez(Bearer(keres, most), reszek[3], keres.Lekerdezes.GetValueOrDefault("adoalany", ""),
-                    keres, messageId, most);
+            if (reszek.Length == 5 && reszek[1] == "NavM2mAdozo" && reszek[2] == "adozoService" && keres.Metodus == "GET")
+                return Lekerdez(Bearer(keres, most), reszek[3], reszek[4], keres, messageId, most);
             return Json(404, "NOT_FOUND");
         }
         catch (NavCsereHiba h)
@@ -105,13 +103,13 @@ public sealed class M2mSzolgaltatas(NavCsereAdatok adatok)
         return Json(200, "ACTIVATE_USER_REGISTRATION_SUCCESSFUL");
     }
 
-    /// <summary>signature = BASE64(SHA256(messageId + yyyyMMddHHmmss + lekérdezés + kulcs első + második része)), nagybetűsen; ±5 perc.</summary>
-    private static bool AlairasJo(string alairas, string messageId, M2mFiok f, DateTime most, string adat = "")
+    /// <summary>signature = BASE64(SHA256(messageId + yyyyMMddHHmmss + kulcs első + második része)), nagybetűsen; ±5 perc.</summary>
+    private static bool AlairasJo(string alairas, string messageId, M2mFiok f, DateTime most)
     {
         if (alairas.Length == 0 || messageId.Length == 0) return false;
         string kulcs = f.KulcsElsoResz + f.KulcsMasodikResz;
         for (DateTime t = most - AlairasTures; t <= most + AlairasTures; t = t.AddSeconds(1))
-            if (Sha256Base64Nagy(messageId + t.ToString("yyyyMMddHHmmss", Inv) + adat + kulcs) == alairas)
+            if (Sha256Base64Nagy(messageId + t.ToString("yyyyMMddHHmmss", Inv) + kulcs) == alairas)
                 return true;
         return false;
     }
@@ -120,10 +118,7 @@ public sealed class M2mSzolgaltatas(NavCsereAdatok adatok)
     {
         if (!aktivalt.Contains(f))
             return Json(200, "NINCS_JOGOSULTSAG", ("message", "A regisztráció nincs aktiválva."));
-        // Az aláírt adat a lekérdezési paraméterek sora requestTime és signature nélkül, ahogy a kliens küldi.
-        string lekerdezes = string.Join("&", new[] { "adoalany", "zaronap", "adonem" }
-            .Where(keres.Lekerdezes.ContainsKey).Select(n => n + "=" + Uri.EscapeDataString(keres.Lekerdezes[n])));
-        if (!AlairasJo(keres.Lekerdezes.GetValueOrDefault("signature", ""), messageId, f, most, lekerdezes))
+        if (!AlairasJo(keres.Lekerdezes.GetValueOrDefault("signature", ""), messageId, f, most))
             return Json(200, "INVALID_SIGNATURE", ("message", "Az aláírás nem megfelelő."));
         if (!f.Adoalanyok.Contains(adoalany))
             return Json(200, "NINCS_JOGOSULTSAG", ("message", "Az adóalany adataihoz nincs jogosultság."));
@@ -132,16 +127,16 @@ public sealed class M2mSzolgaltatas(NavCsereAdatok adatok)
             return Json(200, "NINCS_ADAT", ("message", "Az adóalanyhoz nincs adószámla-adat."));
         DateOnly ma = DateOnly.FromDateTime(most);
         DateOnly zaronap = ma;
-        if (keres.Lekerdezes.TryGetValue("zaronap", out string? v))
+        if (keres.Lekerdezes.TryGetValue("idoszakVege", out string? v))
         {
             try { zaronap = Nap(v); }
-            catch (FormatException) { throw new NavCsereHiba("INVALID_REQUEST", "Hibás zaronap."); }
+            catch (FormatException) { throw new NavCsereHiba("INVALID_REQUEST", "Hibás idoszakVege."); }
         }
-        string? adonemSzuro = keres.Lekerdezes.GetValueOrDefault("adonem");
+        string? adonemSzuro = keres.Lekerdezes.GetValueOrDefault("adonemKodok");
         JsonNode? adat = muvelet switch
         {
             "KoztartozasEgyenleg" => Koztartozas(sz, ma),
-            "HianyzoBevallasLista" => new JsonArray([.. sz.HianyzoBevallasok.Select(h => (JsonNode)new JsonObject
+            "HianyzoBevallas" => new JsonArray([.. sz.HianyzoBevallasok.Select(h => (JsonNode)new JsonObject
             {
                 ["bevallasTipus"] = h.BevallasTipus, ["bevallasMegnevezes"] = h.BevallasMegnevezes,
                 ["bevallasIdoszak"] = h.BevallasIdoszak, ["eredetiEsedekesseg"] = h.EredetiEsedekesseg,

@@ -4,7 +4,7 @@
 //                                               queryTransactionStatus/List, queryInvoiceDigest/Data, queryTaxpayer)
 //   /analyticsService/v1/<operation>           eÁFA analyticsService (document list, tax codes, customs declarations)
 //   /v1/auth/token, /v1/receipt/..., ...       e-nyugta receipt v1
-//   /rest-api/1.1/NavM2mCommon/..., /rest-api/1.1/NavM2mAdozo/{adoszamlaService|bevallasService}/...   M2M token, nonce, activation, taxpayer queries
+//   /rest-api/1.1/NavM2mCommon/..., /rest-api/1.0/NavM2mAdozo/adozoService/...   M2M token, nonce, activation, taxpayer queries
 // Users, taxpayers, VAT categories, tax codes and tax-account entries come from NavCsereAdatok.json beside the program;
 // everything submitted (invoices, annulments, transactions, receipts, tokens) is kept in memory for the run.
 // Start: dotnet run --project stubs/NavCsere -- <port>

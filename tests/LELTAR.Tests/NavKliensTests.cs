@@ -1,5 +1,4 @@
 using System.Data;
-using System.Text.Json;
 using System.Xml.Linq;
 using LELTAR.NAV;
 
@@ -168,20 +167,24 @@ public sealed class NavKliensTests(NavCsereKornyezet kornyezet)
     }
 
     [Fact]
-    public async Task M2M_regisztracio_token_es_koztartozas_lekerdezes()
+    public async Task M2M_token_aktivalas_es_koztartozas_lekerdezes()
     {
         var tar = new NavAdozoApiLekerdezo(Path.Combine(kornyezet.Mappa, "m2m"), Guid.NewGuid(),
             NavCsereKornyezet.Adoszam, NavKornyezet.Eles, () => new HttpClient());
 
         NavAdozoProfil profil = await tar.RegisztralAsync("leltar-m2m-kliens", "LeltarKliensTitok2026",
             "m2mfelh-m2mJelszo1-K1A2B3C4-NONCE42", NavAdozoSzerep.SajatSzervezet, "", default);
+
+        Assert.Equal((NavCsereKornyezet.Adoszam, "m2mfelh", "leltar-m2m-kliens"),
+            (profil.Adoalany, profil.Adofelhasznalo, profil.KliensAzonosito));
+        Assert.False(tar.VanFuggoAktivacio);
+        Assert.Equal(profil, tar.BetoltProfil());
+
         using NavAdozoApiLekerdezo.Kapcsolat kapcsolat = tar.Megnyit(profil);
         NavAdozoValasz valasz = await kapcsolat.LekerdezAsync(new NavAdoszamlaKeres(NavAdozoMuvelet.KoztartozasEgyenleg), default);
-
-        Assert.Equal(NavCsereKornyezet.Adoszam, profil.Adoalany);
         Assert.Equal(1350000m, valasz.Adat.GetProperty("osszesEloiras").GetDecimal());
         Assert.Equal(110000m, valasz.Adat.GetProperty("osszesJogcimTeljesFennalloHatralek").GetDecimal());
-        Assert.Equal(JsonValueKind.Array, valasz.Adat.GetProperty("jogcimBontas").ValueKind);
+        Assert.Equal(2, valasz.Adat.GetProperty("jogcimBontas").GetArrayLength());
     }
 
     [Fact]

@@ -34,9 +34,12 @@ public sealed class BevetelezesTests : IDisposable
     private static DataSet AktivAdatbazis()
     {
         DataSet db = TesztAdatbazis.Uj();
-        TesztAdatbazis.Termek(db, 1, 10m)["sajat_vonalkod"] = "5990000000011";
-        TesztAdatbazis.Termek(db, 2, 4m)["sajat_vonalkod"] = "5990000000028";
-        TesztAdatbazis.Termek(db, 3, 0m)["sajat_vonalkod"] = "5990000000035";
+        TesztAdatbazis.Termek(db, 1, 10m);
+        TesztAdatbazis.Termek(db, 2, 4m);
+        TesztAdatbazis.Termek(db, 3, 0m);
+        TesztAdatbazis.Sor(db, "vonalkod", ("kod", "5990000000011"), ("sorsz", 1));
+        TesztAdatbazis.Sor(db, "vonalkod", ("kod", "5990000000028"), ("sorsz", 2));
+        TesztAdatbazis.Sor(db, "vonalkod", ("kod", "5990000000035"), ("sorsz", 3));
         TesztAdatbazis.Bevetelezes(db, 1, Beerkezes.AddDays(-30));
         TesztAdatbazis.Tranzakcio(db, 1, 1, "bevetelezes", 1, Beerkezes.AddDays(-30), 10m, 1000m);
         TesztAdatbazis.Tranzakcio(db, 2, 2, "bevetelezes", 1, Beerkezes.AddDays(-30), 4m, 1000m);
@@ -88,6 +91,7 @@ public sealed class BevetelezesTests : IDisposable
         sor["Áfa"] = 27m;
         sor["FAD"] = fad;
         adatok.TetelTabla.Rows.Add(sor);
+        MunkalapUzletiLogika.FrissitBevetelezesiSorErtekeket(sor);
     }
 
     private bool Rogzit(DataSet db, BevetelezesiMunkalapAdatok adatok) =>
@@ -329,7 +333,7 @@ public sealed class BevetelezesTests : IDisposable
         Assert.True(kezelo.RogzitKeszletkorrekciot(db, SzamoltKeszlet(1, 9m), "Kampány", KorrekcioCallbackok(db)));
         Assert.False(KeszletKorrekcioKezelo.TermekLeltarozando(Termek(db, 1)));
         int? maradek = null;
-        LeltarkampanyLezarasEredmeny lezaras = kezelo.LezarLeltarkampanyt(db, db2 => { maradek = db2; return true; }, KorrekcioCallbackok(db));
+        LeltarkampanyLezarasEredmeny lezaras = kezelo.LezarLeltarkampanyt(db, szam => { maradek = szam; return true; }, KorrekcioCallbackok(db));
 
         Assert.True(lezaras.Sikeres, lezaras.Uzenet + string.Join(Environment.NewLine, uzenetek));
         Assert.Equal(2, maradek);
@@ -388,7 +392,7 @@ public sealed class BevetelezesTests : IDisposable
         adatok.PartnerId = 1;
         MunkalapSorHozzaadasEredmeny sor = MunkalapUzletiLogika.HozzaadTermeketMunkalaphoz(adatok, Termek(db, 1));
         Assert.True(sor.Sikeres, sor.HibaUzenet);
-        sor.UjSor["mennyiség"] = mennyiseg;
+        sor.UjSor!["mennyiség"] = mennyiseg;
         var lezaras = BizonylatTranzakcioMentesKezelo.LezarKozvetlenBizonylatot(adatok, [adatok], db, "Számla", "keszpenz",
             () => SqliteAdatbazisService.MentKozvetlenSzamlatAtomikusan(db), "NORMAL", Kibocsato);
         Assert.Equal(BizonylatTranzakcioMentesKezelo.KozvetlenBizonylatLezarasiAllapot.Sikeres, lezaras.Allapot);
@@ -408,12 +412,12 @@ public sealed class BevetelezesTests : IDisposable
         BizonylatKeresesiEredmeny partnerSzerint = BizonylatKeresesKezelo.Keres(db, "nagyker", BizonylatKeresesiMod.Partner);
         BizonylatKeresesiEredmeny termekSzerint = BizonylatKeresesKezelo.Keres(db, "Termék 1", BizonylatKeresesiMod.Termek);
 
-        Assert.Equal(szamla.Azonosito, Assert.Single(szamSzerint.Eladasok).Bizonylat.Azonosito);
-        Assert.Equal(bevetelezes.BevetelezesId, Assert.Single(szallitoiSzamSzerint.Bevetelezesek).Bevetelezes.BevetelezesId);
+        Assert.Equal(szamla.Azonosito, Assert.Single(szamSzerint.Eladasok).Bizonylat!.Azonosito);
+        Assert.Equal(bevetelezes.BevetelezesId, Assert.Single(szallitoiSzamSzerint.Bevetelezesek).Bevetelezes!.BevetelezesId);
         Assert.Empty(partnerSzerint.Eladasok);
-        Assert.Equal(bevetelezes.BevetelezesId, Assert.Single(partnerSzerint.Bevetelezesek).Bevetelezes.BevetelezesId);
+        Assert.Equal(bevetelezes.BevetelezesId, Assert.Single(partnerSzerint.Bevetelezesek).Bevetelezes!.BevetelezesId);
         Assert.Single(termekSzerint.Eladasok);
-        Assert.Contains(termekSzerint.Bevetelezesek, talalat => talalat.Bevetelezes.BevetelezesId == bevetelezes.BevetelezesId);
+        Assert.Contains(termekSzerint.Bevetelezesek, talalat => talalat.Bevetelezes!.BevetelezesId == bevetelezes.BevetelezesId);
     }
 
     [Fact]

@@ -61,7 +61,7 @@ public sealed class StartTests : IDisposable
         Assert.False(betoltve);
         Assert.Equal(AdatbazisBetoltesHibaTipus.SemaElteres, tipus);
         Assert.Contains(irany, hiba);
-        Assert.Equal(0, adatbazis.Tables.Count);
+        Assert.Empty(adatbazis.Tables);
     }
 
     [Fact]

@@ -69,9 +69,9 @@ public sealed class NavAdozoApiKliens
     }
 
     /// <summary>
-    /// Adózói lekérdezés: GET /rest-api/1.1/NavM2mAdozo/{szolgáltatás}?adoalany=..[&amp;zaronap=yyyy-MM-dd][&amp;adonem=..]
-    /// &amp;requestTime=yyyyMMddHHmmss&amp;signature=.., ahol az aláírás a lekérdezési paraméterekre (requestTime és
-    /// signature nélkül) készül. Siker: resultCode QUERY_SUCCESSFUL, az adat a "data" mezőben. Átmeneti HTTP-hibánál
+    /// Adózói lekérdezés (NAV M2M Adózó API): GET /rest-api/1.0/NavM2mAdozo/adozoService/{művelet}/{adóalany}
+    /// ?signature=..[&amp;idoszakVege=yyyy-MM-dd][&amp;adonemKodok=..], az aláírás a messageId-ra, az időpontra és a
+    /// kulcsra készül. Siker: resultCode QUERY_SUCCESSFUL, az adat a "data" mezőben. Átmeneti HTTP-hibánál
     /// (429, 502, 503, 504) a Retry-After szerint legfeljebb háromszor próbálkozik.
     /// </summary>
     public async Task<NavAdozoValasz> LekerdezAsync(NavAdozoMuvelet muvelet, string adoalany, DateOnly? zaronap,
@@ -79,27 +79,25 @@ public sealed class NavAdozoApiKliens
     {
         var (ut, nev) = muvelet switch
         {
-            NavAdozoMuvelet.TetelesAdoszamla => ("adoszamlaService/TetelesAdoszamla", "Tételes adószámla"),
-            NavAdozoMuvelet.OsszesitetAdoszamla => ("adoszamlaService/OsszesitettAdoszamla", "Összesített adószámla"),
-            NavAdozoMuvelet.KoztartozasEgyenleg => ("adoszamlaService/KoztartozasEgyenleg", "Köztartozás-egyenleg"),
-            NavAdozoMuvelet.HianyzoBevallasLista => ("bevallasService/HianyzoBevallasLista", "Hiányzó bevallások"),
+            NavAdozoMuvelet.TetelesAdoszamla => ("adozoService/TetelesAdoszamla", "Tételes adószámla"),
+            NavAdozoMuvelet.OsszesitetAdoszamla => ("adozoService/OsszesitettAdoszamla", "Összesített adószámla"),
+            NavAdozoMuvelet.KoztartozasEgyenleg => ("adozoService/KoztartozasEgyenleg", "Köztartozás-egyenleg"),
+            NavAdozoMuvelet.HianyzoBevallasLista => ("adozoService/HianyzoBevallas", "Hiányzó bevallások"),
             _ => throw new ArgumentOutOfRangeException(nameof(muvelet), "Ezt a lekérdezést az Adózó API nem nyújtja."),
         };
         if (string.IsNullOrWhiteSpace(adoalany))
             throw new ArgumentException("A lekérdezett adóalany azonosítója szükséges.", nameof(adoalany));
         if (string.IsNullOrWhiteSpace(fiok.AlairoKulcs))
             throw new InvalidOperationException("A lekérdezéshez előbb aktiváld a NAV M2M-kapcsolatot.");
-        var lekerdezes = "adoalany=" + Uri.EscapeDataString(adoalany.Trim())
-            + (zaronap is { } nap ? "&zaronap=" + nap.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "")
-            + (adonem is null ? "" : "&adonem=" + Uri.EscapeDataString(adonem));
+        var lekerdezes = (zaronap is { } nap ? "&idoszakVege=" + nap.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "")
+            + (adonem is null ? "" : "&adonemKodok=" + Uri.EscapeDataString(adonem));
         for (var probalkozas = 1; ; probalkozas++)
         {
             var bearer = await TokenAsync(ct).ConfigureAwait(false);
             var id = Guid.NewGuid().ToString();
             var most = ora.GetUtcNow();
-            var cim = "/rest-api/1.1/NavM2mAdozo/" + ut + "?" + lekerdezes
-                + "&requestTime=" + most.UtcDateTime.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)
-                + "&signature=" + Uri.EscapeDataString(Alairas(id, most, fiok.AlairoKulcs, lekerdezes));
+            var cim = "/rest-api/1.0/NavM2mAdozo/" + ut + "/" + Uri.EscapeDataString(adoalany.Trim())
+                + "?signature=" + Uri.EscapeDataString(Alairas(id, most, fiok.AlairoKulcs)) + lekerdezes;
             try
             {
                 var (koteg, kod) = await KuldAsync(HttpMethod.Get, cim, nev, id, bearer, null, ct).ConfigureAwait(false);
