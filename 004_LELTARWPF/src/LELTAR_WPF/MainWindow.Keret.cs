@@ -324,7 +324,7 @@ public partial class MainWindow
     /// </summary>
     private bool BetoltAdatbazis()
     {
-        string aktivUt = AktivAdatbazisFajlKezelo.AktivAdatbazisUt();
+        string aktivUt = App.IndulasiAdatbazisCelutvonalPeldanya ?? AktivAdatbazisFajlKezelo.AktivAdatbazisUt();
         try
         {
             if (!File.Exists(aktivUt))
