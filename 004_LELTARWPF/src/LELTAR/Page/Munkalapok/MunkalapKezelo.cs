@@ -395,18 +395,18 @@ namespace LELTAR_WPF
                 nettoMezok[i] = nettoMezo;
                 afaMezok[i] = afaMezo;
             }
-            bool kulsoFrissites = false;
+            var kornyezet = new xx { gni = this, adatok = adatok, nettoMezok = nettoMezok, afaMezok = afaMezok, nevek = nevek, hiba = hibaMezo, valtozas = valtozas };
             foreach (TextBox nettoMezo in nettoMezok)
             {
-                nettoMezo.TextChanged += (_, __) => Ellenoriz(false);
+                nettoMezo.TextChanged += kornyezet.NettoMezoValtozott;
             }
             foreach (ComboBox afaMezo in afaMezok)
             {
-                afaMezo.SelectionChanged += (_, __) => Ellenoriz(false);
+                afaMezo.SelectionChanged += kornyezet.AfaMezoValtozott;
             }
             Action nezetFrissit = () =>
             {
-                kulsoFrissites = true;
+                kornyezet.kulsoFrissites = true;
                 try
                 {
                     if (hibasJarulekosKoltsegBevitelek.TryGetValue(adatok, out JarulekosKoltsegHibasBevitel hibas))
@@ -443,12 +443,12 @@ namespace LELTAR_WPF
                 }
                 finally
                 {
-                    kulsoFrissites = false;
+                    kornyezet.kulsoFrissites = false;
                 }
                 frissitElolegeket(Array.Empty<BevetelezesTetelElem>());
             };
             jarulekosKoltsegNezetFrissitok[adatok] = nezetFrissit;
-            Func<bool> elfogad = () => Ellenoriz(true);
+            Func<bool> elfogad = kornyezet.Elfogad;
             jarulekosKoltsegSzerkesztok[adatok] = elfogad;
             kozos.Unloaded += (s, e) =>
             {
@@ -469,90 +469,6 @@ namespace LELTAR_WPF
             void FrissitElolegMezoket()
             {
                 frissitElolegeket(Array.Empty<BevetelezesTetelElem>());
-            }
-
-            // A mezők ellenőrzése és átvétele (a kiemelt környezet Ellenoriz metódusa szerint).
-            bool Ellenoriz(bool fokuszal)
-            {
-                if (kulsoFrissites)
-                {
-                    return true;
-                }
-                string hibaUzenet = "";
-                int hibasIndex = -1;
-                BevetelezesJarulekosKoltseg[] koltsegek = new BevetelezesJarulekosKoltseg[3];
-                for (int i = 0; i < nettoMezok.Length; i++)
-                {
-                    decimal? netto = null;
-                    if (!string.IsNullOrWhiteSpace(nettoMezok[i].Text))
-                    {
-                        if (!BeviteliKorlatKezelo.ErvenyesVeglegesBevitel(nettoMezok[i], out hibaUzenet))
-                        {
-                            hibasIndex = i;
-                            break;
-                        }
-                        if (!BeviteliPontossag.ErvenyesReszlegesBevitel(nettoMezok[i].Text, BeviteliMezoosztaly.Penzosszeg) || !TryParseDecimalBevitel(nettoMezok[i].Text, out decimal ertek))
-                        {
-                            hibaUzenet = nevek[i] + ": számot kell megadni, vagy a mezőt üresen hagyni.";
-                            hibasIndex = i;
-                            break;
-                        }
-                        netto = ertek;
-                    }
-                    if (!AfaKezelo.TryTermekAfaKulcs(Convert.ToString(afaMezok[i].SelectedItem), out decimal afaKulcs))
-                    {
-                        hibaUzenet = nevek[i] + ": válasszon ÁFA-kulcsot.";
-                        hibasIndex = i;
-                        break;
-                    }
-                    BevetelezesJarulekosKoltseg regi = i switch
-                    {
-                        0 => adatok.JarulekosKoltsegek.Szallitas,
-                        1 => adatok.JarulekosKoltsegek.Csomagolas,
-                        _ => adatok.JarulekosKoltsegek.Egyeb,
-                    };
-                    koltsegek[i] = regi.NettoOsszeg == netto && regi.AfaSzazalek == afaKulcs ? regi : new BevetelezesJarulekosKoltseg(netto, afaKulcs);
-                }
-                BevetelezesJarulekosKoltsegek? ujKoltsegek = null;
-                if (string.IsNullOrEmpty(hibaUzenet))
-                {
-                    ujKoltsegek = adatok.JarulekosKoltsegek with { Szallitas = koltsegek[0], Csomagolas = koltsegek[1], Egyeb = koltsegek[2] };
-                    hibaUzenet = BevetelezesJarulekosKoltsegKezelo.Ellenoriz(ujKoltsegek);
-                    if (string.IsNullOrEmpty(hibaUzenet))
-                    {
-                        try
-                        {
-                            BevetelezesJarulekosKoltsegKezelo.Osszesit(ujKoltsegek);
-                        }
-                        catch (OverflowException)
-                        {
-                            hibaUzenet = "A járulékos költségek összege túl nagy.";
-                        }
-                    }
-                }
-                if (string.IsNullOrEmpty(hibaUzenet))
-                {
-                    adatok.JarulekosKoltsegek = ujKoltsegek!;
-                }
-                adatok.JarulekosKoltsegBeviteliHiba = hibaUzenet;
-                hibaUzenet = adatok.JarulekosKoltsegBeviteliHiba;
-                hibasJarulekosKoltsegBevitelek.Remove(adatok);
-                if (!string.IsNullOrEmpty(hibaUzenet))
-                {
-                    hibasJarulekosKoltsegBevitelek.Add(adatok, new JarulekosKoltsegHibasBevitel(
-                        new[] { nettoMezok[0].Text, nettoMezok[1].Text, nettoMezok[2].Text },
-                        afaMezok.Select(mezo => Convert.ToString(mezo.SelectedItem)).ToArray()));
-                }
-                hibaMezo.Text = hibaUzenet;
-                hibaMezo.Visibility = string.IsNullOrEmpty(hibaUzenet) ? Visibility.Collapsed : Visibility.Visible;
-                valtozas?.Invoke();
-                if (fokuszal && !string.IsNullOrEmpty(hibaUzenet))
-                {
-                    TextBox mezo = nettoMezok[Math.Max(0, hibasIndex)];
-                    mezo.Focus();
-                    mezo.SelectAll();
-                }
-                return string.IsNullOrEmpty(hibaUzenet);
             }
         }
 
