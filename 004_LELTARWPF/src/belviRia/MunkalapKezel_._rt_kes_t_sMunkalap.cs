@@ -35,138 +35,17 @@ namespace LELTAR_WPF
             AutomationProperties.SetName(mezo, "Marad – leltározás");
             BeviteliKorlatKezelo.Korlatoz(mezo, BeviteliMezoosztaly.ValosSzam);
             gyoker.Children.Add(mezo);
-            bool frissit = false;
-            bool ment = false;
-
-            void FrissitMezot()
-            {
-                if (ment || eladasSor.RowState == DataRowState.Detached || eladasSor.RowState == DataRowState.Deleted)
-                    return;
-
-                DataRow? termekSor = termekTabla?.Rows.Find(eladasSor["sorsz"]);
-                decimal? keszlet = EladasKeszletKezelo.TranzakcioUtaniKeszlet(termekSor, munkalap.EladasiAdatok, szerkesztettEladasSor, szerkesztettEladasMennyiseg);
-                mezo.IsEnabled = keszlet.HasValue;
-
-                bool ellenorzott = keszlet.HasValue
-                    && termekSor != null
-                    && munkalap.EllenorzottEladasKeszletek.TryGetValue(eladasSor, out var rogzitett)
-                    && rogzitett.TermekId == Convert.ToInt32(termekSor["azonosito"])
-                    && rogzitett.Mennyiseg == keszlet.Value;
-                if (!ellenorzott)
-                    munkalap.EllenorzottEladasKeszletek.Remove(eladasSor);
-
-                string szoveg = munkalap.EladasKeszletBevitelek.TryGetValue(eladasSor, out string? bevitel)
-                    ? bevitel
-                    : ellenorzott
-                        ? PenzugyiSzabalyok.FormazMennyisegetMegjelenitesre(keszlet!.Value)
-                        : "";
-
-                frissit = true;
-                try
-                {
-                    if (mezo.Text != szoveg)
-                        mezo.Text = szoveg;
-                }
-                finally
-                {
-                    frissit = false;
-                }
-            }
-
-            void MentBevitelt()
-            {
-                if (ment
-                    || aktivMunkalap != munkalap
-                    || !mezo.IsEnabled
-                    || eladasSor.RowState == DataRowState.Detached
-                    || eladasSor.RowState == DataRowState.Deleted)
-                    return;
-
-                if (string.IsNullOrWhiteSpace(mezo.Text))
-                {
-                    munkalap.EladasKeszletBevitelek.Remove(eladasSor);
-                    munkalap.EllenorzottEladasKeszletek.Remove(eladasSor);
-                    FrissitMezot();
-                    return;
-                }
-
-                if (!munkalap.EladasKeszletBevitelek.ContainsKey(eladasSor))
-                    return;
-
-                string bevittSzoveg = mezo.Text;
-                if (!BeviteliPontossag.ErvenyesTizedesszam(bevittSzoveg, BeviteliMezoosztaly.Mennyiseg) || !TryParseDecimalBevitel(bevittSzoveg, out decimal mennyiseg))
-                {
-                    FelhasznaloiUzenetKerve?.Invoke("Adj meg érvényes mennyiséget (legfeljebb 3 tizedesjegy).", "Készletkorrekció", MessageBoxImage.Warning);
-                    return;
-                }
-
-                ment = true;
-                try
-                {
-                    if (!ElfogadAktivEladasTetelSzerkesztoket(munkalap.EladasiAdatok))
-                        return;
-
-                    int termekId = Convert.ToInt32(eladasSor["sorsz"]);
-                    DataTable tetelek = MunkalapUzletiLogika.LetrehozKeszletkorrekcioTetelTablat();
-                    DataRow sor = tetelek.NewRow();
-                    sor["termek_id"] = termekId;
-                    sor["Számolt készlet"] = mennyiseg - EladasKeszletKezelo.FuggoKeszletvaltozas(munkalap.EladasiAdatok, termekTabla?.DataSet?.Tables["tranzakciok"], termekId, null, null);
-                    tetelek.Rows.Add(sor);
-
-                    eladasKeszletMentesFolyamatban = true;
-                    bool rogzitve;
-                    try
-                    {
-                        rogzitve = KeszletkorrekcioRogziteseKerve?.Invoke(tetelek, "Eladás közbeni leltárkorrekció") ?? false;
-                    }
-                    finally
-                    {
-                        eladasKeszletMentesFolyamatban = false;
-                    }
-
-                    if (!rogzitve)
-                        return;
-
-                    munkalap.EladasKeszletBevitelek.Remove(eladasSor);
-                    decimal? ujKeszlet = EladasKeszletKezelo.TranzakcioUtaniKeszlet(termekTabla?.Rows.Find(termekId), munkalap.EladasiAdatok, szerkesztettEladasSor, szerkesztettEladasMennyiseg);
-                    if (ujKeszlet.HasValue)
-                        munkalap.EllenorzottEladasKeszletek[eladasSor] = (termekId, ujKeszlet.Value);
-                }
-                finally
-                {
-                    ment = false;
-                }
-
-                frissitEladasKeszletPanelt?.Invoke();
-            }
-
-            mezo.TextChanged += (_, _) =>
-            {
-                if (!frissit && !ment)
-                    munkalap.EladasKeszletBevitelek[eladasSor] = mezo.Text;
-            };
-            mezo.LostKeyboardFocus += (_, _) => MentBevitelt();
-            mezo.KeyDown += (_, e) =>
-            {
-                if (e.Key == Key.Enter)
-                {
-                    MentBevitelt();
-                    e.Handled = true;
-                }
-                else if (e.Key == Key.Escape)
-                {
-                    munkalap.EladasKeszletBevitelek.Remove(eladasSor);
-                    FrissitMezot();
-                    e.Handled = true;
-                }
-            };
-            FrissitMezot();
+            var kornyezet = new we { ghc = this, munkalap = munkalap, eladasSor = eladasSor, mezo = mezo };
+            mezo.TextChanged += kornyezet.Mezo_TextChanged;
+            mezo.LostKeyboardFocus += kornyezet.Mezo_LostKeyboardFocus;
+            mezo.KeyDown += kornyezet.Mezo_KeyDown;
+            kornyezet.FrissitMezot();
 
             return new EladasKeszletSorVezerlo
             {
                 Gyoker = gyoker,
                 Mezo = mezo,
-                Frissit = FrissitMezot
+                Frissit = kornyezet.FrissitMezot
             };
         }
 

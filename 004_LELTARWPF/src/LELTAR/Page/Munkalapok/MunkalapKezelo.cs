@@ -517,45 +517,11 @@ namespace LELTAR_WPF
                 oszlop.Margin = new Thickness(0);
                 fejlec.Children.Add(LetrehozJarulekosKoltsegOszlopot(oszlop));
             }
-            // A lezárt bevételezés járulékos költségsorai (és a NAV-ból átvett egyéb díjsorok) a fejlécben,
-            // a kiemelt környezet (JarulekosKoltsegFejlecAllapot.Frissit) szerint.
-            frissit = ujTetelek =>
+            // A lezárt bevételezés járulékos költségsorai (és a NAV-ból átvett egyéb díjsorok) a fejlécben.
+            frissit = new JarulekosKoltsegFejlecAllapot
             {
-                BevetelezesTetelElem[] lista = ujTetelek.ToArray();
-                while (fejlec.Children.Count > netto.Length)
-                {
-                    fejlec.Children.RemoveAt(fejlec.Children.Count - 1);
-                }
-                foreach (BevetelezesTetelElem tetel in lista.Where(t => t.TermekId == 0 && !t.NavUresHely && !t.NavHianyzoTermek && !JarulekosKoltsegNevek.Contains(t.TermekNev)))
-                {
-                    StackPanel doboz = new StackPanel();
-                    TextBlock felirat = LetrehozUrlapFelirat(tetel.NavTermekFelirat);
-                    if (tomor)
-                    {
-                        felirat.TextTrimming = TextTrimming.CharacterEllipsis;
-                        felirat.ToolTip = tetel.NavTermekFelirat;
-                        felirat.MaxWidth = 220;
-                        felirat.HorizontalAlignment = HorizontalAlignment.Left;
-                    }
-                    doboz.Children.Add(felirat);
-                    StackPanel ertekSor = new StackPanel { Orientation = Orientation.Horizontal };
-                    ertekSor.Children.Add(LetrehozUrlapFelirat("Nettó:"));
-                    ertekSor.Children.Add(new PenzErtekMegjelenito { Ertek = tetel.BefagyasztottNettoErtek, Margin = new Thickness(8, 0, 12, 0) });
-                    ertekSor.Children.Add(LetrehozUrlapFelirat("ÁFA: " + tetel.AfaFelirat));
-                    doboz.Children.Add(ertekSor);
-                    fejlec.Children.Add(LetrehozJarulekosKoltsegOszlopot(doboz));
-                }
-                for (int i = 0; i < netto.Length; i++)
-                {
-                    BevetelezesTetelElem? koltseg = lista.FirstOrDefault(t => t.TermekId == 0 && string.Equals(t.TermekNev, JarulekosKoltsegNevek[i], StringComparison.Ordinal) && t.BefagyasztottNettoErtek.HasValue);
-                    netto[i].Ertek = koltseg?.BefagyasztottNettoErtek;
-                    netto[i].Visibility = koltseg == null ? Visibility.Collapsed : Visibility.Visible;
-                    hiany[i].Visibility = koltseg == null ? Visibility.Visible : Visibility.Collapsed;
-                    afa[i].Text = koltseg?.AfaFelirat ?? "—";
-                    cimek[i].Text = koltseg?.NavTermekFelirat ?? JarulekosKoltsegNevek[i];
-                    fejlec.Children[i].Visibility = csakMegadott && koltseg == null ? Visibility.Collapsed : Visibility.Visible;
-                }
-            };
+                fejlec = fejlec, netto = netto, tomor = tomor, hiany = hiany, afa = afa, cimek = cimek, csakMegadott = csakMegadott
+            }.Frissit;
             frissit(tetelek);
             return fejlec;
 
