@@ -168,6 +168,7 @@ namespace LELTAR_WPF
                         sor.Torol();
                 };
                 navKimenoReszletPanel.KeszletMentesKerve += () => MentNavKimenoHozzarendeleseket();
+                navKimenoReszletPanel.VisszaKerve += NavKimenoVissza_Click;
                 _navKimenoKotesEsemenyekBekotve = true;
             }
             _navKimenoKotesNezet = null;

@@ -121,6 +121,9 @@ public partial class MainWindow
         bizonylatMegjelenito.BezarasKerve += BizonylatMegjelenito_BezarasKerve;
         bizonylatMegjelenito.KeresesiEladasMegnyitasaKerve += BizonylatMegjelenito_KeresesiEladasMegnyitasaKerve;
         bizonylatMegjelenito.KeresesiBevetelezesMegnyitasaKerve += BizonylatMegjelenito_KeresesiBevetelezesMegnyitasaKerve;
+        bizonylatMegjelenito.NavKimenoFrissitesKerve += NavKimenoFrissitesInditasa;
+        bizonylatMegjelenito.NavKimenoMegszakitasKerve += NavKimenoFrissitesLeallitasa;
+        bizonylatMegjelenito.NavKimenoKeszletMentes = MentNavKimenoTermekKoteseket;
         navSzamlaOsszehasonlito.BezarasKerve += NavSzamlaOsszehasonlito_BezarasKerve;
         szallitolevelEloNezet.BezarasKerve += SzallitolevelEloNezet_BezarasKerve;
         jobbTablaGrid.AddHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler(JobbTablaGrid_MouseLeftButtonDown), true);

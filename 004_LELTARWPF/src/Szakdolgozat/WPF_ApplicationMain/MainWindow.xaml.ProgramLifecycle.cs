@@ -512,9 +512,11 @@ namespace LELTAR_WPF
             if (db == null || closeAnimationPlayed) return;
             string tax;
             NavKornyezet kornyezet;
+            SzamlakibocsatoBeallitasok ceg;
             try
             {
                 tax = AktivKibocsatoAdotorzse();
+                ceg = SzamlakibocsatoBeallitasTarolo.Betolt();
                 if (tax.Length == 0) throw new InvalidOperationException(
                     "A kimenő NAV-számlákhoz előbb add meg a saját cég adószámát a Cégadatok között.");
                 kornyezet = NavAdatszolgaltatasiBeallitasTarolo.BetoltAktivKornyezet();
@@ -552,7 +554,8 @@ namespace LELTAR_WPF
                     => Dispatcher.BeginInvoke(new Action(() =>
                     {
                         if (!ReferenceEquals(navKimenoMegszakitas, keres)
-                            || !ReferenceEquals(navKimenoAdatbazis, db)) return;
+                            || !ReferenceEquals(navKimenoAdatbazis, db)
+                            || !NavKimenoHatterfrissitesErvenyes(db, ceg, tax, kornyezet)) return;
                         if (adatok != null) navKimenoAdatok = adatok;
                         navKimenoUzenet = uzenet;
                         navKimenoFut = fut;
