@@ -1,9 +1,9 @@
 namespace LELTAR_WPF;
 
-/// <summary>A sablon elrendezése: szabadon elhelyezett, sima vagy sávos.</summary>
+/// <summary>A sablon elrendezése: sima (szabadon elhelyezett) vagy sávos.</summary>
 internal enum CimkeElrendezes
 {
     Szabad,
-    Sima,
+    Sima = Szabad,
     Savos
 }

@@ -612,7 +612,7 @@ internal sealed class CimkeSablonSzerkesztoVezerlo
             KivalasztottSablon));
         if (KivalasztottSablon.KanonikusRaszter?.BiztonsagosTeglalap is { } terulet
             && KivalasztottSablon.Objektumok is not null
-            && KivalasztottSablon.Elrendezes == CimkeElrendezes.Sima)
+            && KivalasztottSablon.Elrendezes != CimkeElrendezes.Savos)
         {
             foreach (var objektum in KivalasztottSablon.Objektumok)
             {
