@@ -49,7 +49,10 @@ public sealed class ImportTests : IDisposable
         Assert.Equal(new[] { "bevetelezes", "bevetelezes", "szamla" },
             db.Tables["tranzakciok"]!.Rows.Cast<DataRow>().Select(sor => sor.Field<string>("kapcsolt_tipus")).OrderBy(t => t));
         Assert.Single(db.Tables["bevetelezesek"]!.Rows);
-        Assert.Equal("S-1", Assert.Single(db.Tables["szamlak"]!.Rows.Cast<DataRow>()).Field<string>("bizonylatszam"));
+        DataRow szamla = Assert.Single(db.Tables["szamlak"]!.Rows.Cast<DataRow>());
+        Assert.Equal("S-1", szamla.Field<string>("bizonylatszam"));
+        DataRow szamlaTetel = Assert.Single(BizonylatPillanatkepIro.BefagyasztottTetelek(db, "szamla", szamla.Field<int>("szamla_id")));
+        Assert.Equal((2m, 2540m), (szamlaTetel.Field<decimal>("mennyiseg"), szamlaTetel.Field<decimal>("brutto_sorosszeg")));
         Assert.Equal(1, eredmeny.BuildResult!.ImportedReceiptCount);
         Assert.Equal(1, eredmeny.BuildResult.ImportedInvoiceCount);
     }

@@ -732,6 +732,7 @@ internal static class ImportAdatbazisEpito
                     }
 
                     tabla.Rows.Add(fejlec);
+                    BizonylatPillanatkepIro.BefagyasztTeteleket(target, KapcsoltTipus(elso.Tipus), bizonylatId, BizonylatPillanatkepIro.LegacySzabalyVerzio);
                     break;
                 default:
                     EpitKorrekciot(target, bizonylatId, sorok, futoKeszlet);
