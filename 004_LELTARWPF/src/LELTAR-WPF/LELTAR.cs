@@ -91,13 +91,7 @@ public partial class MunkalapKezelo : UserControl
         if (felulet == null)
             return;
 
-        var stilusKulcs = csoportKulcs switch
-        {
-            "Panel" => "UiPanelBorderStilus",
-            "Informacio" => "UiInformacioPanelStilus",
-            "Figyelmeztetes" => "UiFigyelmeztetesPanelStilus",
-            _ => throw new ArgumentException($"Ismeretlen felületstílus-csoport: {csoportKulcs}", nameof(csoportKulcs))
-        };
+        var stilusKulcs = UiStilusEroforrasKezelo.FeluletStilusKulcs(csoportKulcs);
         UiSzinBekotes.SetCsoportKulcs(felulet, csoportKulcs);
         felulet.Style = UiStilusEroforrasKezelo.Kotelezo(stilusKulcs);
     }

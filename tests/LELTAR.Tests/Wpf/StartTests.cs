@@ -1,4 +1,6 @@
 using System.Data;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using LELTAR.Shared;
 using LELTAR_WPF;
 using Microsoft.Data.Sqlite;
@@ -206,5 +208,37 @@ public sealed class StartTests : IDisposable
         Assert.Equal(elfogadva, eredmeny);
         Assert.Equal(elozoPid, pid);
         Assert.Equal(elfogadva, hiba.Length == 0);
+    }
+
+    [Fact]
+    public void A_program_altal_nev_szerint_keresett_eroforrasok_definialtak()
+    {
+        string gyoker = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(gyoker, "LELTAR.sln")))
+            gyoker = Path.GetDirectoryName(gyoker)!;
+        XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+        static IEnumerable<string> Kulcsok(XDocument dok, XNamespace x) =>
+            dok.Descendants().Select(elem => (string?)elem.Attribute(x + "Key")).OfType<string>();
+        string wpf = Path.Combine(gyoker, "004_LELTARWPF");
+        var alkalmazas = Kulcsok(XDocument.Load(Path.Combine(wpf, "src", "Reszletezo", "LELTAR-WPF", "App.xaml")), x).ToHashSet();
+
+        foreach (string csoport in new[] { "Panel", "Informacio", "Figyelmeztetes" })
+            Assert.Contains(UiStilusEroforrasKezelo.FeluletStilusKulcs(csoport), alkalmazas);
+        // A címkenyomtató ablak a component/Resources/CimkeSzerkesztesStilusok.xaml szótárat egyesíti.
+        Assert.Contains("CimkeKepenBevitelStilus", Kulcsok(XDocument.Load(Path.Combine(wpf, "Resources", "CimkeSzerkesztesStilusok.xaml")), x));
+
+        var attributumKulcs = new Regex(@"\{StaticResource\s+(?:ResourceKey=)?([^{}\s,]+)\s*\}");
+        var hianyzok =
+            from resz in new[] { "001_LELTARImport", "004_LELTARWPF", "006_LELTARImportUI" }
+            from fajl in Directory.EnumerateFiles(Path.Combine(gyoker, resz), "*.xaml", SearchOption.AllDirectories)
+            let dok = XDocument.Load(fajl)
+            let sajat = Kulcsok(dok, x).ToHashSet()
+            from kulcs in dok.Descendants().Attributes()
+                .SelectMany(attr => attributumKulcs.Matches(attr.Value).Select(talalat => talalat.Groups[1].Value))
+                .Concat(dok.Descendants().Where(elem => elem.Name.LocalName == "StaticResource")
+                    .Select(elem => (string)elem.Attribute("ResourceKey")!))
+            where !sajat.Contains(kulcs) && !alkalmazas.Contains(kulcs)
+            select Path.GetRelativePath(gyoker, fajl) + ": " + kulcs;
+        Assert.Empty(hianyzok);
     }
 }

@@ -17,6 +17,15 @@ namespace LELTAR_WPF
             return Kotelezo((object)kulcs);
         }
 
+        /// <summary>A felületstílus-csoport (Panel, Informacio, Figyelmeztetes) stíluserőforrásának kulcsa.</summary>
+        internal static string FeluletStilusKulcs(string csoportKulcs) => csoportKulcs switch
+        {
+            "Panel" => "UiPanelBorderStilus",
+            "Informacio" => "UiInformacioPanelStilus",
+            "Figyelmeztetes" => "UiFigyelmeztetesPanelStilus",
+            _ => throw new ArgumentException($"Ismeretlen felületstílus-csoport: {csoportKulcs}", nameof(csoportKulcs))
+        };
+
         internal static Style Kotelezo(object kulcs)
         {
             if (kulcs == null)
