@@ -227,7 +227,11 @@ namespace LELTAR_WPF
             {
                 if (this.munkalapKezelo.AktivNyitottBevetelezesLatszik)
                     this.munkalapKezelo.MutatBeolvasottTermekTetelAdatbevitelt(találatok[0]);
-                else Application.Current.Dispatcher.InvokeAsync(() => MegnyitTermekModositoKartyat(találatok[0]));
+                else Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    if (!this.munkalapKezelo.KivalasztEladasiTermeket(találatok[0]))
+                        MegnyitTermekModositoKartyat(találatok[0]);
+                });
             }
         }
         private void VonalkodDiagnosztikaMenu_Click(object sender, RoutedEventArgs e)

@@ -360,6 +360,7 @@ public partial class MainWindow
     private void AlkalmazAdatbazist(DataSet adatbazis)
     {
         _adatbazis = adatbazis;
+        SzamlakibocsatoBeallitasTarolo.KozosKapcsolat?.BetoltottAdatbazis(adatbazis);
         NapiKeszletertekAdatbazisValtott();
         BekotOfflineTermektorFrissitest();
         FrissitAdatbazisFuggoNezeteket();

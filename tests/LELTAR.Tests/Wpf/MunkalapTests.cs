@@ -27,6 +27,7 @@ public sealed class MunkalapTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", korabbiAdatMappa);
+        SzamlakibocsatoBeallitasTarolo.KozosKapcsolat = null;
         Directory.Delete(mappa, recursive: true);
     }
 
@@ -85,7 +86,7 @@ public sealed class MunkalapTests : IDisposable
                     SqliteAdatbazisService.MentKozvetlenSzamlatAtomikusan(db);
             },
             csoport == "Számla" ? "NORMAL" : null!,
-            Kibocsato);
+            csoport == "Számla" ? Kibocsato : null!);
 
     private static decimal Keszlet(DataSet db) => Convert.ToDecimal(db.Tables["leltar"]!.Rows.Find(1)!["mennyi"]);
 
@@ -113,9 +114,12 @@ public sealed class MunkalapTests : IDisposable
     }
 
     [Fact]
-    public void Eladas_nyugtaval_lezarva_menti_a_nyugtat_es_leveszi_a_keszletet()
+    public void Eladas_nyugtaval_lezarva_menti_a_nyugtat_a_kibocsatoval_es_leveszi_a_keszletet()
     {
         DataSet db = AktivAdatbazis();
+        SzamlakibocsatoBeallitasTarolo.BekotKozosCegtarat();
+        SzamlakibocsatoBeallitasTarolo.KozosKapcsolat!.BetoltottAdatbazis(db);
+        SzamlakibocsatoBeallitasTarolo.Ment(Kibocsato);
 
         var eredmeny = Lezar(db, Eladas(db, 3m, partnerId: null), "Nyugta", "bankkartya");
 
@@ -123,6 +127,7 @@ public sealed class MunkalapTests : IDisposable
         DataSet mentett = Betolt();
         DataRow nyugta = Assert.Single(mentett.Tables["nyugtak"]!.Rows.Cast<DataRow>());
         Assert.Equal(eredmeny.BizonylatId, Convert.ToInt32(nyugta["nyugta_id"]));
+        Assert.Equal(Kibocsato.Nev, nyugta["kibocsato_nev"]);
         Assert.Empty(mentett.Tables["szamlak"]!.Rows);
         Assert.Equal(7m, Keszlet(mentett));
     }

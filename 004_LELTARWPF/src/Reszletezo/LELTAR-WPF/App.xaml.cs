@@ -94,6 +94,7 @@ public partial class App : Application
 
             futasAllapotJelzo ??= FutasAllapotJelzo.Letrehoz(LeltarKozosUtvonalak.GyokerKonyvtarUt, aktivUt, egyPeldanyosZar);
             BizonylatLicencKapu.InditKereskedelmiKiadashoz();
+            SzamlakibocsatoBeallitasTarolo.BekotKozosCegtarat();
             LorritraKatalogus ??= new LELTAR_WPF.Lorritra.LorritraNapiKatalogus(
                 Path.Combine(LeltarKozosUtvonalak.GyokerKonyvtarUt, "Katalogusok", "LORRITRA-napi-katalogus.json"));
             if (AutomatikusKulsoKapcsolatEngedelyezve)

@@ -400,11 +400,11 @@ namespace LELTAR_WPF
             termekTablaKeresesTextBox = new TextBox();
             termekTablaKeresesTextBox.TextChanged += TermekTablaSzuro_Valtozott;
             termekSzurok.Children.Add(termekTablaKeresesTextBox);
-            termekAktivSzuroCombo = UjSzuroCombo();
+            termekAktivSzuroCombo = UjSzuroCombo("Minden termék", "Aktív", "Inaktív");
             termekSzurok.Children.Add(termekAktivSzuroCombo);
-            termekTipusSzuroCombo = UjSzuroCombo();
+            termekTipusSzuroCombo = UjSzuroCombo("Minden típus", "Készletkezelt", "Nem készletkezelt");
             termekSzurok.Children.Add(termekTipusSzuroCombo);
-            termekKeszletSzuroCombo = UjSzuroCombo();
+            termekKeszletSzuroCombo = UjSzuroCombo("Minden készlet", "Pozitív készlet", "Nulla készlet", "Negatív készlet");
             termekSzurok.Children.Add(termekKeszletSzuroCombo);
             termekKategoriaSzuroCombo = UjSzuroCombo();
             termekSzurok.Children.Add(termekKategoriaSzuroCombo);
@@ -528,9 +528,13 @@ namespace LELTAR_WPF
             return gomb;
         }
 
-        private ComboBox UjSzuroCombo()
+        private ComboBox UjSzuroCombo(params string[] elemek)
         {
             ComboBox combo = new();
+            foreach (string elem in elemek)
+                combo.Items.Add(elem);
+            if (elemek.Length > 0)
+                combo.SelectedIndex = 0;
             combo.SelectionChanged += TermekTablaSzuro_Valtozott;
             return combo;
         }

@@ -105,6 +105,16 @@ namespace LELTAR_WPF
             }
         }
 
+        /// <summary>A beolvasott termék a nyitott eladási munkalap tétele lesz (a termékválasztás útján); hamis, ha nincs ilyen munkalap.</summary>
+        internal bool KivalasztEladasiTermeket(DataRow termek)
+        {
+            if (munkalapPanel?.Visibility != Visibility.Visible || aktivMunkalap?.EladasiAdatok == null
+                || kulsoNezetLatszik || AktivNezetKulcs != "munkalap")
+                return false;
+            TermekKivalasztva?.Invoke(termek);
+            return true;
+        }
+
         private bool MegorizAktivBevetelezesGyorsFelvitelt()
         {
             if (aktivMunkalap?.Tipus != MunkalapTipus.Bevetelezes ||
