@@ -32,7 +32,7 @@ namespace LELTAR_WPF
             var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 80, Margin = new Thickness(0, 0, 8, 0) };
             var megse = new Button { Content = "Mégse", IsCancel = true, MinWidth = 80 };
             ok.Click += (_, _) => Elfogad();
-            lista.MouseDoubleClick += (_, _) => Elfogad();
+            lista.MouseDoubleClick += (_, _) => Elfogad(true);
             kereso.TextChanged += (_, _) => Szur();
             kereso.PreviewKeyDown += (_, e) =>
             {
@@ -56,7 +56,10 @@ namespace LELTAR_WPF
             Loaded += (_, _) => kereso.Focus();
         }
 
-        /// <summary>A kiválasztott elem értéke, vagy szerkeszthető módban a beírt szöveg.</summary>
+        /// <summary>
+        /// A kiválasztott elem értéke; szerkeszthető módban a beírt szöveg, hacsak egy elem nem egyezik vele
+        /// (vagy a listában duplán kattintottak).
+        /// </summary>
         internal object? KivalasztottErtek { get; private set; }
 
         private void Szur()
@@ -73,15 +76,17 @@ namespace LELTAR_WPF
             if (lista.Items.Count > 0) lista.SelectedIndex = 0;
         }
 
-        private void Elfogad()
+        private void Elfogad(bool listabol = false)
         {
-            if (lista.SelectedItem is CsoportosErtekValasztoElem elem)
+            string beirt = kereso.Text.Trim();
+            if (szerkesztheto && beirt.Length > 0 && !listabol)
+            {
+                KivalasztottErtek = elemek.FirstOrDefault(e => string.Equals(e.Szoveg, beirt, StringComparison.CurrentCultureIgnoreCase))?.Ertek
+                    ?? beirt;
+            }
+            else if (lista.SelectedItem is CsoportosErtekValasztoElem elem)
             {
                 KivalasztottErtek = elem.Ertek;
-            }
-            else if (szerkesztheto && kereso.Text.Trim().Length > 0)
-            {
-                KivalasztottErtek = kereso.Text.Trim();
             }
             else
             {

@@ -33,7 +33,7 @@ namespace LELTAR_WPF
     {
         private void FrissitBeszallitoMuveletekElerhetoseget()
         {
-            termekFadBekapcsolasMenu.IsEnabled = AfaValasztekKezelo.Valasztek().Contains("FAD");
+            termekFadBekapcsolasMenu.IsEnabled = AfaValasztekKezelo.Valasztek(null, true).Contains("FAD");
             var kijeloltTermekAzonositok = jobbTablaGrid?.SelectedItems
                 .OfType<DataRowView>()
                 .Where(nezetSor => nezetSor.Row.RowState != DataRowState.Deleted && !nezetSor.Row.IsNull("azonosito"))

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using LELTAR.Shared;
 
 namespace LELTAR_WPF;
@@ -10,11 +11,41 @@ internal static class AfaValasztekKezelo
 {
     private static readonly decimal[] Kulcsok = { 0m, 5m, 18m, 27m };
 
-    /// <summary>A választható feliratok; a jelenlegi, listán kívüli érték is bekerül, hogy ne vesszen el.</summary>
+    private static string FajlUt => Path.Combine(LeltarKozosUtvonalak.BarangoloAdatKonyvtarUt, "afa.json");
+
+    private sealed class AfaBeallitasok
+    {
+        public bool ForditottAfa { get; set; }
+    }
+
+    /// <summary>Az ÁFA-beállítás: be van-e kapcsolva a fordított adózás (FAD); JSON-fájlban, a többi beállítás mellett.</summary>
+    internal static bool ForditottAfaBekapcsolva
+    {
+        get
+        {
+            try
+            {
+                return File.Exists(FajlUt)
+                    && JsonSerializer.Deserialize<AfaBeallitasok>(File.ReadAllText(FajlUt))?.ForditottAfa == true;
+            }
+            catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+        set => AtomiFajlIro.Ir(FajlUt,
+            JsonSerializer.SerializeToUtf8Bytes(new AfaBeallitasok { ForditottAfa = value }, new JsonSerializerOptions { WriteIndented = true }),
+            allowOverwrite: true);
+    }
+
+    /// <summary>
+    /// A választható feliratok; „FAD” csak akkor, ha a hívó kéri és az ÁFA-beállításokban be van kapcsolva;
+    /// a jelenlegi, listán kívüli érték is bekerül, hogy ne vesszen el.
+    /// </summary>
     internal static IReadOnlyList<string> Valasztek(string? aktualis = null, bool forditottAfaIs = false)
     {
         var lista = Kulcsok.Select(kulcs => AfaJellegKezelo.AfaFelirat(kulcs, AfaJellegKezelo.Normal)).ToList();
-        if (forditottAfaIs)
+        if (forditottAfaIs && ForditottAfaBekapcsolva)
         {
             lista.Add(AfaJellegKezelo.Forditott);
         }

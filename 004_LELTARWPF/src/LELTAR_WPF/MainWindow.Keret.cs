@@ -208,7 +208,7 @@ public partial class MainWindow
             "Visszaváltás korábbi állapotra…", "Munkalap megjelenése…", "Licenc…", "Offline bizonylatok átvétele",
             "Készletérték", "Készletérték árvisszakereséssel (FIFO)", "Napi készletérték-grafikon",
             "LORRITRA-összehasonlítás", "Offline terméktörzs frissítése", "Levelezés…", "Nyomtatók…",
-            "ÁFA-beállítások", "Számlakibocsátó adatai…", "NAV-kapcsolat…", "NAV eÁFA…", "NAV adószám-lekérdezés…",
+            "ÁFA-beállítások", "Számlakibocsátó adatai…", "NAV-kapcsolat…", "NAV eÁFA…", "NAV adószámla…",
             "Adóhatósági ellenőrzési adatszolgáltatás…", "Technikai érvénytelenítés…", "Biztonsági mentés helye…",
             "Vonalkód-diagnosztika…", "Számlázási időmérés"
         };
@@ -512,11 +512,23 @@ public partial class MainWindow
 
     private void AfaBeallitasokMenu_Click(object sender, RoutedEventArgs e)
     {
-        FelhasznaloiUzenetMegjelenitese(
-            "A LELTÁR ÁFA-kulcsai: " + string.Join(", ", AfaValasztekKezelo.Valasztek(null, true)) + ".\r\n\r\n" +
-            "A termékek ÁFA-kulcsa a terméktáblában, a Csoportos műveletek / ÁFA beállítása menüponttal módosítható.",
-            "ÁFA-beállítások",
-            MessageBoxImage.Information);
+        bool forditottAfa = AfaValasztekKezelo.ForditottAfaBekapcsolva;
+        if (!FelhasznaloiIgenNemKerdes(
+                "A LELTÁR ÁFA-kulcsai: " + string.Join(", ", AfaValasztekKezelo.Valasztek(null, true)) + ".\r\n\r\n" +
+                "A termékek ÁFA-kulcsa a terméktáblában, a Csoportos műveletek / ÁFA beállítása menüponttal módosítható.\r\n\r\n" +
+                "A fordított adózás (FAD) " + (forditottAfa ? "be van kapcsolva. Kikapcsolod?" : "ki van kapcsolva. Bekapcsolod?"),
+                "ÁFA-beállítások",
+                MessageBoxImage.Question,
+                MessageBoxResult.No))
+            return;
+        try
+        {
+            AfaValasztekKezelo.ForditottAfaBekapcsolva = !forditottAfa;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            FelhasznaloiUzenetMegjelenitese("Az ÁFA-beállítás nem menthető.\r\n\r\n" + ex.Message, "ÁFA-beállítások", MessageBoxImage.Error);
+        }
     }
 
     private void AdohatosagiEllenorzesiAdatszolgaltatasMenu_Click(object sender, RoutedEventArgs e)
