@@ -325,6 +325,7 @@ public partial class MainWindow
     private bool BetoltAdatbazis()
     {
         string aktivUt = App.IndulasiAdatbazisCelutvonalPeldanya ?? AktivAdatbazisFajlKezelo.AktivAdatbazisUt();
+        App.IndulasiAdatbazisCelutvonalPeldanya = null;
         try
         {
             if (!File.Exists(aktivUt))

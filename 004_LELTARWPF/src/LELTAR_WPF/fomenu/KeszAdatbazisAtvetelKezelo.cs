@@ -102,6 +102,7 @@ namespace LELTAR_WPF
                 int verzio = SqliteDataSetTarolo.OlvasSemaVerziot(forras);
                 if (verzio >= 53) return new ImportForras(forras, false);
                 AdatbazisMigraciosTerv terv = AdatbazisMigracioKezelo.KeszitTerv(verzio, 53, AdatbazisSemaVerziok.RegisztraltMigraciok);
+                KeszitMigracioElottiPontot(aktivUt);
                 string eredmenyUt = Path.Combine(Path.GetDirectoryName(aktivUt)!, "leltar-import-" + System.Guid.NewGuid().ToString("N") + ".tmp");
                 try
                 {
@@ -113,6 +114,20 @@ namespace LELTAR_WPF
                 catch { TorolHaLetezik(eredmenyUt); throw; }
             }
             public void Dispose() { if (munkamasolat) TorolHaLetezik(Ut); }
+
+            /// <summary>A sémaváltás előtti visszaváltási pont az aktív adatbázisról, ha már van nyilvántartott program–adatbázis pár.</summary>
+            private static void KeszitMigracioElottiPontot(string aktivUt)
+            {
+                VisszavaltasiPontTarolo store = VisszavaltasiPontTarolo.Aktualis();
+                if (!File.Exists(aktivUt) || store.ElsoNyilvantartasSzukseges) return;
+                string mentes = Path.Combine(Path.GetDirectoryName(aktivUt)!, "leltar-migracio-elott-" + System.Guid.NewGuid().ToString("N") + ".tmp");
+                try
+                {
+                    AdatbazisBiztonsagiMentesKezelo.KeszitSqlitePillanatkepet(aktivUt, mentes);
+                    store.KeszitMigracioElottiPont(mentes);
+                }
+                finally { TorolHaLetezik(mentes); }
+            }
         }
     }
 }

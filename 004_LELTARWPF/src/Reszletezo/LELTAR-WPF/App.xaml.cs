@@ -22,7 +22,7 @@ public partial class App : Application
     /// <summary>A visszaváltáskor kiválasztott pont szerkesztett adatbázisa a következő (belső) induláshoz.</summary>
     internal static string? IndulasiAdatbazisCelutvonalPeldanya { get; set; }
 
-    /// <summary>A főablak bezárása után a program ugyanebben a folyamatban újraindul (<see cref="RestartApplicationInline"/>).</summary>
+    /// <summary>A főablak bezárása után a várakozó példány hajtja végre a visszaváltást (<see cref="RestartApplicationInline"/>).</summary>
     internal static bool VisszavaltasiAdatbazisCseret { get; set; }
 
     /// <summary>
@@ -93,6 +93,11 @@ public partial class App : Application
             }
 
             futasAllapotJelzo ??= FutasAllapotJelzo.Letrehoz(LeltarKozosUtvonalak.GyokerKonyvtarUt, aktivUt, egyPeldanyosZar);
+            if (!visszavaltasMegnyitasa && !ElokeszitVisszavaltasiAllapotot())
+            {
+                Shutdown();
+                return false;
+            }
             BizonylatLicencKapu.InditKereskedelmiKiadashoz();
             LorritraKatalogus ??= new LELTAR_WPF.Lorritra.LorritraNapiKatalogus(
                 Path.Combine(LeltarKozosUtvonalak.GyokerKonyvtarUt, "Katalogusok", "LORRITRA-napi-katalogus.json"));
@@ -127,6 +132,29 @@ public partial class App : Application
             LegfrissebbIndulasiJelzes.FigyelMegjelenest(foablak, legfrissebbKulcs);
         foablak.Show();
         return true;
+    }
+
+    /// <summary>
+    /// Az adatbázis betöltése előtt: visszaváltás után másik program csak jóváhagyással és a mostani állapot
+    /// megőrzésével folytathat; utána a félbeszakadt migráció és programfrissítés rendezése, az első program–adatbázis
+    /// pár nyilvántartásba vétele (jóváhagyással) és a programváltás előtti pont.
+    /// </summary>
+    private static bool ElokeszitVisszavaltasiAllapotot()
+    {
+        VisszavaltasiPontTarolo store = VisszavaltasiPontTarolo.Aktualis();
+        string exe = Environment.ProcessPath!;
+        if (store.UjProgramHasznalataJovahagyastIgenyel(exe))
+        {
+            if (!WpfFelhasznaloiUzenetMegjelenito.IgenNemKerdes(
+                    "A legutóbbi visszaváltás után most másik program indult. A mostani állapotot előbb megőrizzük visszaváltási pontként.\r\n\r\nFolytatod ezzel a programmal?",
+                    "Visszaváltás", MessageBoxImage.Warning, MessageBoxResult.No))
+                return false;
+            store.FolytatAktualisProgrammal(store.AktivHash());
+        }
+
+        return VisszavaltasiInditasKezelo.ElokeszitAktualisProgramot(store, exe, () => WpfFelhasznaloiUzenetMegjelenito.IgenNemKerdes(
+            "A jelenlegi program és adatbázis még nincs nyilvántartásba véve a visszaváltáshoz. Első visszaváltási pontként most megőrizzük őket.\r\n\r\nFolytatod?",
+            "Visszaváltás", MessageBoxImage.Question, MessageBoxResult.Yes));
     }
 
     private void Foablak_Closed(object? sender, EventArgs e)
@@ -177,28 +205,35 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Ugyanebben a folyamatban új főablakkal indul újra, miután az előző főablak bezárult.
+    /// A jóváhagyott visszaváltás a főablak bezárása után: elindul a --visszavaltas-var= példány, amely e folyamat
+    /// kilépése után végrehajtja a kérést és a visszaállított ponthoz tartozó programot indítja; ez a példány leáll.
     /// </summary>
     internal static void RestartApplicationInline()
     {
         if (Current is not App app || app.MainWindow is { IsVisible: true })
             return;
 
-        VisszavaltasiAdatbazisCseret = false;
-        app.JelziSzabalyosLeallast();
-        app.futasAllapotJelzo = null;
-        app.egyPeldanyosZar?.Dispose();
-        app.egyPeldanyosZar = null;
-        app.Indul(false);
+        if (VisszavaltasiAdatbazisCseret)
+        {
+            VisszavaltasiAdatbazisCseret = false;
+            app.JelziSzabalyosLeallast();
+            VisszavaltasiInditasKezelo.InditVarakozoPeldanyt();
+        }
+        app.Shutdown();
     }
 
     /// <summary>
-    /// Új folyamatban indul újra; a jelenlegi leáll.
+    /// Új folyamatban indul újra; a jelenlegi leáll. Visszaváltáskor a várakozó példány indul (<see cref="RestartApplicationInline"/>).
     /// </summary>
     internal static void RestartApplication()
     {
         if (Current is not App app)
             return;
+        if (VisszavaltasiAdatbazisCseret)
+        {
+            RestartApplicationInline();
+            return;
+        }
 
         app.egyPeldanyosZar?.Dispose();
         app.egyPeldanyosZar = null;
