@@ -323,6 +323,34 @@ public sealed class TermekPartnerAdatbazisTests : IDisposable
         Assert.Equal(new[] { ut }, VisszavaltasiFajlok.Fajlok(Path.Combine(mappa, "Pontok")));
     }
 
+    /// <summary>
+    /// Az induláskori hívással (VisszavaltasiInditasKezelo.ElokeszitAktualisProgramot) készült első pont listázva van, és a
+    /// rögzített kérést a --visszavaltas-var= példány hívása (VegrehajtFuggoKerest) végrehajtva a pont adatbázisa kerül az
+    /// aktív helyére. Csak Windowson fut: a pontok eredetigazolása DPAPI, a megőrzött program x86 LELTAR.exe, amelyet a tár
+    /// a pont adatbázisán le is futtat.
+    /// </summary>
+    [WindowsFact]
+    public void Indulaskori_pont_listazva_a_kert_visszavaltas_visszateszi_az_adatbazisat()
+    {
+        string aktivUt = Path.Combine(mappa, "Active", "active_database.db");
+        Directory.CreateDirectory(Path.GetDirectoryName(aktivUt)!);
+        DataSet db = TesztAdatbazis.Uj();
+        TesztAdatbazis.Termek(db, 1, 10m);
+        SqliteDataSetTarolo.Ment(SqliteDataSetTarolo.KeszitMentendoMasolatot(db), aktivUt);
+        var store = new VisszavaltasiPontTarolo(Path.Combine(mappa, "Visszavaltas"), aktivUt, LeltarProgramValtozatKezelo.Felhasznaloi);
+
+        Assert.True(VisszavaltasiInditasKezelo.ElokeszitAktualisProgramot(store, Path.Combine(AppContext.BaseDirectory, "LELTAR.exe"), () => true));
+        VisszavaltasiPont pont = Assert.Single(store.Listaz());
+        Assert.Equal(store.AktivHash(), pont.AdatbazisHash);
+
+        Sql(aktivUt, "UPDATE leltar SET nev = 'Visszaváltás előtt' WHERE azonosito = 1;");
+        store.KerVisszavaltast(pont.Id, store.AktivHash());
+        Assert.NotNull(store.VegrehajtFuggoKerest());
+
+        Assert.Equal(pont.AdatbazisHash, store.AktivHash());
+        Assert.Equal("Termék 1", SqliteDataSetTarolo.Betolt(aktivUt).Tables["leltar"]!.Rows.Find(1)!["nev"]);
+    }
+
     [Theory]
     [InlineData("rovid", false)]
     [InlineData("ZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZZ", false)]
@@ -333,5 +361,15 @@ public sealed class TermekPartnerAdatbazisTests : IDisposable
         Assert.Throws<InvalidDataException>(() => utvonal
             ? VisszavaltasiFajlok.BelsoUt(mappa, ertek)
             : VisszavaltasiFajlok.Azonosito(ertek));
+    }
+}
+
+/// <summary>Csak Windowson futó teszt; máshol kihagyott (a DPAPI és az x86 LELTAR.exe csak ott van meg).</summary>
+public sealed class WindowsFactAttribute : FactAttribute
+{
+    public WindowsFactAttribute()
+    {
+        if (!OperatingSystem.IsWindows())
+            Skip = "Windows kell: DPAPI (VisszavaltasiEredetIgazolas) és x86 LELTAR.exe (ProgramCsomagTarolo, VisszavaltasiProgramIndito.Proba).";
     }
 }
