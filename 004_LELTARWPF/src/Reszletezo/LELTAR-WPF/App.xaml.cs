@@ -19,7 +19,7 @@ public partial class App : Application
     private EgyPeldanyosAlkalmazasZar? egyPeldanyosZar;
     private FutasAllapotJelzo? futasAllapotJelzo;
 
-    /// <summary>A visszaváltáskor kiválasztott pont szerkesztett adatbázisa a következő (belső) induláshoz.</summary>
+    /// <summary>A visszaváltáskor kiválasztott pont adatbázisa (ha már a helyén van) a következő betöltéshez; a betöltés kiüríti.</summary>
     internal static string? IndulasiAdatbazisCelutvonalPeldanya { get; set; }
 
     /// <summary>A főablak bezárása után a várakozó példány hajtja végre a visszaváltást (<see cref="RestartApplicationInline"/>).</summary>
@@ -146,14 +146,14 @@ public partial class App : Application
         if (store.UjProgramHasznalataJovahagyastIgenyel(exe))
         {
             if (!WpfFelhasznaloiUzenetMegjelenito.IgenNemKerdes(
-                    "A legutóbbi visszaváltás után most másik program indult. A mostani állapotot előbb megőrizzük visszaváltási pontként.\r\n\r\nFolytatod ezzel a programmal?",
+                    "A legutóbbi visszaváltás előtti programtól eltérő program indult. A mostani állapotot előbb megőrizzük visszaváltási pontként.\r\n\r\nFolytatod ezzel a programmal? Nem esetén a LELTÁR nem indul el.",
                     "Visszaváltás", MessageBoxImage.Warning, MessageBoxResult.No))
                 return false;
             store.FolytatAktualisProgrammal(store.AktivHash());
         }
 
         return VisszavaltasiInditasKezelo.ElokeszitAktualisProgramot(store, exe, () => WpfFelhasznaloiUzenetMegjelenito.IgenNemKerdes(
-            "A jelenlegi program és adatbázis még nincs nyilvántartásba véve a visszaváltáshoz. Első visszaváltási pontként most megőrizzük őket.\r\n\r\nFolytatod?",
+            "A jelenlegi program és adatbázis még nincs nyilvántartásba véve a visszaváltáshoz. Első visszaváltási pontként most megőrizzük őket.\r\n\r\nFolytatod? Nem esetén a LELTÁR nem indul el.",
             "Visszaváltás", MessageBoxImage.Question, MessageBoxResult.Yes));
     }
 
