@@ -395,7 +395,7 @@ namespace LELTAR_WPF
                 nettoMezok[i] = nettoMezo;
                 afaMezok[i] = afaMezo;
             }
-            var kornyezet = new xx { gni = this, adatok = adatok, nettoMezok = nettoMezok, afaMezok = afaMezok, nevek = nevek, hiba = hibaMezo, valtozas = valtozas };
+            var kornyezet = new xx { gni = this, adatok = adatok, nettoMezok = nettoMezok, afaMezok = afaMezok, nevek = nevek, hiba = hibaMezo, valtozas = valtozas, hibaValtozas = hibaValtozas };
             foreach (TextBox nettoMezo in nettoMezok)
             {
                 nettoMezo.TextChanged += kornyezet.NettoMezoValtozott;
@@ -447,23 +447,10 @@ namespace LELTAR_WPF
                 }
                 frissitElolegeket(Array.Empty<BevetelezesTetelElem>());
             };
-            jarulekosKoltsegNezetFrissitok[adatok] = nezetFrissit;
+            jarulekosKoltsegNezetFrissitok[adatok] = kornyezet.nezetFrissit = nezetFrissit;
             Func<bool> elfogad = kornyezet.Elfogad;
-            jarulekosKoltsegSzerkesztok[adatok] = elfogad;
-            kozos.Unloaded += (s, e) =>
-            {
-                adatok.JarulekosKoltsegekValtoztak -= hibaValtozas;
-                if (jarulekosKoltsegSzerkesztok.TryGetValue(adatok, out Func<bool> aktualisElfogad) &&
-                    aktualisElfogad == elfogad)
-                {
-                    jarulekosKoltsegSzerkesztok.Remove(adatok);
-                }
-                if (jarulekosKoltsegNezetFrissitok.TryGetValue(adatok, out Action aktualisFrissito) &&
-                    aktualisFrissito == nezetFrissit)
-                {
-                    jarulekosKoltsegNezetFrissitok.Remove(adatok);
-                }
-            };
+            jarulekosKoltsegSzerkesztok[adatok] = kornyezet.elfogad = elfogad;
+            kozos.Unloaded += kornyezet.Eltavolitva;
             return kozos;
 
             void FrissitElolegMezoket()
