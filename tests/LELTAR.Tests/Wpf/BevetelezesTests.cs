@@ -239,6 +239,28 @@ public sealed class BevetelezesTests : IDisposable
     }
 
     [Fact]
+    public void Excel_sor_termekkotesenek_bontasa_utan_a_sor_ujraazonitaskor_sem_kotodik_vissza()
+    {
+        DataSet db = AktivAdatbazis();
+        string fajl = IrMunkafuzetet(mappa,
+        [
+            ["Megnevezés", "Vonalkód", "Mennyiség", "Nettó egységár", "ÁFA"],
+            ["Csavar készlet", "5990000000011", "6", "900", "27%"]
+        ]);
+        var import = new ExcelBevetelezesImportAllapot(db, fajl, 1);
+        Assert.True(import.TryBefejezMappinget(out string? mappingHiba), mappingHiba);
+        ExcelBevetelezesSorModel sor = import.Sorok.Single();
+        Assert.Equal(1, sor.TermekId);
+
+        Assert.True(import.BontTermekKapcsolatot(sor));
+        import.Ujraazonosit(sor);
+        Assert.Null(sor.TermekId);
+        Assert.True(sor.TermekKotesKezzelBontva);
+        Assert.Equal("Nincs termékhez kötve.", sor.Allapot);
+        Assert.False(import.BontTermekKapcsolatot(sor));
+    }
+
+    [Fact]
     public void Jarulekos_sor_nem_viheto_at_lezart_bevetelezesbe_vagy_nyitott_oszlopegyeztetes_mellett()
     {
         DataSet db = AktivAdatbazis();

@@ -274,67 +274,12 @@ public partial class MunkalapKezelo
         ExcelBevetelezesImportAllapot allapot,
         DataGrid racs)
     {
-        racs.PreviewMouseRightButtonDown += (_, e) =>
-        {
-            DependencyObject? elem = e.OriginalSource as DependencyObject;
-            while (elem is not null and not DataGridRow)
-            {
-                elem = elem is System.Windows.Media.Visual
-                    ? System.Windows.Media.VisualTreeHelper.GetParent(elem)
-                    : LogicalTreeHelper.GetParent(elem);
-            }
-
-            if (elem is DataGridRow kattintottSor)
-            {
-                racs.SelectedItem = kattintottSor.Item;
-            }
-        };
         ContextMenu menu = new();
         MenuItem modositas = new() { Header = "Módosítás" };
         MenuItem termekKereso = new() { Header = "Termékkötés keresőből" };
         MenuItem termekKotesBontasa = new() { Header = "Termékkötés bontása" };
-        modositas.Click += (_, _) =>
-        {
-            if (racs.SelectedItem is ExcelBevetelezesSorModel sor)
-            {
-                MutatExcelTermekModositoKartyat(munkalap, allapot, sor, racs, null, false);
-            }
-        };
-        termekKereso.Click += (_, _) =>
-        {
-            if (racs.SelectedItem is ExcelBevetelezesSorModel sor)
-            {
-                MutatExcelTermekKeresot(munkalap, allapot, sor, racs);
-            }
-        };
         MenuItem ujTetel = new() { Header = "Új tétel" };
-        ujTetel.Click += (_, _) =>
-        {
-            // Új termék a kijelölt Excel-sorhoz (a menü eredeti kezelője szerint).
-            if (racs.SelectedItem is not ExcelBevetelezesSorModel sor)
-            {
-                return;
-            }
-            MutatExcelTermekKeresot(munkalap, allapot, sor, racs, null);
-            DataRow? termekSor = sor.TermekId.HasValue ? allapot.Adatbazis.Tables["leltar"]?.Rows.Find(sor.TermekId.Value) : null;
-            if (sor.TermekId.HasValue && termekSor == null)
-            {
-                return;
-            }
-            MutatExcelUjTermekKartyat(termekSor, true);
-            if (termekSor == null)
-            {
-                excelUjTermekVonalkod.Text = string.Join("; ", sor.MindenVonalkod);
-            }
-        };
         MenuItem vonalkodUtkozes = new() { Header = "Vonalkódütközés jelzése…" };
-        vonalkodUtkozes.Click += (_, _) =>
-        {
-            if (racs.SelectedItem is ExcelBevetelezesSorModel sor)
-            {
-                JelezExcelVonalkodUtkozest(munkalap, allapot, sor, racs);
-            }
-        };
 
         MenuItem[] koltsegMenuk =
         [
@@ -345,6 +290,17 @@ public partial class MunkalapKezelo
             LetrehozExcelKoltsegAtviteliMenut(munkalap, allapot, racs,
                 ExcelJarulekosCel.Egyeb, "Egyéb járulékos költség")
         ];
+        var menuAllapot = new ExcelSorMenuAllapot
+        {
+            racs = racs, kezelo = this, munkalap = munkalap, allapot = allapot, modositas = modositas, ujTetel = ujTetel,
+            termekKereso = termekKereso, termekKotesBontasa = termekKotesBontasa, vonalkodUtkozes = vonalkodUtkozes, koltsegMenuk = koltsegMenuk
+        };
+        racs.PreviewMouseRightButtonDown += menuAllapot.SorKijelolese;
+        modositas.Click += menuAllapot.ModositasKattintas;
+        termekKereso.Click += menuAllapot.TermekKeresoKattintas;
+        termekKotesBontasa.Click += menuAllapot.TermekKotesBontasaKattintas;
+        ujTetel.Click += menuAllapot.UjTermekKattintas;
+        vonalkodUtkozes.Click += menuAllapot.VonalkodUtkozesKattintas;
         menu.Items.Add(modositas);
         menu.Items.Add(ujTetel);
         menu.Items.Add(termekKereso);
@@ -356,29 +312,7 @@ public partial class MunkalapKezelo
         {
             menu.Items.Add(koltsegMenu);
         }
-        menu.Opened += (_, _) =>
-        {
-            if (racs.SelectedItem is not ExcelBevetelezesSorModel sor)
-            {
-                modositas.IsEnabled = termekKotesBontasa.IsEnabled = false;
-                foreach (MenuItem koltsegMenu in koltsegMenuk) koltsegMenu.IsEnabled = false;
-                termekKereso.IsEnabled = false;
-                vonalkodUtkozes.IsEnabled = false;
-                return;
-            }
-
-            ExcelBevetelezesSorMuveletAllapot muveletek = ExcelBevetelezesSorMuveletEllenoriz.Ertekel(allapot, sor);
-            modositas.IsEnabled = muveletek.ModositasEngedelyezett;
-            termekKotesBontasa.IsEnabled = muveletek.TermekKotesBontasaEngedelyezett;
-            termekKereso.IsEnabled = muveletek.TermekKeresoEngedelyezett;
-            vonalkodUtkozes.IsEnabled = muveletek.VonalkodUtkozesEngedelyezett;
-            for (int i = 0; i < koltsegMenuk.Length; i++)
-            {
-                koltsegMenuk[i].IsEnabled = (i == 0 ? muveletek.SzallitasiKoltsegAtviheto :
-                    i == 1 ? muveletek.CsomagolasiKoltsegAtviheto :
-                    muveletek.EgyebKoltsegAtviheto) && aktivMunkalap == munkalap;
-            }
-        };
+        menu.Opened += menuAllapot.MenuMegnyitva;
 
         racs.ContextMenu = menu;
     }
