@@ -171,6 +171,34 @@ public static class DataGridGorgetes
 		}
 	}
 
+	/// <summary>
+	/// Sorrészlet-szerkesztőből fel/le nyíllal a szomszédos sort jelöli ki és görgeti elő, a fókuszt pedig
+	/// a szerkesztőnek adja vissza: a <paramref name="fokuszal"/> a szerkesztő állapotát kapja, amelyet a
+	/// billentyű forrásától felfelé az első, ilyen típusú Tag-et hordozó elem ad.
+	/// </summary>
+	internal static void KezelBillentyu(DataGrid racs, Delegate fokuszal, KeyEventArgs e)
+	{
+		var forras = e.OriginalSource as DependencyObject;
+		if (e.Key != Key.Up && e.Key != Key.Down || racs.Items.Count == 0 || Szulo<ComboBox>(forras)?.IsDropDownOpen == true) return;
+
+		int index = racs.SelectedIndex + (e.Key == Key.Down ? 1 : -1);
+		if (index < 0 || index >= racs.Items.Count) return;
+
+		racs.SelectedIndex = index;
+		racs.ScrollIntoView(racs.SelectedItem);
+		e.Handled = true;
+
+		Type allapotTipus = fokuszal.Method.GetParameters()[0].ParameterType;
+		for (DependencyObject? elem = forras; elem is not null; elem = elem is Visual ? VisualTreeHelper.GetParent(elem) : LogicalTreeHelper.GetParent(elem))
+		{
+			if (elem is FrameworkElement { Tag: { } allapot } && allapotTipus.IsInstanceOfType(allapot))
+			{
+				fokuszal.DynamicInvoke(allapot);
+				return;
+			}
+		}
+	}
+
 	private static T Gyermek<T>(DependencyObject elem) where T : DependencyObject
 	{
 		for (int k = 0; k < VisualTreeHelper.GetChildrenCount(elem); k++)

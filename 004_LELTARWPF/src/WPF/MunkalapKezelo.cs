@@ -246,6 +246,8 @@ namespace LELTAR_WPF
                 alkalmaz.IsEnabled = valtozott;
                 megse.IsEnabled = valtozott;
             };
+            tartalom.Tag = allapot;
+            var szerkeszto = new vf { gdq = this, munkalap = munkalap, allapot = allapot, mennyiseg = mennyiseg, netto = netto, hiba = hiba, gea = allapot.FrissitGombok };
             if (excelSor != null)
                 tartalom.LostKeyboardFocus += (_, _) => OsszecsukBevetelezesiSortVonalkodhoz();
             osszezar.Click += (_, _) =>
@@ -284,13 +286,16 @@ namespace LELTAR_WPF
                     VisszaallitBevetelezesSorSzerkesztest(munkalap, sor);
                 MutatBevetelezesAdatokat(munkalap);
             };
-            bontas.Click += (_, _) => BontBevetelezesSor(munkalap, sor);
-            csomagolas.Click += (_, _) => CsomagolBevetelezesSor(munkalap, sor);
+            bontas.Click += szerkeszto.CsomagDarabolasKattintas;
+            csomagolas.Click += szerkeszto.CsomagBontasKattintas;
+            tartalom.PreviewKeyDown += szerkeszto.SzerkesztoBillentyu;
+            foreach (TextBox mezo in new[] { mennyiseg, termekNev, netto, eladasiAr })
+                if (mezo != null) mezo.KeyDown += szerkeszto.MezoBillentyu;
             tartalom.PreviewKeyDown += (_, e) =>
             {
                 if (e.Handled || !Keyboard.IsKeyUp(Key.Down) && !Keyboard.IsKeyUp(Key.Up)
                     && !Keyboard.IsKeyUp(Key.Home) && !Keyboard.IsKeyUp(Key.End)) return;
-                KezelSorReszletBillentyut(racs, e);
+                DataGridGorgetes.KezelBillentyu(racs, FokuszalBevetelezesSorReszletSzerkesztore, e);
             };
             afa.KeyDown += (_, e) =>
             {
