@@ -639,6 +639,7 @@ internal static class ImportAdatbazisEpito
             .GroupBy(mozgas => (mozgas.Tipus, Szam: mozgas.Bizonylatszam.ToUpperInvariant(), Partner: mozgas.PartnerNev.ToUpperInvariant()))
             .Select(csoport => csoport.OrderBy(mozgas => mozgas.Idopont).ThenBy(mozgas => mozgas.ForrasSor).ToList())
             .OrderBy(sorok => sorok[0].Idopont)
+            .ThenBy(sorok => sorok[0].ForrasSor < 0 && sorok[0].Tipus == MozgasTipus.Korrekcio ? 1 : 0)
             .ThenBy(sorok => sorok[0].ForrasSor)
             .ToList();
 
@@ -678,7 +679,9 @@ internal static class ImportAdatbazisEpito
 
             var utolsoTranzakcioId = tranzakciok.Rows.Count;
             var netto = sorok.Sum(mozgas => mozgas.NettoOssz ?? (mozgas.NettoEgysegar ?? decimal.Zero) * (mozgas.Mennyiseg ?? decimal.Zero));
-            var brutto = sorok.Sum(mozgas => mozgas.BruttoOssz ?? (mozgas.BruttoEgysegar ?? decimal.Zero) * (mozgas.Mennyiseg ?? decimal.Zero));
+            var brutto = sorok.Sum(mozgas => mozgas.BruttoOssz ?? (mozgas.BruttoEgysegar.HasValue
+                ? mozgas.BruttoEgysegar.Value * (mozgas.Mennyiseg ?? decimal.Zero)
+                : (mozgas.NettoOssz ?? (mozgas.NettoEgysegar ?? decimal.Zero) * (mozgas.Mennyiseg ?? decimal.Zero)) * (1 + (mozgas.Afa ?? decimal.Zero) / 100)));
             var afaOsszeg = sorok.All(mozgas => mozgas.AfaOssz.HasValue) ? sorok.Sum(mozgas => mozgas.AfaOssz!.Value) : brutto - netto;
             partnerek.TryGetValue(elso.PartnerNev, out var partner);
 
