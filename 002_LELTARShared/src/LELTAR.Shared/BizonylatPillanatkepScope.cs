@@ -162,8 +162,8 @@ public sealed class BizonylatPillanatkepScope : IDisposable
         }
         toroltTetelek.Clear();
 
-        foreach (FejlecAllapot allapot in fejlecAllapotok)
-            allapot.Visszaallit();
+        for (int i = fejlecAllapotok.Count - 1; i >= 0; i--)
+            fejlecAllapotok[i].Visszaallit();
         fejlecAllapotok.Clear();
     }
 
