@@ -766,6 +766,10 @@ public static class AdatbazisSemaKezelo
 
         foreach (DataRow row in table.Rows)
         {
+            if (row.RowState == DataRowState.Deleted)
+            {
+                continue;
+            }
             if (row.IsNull(idOszlopNev))
             {
                 row[idOszlopNev] = 0;
