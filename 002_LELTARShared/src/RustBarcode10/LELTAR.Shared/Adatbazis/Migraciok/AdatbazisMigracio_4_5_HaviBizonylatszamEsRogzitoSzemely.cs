@@ -74,8 +74,10 @@ namespace LELTAR.Shared
                 while (reader.Read())
                 {
                     var id = Convert.ToInt32(reader.GetValue(0), CultureInfo.InvariantCulture);
-                    var datum = OlvasDatumot(reader.IsDBNull(1) ? null : reader.GetValue(1), tablaNev, id);
                     var bizonylatszam = reader.IsDBNull(2) ? "" : Convert.ToString(reader.GetValue(2), CultureInfo.InvariantCulture) ?? "";
+                    var datum = string.IsNullOrWhiteSpace(bizonylatszam)
+                        ? OlvasDatumot(reader.IsDBNull(1) ? null : reader.GetValue(1), tablaNev, id)
+                        : default;
                     sorok.Add(new BizonylatSor(id, datum, bizonylatszam));
 
                     if (BizonylatSorszamKezelo.TryParse(prefix, bizonylatszam, out var ev,
