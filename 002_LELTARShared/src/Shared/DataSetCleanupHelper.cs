@@ -20,6 +20,7 @@ public static class DataSetCleanupHelper
             for (int i = tabla.Rows.Count - 1; i >= 0; i--)
             {
                 DataRow sor = tabla.Rows[i];
+                if (sor.RowState == DataRowState.Deleted) continue;
 
                 // Check if the row is completely empty
                 if (IsCompletelyEmptyRow(sor))
