@@ -121,7 +121,7 @@ internal static class LeltarSzamlaNavAdatKeszito
         string bizonylatszam, DataRow fejlec, SupplierSettings kibocsato,
         TaxNumberParts kibocsatoAdoszam)
     {
-        string bekuldottBizonylatszam = bizonylatszam.Trim();
+        string bekuldottBizonylatszam = Szoveg(fejlec, "bizonylatszam");
         DataTable szamlak = fejlec.Table;
         DataTable partnerek = KovetelTablat(
             adatbazis, "partnerek");
