@@ -229,6 +229,7 @@ Style = UiStilusEroforrasKezelo.Kotelezo("UiPanelBorderStilus")
 szamlaMezok.Margin = new Thickness(0);
 osszesites.VerticalAlignment = VerticalAlignment.Top;
 panel.Children.Add(keret);
+Grid.SetColumn(osszesites, 1);
 panel.Children.Add(osszesites);
 
 if (javitasiMuveletek is not null)
