@@ -100,16 +100,27 @@ namespace LELTAR_WPF
             ablak!.UpdateLayout();
             var szelesseg = Math.Min(ablak.ActualWidth, Math.Max(1, tulajdonos.ActualWidth - 24));
             var magassag = Math.Min(ablak.ActualHeight, Math.Max(1, tulajdonos.ActualHeight - 24));
-            var bal = tulajdonos.Left + KulsoMargo;
-            var jobb = tulajdonos.Left + tulajdonos.ActualWidth - KulsoMargo - szelesseg;
-            var felso = tulajdonos.Top + KulsoMargo;
-            var also = tulajdonos.Top + tulajdonos.ActualHeight - KulsoMargo - magassag;
-            var koztepeX = tulajdonos.Left + (tulajdonos.ActualWidth - szelesseg) / 2;
-            var koztepeY = tulajdonos.Top + (tulajdonos.ActualHeight - magassag) / 2;
+            var tulajdonosHelye = TulajdonosBalFelso(tulajdonos);
+            var bal = tulajdonosHelye.X + KulsoMargo;
+            var jobb = tulajdonosHelye.X + tulajdonos.ActualWidth - KulsoMargo - szelesseg;
+            var felso = tulajdonosHelye.Y + KulsoMargo;
+            var also = tulajdonosHelye.Y + tulajdonos.ActualHeight - KulsoMargo - magassag;
+            var koztepeX = tulajdonosHelye.X + (tulajdonos.ActualWidth - szelesseg) / 2;
+            var koztepeY = tulajdonosHelye.Y + (tulajdonos.ActualHeight - magassag) / 2;
 
             ablak.WindowStartupLocation = WindowStartupLocation.Manual;
             ablak.Left = Korlatoz(koztepeX, bal, jobb);
             ablak.Top = Korlatoz(koztepeY, felso, also);
+        }
+
+        private static Point TulajdonosBalFelso(Window tulajdonos)
+        {
+            if (tulajdonos.WindowState != WindowState.Maximized)
+                return new Point(tulajdonos.Left, tulajdonos.Top);
+            var forras = PresentationSource.FromVisual(tulajdonos);
+            if (forras?.CompositionTarget == null)
+                return new Point(tulajdonos.Left, tulajdonos.Top);
+            return forras.CompositionTarget.TransformFromDevice.Transform(tulajdonos.PointToScreen(new Point(0, 0)));
         }
 
         private static double Korlatoz(double ertek, double minimum, double maximum)
