@@ -387,7 +387,8 @@ internal static class BizonylatKorrekcioKezelo
                 Afa = tetel.Afa,
                 AfaJelleg = tetel.AfaJelleg,
                 NettoEgysegar = tetel.NettoEgysegar,
-                BruttoEgysegar = tetel.BruttoEgysegar
+                BruttoEgysegar = tetel.BruttoEgysegar,
+                Arkulonbozet = tetel.Arkulonbozet
             })
             .Where(tetel => tetel.Mennyiseg != 0)
             .ToList();
