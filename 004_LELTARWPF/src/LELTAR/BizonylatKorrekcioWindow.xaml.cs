@@ -592,6 +592,7 @@ namespace LELTAR_WPF
             }
             korrekcioGrid.CommitEdit(DataGridEditingUnit.Cell, true);
             korrekcioGrid.CommitEdit(DataGridEditingUnit.Row, true);
+            Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { }));
             var fizetesiMod = (fizetesiModCombo.SelectedItem as FizetesiModElem)?.Ertek;
             var eredmeny = Ment(fizetesiMod);
 
