@@ -108,7 +108,7 @@ namespace LELTAR_WPF
                 return ExcelBevetelezesMezo.Afa;
             }
 
-            if (TartalmazBarmelyiket(kulcs, new[] { "mertekegyseg", "unit", "mennyisegiegyseg" }) ||
+            if ((TartalmazBarmelyiket(kulcs, new[] { "mertekegyseg", "unit", "mennyisegiegyseg" }) && !kulcs.Contains("price")) ||
                 string.Equals(kulcs, "me", StringComparison.Ordinal))
             {
                 return ExcelBevetelezesMezo.Mertekegyseg;
@@ -137,7 +137,7 @@ namespace LELTAR_WPF
                 return ExcelBevetelezesMezo.NettoBeszerzesiAr;
             }
 
-            if (!arValue && kulcs.Contains("egysegar") && !kulcs.Contains("brutto"))
+            if (!arValue && (kulcs.Contains("egysegar") || kulcs.Contains("unitprice")) && !kulcs.Contains("brutto") && !kulcs.Contains("gross"))
             {
                 return ExcelBevetelezesMezo.NettoBeszerzesiAr;
             }
