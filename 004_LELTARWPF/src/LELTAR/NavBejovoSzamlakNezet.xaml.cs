@@ -51,7 +51,7 @@ namespace LELTAR_WPF {
         }
 
         private int[] KijeloltKozosBevetelezesek() {
-            if (bevetelezesLista.SelectedItem is NavBevetelezesListaSor || KoltsegSzuro || kapcsolatok == null || szamlaLista.SelectedValue is not NavSzamlaKivonat kivonat) {
+            if (bevetelezesLista.SelectedItem is not NavBevetelezesListaSor || KoltsegSzuro || kapcsolatok == null || szamlaLista.SelectedValue is not NavSzamlaKivonat kivonat) {
                 return Array.Empty<int>();
             }
             string kulcs = NavBejovoTarolo.SzamlaKulcs(kivonat);
