@@ -111,7 +111,9 @@ namespace LELTAR_WPF
 
                 if (bevetelezesTetelLista.IsKeyboardFocusWithin && ArazhatoSor(sor))
                 {
-                    ArazasiSortValaszt(sor);
+                    bevetelezesTetelLista.ScrollIntoView(sor, bevetelezesiEladasiArOszlop);
+                    bevetelezesTetelLista.CurrentCell = new DataGridCellInfo(sor, bevetelezesiEladasiArOszlop);
+                    bevetelezesTetelLista.BeginEdit();
                 }
             });
         }
