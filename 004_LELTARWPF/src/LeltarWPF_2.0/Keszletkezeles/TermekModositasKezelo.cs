@@ -63,16 +63,21 @@ internal static class TermekModositasKezelo
         ArgumentNullException.ThrowIfNull(adatbazis);
         DataRow termek = adatbazis.Tables["leltar"]?.Rows.Find(termekId)
             ?? throw new InvalidOperationException("A termék már nem található.");
-        if (!string.IsNullOrWhiteSpace(eredeti))
-            TermekAzonositoSzerkesztesKezelo.TorolVonalkodot(termek, eredeti,
-                () => SqliteAdatbazisService.MentTermekModositastAtomikusan(adatbazis));
-        if (string.IsNullOrWhiteSpace(uj))
+        if (!string.IsNullOrWhiteSpace(eredeti) && !string.IsNullOrWhiteSpace(uj)
+            && string.Equals(VonalkodKezelo.Normalizal(eredeti), VonalkodKezelo.Normalizal(uj), StringComparison.OrdinalIgnoreCase))
             return;
 
-        UjTermekAdatok adatok = KeszitKezdetiAdatokat(adatbazis, termek);
-        adatok.Vonalkod = uj;
-        new VonalkodUtkozesTerv(adatbazis, adatok, termekId).Ment(() =>
-            SqliteAdatbazisService.MentTeljesTermekModositastAtomikusan(adatbazis, false, false));
+        if (!string.IsNullOrWhiteSpace(uj))
+        {
+            UjTermekAdatok adatok = KeszitKezdetiAdatokat(adatbazis, termek);
+            adatok.Vonalkod = uj;
+            new VonalkodUtkozesTerv(adatbazis, adatok, termekId).Ment(() =>
+                SqliteAdatbazisService.MentTeljesTermekModositastAtomikusan(adatbazis, false, false));
+        }
+
+        if (!string.IsNullOrWhiteSpace(eredeti))
+            TermekAzonositoSzerkesztesKezelo.TorolVonalkodot(termek, eredeti,
+                () => SqliteAdatbazisService.MentTeljesTermekModositastAtomikusan(adatbazis, false, false));
     }
 
     private static string Szoveg(DataRow sor, string oszlop)
