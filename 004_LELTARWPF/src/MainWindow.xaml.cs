@@ -125,6 +125,8 @@ namespace LELTAR_WPF
                 {
                     args.Cancel = true;
                     App.VisszavaltasiAdatbazisCseret = false;
+                    this.Closed -= closed;
+                    this.Closing -= closing;
                 }
             };
             this.Closed += closed;
