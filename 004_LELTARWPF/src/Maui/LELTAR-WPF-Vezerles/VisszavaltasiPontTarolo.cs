@@ -863,7 +863,7 @@ internal sealed class VisszavaltasiPontTarolo
         {
             throw new InvalidDataException("A korábbi visszaváltást előbb helyre kell állítani.");
         }
-        VisszavaltasiPont point = EllenorizPont(activation.ElozoPont);
+        VisszavaltasiPont point = EllenorizPont(activation.Pont);
         return KeszitProgramMasolatot(currentExe) != point.ProgramId;
     }
 
