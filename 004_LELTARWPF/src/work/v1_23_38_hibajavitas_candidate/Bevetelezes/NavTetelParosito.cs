@@ -216,7 +216,7 @@ internal static class NavTetelParosito
               i, jobbIndex, NavTetelEgyezes.ElotagosCikkszam));
       }
     }
-    return parok.Concat(EgyertelmuParok(kiegészítés)).ToArray();
+    return parok.Concat(EgyertelmuParok(kiegészítés.DistinctBy(p => (p.Bal, p.Jobb)))).ToArray();
   }
 
   private static IReadOnlyList<NavTetelPar> KiegeszitOsszevontTortenetiSorokkal(
