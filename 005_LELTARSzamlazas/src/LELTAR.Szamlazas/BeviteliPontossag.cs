@@ -7,7 +7,7 @@ public static class BeviteliPontossag
         BeviteliMezoosztaly.Mennyiseg => 3,
         BeviteliMezoosztaly.Egysegar => 4,
         BeviteliMezoosztaly.Penzosszeg or BeviteliMezoosztaly.Szazalek => 2,
-        _ => throw new ArgumentOutOfRangeException(nameof(osztaly))
+        _ => null
     };
 
     public static bool ErvenyesReszlegesBevitel(string? szoveg, BeviteliMezoosztaly osztaly)
