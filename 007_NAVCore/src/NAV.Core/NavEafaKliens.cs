@@ -50,7 +50,7 @@ public sealed class NavEafaKliens
         XElement[] elemek=valasz.Elements(Api+"declarationDigest").ToArray();
         if (rendelkezesre<0 || elemek.Length!=0 && (aktualis!=oldal || aktualis>rendelkezesre) || elemek.Length==0 && aktualis!=0 && aktualis!=oldal) throw SemaHiba("currentPage/availablePage");
         return new NavEafaVamOldal(aktualis,rendelkezesre,elemek); }
-    public Task<XElement> VamAdokodAsync(string cdps,string? hatarozat,bool kepviselo,CancellationToken token)=>KuldAsync("queryCustomsDeclarationTaxCode",token,E("cdpsId",cdps),E("resolutionId",hatarozat),E("declarationDirection",VamSzerep(kepviselo)));
+    public Task<XElement> VamAdokodAsync(string cdps,string? hatarozat,bool kepviselo,CancellationToken token)=>KuldAsync("queryCustomsDeclarationTaxCode",token,E("cdpsId",cdps),hatarozat==null?null:E("resolutionId",hatarozat),E("declarationDirection",VamSzerep(kepviselo)));
     public Task<XElement> AdokodKatalogusAsync(DateOnly nap,CancellationToken token)=>KuldAsync("queryTaxCodeCatalog",token,Datum("taxpointDate",nap));
 
     private async Task<XElement> KuldAsync(string muvelet,CancellationToken token,params XElement?[] torzs)
