@@ -100,6 +100,35 @@ public sealed class ImportTests : IDisposable
     }
 
     [Fact]
+    public void Csak_nettos_bevetelezes_brutto_vegosszeget_kap_es_a_korrekcio_az_azonos_ideju_mozgas_utan_jon()
+    {
+        string termekek = Ir("01_termektorzs.txt",
+            "Termék megnevezése;Bruttó ár;ÁFA;Készlet;Beszerzési ár\nCsavarhúzó;1 270,00;27;3;450\n");
+        string partnerek = Ir("02_partnertorzs.txt", "Partner\nSzerszám Kft\n");
+        string mozgasok = Ir("03_keszletmozgasok.txt",
+            "Dátum;Típus;Szám;Termék;Mennyiség;Nettó egységár\n2024.03.01.;Bevételezés;B-7;Csavarhúzó;4;450\n");
+        Profil(ImportContentType.Termek, ("Megnevezés", "Termék megnevezése"), ("Eladási ár BRUTTO", "Bruttó ár"), ("ÁFA", "ÁFA"),
+            ("Készlet", "Készlet"), ("Beszerzési ár NETTO", "Beszerzési ár"));
+        Profil(ImportContentType.Partner, ("Név", "Partner"));
+        Profil(ImportContentType.Keszletmozgas, ("Dátum", "Dátum"), ("Bizonylat típusa", "Típus"), ("Bizonylatszám", "Szám"),
+            ("Termék neve", "Termék"), ("Mennyiség", "Mennyiség"), ("Nettó egységár", "Nettó egységár"));
+        _service.StartNewImportPackage();
+        Betolt(termekek, ImportContentType.Termek);
+        Betolt(partnerek, ImportContentType.Partner);
+        Betolt(mozgasok, ImportContentType.Keszletmozgas);
+
+        ImportDatabaseBuildResult eredmeny = Epit();
+
+        Assert.True(eredmeny.Success, eredmeny.ErrorMessage);
+        DataSet db = SqliteDataSetTarolo.Betolt(eredmeny.DatabasePath!);
+        DataRow bevetelezes = Assert.Single(db.Tables["bevetelezesek"]!.Rows.Cast<DataRow>());
+        Assert.Equal((1800m, 486m, 2286m), (bevetelezes.Field<decimal>("netto_vegosszeg"),
+            bevetelezes.Field<decimal>("afa_vegosszeg"), bevetelezes.Field<decimal>("brutto_vegosszeg")));
+        DataRow korrekcio = Assert.Single(db.Tables["keszletkorrekcio_tetelek"]!.Rows.Cast<DataRow>());
+        Assert.Equal((4m, 3m), (Convert.ToDecimal(korrekcio["nyilvantartott_mennyiseg"]), Convert.ToDecimal(korrekcio["szamolt_mennyiseg"])));
+    }
+
+    [Fact]
     public void Munkafuzet_az_ExcelImportReaderen_at_toltodik_be()
     {
         string xlsx = Path.Combine(_mappa, "termekek.xlsx");
