@@ -125,6 +125,33 @@ public sealed class SharedAdatbazisTests : IDisposable
             AdatbazisSemaVerziok.VerzioszamNelkuliAdatbazis, AdatbazisSemaVerziok.Aktualis, AdatbazisSemaVerziok.RegisztraltMigraciok).Lepesek.Count);
 
     [Fact]
+    public void Torolt_szamlasor_mellett_a_mentes_lefut_es_a_sor_nem_kerul_at()
+    {
+        DataSet db = TesztAdatbazis.Uj();
+        TesztAdatbazis.Sor(db, "szamlak", ("szamla_id", 1), ("bizonylatszam", "SZ-2024/03-001"), ("datum", new DateTime(2024, 3, 1)));
+        db.AcceptChanges();
+        db.Tables["szamlak"]!.Rows[0].Delete();
+
+        Assert.Empty(teszt.MentEsBetolt(db).Tables["szamlak"]!.Rows);
+    }
+
+    [Fact]
+    public void Pillanatkep_hatokor_visszavonaskor_a_fejlec_elso_mentett_ertekeit_allitja_vissza()
+    {
+        DataSet db = TesztAdatbazis.Uj();
+        DataRow fejlec = TesztAdatbazis.Sor(db, "szamlak", ("szamla_id", 1), ("bizonylatszam", "SZ-2024/03-001"),
+            ("datum", new DateTime(2024, 3, 1)), ("brutto_vegosszeg", 1270m));
+
+        using (var scope = new BizonylatPillanatkepScope(db))
+        {
+            scope.RairFejlecet(fejlec, "szamla", 1, "Készpénz");
+            scope.RairFejlecet(fejlec, "szamla", 1, "Készpénz");
+        }
+
+        Assert.Equal(1270m, fejlec["brutto_vegosszeg"]);
+    }
+
+    [Fact]
     public void Tabla_atomikus_mentese_es_elavult_peldany_elutasitasa()
     {
         string ut = teszt.Ut;
