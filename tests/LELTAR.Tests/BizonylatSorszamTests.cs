@@ -1,5 +1,6 @@
 using System.Data;
 using LELTAR.Shared;
+using Microsoft.Data.Sqlite;
 
 namespace LELTAR.Tests;
 
@@ -45,6 +46,31 @@ public sealed class BizonylatSorszamTests : IDisposable
         Assert.Equal(2, kitoltott);
         Assert.Equal("SZ-2024/03-001", korabbi["bizonylatszam"]);
         Assert.Equal("SZ-2024/03-002", kesobbi["bizonylatszam"]);
+    }
+
+    [Fact]
+    public void A_4_5_migracio_datum_nelkuli_szamozott_sort_atlep_es_a_hianyzot_kitolti()
+    {
+        using var kapcsolat = SqliteKornyezet.LetrehozKapcsolat(teszt.Ut, SqliteOpenMode.ReadWriteCreate);
+        kapcsolat.Open();
+        using var parancs = kapcsolat.CreateCommand();
+        parancs.CommandText = """
+            CREATE TABLE nyugtak (nyugta_id INTEGER, datum TEXT, bizonylatszam TEXT);
+            CREATE TABLE szamlak (szamla_id INTEGER, datum TEXT, bizonylatszam TEXT);
+            CREATE TABLE szallitolevelek (szallitolevel_id INTEGER, letrehozva TEXT, bizonylatszam TEXT);
+            CREATE TABLE bevetelezesek (bevetelezes_id INTEGER, letrehozva TEXT, bizonylatszam TEXT);
+            CREATE TABLE keszletkorrekciok (keszletkorrekcio_id INTEGER, letrehozva TEXT, bizonylatszam TEXT);
+            INSERT INTO szamlak VALUES (1, NULL, 'SZ-2024/03-001'), (2, '2024-03-05T00:00:00.0000000', NULL);
+            """;
+        parancs.ExecuteNonQuery();
+        using var tranzakcio = kapcsolat.BeginTransaction();
+
+        new AdatbazisMigracio_4_5_HaviBizonylatszamEsRogzitoSzemely().Vegrehajt(kapcsolat, tranzakcio);
+
+        using var olvaso = kapcsolat.CreateCommand();
+        olvaso.Transaction = tranzakcio;
+        olvaso.CommandText = "SELECT bizonylatszam FROM szamlak WHERE szamla_id = 2;";
+        Assert.Equal("SZ-2024/03-002", olvaso.ExecuteScalar());
     }
 
     [Theory]
