@@ -69,6 +69,16 @@ public sealed class NavKliensTests(NavCsereKornyezet kornyezet)
     }
 
     [Fact]
+    public async Task Mas_betumeretu_szamlaszammal_a_tarolt_szamlaszam_megy_a_NAV_ba()
+    {
+        string szam = NavCsereKornyezet.UjSzamlaszam();
+        Assert.True((await BekuldAsync(szam.ToLowerInvariant(), NavCsereKornyezet.Szamla(szam, Kelte))).Siker);
+
+        NavSzamlaKivonat adat = await NavTesztBekuldo.LekerdezKimenoSzamlaKivonatotAsync(szam, NavKornyezet.Eles);
+        Assert.Equal(szam, adat.Bizonylatszam);
+    }
+
+    [Fact]
     public async Task Tranzakcio_allapotanak_lekerdezese()
     {
         string szam = NavCsereKornyezet.UjSzamlaszam();
