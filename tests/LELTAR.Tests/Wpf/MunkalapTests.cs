@@ -157,6 +157,30 @@ public sealed class MunkalapTests : IDisposable
     }
 
     [Fact]
+    public void Szamla_sztornoja_a_parositatlan_arkulonbozetet_arkulonbozetkent_forditja_vissza()
+    {
+        DataSet db = AktivAdatbazis();
+        var lezaras = Lezar(db, Eladas(db, 3m), "Számla", "keszpenz");
+        BizonylatListaElem szamla = BizonylatMegjelenitoKezelo.KeszitBizonylatListat(db)
+            .Single(elem => elem.TipusKulcs == "szamla" && elem.Azonosito == lezaras.BizonylatId);
+        BizonylatKorrekcioTetel tetel = Assert.Single(BizonylatKorrekcioKezelo.KeszitAktualisAllapotot(db, szamla).Tetelek);
+        var tobblet = new List<BizonylatKorrekcioTetel>();
+        BizonylatKorrekcioKezelo.HozzaadMennyisegValtozast(tobblet, tetel, 1m);
+        Assert.True(Korrigal(db, szamla, "modositas", [BizonylatKorrekcioKezelo.KeszitArkulonbozetTetelt(tetel, 1000m)]).Sikeres);
+        Assert.True(Korrigal(db, szamla, "modositas", tobblet).Sikeres);
+
+        BizonylatKorrekcioMentesEredmeny storno = Korrigal(db, szamla, "ervenytelenites", null);
+
+        Assert.True(storno.Sikeres, storno.Uzenet);
+        Assert.Equal(10m, Keszlet(Betolt()));
+    }
+
+    private static BizonylatKorrekcioMentesEredmeny Korrigal(
+        DataSet db, BizonylatListaElem szamla, string tipus, List<BizonylatKorrekcioTetel>? tetelek) =>
+        BizonylatKorrekcioKezelo.MentKorrekciot(db, szamla, tipus, tetelek, "Teszt", "keszpenz",
+            () => SqliteAdatbazisService.MentBizonylatKorrekciotAtomikusan(db, false));
+
+    [Fact]
     public void Eladasi_munkalap_piszkozata_mentheto_es_visszaallithato()
     {
         DataSet db = AktivAdatbazis();
