@@ -98,6 +98,26 @@ public sealed class TermekPartnerAdatbazisTests : IDisposable
         Assert.NotNull(Betolt().Tables["leltar"]!.Rows.Find(1));
     }
 
+    [Fact]
+    public void Vonalkod_csereje_masik_termek_kodjara_elutasitva_az_eredeti_megmarad_a_szabad_kodra_mentve()
+    {
+        DataSet db = TesztAdatbazis.Uj();
+        TesztAdatbazis.Termek(db, 1, 0m);
+        TesztAdatbazis.Termek(db, 2, 0m);
+        TesztAdatbazis.Sor(db, "vonalkod", ("kod", "5990000000011"), ("sorsz", 1));
+        TesztAdatbazis.Sor(db, "vonalkod", ("kod", "5990000000028"), ("sorsz", 2));
+        SqliteDataSetTarolo.Ment(SqliteDataSetTarolo.KeszitMentendoMasolatot(db), AktivAdatbazisFajlKezelo.AktivAdatbazisUt());
+        db = Betolt();
+
+        Assert.Throws<InvalidOperationException>(() =>
+            TermekModositasKezelo.MentTermekVonalkodot(db, 1, "5990000000011", "5990000000028"));
+
+        Assert.Equal(new[] { "5990000000011" }, TermekModositasKezelo.TermekVonalkodok(db, 1));
+
+        TermekModositasKezelo.MentTermekVonalkodot(db, 1, "5990000000011", "5990000000035");
+        Assert.Equal(new[] { "5990000000035" }, TermekModositasKezelo.TermekVonalkodok(Betolt(), 1));
+    }
+
     [Theory]
     [InlineData("Minden", "Minden", new[] { 1, 2, 3 })]
     [InlineData("Aktiv", "Minden", new[] { 1, 3 })]
