@@ -143,4 +143,17 @@ public sealed class BevetelezesMunkalapTests : IDisposable
         Assert.Equal(adatok.SzamlaVegosszegBeviteliHiba, adatok.AutomatikusMentesHiba);
         Assert.DoesNotContain(Sorok(Betolt(), "bevetelezesek"), s => Convert.ToString(s["szamla_szam"]) == "SZ-55");
     }
+
+    [Fact]
+    public void Excel_import_unit_price_oszlopa_netto_beszerzesi_ar()
+    {
+        var forras = new ExcelBevetelezesForras();
+        forras.OszlopNevek.AddRange(new[] { "Description", "Qty", "Unit", "Unit price" });
+        forras.Sorok.Add(new[] { "Csavar M6", "3", "db", "120" });
+
+        var mezok = ExcelBevetelezesImportKezelo.KeszitAutomatikusMappinget(forras).Select(m => m.CelMezo);
+
+        Assert.Equal(new[] { ExcelBevetelezesMezo.TermekNev, ExcelBevetelezesMezo.Mennyiseg,
+            ExcelBevetelezesMezo.Mertekegyseg, ExcelBevetelezesMezo.NettoBeszerzesiAr }, mezok);
+    }
 }
