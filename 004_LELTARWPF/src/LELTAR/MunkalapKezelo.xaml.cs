@@ -27,7 +27,7 @@ namespace LELTAR_WPF;
 
 public partial class MunkalapKezelo : UserControl
 {
- private sealed partial class vf
+ private sealed partial class BevetelezesSorReszletSzerkesztoKornyezet
  {
   internal void CsomagBontasKattintas(object sender, RoutedEventArgs e)
   {
@@ -39,9 +39,9 @@ public partial class MunkalapKezelo : UserControl
    }
    else
    {
-    new CsomagBontasWindow(mennyisegErtek, nettoErtek, this.gds ?? (this.gds = new Action<decimal, decimal, int>(this.CsomagBontasKesz)), default(int?), true, false)
+    new CsomagBontasWindow(mennyisegErtek, nettoErtek, this.csomagBontasKeszVisszahivas ?? (this.csomagBontasKeszVisszahivas = new Action<decimal, decimal, int>(this.CsomagBontasKesz)), default(int?), true, false)
     {
-     Owner = Window.GetWindow(this.gdq)
+     Owner = Window.GetWindow(this.kezelo)
     }.ShowDialog();
    }
   }
@@ -52,19 +52,19 @@ public partial class MunkalapKezelo : UserControl
    this.mennyiseg.Text = PenzugyiSzabalyok.FormazMennyisegetMegjelenitesre(csomagok);
    this.netto.Text = PenzugyiErtekKezelo.FormazMegjelenitesre(csomagar);
    this.hiba.Text = "";
-   this.gea();
+   this.frissitGombok();
   }
 
   internal void BezarasKattintas(object sender, RoutedEventArgs e)
   {
-   this.gdq.BezarBevetelezesSorReszletSzerkesztot(this.allapot, false);
+   this.kezelo.BezarBevetelezesSorReszletSzerkesztot(this.allapot, false);
   }
 
   internal void SzerkesztoBillentyu(object sender, KeyEventArgs e)
   {
    if (e.Key == Key.Escape)
    {
-    this.gdq.BezarBevetelezesSorReszletSzerkesztot(this.allapot, this.allapot.ExcelSor == null && !this.munkalap.BevetelezesiAdatok.Lezart);
+    this.kezelo.BezarBevetelezesSorReszletSzerkesztot(this.allapot, this.allapot.ExcelSor == null && !this.munkalap.BevetelezesiAdatok.Lezart);
     e.Handled = true;
    }
    else
@@ -74,7 +74,7 @@ public partial class MunkalapKezelo : UserControl
     bool ctrlLenyomva = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
     if (!ctrlLenyomva)
      return;
-    this.gdq.MentBevetelezesSorReszletSzerkesztot(this.allapot, true, ctrlLenyomva);
+    this.kezelo.MentBevetelezesSorReszletSzerkesztot(this.allapot, true, ctrlLenyomva);
     e.Handled = true;
    }
   }
@@ -83,7 +83,7 @@ public partial class MunkalapKezelo : UserControl
   {
    if (e.Key != Key.Enter)
     return;
-   this.gdq.MentBevetelezesSorReszletSzerkesztot(this.allapot, true, false);
+   this.kezelo.MentBevetelezesSorReszletSzerkesztot(this.allapot, true, false);
    e.Handled = true;
   }
  }
@@ -93,7 +93,7 @@ public partial class MunkalapKezelo : UserControl
   public BevetelezesCsomagAdatok elozoCsomag;
   public decimal csomagok;
   public decimal csomagar;
-  public MunkalapKezelo.vf szerkeszto;
+  public MunkalapKezelo.BevetelezesSorReszletSzerkesztoKornyezet szerkeszto;
 
   internal void DarabolasKesz(decimal darabok, decimal darabar, int darabszam)
   {
@@ -115,7 +115,7 @@ public partial class MunkalapKezelo : UserControl
    this.szerkeszto.mennyiseg.Text = PenzugyiSzabalyok.FormazMennyisegetMegjelenitesre(darabok);
    this.szerkeszto.netto.Text = PenzugyiErtekKezelo.FormazMegjelenitesre(darabar);
    this.szerkeszto.hiba.Text = "";
-   this.szerkeszto.gea();
+   this.szerkeszto.frissitGombok();
   }
  }
 
@@ -512,11 +512,11 @@ public partial class MunkalapKezelo : UserControl
   }
  }
 
- private sealed partial class we
+ private sealed partial class EladasKeszletMezoKornyezet
  {
   public bool ment;
   public DataRow eladasSor;
-  public MunkalapKezelo ghc;
+  public MunkalapKezelo kezelo;
   public MunkalapAllapot munkalap;
   public TextBox mezo;
   public bool frissit;

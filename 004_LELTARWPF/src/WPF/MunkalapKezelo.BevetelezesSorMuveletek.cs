@@ -6,7 +6,7 @@ using LELTAR.Shared;
 namespace LELTAR_WPF;
 
 // A bevételezési sorrészlet-szerkesztő gombjainak műveletei (tétel törlése, mégse, csomag bontása);
-// a csomagolás és a billentyűk a szerkesztő kiemelt környezetében (vf) állnak.
+// a csomagolás és a billentyűk a szerkesztő kiemelt környezetében (BevetelezesSorReszletSzerkesztoKornyezet) állnak.
 public partial class MunkalapKezelo
 {
     private void TorolBevetelezesiTetelSzerkesztesbol(MunkalapAllapot munkalap, DataGrid racs)
@@ -60,7 +60,7 @@ public partial class MunkalapKezelo
         }
     }
 
-    private sealed partial class vf
+    private sealed partial class BevetelezesSorReszletSzerkesztoKornyezet
     {
         // Csomag bontása darabokra: a csomagadatot megőrzi, hogy a sor visszacsomagolható maradjon (CsomagDarabolasKornyezet).
         internal void CsomagDarabolasKattintas(object sender, RoutedEventArgs e)
@@ -75,7 +75,7 @@ public partial class MunkalapKezelo
 
             new CsomagBontasWindow(darabolas.csomagok, darabolas.csomagar, darabolas.DarabolasKesz, darabolas.elozoCsomag?.Darabszam, false, false)
             {
-                Owner = Window.GetWindow(gdq)
+                Owner = Window.GetWindow(kezelo)
             }.ShowDialog();
         }
     }

@@ -247,7 +247,7 @@ namespace LELTAR_WPF
                 megse.IsEnabled = valtozott;
             };
             tartalom.Tag = allapot;
-            var szerkeszto = new vf { gdq = this, munkalap = munkalap, allapot = allapot, mennyiseg = mennyiseg, netto = netto, hiba = hiba, gea = allapot.FrissitGombok };
+            var szerkeszto = new BevetelezesSorReszletSzerkesztoKornyezet { kezelo = this, munkalap = munkalap, allapot = allapot, mennyiseg = mennyiseg, netto = netto, hiba = hiba, frissitGombok = allapot.FrissitGombok };
             if (excelSor != null)
                 tartalom.LostKeyboardFocus += (_, _) => OsszecsukBevetelezesiSortVonalkodhoz();
             osszezar.Click += (_, _) =>

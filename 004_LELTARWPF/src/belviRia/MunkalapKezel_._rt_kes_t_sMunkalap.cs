@@ -35,7 +35,7 @@ namespace LELTAR_WPF
             AutomationProperties.SetName(mezo, "Marad – leltározás");
             BeviteliKorlatKezelo.Korlatoz(mezo, BeviteliMezoosztaly.ValosSzam);
             gyoker.Children.Add(mezo);
-            var kornyezet = new we { ghc = this, munkalap = munkalap, eladasSor = eladasSor, mezo = mezo };
+            var kornyezet = new EladasKeszletMezoKornyezet { kezelo = this, munkalap = munkalap, eladasSor = eladasSor, mezo = mezo };
             mezo.TextChanged += kornyezet.Mezo_TextChanged;
             mezo.LostKeyboardFocus += kornyezet.Mezo_LostKeyboardFocus;
             mezo.KeyDown += kornyezet.Mezo_KeyDown;

@@ -7,14 +7,14 @@ using System.Windows.Media;
 
 namespace LELTAR_WPF;
 
-// A bevételezési munkalap lambdáinak kiemelt környezetei (xx: járulékos költségek szerkesztője,
-// vf: sorrészlet-szerkesztő, BevetelezesMunkalapNezet: a munkalap gombjai és figyelői).
+// A bevételezési munkalap lambdáinak kiemelt környezetei (JarulekosKoltsegSzerkesztoKornyezet: járulékos költségek szerkesztője,
+// BevetelezesSorReszletSzerkesztoKornyezet: sorrészlet-szerkesztő, BevetelezesMunkalapNezet: a munkalap gombjai és figyelői).
 // A metódusaik más fájlokban állnak; itt a közösen elért változóik.
 public partial class MunkalapKezelo
 {
-    private sealed partial class xx
+    private sealed partial class JarulekosKoltsegSzerkesztoKornyezet
     {
-        public MunkalapKezelo gni = null!;
+        public MunkalapKezelo kezelo = null!;
         public BevetelezesiMunkalapAdatok adatok = null!;
         public TextBox[] nettoMezok = Array.Empty<TextBox>();
         public ComboBox[] afaMezok = Array.Empty<ComboBox>();
@@ -27,16 +27,16 @@ public partial class MunkalapKezelo
         public Func<bool>? elfogad;
     }
 
-    private sealed partial class vf
+    private sealed partial class BevetelezesSorReszletSzerkesztoKornyezet
     {
-        public MunkalapKezelo gdq = null!;
+        public MunkalapKezelo kezelo = null!;
         public MunkalapAllapot munkalap = null!;
         public BevetelezesSorReszletSzerkesztoAllapot allapot = null!;
         public TextBox mennyiseg = null!;
         public TextBox netto = null!;
         public TextBlock hiba = null!;
-        public Action<decimal, decimal, int>? gds;
-        public Action gea = null!;
+        public Action<decimal, decimal, int>? csomagBontasKeszVisszahivas;
+        public Action frissitGombok = null!;
     }
 
     // BevetelezesMunkalapNezet mezői: 1_Alkalmazas/WPF2/MunkalapKezelo.Bevetelezes.xaml.cs (az eredeti zb környezet).

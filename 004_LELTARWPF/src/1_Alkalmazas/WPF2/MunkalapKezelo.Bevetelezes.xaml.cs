@@ -15,7 +15,7 @@ namespace LELTAR_WPF;
 
 public partial class MunkalapKezelo : UserControl
 {
-    private sealed partial class xx
+    private sealed partial class JarulekosKoltsegSzerkesztoKornyezet
     {
         internal bool Ellenoriz(bool fokuszal)
         {
@@ -81,10 +81,10 @@ public partial class MunkalapKezelo : UserControl
             }
             adatok.JarulekosKoltsegBeviteliHiba = hibaUzenet;
             hibaUzenet = adatok.JarulekosKoltsegBeviteliHiba;
-            gni.hibasJarulekosKoltsegBevitelek.Remove(adatok);
+            kezelo.hibasJarulekosKoltsegBevitelek.Remove(adatok);
             if (!string.IsNullOrEmpty(hibaUzenet))
             {
-                gni.hibasJarulekosKoltsegBevitelek.Add(adatok, new JarulekosKoltsegHibasBevitel(
+                kezelo.hibasJarulekosKoltsegBevitelek.Add(adatok, new JarulekosKoltsegHibasBevitel(
                     new[] { nettoMezok[0].Text, nettoMezok[1].Text, nettoMezok[2].Text },
                     afaMezok.Select(mezo => Convert.ToString(mezo.SelectedItem)).ToArray()));
             }
@@ -136,13 +136,13 @@ public partial class MunkalapKezelo : UserControl
         internal void Eltavolitva(object sender, RoutedEventArgs e)
         {
             adatok.JarulekosKoltsegekValtoztak -= hibaValtozas;
-            if (gni.jarulekosKoltsegNezetFrissitok.TryGetValue(adatok, out Action? frissito) && ReferenceEquals(frissito, nezetFrissit))
+            if (kezelo.jarulekosKoltsegNezetFrissitok.TryGetValue(adatok, out Action? frissito) && ReferenceEquals(frissito, nezetFrissit))
             {
-                gni.jarulekosKoltsegNezetFrissitok.Remove(adatok);
+                kezelo.jarulekosKoltsegNezetFrissitok.Remove(adatok);
             }
-            if (gni.jarulekosKoltsegSzerkesztok.TryGetValue(adatok, out Func<bool>? szerkeszto) && ReferenceEquals(szerkeszto, elfogad))
+            if (kezelo.jarulekosKoltsegSzerkesztok.TryGetValue(adatok, out Func<bool>? szerkeszto) && ReferenceEquals(szerkeszto, elfogad))
             {
-                gni.jarulekosKoltsegSzerkesztok.Remove(adatok);
+                kezelo.jarulekosKoltsegSzerkesztok.Remove(adatok);
             }
         }
     }

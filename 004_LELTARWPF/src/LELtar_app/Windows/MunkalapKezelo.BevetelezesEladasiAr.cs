@@ -8,10 +8,10 @@ namespace LELTAR_WPF
 {
     public partial class MunkalapKezelo : UserControl
     {
-        // wl: egy lezárt bevételezési tétel eladási ár szerkesztőjének környezete (BevetelezesArSzerkeszto.Megnyit).
-        private sealed class wl
+        // Egy lezárt bevételezési tétel eladási ár szerkesztőjének környezete (BevetelezesArSzerkeszto.Megnyit).
+        private sealed class BevetelezesEladasiArSzerkesztoKornyezet
         {
-            public BevetelezesArSzerkeszto gim = null!;
+            public BevetelezesArSzerkeszto szerkeszto = null!;
             public BevetelezesTetelElem? tetel;
             public TextBox ar = null!;
             public TextBlock hiba = null!;
@@ -24,9 +24,9 @@ namespace LELTAR_WPF
             public bool voltBevitel;
 
             // A szerkesztő oszlopai a rács oszlopait követik; az ármező az "Aktuális eladási ár" oszlop alá kerül.
-            internal void gio()
+            internal void IgazitOszlopokat()
             {
-                var oszlopok = gim.racs.Columns.OrderBy(o => o.DisplayIndex).ToList();
+                var oszlopok = szerkeszto.racs.Columns.OrderBy(o => o.DisplayIndex).ToList();
                 for (int i = 0; i < oszlopok.Count && i < tartalom.ColumnDefinitions.Count; i++)
                 {
                     double szelesseg = SorReszletOszlopSzelesseg(oszlopok[i]);
@@ -38,16 +38,16 @@ namespace LELTAR_WPF
                     Grid.SetColumn(ar, arOszlop);
             }
 
-            internal void gip(object? sender, EventArgs e) => gio();
+            internal void TartalomElrendezesValtozott(object? sender, EventArgs e) => IgazitOszlopokat();
 
             // Kezdőérték: a termék jelenlegi eladási ára.
-            internal void giq()
+            internal void BeallitKezdetiArat()
             {
                 ar.Text = kezdetiAr.HasValue ? PenzugyiErtekKezelo.FormazMegjelenitesre(kezdetiAr.Value) : "";
-                gir(ar, null);
+                ArMezoValtozott(ar, null);
             }
 
-            internal void gir(object? sender, TextChangedEventArgs? e)
+            internal void ArMezoValtozott(object? sender, TextChangedEventArgs? e)
             {
                 tetel!.PiszkozatEladasiArBevitel = ar.Text;
                 bool ervenyes = TryParseDecimalBevitel(ar.Text, out decimal uj);
@@ -59,26 +59,26 @@ namespace LELTAR_WPF
                 ment.IsEnabled = modositott && hibaSzoveg == null;
                 hiba.Text = hibaSzoveg ?? "";
                 hiba.Visibility = hibaSzoveg == null ? Visibility.Collapsed : Visibility.Visible;
-                gim.valtozasJelzese?.Invoke(modositott);
+                szerkeszto.valtozasJelzese?.Invoke(modositott);
             }
 
             // A termékpanel nem szélesebb a rácsnál.
-            internal void gis(object? sender, EventArgs e)
+            internal void TermekPanelElrendezesValtozott(object? sender, EventArgs e)
             {
-                double szelesseg = Math.Max(0, gim.racs.ActualWidth);
+                double szelesseg = Math.Max(0, szerkeszto.racs.ActualWidth);
                 if (szelesseg > 0 && termekPanel.MaxWidth != szelesseg)
                     termekPanel.MaxWidth = szelesseg;
             }
 
-            internal void git(object sender, RoutedEventArgs e)
+            internal void MentesKattintas(object sender, RoutedEventArgs e)
             {
                 if (!TryParseDecimalBevitel(ar.Text, out decimal uj))
                     return;
                 try
                 {
-                    if (gim.tulajdonos.TermekEladasiArMenteseKerve == null)
+                    if (szerkeszto.tulajdonos.TermekEladasiArMenteseKerve == null)
                         throw new InvalidOperationException("Az eladási ár mentése nem elérhető.");
-                    gim.tulajdonos.TermekEladasiArMenteseKerve(tetel!.TermekId, uj);
+                    szerkeszto.tulajdonos.TermekEladasiArMenteseKerve(tetel!.TermekId, uj);
                 }
                 catch (InvalidOperationException ex)
                 {
@@ -88,8 +88,8 @@ namespace LELTAR_WPF
                 }
                 tetel.AktualisBruttoEladasiAr = uj;
                 kezdetiAr = uj;
-                if (gim.Bezar())
-                    gim.racs.Items.Refresh();
+                if (szerkeszto.Bezar())
+                    szerkeszto.racs.Items.Refresh();
             }
         }
     }

@@ -12,15 +12,15 @@ namespace LELTAR_WPF
 {
     public partial class MunkalapKezelo : UserControl
     {
-        private sealed partial class we
+        private sealed partial class EladasKeszletMezoKornyezet
         {
             internal void FrissitMezot()
             {
                 if (ment || eladasSor.RowState == DataRowState.Detached || eladasSor.RowState == DataRowState.Deleted)
                     return;
 
-                var termekSor = ghc.termekTabla?.Rows.Find(eladasSor["sorsz"]);
-                var keszlet = EladasKeszletKezelo.TranzakcioUtaniKeszlet(termekSor, munkalap.EladasiAdatok, ghc.szerkesztettEladasSor, ghc.szerkesztettEladasMennyiseg);
+                var termekSor = kezelo.termekTabla?.Rows.Find(eladasSor["sorsz"]);
+                var keszlet = EladasKeszletKezelo.TranzakcioUtaniKeszlet(termekSor, munkalap.EladasiAdatok, kezelo.szerkesztettEladasSor, kezelo.szerkesztettEladasMennyiseg);
                 mezo.IsEnabled = keszlet.HasValue;
 
                 var ellenorzott = keszlet.HasValue
@@ -51,13 +51,13 @@ namespace LELTAR_WPF
 
             internal void Uzenet(string szoveg)
             {
-                ghc.FelhasznaloiUzenetKerve?.Invoke(szoveg, "Készletkorrekció", MessageBoxImage.Warning);
+                kezelo.FelhasznaloiUzenetKerve?.Invoke(szoveg, "Készletkorrekció", MessageBoxImage.Warning);
             }
 
             internal void MentBevitelt()
             {
                 if (ment
-                    || ghc.aktivMunkalap != munkalap
+                    || kezelo.aktivMunkalap != munkalap
                     || !mezo.IsEnabled
                     || eladasSor.RowState == DataRowState.Detached
                     || eladasSor.RowState == DataRowState.Deleted)
@@ -84,32 +84,32 @@ namespace LELTAR_WPF
                 ment = true;
                 try
                 {
-                    if (!ghc.ElfogadAktivEladasTetelSzerkesztoket(munkalap.EladasiAdatok))
+                    if (!kezelo.ElfogadAktivEladasTetelSzerkesztoket(munkalap.EladasiAdatok))
                         return;
 
                     var termekId = Convert.ToInt32(eladasSor["sorsz"]);
                     var tetelek = MunkalapUzletiLogika.LetrehozKeszletkorrekcioTetelTablat();
                     var sor = tetelek.NewRow();
                     sor["termek_id"] = termekId;
-                    sor["Számolt készlet"] = mennyiseg - EladasKeszletKezelo.FuggoKeszletvaltozas(munkalap.EladasiAdatok, ghc.termekTabla?.DataSet?.Tables["tranzakciok"], termekId, null, null);
+                    sor["Számolt készlet"] = mennyiseg - EladasKeszletKezelo.FuggoKeszletvaltozas(munkalap.EladasiAdatok, kezelo.termekTabla?.DataSet?.Tables["tranzakciok"], termekId, null, null);
                     tetelek.Rows.Add(sor);
 
-                    ghc.eladasKeszletMentesFolyamatban = true;
+                    kezelo.eladasKeszletMentesFolyamatban = true;
                     bool rogzitve;
                     try
                     {
-                        rogzitve = ghc.KeszletkorrekcioRogziteseKerve?.Invoke(tetelek, "Eladás közbeni leltárkorrekció") ?? false;
+                        rogzitve = kezelo.KeszletkorrekcioRogziteseKerve?.Invoke(tetelek, "Eladás közbeni leltárkorrekció") ?? false;
                     }
                     finally
                     {
-                        ghc.eladasKeszletMentesFolyamatban = false;
+                        kezelo.eladasKeszletMentesFolyamatban = false;
                     }
 
                     if (!rogzitve)
                         return;
 
                     munkalap.EladasKeszletBevitelek.Remove(eladasSor);
-                    var ujKeszlet = EladasKeszletKezelo.TranzakcioUtaniKeszlet(ghc.termekTabla?.Rows.Find(termekId), munkalap.EladasiAdatok, ghc.szerkesztettEladasSor, ghc.szerkesztettEladasMennyiseg);
+                    var ujKeszlet = EladasKeszletKezelo.TranzakcioUtaniKeszlet(kezelo.termekTabla?.Rows.Find(termekId), munkalap.EladasiAdatok, kezelo.szerkesztettEladasSor, kezelo.szerkesztettEladasMennyiseg);
                     if (ujKeszlet.HasValue)
                         munkalap.EllenorzottEladasKeszletek[eladasSor] = (termekId, ujKeszlet.Value);
                 }
@@ -118,7 +118,7 @@ namespace LELTAR_WPF
                     ment = false;
                 }
 
-                ghc.frissitEladasKeszletPanelt?.Invoke();
+                kezelo.frissitEladasKeszletPanelt?.Invoke();
             }
 
             internal void Mezo_TextChanged(object sender, TextChangedEventArgs e)
@@ -292,7 +292,7 @@ namespace LELTAR_WPF
 
             internal void Megnyit(BevetelezesTetelElem? tetel, bool visszaallitas = false)
             {
-                var allapot = new wl { gim = this, tetel = tetel };
+                var allapot = new BevetelezesEladasiArSzerkesztoKornyezet { szerkeszto = this, tetel = tetel };
                 if (bevetelezes.Ervenytelenitve || allapot.tetel == null || tulajdonos.termekTabla?.Rows.Find(allapot.tetel.TermekId) == null)
                     return;
 
@@ -331,8 +331,8 @@ namespace LELTAR_WPF
                 szerkeszto.Children.Add(allapot.ar);
 
                 allapot.tartalom = szerkeszto;
-                allapot.gio();
-                allapot.tartalom.LayoutUpdated += allapot.gip;
+                allapot.IgazitOszlopokat();
+                allapot.tartalom.LayoutUpdated += allapot.TartalomElrendezesValtozott;
 
                 allapot.ment = tulajdonos.LetrehozMuveletGomb("Ár mentése");
                 allapot.ment.Tag = "BevetelezesEladasiAr.Mentes";
@@ -343,8 +343,8 @@ namespace LELTAR_WPF
 
                 allapot.kezdetiAr = allapot.tetel.AktualisBruttoEladasiAr;
                 allapot.voltBevitel = false;
-                allapot.ar.TextChanged += allapot.gir;
-                allapot.giq();
+                allapot.ar.TextChanged += allapot.ArMezoValtozott;
+                allapot.BeallitKezdetiArat();
                 if (piszkozat != null)
                     allapot.ar.Text = piszkozat;
 
@@ -381,11 +381,11 @@ namespace LELTAR_WPF
                 Grid.SetRow(allapot.termekPanel, 1);
                 Grid.SetColumnSpan(allapot.termekPanel, szerkeszto.ColumnDefinitions.Count);
                 szerkeszto.Children.Add(allapot.termekPanel);
-                allapot.termekPanel.LayoutUpdated += allapot.gis;
+                allapot.termekPanel.LayoutUpdated += allapot.TermekPanelElrendezesValtozott;
 
                 allapot.bezarGomb.Click += (_, _) => Bezar();
                 allapot.megse.Click += (_, _) => Bezar();
-                allapot.ment.Click += allapot.git;
+                allapot.ment.Click += allapot.MentesKattintas;
                 szerkeszto.PreviewKeyDown += (_, args) =>
                 {
                     if (args.Key == Key.Escape)

@@ -405,7 +405,7 @@ namespace LELTAR_WPF
                 nettoMezok[i] = nettoMezo;
                 afaMezok[i] = afaMezo;
             }
-            var kornyezet = new xx { gni = this, adatok = adatok, nettoMezok = nettoMezok, afaMezok = afaMezok, nevek = nevek, hiba = hibaMezo, valtozas = valtozas, hibaValtozas = hibaValtozas };
+            var kornyezet = new JarulekosKoltsegSzerkesztoKornyezet { kezelo = this, adatok = adatok, nettoMezok = nettoMezok, afaMezok = afaMezok, nevek = nevek, hiba = hibaMezo, valtozas = valtozas, hibaValtozas = hibaValtozas };
             foreach (TextBox nettoMezo in nettoMezok)
             {
                 nettoMezo.TextChanged += kornyezet.NettoMezoValtozott;
