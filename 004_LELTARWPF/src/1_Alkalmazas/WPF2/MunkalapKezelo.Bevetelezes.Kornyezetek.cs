@@ -39,7 +39,7 @@ public partial class MunkalapKezelo
         public Action frissitGombok = null!;
     }
 
-    // BevetelezesMunkalapNezet mezői: 1_Alkalmazas/WPF2/MunkalapKezelo.Bevetelezes.xaml.cs (az eredeti zb környezet).
+    // BevetelezesMunkalapNezet mezői: 1_Alkalmazas/WPF2/MunkalapKezelo.Bevetelezes.xaml.cs.
 
     // Számla-végösszeg bevitele: üres mező = nincs megadva; különben nemnegatív, legfeljebb két tizedesjegyű összeg.
     private static bool TryBevetelezesOsszeg(string? szoveg, out decimal ertek, out string hiba)

@@ -438,10 +438,10 @@ public partial class MunkalapKezelo : UserControl
         }
     }
 
-    // zb: a bevételezési munkalap (LetrehozBevetelezesMunkalapot) környezete = BevetelezesMunkalapNezet
+    // A bevételezési munkalap (LetrehozBevetelezesMunkalapot) környezete.
     private sealed partial class BevetelezesMunkalapNezet
     {
-        public MunkalapKezelo grd;
+        public MunkalapKezelo kezelo;
         public BevetelezesiMunkalapAdatok bevetelezesiAdatok;
         public Action frissitFejlecAllapot;
         public Button excelImportGomb;
@@ -486,16 +486,16 @@ public partial class MunkalapKezelo : UserControl
 
         internal void FolytatasKattintas(object sender, RoutedEventArgs e)
         {
-            BevetelezesFejlecEllenorzesEredmeny? eredmeny = grd.BevetelezesFejlecEllenorzeseKerve?.Invoke(bevetelezesiAdatok);
+            BevetelezesFejlecEllenorzesEredmeny? eredmeny = kezelo.BevetelezesFejlecEllenorzeseKerve?.Invoke(bevetelezesiAdatok);
             if (eredmeny?.Allapot == BevetelezesFejlecAllapot.FelretettUtkozes && eredmeny.UtkozoBevetelezesId.HasValue)
             {
-                if (!(grd.UtkozoBevetelezesFolytatasaKerve?.Invoke(eredmeny.UtkozoBevetelezesId.Value) ?? false))
+                if (!(kezelo.UtkozoBevetelezesFolytatasaKerve?.Invoke(eredmeny.UtkozoBevetelezesId.Value) ?? false))
                 {
                     return;
                 }
-                MunkalapAllapot aktiv = grd.aktivMunkalap;
-                grd.ZarBevetelezesMunkalapot(bevetelezesiAdatok);
-                grd.AktivMunkalapKivalasztasa(aktiv, false, false);
+                MunkalapAllapot aktiv = kezelo.aktivMunkalap;
+                kezelo.ZarBevetelezesMunkalapot(bevetelezesiAdatok);
+                kezelo.AktivMunkalapKivalasztasa(aktiv, false, false);
                 return;
             }
             frissitFejlecAllapot?.Invoke();
@@ -532,24 +532,24 @@ public partial class MunkalapKezelo : UserControl
             BeveteliForrasValasztekElem? forras = forrasValaszto.SelectedItem as BeveteliForrasValasztekElem;
             MunkalapUzletiLogika.BeallitBeveteliForrast(munkalap, forras);
             bevetelezesiAdatok.ExcelImportAllapot?.BeallitBeszallitoKontextust(bevetelezesiAdatok.BeszallitoId);
-            grd.RajzolMunkalapGombokat();
+            kezelo.RajzolMunkalapGombokat();
             frissitFejlecAllapot?.Invoke();
         }
 
         internal void UjBeszallitoKattintas(object sender, RoutedEventArgs e)
         {
-            if (lezartJavitas && !grd.ElfogadAktivBevetelezesSorReszletSzerkesztot())
+            if (lezartJavitas && !kezelo.ElfogadAktivBevetelezesSorReszletSzerkesztot())
             {
                 return;
             }
-            int? ujBeszallitoId = grd.UjBeszallitoLetrehozasaKerve?.Invoke();
+            int? ujBeszallitoId = kezelo.UjBeszallitoLetrehozasaKerve?.Invoke();
             if (!ujBeszallitoId.HasValue)
             {
                 return;
             }
-            MunkalapUzletiLogika.BeallitBeveteliForrast(munkalap, grd.KeresBeveteliForrast(ujBeszallitoId));
+            MunkalapUzletiLogika.BeallitBeveteliForrast(munkalap, kezelo.KeresBeveteliForrast(ujBeszallitoId));
             bevetelezesiAdatok.ExcelImportAllapot?.BeallitBeszallitoKontextust(bevetelezesiAdatok.BeszallitoId);
-            grd.RajzolAktivMunkalapot();
+            kezelo.RajzolAktivMunkalapot();
         }
 
         internal void BeerkezesValtozott(object sender, SelectionChangedEventArgs e)
@@ -584,7 +584,7 @@ public partial class MunkalapKezelo : UserControl
         {
             frissitVegosszegAllapot?.Invoke();
             frissitJavitasGomb?.Invoke();
-            BevetelezesFejlecEllenorzesEredmeny? eredmeny = grd.BevetelezesFejlecEllenorzeseKerve?.Invoke(bevetelezesiAdatok);
+            BevetelezesFejlecEllenorzesEredmeny? eredmeny = kezelo.BevetelezesFejlecEllenorzeseKerve?.Invoke(bevetelezesiAdatok);
             bool tetelFelviheto = eredmeny?.TetelFelviheto ?? false;
             felretesz.IsEnabled = bevetelezesiAdatok.BevetelezesId.HasValue || eredmeny?.Utkozes != true;
             felretesz.ToolTip = felretesz.IsEnabled ? null : eredmeny!.Uzenet;

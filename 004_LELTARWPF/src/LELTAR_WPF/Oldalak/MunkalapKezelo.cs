@@ -26,7 +26,7 @@ namespace LELTAR_WPF
             var bevetelezesiAdatok = munkalap.BevetelezesiAdatok;
             var lezartJavitas = bevetelezesiAdatok.Lezart;
             var excelImportAllapot = bevetelezesiAdatok.ExcelImportAllapot;
-            var nezet = new BevetelezesMunkalapNezet { grd = this, munkalap = munkalap, bevetelezesiAdatok = bevetelezesiAdatok, lezartJavitas = lezartJavitas, excelImportAllapot = excelImportAllapot, gyoker = gyoker };
+            var nezet = new BevetelezesMunkalapNezet { kezelo = this, munkalap = munkalap, bevetelezesiAdatok = bevetelezesiAdatok, lezartJavitas = lezartJavitas, excelImportAllapot = excelImportAllapot, gyoker = gyoker };
             var tetelHozzaadasa = LetrehozMuveletGomb("Termék hozzáadása");
             var felretesz = LetrehozMuveletGomb("Félretesz");
             var excelImportGomb = LetrehozMuveletGomb("Excelből importálás…");

@@ -17,34 +17,34 @@ namespace LELTAR_WPF
         {
             internal void TetelHozzaadasaKattintas(object sender, RoutedEventArgs e)
             {
-                if (lezartJavitas && !grd.ElfogadAktivBevetelezesSorReszletSzerkesztot())
+                if (lezartJavitas && !kezelo.ElfogadAktivBevetelezesSorReszletSzerkesztot())
                 {
                     return;
                 }
 
-                BevetelezesFejlecEllenorzesEredmeny ellenorzes = grd.BevetelezesFejlecEllenorzeseKerve?.Invoke(bevetelezesiAdatok);
+                BevetelezesFejlecEllenorzesEredmeny ellenorzes = kezelo.BevetelezesFejlecEllenorzeseKerve?.Invoke(bevetelezesiAdatok);
                 if (ellenorzes?.TetelFelviheto != true)
                 {
                     if (!string.IsNullOrWhiteSpace(ellenorzes?.Uzenet))
                     {
-                        grd.FelhasznaloiUzenetKerve?.Invoke(ellenorzes.Uzenet, "Bevételezési fejléc", MessageBoxImage.Warning);
+                        kezelo.FelhasznaloiUzenetKerve?.Invoke(ellenorzes.Uzenet, "Bevételezési fejléc", MessageBoxImage.Warning);
                     }
                     frissitFejlecAllapot?.Invoke();
                     return;
                 }
 
-                grd.MutatTermekKeresot(munkalap, false);
+                kezelo.MutatTermekKeresot(munkalap, false);
             }
 
             internal void TetelModositasaKattintas(object sender, RoutedEventArgs e)
             {
-                grd.NyitBevetelezesSorReszletSzerkesztot(munkalap, tetelRacs, true);
+                kezelo.NyitBevetelezesSorReszletSzerkesztot(munkalap, tetelRacs, true);
             }
 
             internal void TetelTorleseKattintas(object sender, RoutedEventArgs e)
             {
                 DataRow sor = MunkalapKezelo.KijeloltTetelSor(tetelRacs);
-                grd.TorolNyitottBevetelezesiTetelt(munkalap, tetelRacs, sor);
+                kezelo.TorolNyitottBevetelezesiTetelt(munkalap, tetelRacs, sor);
             }
 
             internal void TetelKijelolesValtozott(object sender, SelectionChangedEventArgs e)
@@ -55,23 +55,23 @@ namespace LELTAR_WPF
 
             internal void ExcelImportKattintas(object sender, RoutedEventArgs e)
             {
-                grd.ExcelBevetelezesImportKerve?.Invoke(bevetelezesiAdatok);
+                kezelo.ExcelBevetelezesImportKerve?.Invoke(bevetelezesiAdatok);
             }
 
             internal void BezarKattintas(object sender, RoutedEventArgs e)
             {
                 if (lezartJavitas
                     && !MunkalapUzletiLogika.VanMentetlenBevetelezesValtozas(bevetelezesiAdatok)
-                    && !grd.VanBevetelezesSorReszletValtozas(tetelRacs))
+                    && !kezelo.VanBevetelezesSorReszletValtozas(tetelRacs))
                 {
-                    grd.BezarBevetelezesSorReszletSzerkesztoket(false);
-                    if (grd.VisszavaltLezartBevetelezesNezetre(munkalap))
+                    kezelo.BezarBevetelezesSorReszletSzerkesztoket(false);
+                    if (kezelo.VisszavaltLezartBevetelezesNezetre(munkalap))
                     {
                         return;
                     }
 
-                    AlnezetVisszateresiCel cel = munkalap.VisszateresiCel ?? grd.KeszitBevetelezesListaVisszateresiCelt(null);
-                    grd.ZarBevetelezesMunkalapot(bevetelezesiAdatok);
+                    AlnezetVisszateresiCel cel = munkalap.VisszateresiCel ?? kezelo.KeszitBevetelezesListaVisszateresiCelt(null);
+                    kezelo.ZarBevetelezesMunkalapot(bevetelezesiAdatok);
                     cel?.Visszater();
                     return;
                 }
@@ -87,10 +87,10 @@ namespace LELTAR_WPF
                     {
                         if (!excelImportAllapot.TryBefejezMappinget(out string hiba))
                         {
-                            grd.FelhasznaloiUzenetKerve?.Invoke(hiba, "Excel oszlopegyeztetés", MessageBoxImage.Warning);
+                            kezelo.FelhasznaloiUzenetKerve?.Invoke(hiba, "Excel oszlopegyeztetés", MessageBoxImage.Warning);
                             return;
                         }
-                        grd.RajzolAktivMunkalapot();
+                        kezelo.RajzolAktivMunkalapot();
                         return;
                     }
 
@@ -98,34 +98,34 @@ namespace LELTAR_WPF
                     bool atadva;
                     try
                     {
-                        atadva = grd.ExcelBevetelezesAtadasaKerve?.Invoke(bevetelezesiAdatok) ?? false;
+                        atadva = kezelo.ExcelBevetelezesAtadasaKerve?.Invoke(bevetelezesiAdatok) ?? false;
                     }
                     finally
                     {
                         if (!ReferenceEquals(jovahagyas, bevetelezesiAdatok.KerekitesJovahagyas))
                         {
                             bevetelezesiAdatok.KerekitesJovahagyas = jovahagyas;
-                            grd.FrissitBevetelezesMunkalapot(bevetelezesiAdatok);
+                            kezelo.FrissitBevetelezesMunkalapot(bevetelezesiAdatok);
                         }
                     }
 
                     if (atadva)
                     {
-                        grd.BeveteliMunkalapBezarasa(munkalap);
+                        kezelo.BeveteliMunkalapBezarasa(munkalap);
                     }
                     return;
                 }
 
-                if (!lezartJavitas || grd.ElfogadAktivBevetelezesSorReszletSzerkesztot())
+                if (!lezartJavitas || kezelo.ElfogadAktivBevetelezesSorReszletSzerkesztot())
                 {
-                    grd.BeveteliMunkalapBezarasa(munkalap);
+                    kezelo.BeveteliMunkalapBezarasa(munkalap);
                 }
             }
 
             internal void ExcelTetelekElveteseKattintas(object sender, RoutedEventArgs e)
             {
                 if (!NegyjegyuMegerositoWindow.Megerosit(
-                    Window.GetWindow(grd),
+                    Window.GetWindow(kezelo),
                     "Exceles tételek elvetése",
                     "Az Exceles sorok és a hozzájuk megadott tételkötések elvesznek. A bevételezési munkalap és a már mentett terméktörzs-adatok megmaradnak.",
                     "Exceles tételek elvetése"))
@@ -134,32 +134,32 @@ namespace LELTAR_WPF
                 }
 
                 bevetelezesiAdatok.ExcelImportAllapot = null;
-                grd.RajzolAktivMunkalapot();
+                kezelo.RajzolAktivMunkalapot();
             }
 
             internal void FelretetelKattintas(object sender, RoutedEventArgs e)
             {
-                grd.BevetelezesFelretetele(munkalap);
+                kezelo.BevetelezesFelretetele(munkalap);
             }
 
             internal void ElvetesKattintas(object sender, RoutedEventArgs e)
             {
-                grd.BevetelezesElveteseKerve?.Invoke(bevetelezesiAdatok);
+                kezelo.BevetelezesElveteseKerve?.Invoke(bevetelezesiAdatok);
             }
 
             internal void SztornoKattintas(object sender, RoutedEventArgs e)
             {
-                if (!grd.ElfogadAktivBevetelezesSorReszletSzerkesztot())
+                if (!kezelo.ElfogadAktivBevetelezesSorReszletSzerkesztot())
                 {
                     return;
                 }
 
-                grd.BevetelezesSztornozasaKerve?.Invoke(bevetelezesiAdatok);
+                kezelo.BevetelezesSztornozasaKerve?.Invoke(bevetelezesiAdatok);
             }
 
             internal void VisszaKattintas(object sender, RoutedEventArgs e)
             {
-                if (!grd.ElfogadAktivBevetelezesTetelSzerkesztoket(bevetelezesiAdatok))
+                if (!kezelo.ElfogadAktivBevetelezesTetelSzerkesztoket(bevetelezesiAdatok))
                 {
                     return;
                 }
@@ -171,15 +171,15 @@ namespace LELTAR_WPF
             {
                 tetelRacs.CancelEdit(DataGridEditingUnit.Cell);
                 tetelRacs.CancelEdit(DataGridEditingUnit.Row);
-                grd._aktivTetelGyorsFelviteliAdorner?.Megse();
-                grd.BezarBevetelezesSorReszletSzerkesztoket(false);
-                if (grd.VisszavaltLezartBevetelezesNezetre(munkalap))
+                kezelo._aktivTetelGyorsFelviteliAdorner?.Megse();
+                kezelo.BezarBevetelezesSorReszletSzerkesztoket(false);
+                if (kezelo.VisszavaltLezartBevetelezesNezetre(munkalap))
                 {
                     return;
                 }
 
-                AlnezetVisszateresiCel cel = munkalap.VisszateresiCel ?? grd.KeszitBevetelezesListaVisszateresiCelt(null);
-                grd.ZarBevetelezesMunkalapot(bevetelezesiAdatok);
+                AlnezetVisszateresiCel cel = munkalap.VisszateresiCel ?? kezelo.KeszitBevetelezesListaVisszateresiCelt(null);
+                kezelo.ZarBevetelezesMunkalapot(bevetelezesiAdatok);
                 cel?.Visszater();
             }
 
@@ -198,7 +198,7 @@ namespace LELTAR_WPF
 
                 string fadHiba = BevetelezesFadEllenorzo.MunkalapHiba(
                     bevetelezesiAdatok,
-                    excelImportAllapot?.Adatbazis?.Tables["leltar"] ?? grd.termekTabla);
+                    excelImportAllapot?.Adatbazis?.Tables["leltar"] ?? kezelo.termekTabla);
                 fadAllapot.Text = fadHiba ?? "";
                 fadAllapot.Visibility = string.IsNullOrEmpty(fadHiba) ? Visibility.Collapsed : Visibility.Visible;
                 if (excelImportAllapot?.MappingNyitva != true && !string.IsNullOrEmpty(fadHiba))
@@ -207,7 +207,7 @@ namespace LELTAR_WPF
                 }
 
                 string arHiba = excelImportAllapot == null
-                    ? BevetelezesEladasiArEllenorzo.MunkalapHiba(bevetelezesiAdatok, grd.termekTabla)
+                    ? BevetelezesEladasiArEllenorzo.MunkalapHiba(bevetelezesiAdatok, kezelo.termekTabla)
                     : null;
                 if (!string.IsNullOrEmpty(arHiba))
                 {
@@ -216,7 +216,7 @@ namespace LELTAR_WPF
                 bezar.ToolTip = fadHiba ?? arHiba;
 
                 frissitSzamlaEllenorzest();
-                BevetelezesSzamlaEllenorzes szamlaEllenorzes = BevetelezesSzamlaEllenorzo.Ellenoriz(bevetelezesiAdatok, grd.termekTabla);
+                BevetelezesSzamlaEllenorzes szamlaEllenorzes = BevetelezesSzamlaEllenorzo.Ellenoriz(bevetelezesiAdatok, kezelo.termekTabla);
                 if (excelImportAllapot?.MappingNyitva != true && !szamlaEllenorzes.Engedelyezett)
                 {
                     bezar.IsEnabled = false;
@@ -238,14 +238,14 @@ namespace LELTAR_WPF
                 }
 
                 bool valtozott = MunkalapUzletiLogika.VanMentetlenBevetelezesValtozas(bevetelezesiAdatok)
-                    || grd.VanBevetelezesSorReszletValtozas(tetelRacs);
+                    || kezelo.VanBevetelezesSorReszletValtozas(tetelRacs);
                 valtozasokElvetese.Visibility = valtozott ? Visibility.Visible : Visibility.Collapsed;
                 bezar.Content = valtozott ? "Javítás mentése" : "Vissza";
                 bezar.IsEnabled = !valtozott
                     || (MunkalapUzletiLogika.VanNemToroltTetel(tetelTabla)
-                        && string.IsNullOrEmpty(BevetelezesFadEllenorzo.MunkalapHiba(bevetelezesiAdatok, grd.termekTabla))
-                        && string.IsNullOrEmpty(BevetelezesEladasiArEllenorzo.MunkalapHiba(bevetelezesiAdatok, grd.termekTabla))
-                        && BevetelezesSzamlaEllenorzo.Ellenoriz(bevetelezesiAdatok, grd.termekTabla).Engedelyezett);
+                        && string.IsNullOrEmpty(BevetelezesFadEllenorzo.MunkalapHiba(bevetelezesiAdatok, kezelo.termekTabla))
+                        && string.IsNullOrEmpty(BevetelezesEladasiArEllenorzo.MunkalapHiba(bevetelezesiAdatok, kezelo.termekTabla))
+                        && BevetelezesSzamlaEllenorzo.Ellenoriz(bevetelezesiAdatok, kezelo.termekTabla).Engedelyezett);
                 if (!valtozott)
                 {
                     bezar.ToolTip = null;
@@ -260,7 +260,7 @@ namespace LELTAR_WPF
 
             internal void TetelSorValtozott(object sender, DataRowChangeEventArgs e)
             {
-                if (!grd.torzsadatFrissitesFut)
+                if (!kezelo.torzsadatFrissitesFut)
                 {
                     bevetelezesiAdatok.KerekitesJovahagyas = null;
                 }
@@ -339,9 +339,9 @@ namespace LELTAR_WPF
                 {
                     sor.PropertyChanged -= excelFadValtozas;
                 }
-                if (ReferenceEquals(grd.frissitBevetelezesJavitasGomb, frissitJavitasGomb))
+                if (ReferenceEquals(kezelo.frissitBevetelezesJavitasGomb, frissitJavitasGomb))
                 {
-                    grd.frissitBevetelezesJavitasGomb = null;
+                    kezelo.frissitBevetelezesJavitasGomb = null;
                 }
             }
         }
