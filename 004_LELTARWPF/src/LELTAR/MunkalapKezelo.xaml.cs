@@ -266,7 +266,7 @@ public partial class MunkalapKezelo : UserControl
   {
    try
    {
-    BevetelezesSzamlaVegosszegek szamlaVegosszegek = new BevetelezesSzamlaVegosszegek(MunkalapKezelo.bvo(this.netto), MunkalapKezelo.bvo(this.brutto));
+    BevetelezesSzamlaVegosszegek szamlaVegosszegek = new BevetelezesSzamlaVegosszegek(MunkalapKezelo.OlvasOpcionalisOsszeg(this.netto), MunkalapKezelo.OlvasOpcionalisOsszeg(this.brutto));
     this.adatok.SzamlaVegosszegBeviteliHiba = "";
     this.adatok.SzamlaVegosszegHibasBevitel = null;
     this.adatok.SzamlaVegosszegek = szamlaVegosszegek;

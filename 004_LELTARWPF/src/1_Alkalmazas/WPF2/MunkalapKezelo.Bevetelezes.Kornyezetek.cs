@@ -55,7 +55,7 @@ public partial class MunkalapKezelo
         return true;
     }
 
-    private static decimal? bvo(TextBox mezo)
+    private static decimal? OlvasOpcionalisOsszeg(TextBox mezo)
     {
         if (string.IsNullOrWhiteSpace(mezo.Text))
         {
