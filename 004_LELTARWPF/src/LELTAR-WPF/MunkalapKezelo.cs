@@ -468,7 +468,7 @@ public partial class MunkalapKezelo : UserControl
             Math.Max(1, racs.Columns.Count));
         tartalom.Children.Add(muveletekEsHiba);
 
-        var adornerFrissitheAllapot = new EladasSorReszletSzerkesztoAllapot
+        var reszletAllapot = new EladasSorReszletSzerkesztoAllapot
         {
             Racs = racs,
             SorNezet = sorNezet,
@@ -501,7 +501,7 @@ public partial class MunkalapKezelo : UserControl
         BeviteliKorlatKezelo.Korlatoz(
             kedvezmenyEgysegOsszeg,
             LELTAR.Szamlazas.BeviteliMezoosztaly.Osszeg);
-        BekotEladasSorReszletEloSzamitast(adornerFrissitheAllapot);
+        BekotEladasSorReszletEloSzamitast(reszletAllapot);
 
         foreach (var valtozoMezo in new[] { mennyiseg, eredetiBrutto, brutto, kedvezmenySzazalek, kedvezmenyEgysegOsszeg })
         {
@@ -523,14 +523,14 @@ public partial class MunkalapKezelo : UserControl
             };
         }
 
-        alkalmaz.Click += (sender, e) => MentEladasSorReszletSzerkesztot(adornerFrissitheAllapot);
-        megse.Click += (sender, e) => BezarEladasSorReszletSzerkesztot(adornerFrissitheAllapot);
+        alkalmaz.Click += (sender, e) => MentEladasSorReszletSzerkesztot(reszletAllapot);
+        megse.Click += (sender, e) => BezarEladasSorReszletSzerkesztot(reszletAllapot);
 
         tartalom.PreviewKeyDown += (sender, e) =>
         {
             if (e.Key == Key.Escape)
             {
-                BezarEladasSorReszletSzerkesztot(adornerFrissitheAllapot);
+                BezarEladasSorReszletSzerkesztot(reszletAllapot);
                 e.Handled = true;
                 return;
             }
@@ -538,7 +538,7 @@ public partial class MunkalapKezelo : UserControl
             if (e.Key == Key.Enter
                 && (Keyboard.Modifiers & ModifierKeys.Control) != 0)
             {
-                MentEladasSorReszletSzerkesztot(adornerFrissitheAllapot);
+                MentEladasSorReszletSzerkesztot(reszletAllapot);
                 e.Handled = true;
             }
         };
@@ -553,12 +553,12 @@ public partial class MunkalapKezelo : UserControl
         {
             if (e.Key == Key.Enter)
             {
-                MentEladasSorReszletSzerkesztot(adornerFrissitheAllapot);
+                MentEladasSorReszletSzerkesztot(reszletAllapot);
                 e.Handled = true;
             }
         };
 
-        return adornerFrissitheAllapot;
+        return reszletAllapot;
     }
 
     private static void KotEnterLancot(

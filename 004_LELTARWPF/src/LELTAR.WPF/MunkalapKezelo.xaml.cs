@@ -99,7 +99,7 @@ return;
 allapot.MeretezesLezarasa?.Invoke();
 allapot.MeretezesLezarasa = null;
 
-ContentControl? helyozo = allapot.Hely;
+ContentControl? hely = allapot.Hely;
 FrameworkElement? cella = BevetelezesCikkszamCella(allapot);
 cella?.GetBindingExpression(TextBlock.TextProperty)?.UpdateTarget();
 MunkalapAllapot? tulajdonos = allapot.Tulajdonos;
@@ -124,15 +124,15 @@ allapot.ExcelSor.SzerkesztesiPuffer = megorizNyitottSort && VanSorReszletValtoza
 }
 }
 
-ContentControl? ujHelyozo = KeresBevetelezesSorReszletHelyet(allapot.Racs?.ItemContainerGenerator.ContainerFromItem(allapot.SorNezet) as DataGridRow);
-if (helyozo is not null)
+ContentControl? ujHely = KeresBevetelezesSorReszletHelyet(allapot.Racs?.ItemContainerGenerator.ContainerFromItem(allapot.SorNezet) as DataGridRow);
+if (hely is not null)
 {
-helyozo.Content = null;
+hely.Content = null;
 }
 
-if (ujHelyozo is not null && !ReferenceEquals(ujHelyozo, helyozo))
+if (ujHely is not null && !ReferenceEquals(ujHely, hely))
 {
-ujHelyozo.Content = null;
+ujHely.Content = null;
 }
 
 allapot.Hely = null;
@@ -577,9 +577,9 @@ aktivBevetelezesRacs
 {
 if (grid is not null && egyedulRacsok.Add(grid))
 {
-bool soronTerVet = grid.CommitEdit(DataGridEditingUnit.Cell, true);
+bool cellaMentett = grid.CommitEdit(DataGridEditingUnit.Cell, true);
 bool soraMentett = grid.CommitEdit(DataGridEditingUnit.Row, true);
-if (!soronTerVet || !soraMentett)
+if (!cellaMentett || !soraMentett)
 {
 return false;
 }

@@ -246,12 +246,12 @@ public partial class MunkalapKezelo : UserControl
     else
      stilusKulcs = typeof (TextBlock);
     allapot.Style = UiStilusEroforrasKezelo.Kotelezo(stilusKulcs);
-    string str;
+    string felirat;
     if (this.adatok.SzamlaVegosszegek.Netto.HasValue && this.adatok.SzamlaVegosszegek.Brutto.HasValue)
-     str = "A számlát ellenőriztem, a levezetett kerekítési eltérést elfogadom.";
+     felirat = "A számlát ellenőriztem, a levezetett kerekítési eltérést elfogadom.";
     else
-     str = "A számlát ellenőriztem.";
-    this.elfogad.Content = str;
+     felirat = "A számlát ellenőriztem.";
+    this.elfogad.Content = felirat;
     this.elfogad.ToolTip = szamlaEllenorzes.Uzenet;
     this.elfogad.Visibility = szamlaEllenorzes.Jovahagyas == null ? Visibility.Collapsed : Visibility.Visible;
     this.elfogad.IsChecked = new bool?(szamlaEllenorzes.Jovahagyas != null && szamlaEllenorzes.Engedelyezett);

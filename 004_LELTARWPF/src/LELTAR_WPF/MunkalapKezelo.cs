@@ -60,14 +60,14 @@ namespace LELTAR_WPF
             racs.MouseDoubleClick += BevetelezesListaRacs_MouseDoubleClick;
             racs.Sorting += BevetelezesListaRacs_Sorting;
 
-            ContextMenu racsLeheto = new ContextMenu();
+            ContextMenu racsMenu = new ContextMenu();
             MenuItem torles = new MenuItem
             {
                 Header = "Bevételezés törlése",
                 IsEnabled = false
             };
-            racsLeheto.Items.Add(torles);
-            racs.ContextMenu = racsLeheto;
+            racsMenu.Items.Add(torles);
+            racs.ContextMenu = racsMenu;
             racs.PreviewMouseRightButtonDown += (_, e) =>
             {
                 DependencyObject? forras = e.OriginalSource as DependencyObject;
@@ -75,7 +75,7 @@ namespace LELTAR_WPF
                 racs.SelectedItem = sor?.Item;
             };
             // Csak félretett (nem lezárt, nem érvénytelenített) bevételezés törölhető.
-            racsLeheto.Opened += (_, _) =>
+            racsMenu.Opened += (_, _) =>
             {
                 torles.IsEnabled = racs.SelectedItem is BevetelezesListaElem { Lezart: false, Ervenytelenitve: false };
             };
@@ -314,8 +314,8 @@ namespace LELTAR_WPF
             {
                 if (elem.Lezart || elem.Ervenytelenitve)
                 {
-                    AlnezetVisszateresiCel fokVisszateresiCel = KeszitBevetelezesListaVisszateresiCelt(KeszitAktualisNezetVisszaallitast());
-                    MutatLezartBevetelezesReszleteket(elem, fokVisszateresiCel);
+                    AlnezetVisszateresiCel visszateresiCel = KeszitBevetelezesListaVisszateresiCelt(KeszitAktualisNezetVisszaallitast());
+                    MutatLezartBevetelezesReszleteket(elem, visszateresiCel);
                 }
                 else
                 {

@@ -264,9 +264,9 @@ namespace LELTAR_WPF
                 szallitolevelRendezendoFelirat = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 0), FontWeight = FontWeights.SemiBold };
                 osszegSzovegek.Children.Add(szallitolevelRendezendoFelirat);
                 szallitolevelOsszegKeret.Child = osszegSzovegek;
-                Border osszegKereteslet = new() { Padding = new Thickness(0), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 0, 0, 12), Child = szallitolevelOsszegKeret };
-                KotiPanelSzinCsoporthoz(osszegKereteslet);
-                szallitolevelLezarasiPanel.Children.Add(osszegKereteslet);
+                Border osszegKulsoKeret = new() { Padding = new Thickness(0), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 0, 0, 12), Child = szallitolevelOsszegKeret };
+                KotiPanelSzinCsoporthoz(osszegKulsoKeret);
+                szallitolevelLezarasiPanel.Children.Add(osszegKulsoKeret);
                 FrissitSzallitolevelOsszegFeliratokat();
                 Button szallitolevelNyugtaGomb = LetrehozEladasMuveletGomb("Lezárás nyugtával", munkalap, () =>
                 {

@@ -134,8 +134,8 @@ public partial class MunkalapKezelo : UserControl
         }
 
         nezet.Children.Add(munkalapNezet);
-        var halSzurke = new Border { Style = UiStilusEroforrasKezelo.Kotelezo("UiPanelHomalyRetegStilus") };
-        nezet.Children.Add(halSzurke);
+        var homalyReteg = new Border { Style = UiStilusEroforrasKezelo.Kotelezo("UiPanelHomalyRetegStilus") };
+        nezet.Children.Add(homalyReteg);
         nezet.Children.Add(panel);
         return nezet;
     }
@@ -254,8 +254,8 @@ public partial class MunkalapKezelo : UserControl
             fokuszSorrend.Add(egyediAr);
             Func<decimal> effektivEgysegar = () =>
                 TryParseDecimalBevitel(egyediAr.Text, out var egyedi) ? egyedi
-                : TryParseDecimalBevitel(kedvezmeny.Text, out var szaz) && szaz != decimal.Zero
-                    ? alapEgysegar * (decimal.One - szaz / 100m)
+                : TryParseDecimalBevitel(kedvezmeny.Text, out var szazalek) && szazalek != decimal.Zero
+                    ? alapEgysegar * (decimal.One - szazalek / 100m)
                     : alapEgysegar;
             rogzit = () =>
             {
@@ -418,8 +418,8 @@ public partial class MunkalapKezelo : UserControl
             {
                 if (TryParseDecimalBevitel(szamolt.Text, out decimal elonezetSzamolt))
                 {
-                    decimal elonezetEltetes = elonezetSzamolt - nyilvantartott;
-                    eloNezet.Text = "Nyilvántartott készlet: " + Mennyiseg(nyilvantartott) + "    •    Eltérés: " + Mennyiseg(elonezetEltetes);
+                    decimal elonezetElteres = elonezetSzamolt - nyilvantartott;
+                    eloNezet.Text = "Nyilvántartott készlet: " + Mennyiseg(nyilvantartott) + "    •    Eltérés: " + Mennyiseg(elonezetElteres);
                 }
                 else
                 {

@@ -104,7 +104,7 @@ namespace LELTAR_WPF
         private void MunkalapGomb_Click(object sender, RoutedEventArgs e)
         {
             if (sender is FrameworkElement gombElem
-                && gombElem.Tag is MunkalapAllapot munkalao)
+                && gombElem.Tag is MunkalapAllapot munkalap)
             {
                 if (!ElfogadAktivMunkalapSzerkesztest())
                 {
@@ -113,9 +113,9 @@ namespace LELTAR_WPF
                     return;
                 }
 
-                if (munkalao.LezartBevetelezes == null)
-                    munkalao.VisszateresiCel = null;
-                if (!AktivMunkalapKivalasztasa(munkalao))
+                if (munkalap.LezartBevetelezes == null)
+                    munkalap.VisszateresiCel = null;
+                if (!AktivMunkalapKivalasztasa(munkalap))
                     RajzolMunkalapGombokat();
             }
         }

@@ -288,7 +288,7 @@ public partial class MunkalapKezelo
                 racs.SelectedItem = sor; racs.CurrentCell = new DataGridCellInfo(sor, oszlop); racs.BeginEdit();
                 // A szerkesztés átalakítja a cellát; a szerkesztő vezérlő csak ez után kérhető le.
                 racs.UpdateLayout();
-                if (oszlop.GetCellContent(sor) is TextBox text) text.SetCurrentValue(TextBox.TextProperty, mezo.Szoveg);
+                if (oszlop.GetCellContent(sor) is TextBox cellaMezo) cellaMezo.SetCurrentValue(TextBox.TextProperty, mezo.Szoveg);
                 continue;
             }
             DependencyObject hely = aktivMunkalapHost;
@@ -297,7 +297,7 @@ public partial class MunkalapKezelo
                 if (!int.TryParse(index, out int i) || i < 0 || i >= VisualTreeHelper.GetChildrenCount(hely)) { hely = null; break; }
                 hely = VisualTreeHelper.GetChild(hely, i);
             }
-            if (hely is TextBox text2 && !text2.IsReadOnly && PiszkozatMezoAzonosito(text2) == mezo.Tag) text2.SetCurrentValue(TextBox.TextProperty, mezo.Szoveg);
+            if (hely is TextBox helyMezo && !helyMezo.IsReadOnly && PiszkozatMezoAzonosito(helyMezo) == mezo.Tag) helyMezo.SetCurrentValue(TextBox.TextProperty, mezo.Szoveg);
         }
     }
 

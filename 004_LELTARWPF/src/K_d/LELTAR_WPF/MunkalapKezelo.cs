@@ -125,9 +125,9 @@ namespace LELTAR_WPF
                 return;
             }
 
-            FrameworkElement? gazdarachs = excelTermekKeresoPanel.Parent as FrameworkElement;
-            double szuloSzelesseg = Math.Max(0.0, gazdarachs?.ActualWidth ?? racs.ActualWidth);
-            Size szuloMeret = new(szuloSzelesseg, Math.Max(0.0, gazdarachs?.ActualHeight ?? racs.ActualHeight));
+            FrameworkElement? szuloElem = excelTermekKeresoPanel.Parent as FrameworkElement;
+            double szuloSzelesseg = Math.Max(0.0, szuloElem?.ActualWidth ?? racs.ActualWidth);
+            Size szuloMeret = new(szuloSzelesseg, Math.Max(0.0, szuloElem?.ActualHeight ?? racs.ActualHeight));
             bool kartyaTeljesSzelessegu = excelTermekKeresoElrendezes?.Frissit(szuloMeret) ?? false;
             double keretVizszintes = excelTermekKeresoPanel.Padding.Left + excelTermekKeresoPanel.Padding.Right + excelTermekKeresoPanel.BorderThickness.Left + excelTermekKeresoPanel.BorderThickness.Right;
             if (excelTermekKeresoRacs != null)
@@ -144,9 +144,9 @@ namespace LELTAR_WPF
             // határozza meg. Így a Név oszlop valódi szélessége és a szövegekből következő viselkedése
             // miatt sem kell előre fix panel-szélességet, méretfixet vagy manuális korrekciót rögzíteni.
             double oszlopokUtanilVizszintes = racs.BorderThickness.Left;
-            if (gazdarachs?.IsAncestorOf(racs) == true)
+            if (szuloElem?.IsAncestorOf(racs) == true)
             {
-                oszlopokUtanilVizszintes += racs.TranslatePoint(new Point(), gazdarachs).X;
+                oszlopokUtanilVizszintes += racs.TranslatePoint(new Point(), szuloElem).X;
             }
 
             foreach (DataGridColumn oszlop in racs.Columns.OrderBy(egyOszlop => egyOszlop.DisplayIndex))
@@ -168,11 +168,11 @@ namespace LELTAR_WPF
                 panelSzelesseg = Math.Max(panelSzelesseg, excelTermekKeresoRacs.Width);
             }
             panelSzelesseg += keretVizszintes;
-            double jobbSzelandó = Math.Max(0.0, szuloSzelesseg - panelSzelesseg);
-            double panelBalraHatar = Math.Min(Math.Max(0.0, oszlopokUtanilVizszintes), jobbSzelandó);
+            double legnagyobbBalMargo = Math.Max(0.0, szuloSzelesseg - panelSzelesseg);
+            double panelBalraHatar = Math.Min(Math.Max(0.0, oszlopokUtanilVizszintes), legnagyobbBalMargo);
             excelTermekKeresoPanel.Margin = new Thickness(panelBalraHatar, 0, 0, 0);
             excelTermekKeresoPanel.MaxWidth = Math.Max(0.0, szuloSzelesseg - panelBalraHatar);
-            excelTermekKeresoPanel.MaxHeight = Math.Max(0.0, gazdarachs?.ActualHeight ?? racs.ActualHeight);
+            excelTermekKeresoPanel.MaxHeight = Math.Max(0.0, szuloElem?.ActualHeight ?? racs.ActualHeight);
         }
 
         private void KotExcelSortKijeloltTermekhez()

@@ -310,10 +310,10 @@ namespace LELTAR_WPF
             munkalap.EladasiAdatok.TetelTabla.RowChanged -= EladasTetelTablaMegvaltozott;
             munkalap.EladasiAdatok.TetelTabla.RowDeleted -= EladasTetelTablaMegvaltozott;
             var index = munkalapok.IndexOf(munkalap);
-            var volteAktiv = ReferenceEquals(aktivMunkalap, munkalap);
+            var aktivVolt = ReferenceEquals(aktivMunkalap, munkalap);
             munkalapok.Remove(munkalap);
             FrissitUjMunkalapGombokat();
-            if (!volteAktiv)
+            if (!aktivVolt)
             {
                 RajzolMunkalapGombokat();
                 return;

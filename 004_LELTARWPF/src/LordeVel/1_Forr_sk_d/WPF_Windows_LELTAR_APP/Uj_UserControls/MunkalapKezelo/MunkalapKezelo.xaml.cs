@@ -315,14 +315,14 @@ namespace LELTAR_WPF
                 if (BefagyasztottBruttoEgysegar != null)
                     return BefagyasztottBruttoEgysegar.Value;
 
-                var fordKulon = string.Equals(
+                var forditottAdozas = string.Equals(
                     AfaJellegKezelo.Normalizal(AfaJelleg),
                     "FAD",
                     StringComparison.OrdinalIgnoreCase);
                 return LELTAR.Szamlazas.SzamitasiLanc.BruttoEgysegar(
                     NettoEgysegar,
                     Afa,
-                    fordKulon);
+                    forditottAdozas);
             }
         }
         public decimal BruttoErtek => BefagyasztottBruttoErtek ?? PenzugyiErtekKezelo.HivatalosSorOsszeg(Mennyiseg, BruttoEgysegar);
