@@ -108,8 +108,7 @@ public partial class MunkalapKezelo : UserControl
    }
    else
    {
-    BevetelezesCsomagAdatok csomagAdatok = new BevetelezesCsomagAdatok(this.csomagok, this.csomagar, darabszam);
-    bevetelezesCsomagAdatok = csomagAdatok;
+    bevetelezesCsomagAdatok = new BevetelezesCsomagAdatok(this.csomagok, this.csomagar, darabszam);
    }
    allapot.Csomag = bevetelezesCsomagAdatok;
    this.szerkeszto.mennyiseg.Text = PenzugyiSzabalyok.FormazMennyisegetMegjelenitesre(darabok);
