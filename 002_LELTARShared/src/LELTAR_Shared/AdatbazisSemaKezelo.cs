@@ -19,41 +19,41 @@ public static class AdatbazisSemaKezelo
         var ds = new DataSet("LeltarDataSet");
 
         // --- LELTÁR TÁBLA ---
-        var table1 = new DataTable("leltar");
-        table1.Columns.Add(new DataColumn("azonosito", typeof(int)) { AllowDBNull = false, Unique = true });
-        table1.Columns.Add("regi_id", typeof(string));
-        var sajatVonalkodColumn = table1.Columns.Add("sajat_vonalkod", typeof(string));
+        var leltarTabla = new DataTable("leltar");
+        leltarTabla.Columns.Add(new DataColumn("azonosito", typeof(int)) { AllowDBNull = false, Unique = true });
+        leltarTabla.Columns.Add("regi_id", typeof(string));
+        var sajatVonalkodColumn = leltarTabla.Columns.Add("sajat_vonalkod", typeof(string));
         sajatVonalkodColumn.AllowDBNull = false;
         sajatVonalkodColumn.DefaultValue = "";
-        table1.Columns.Add("nev", typeof(string));
-        var cimkekColumn = table1.Columns.Add("cimkek_json", typeof(string));
+        leltarTabla.Columns.Add("nev", typeof(string));
+        var cimkekColumn = leltarTabla.Columns.Add("cimkek_json", typeof(string));
         cimkekColumn.AllowDBNull = false;
         cimkekColumn.DefaultValue = "[]";
-        table1.Columns.Add("ar", typeof(decimal)); // Bruttó
-        table1.Columns.Add("afa", typeof(string));
-        table1.Columns.Add(CreateBoolColumn("fad", false));
-        table1.Columns.Add("mennyi", typeof(decimal));
-        table1.Columns.Add("minimum_keszlet", typeof(decimal));
-        table1.Columns.Add("me", typeof(string));
-        table1.Columns.Add("kat_str", typeof(string));
-        table1.Columns.Add("logikai_termek", typeof(string));
-        table1.Columns.Add("netto", typeof(decimal));
-        table1.Columns.Add("log", typeof(string));
-        table1.Columns.Add(CreateBoolColumn("aktiv", true));
-        table1.Columns.Add(CreateBoolColumn("hasznalva", false));
-        table1.Columns.Add(CreateBoolColumn("leltarozando", false));
-        table1.Columns.Add(CreateBoolColumn("keszletkezelt", true));
-        table1.Columns.Add(CreateBoolColumn("nem_kivanatos", false));
+        leltarTabla.Columns.Add("ar", typeof(decimal)); // Bruttó
+        leltarTabla.Columns.Add("afa", typeof(string));
+        leltarTabla.Columns.Add(CreateBoolColumn("fad", false));
+        leltarTabla.Columns.Add("mennyi", typeof(decimal));
+        leltarTabla.Columns.Add("minimum_keszlet", typeof(decimal));
+        leltarTabla.Columns.Add("me", typeof(string));
+        leltarTabla.Columns.Add("kat_str", typeof(string));
+        leltarTabla.Columns.Add("logikai_termek", typeof(string));
+        leltarTabla.Columns.Add("netto", typeof(decimal));
+        leltarTabla.Columns.Add("log", typeof(string));
+        leltarTabla.Columns.Add(CreateBoolColumn("aktiv", true));
+        leltarTabla.Columns.Add(CreateBoolColumn("hasznalva", false));
+        leltarTabla.Columns.Add(CreateBoolColumn("leltarozando", false));
+        leltarTabla.Columns.Add(CreateBoolColumn("keszletkezelt", true));
+        leltarTabla.Columns.Add(CreateBoolColumn("nem_kivanatos", false));
 
         // Kulcs beállítása
-        table1.PrimaryKey = new DataColumn[] { table1.Columns["azonosito"] };
-        ds.Tables.Add(table1);
+        leltarTabla.PrimaryKey = new DataColumn[] { leltarTabla.Columns["azonosito"] };
+        ds.Tables.Add(leltarTabla);
 
         // --- VONALKÓD TÁBLA ---
-        var table2 = new DataTable("vonalkod");
-        table2.Columns.Add("kod", typeof(string)).AllowDBNull = false;
-        table2.Columns.Add("sorsz", typeof(int)).AllowDBNull = false;
-        ds.Tables.Add(table2);
+        var vonalkodTabla = new DataTable("vonalkod");
+        vonalkodTabla.Columns.Add("kod", typeof(string)).AllowDBNull = false;
+        vonalkodTabla.Columns.Add("sorsz", typeof(int)).AllowDBNull = false;
+        ds.Tables.Add(vonalkodTabla);
 
         // --- AZONOS ÉRTÉKŰ TERMÉK CIKKSZÁMAI ---
         var table2b = new DataTable("termek_cikkszamok");
@@ -67,56 +67,56 @@ public static class AdatbazisSemaKezelo
         ds.Tables.Add(table2b);
 
         // --- KATEGÓRIA TÁBLA ---
-        var table3 = new DataTable("kategoria");
-        table3.Columns.Add("kat_str", typeof(string));
-        ds.Tables.Add(table3);
+        var kategoriaTabla = new DataTable("kategoria");
+        kategoriaTabla.Columns.Add("kat_str", typeof(string));
+        ds.Tables.Add(kategoriaTabla);
 
         // --- PARTNER TÁBLA ---
-        var table4 = new DataTable("partnerek");
+        var partnerTabla = new DataTable("partnerek");
         var partnerSorszamColumn = new DataColumn("sorszam", typeof(int))
         {
             AllowDBNull = false,
             Unique = true
         };
-        table4.Columns.Add(partnerSorszamColumn);
-        table4.Columns.Add("nev", typeof(string));
-        table4.Columns.Add(CreateBoolColumn("maganszemely", false));
-        table4.Columns.Add("adoszam", typeof(string));
-        table4.Columns.Add("afa_csoport_adoszam", typeof(string));
-        table4.Columns.Add("eu_adoszam", typeof(string));
-        table4.Columns.Add("orszag", typeof(string));
-        table4.Columns.Add("irsz", typeof(string));
-        table4.Columns.Add("varos", typeof(string));
-        table4.Columns.Add("cim", typeof(string));
-        table4.Columns.Add("telefon", typeof(string));
-        table4.Columns.Add("kapcsolattarto", typeof(string));
-        table4.Columns.Add("email", typeof(string));
-        table4.Columns.Add("weboldal", typeof(string));
-        table4.Columns.Add("bankszamla", typeof(string));
-        table4.Columns.Add("kedvezmeny_szazalek", typeof(decimal));
-        table4.Columns.Add(CreateBoolColumn("aktiv", true));
-        table4.Columns.Add(CreateBoolColumn("hasznalva", true));
-        table4.PrimaryKey = new DataColumn[] { partnerSorszamColumn };
-        ds.Tables.Add(table4);
+        partnerTabla.Columns.Add(partnerSorszamColumn);
+        partnerTabla.Columns.Add("nev", typeof(string));
+        partnerTabla.Columns.Add(CreateBoolColumn("maganszemely", false));
+        partnerTabla.Columns.Add("adoszam", typeof(string));
+        partnerTabla.Columns.Add("afa_csoport_adoszam", typeof(string));
+        partnerTabla.Columns.Add("eu_adoszam", typeof(string));
+        partnerTabla.Columns.Add("orszag", typeof(string));
+        partnerTabla.Columns.Add("irsz", typeof(string));
+        partnerTabla.Columns.Add("varos", typeof(string));
+        partnerTabla.Columns.Add("cim", typeof(string));
+        partnerTabla.Columns.Add("telefon", typeof(string));
+        partnerTabla.Columns.Add("kapcsolattarto", typeof(string));
+        partnerTabla.Columns.Add("email", typeof(string));
+        partnerTabla.Columns.Add("weboldal", typeof(string));
+        partnerTabla.Columns.Add("bankszamla", typeof(string));
+        partnerTabla.Columns.Add("kedvezmeny_szazalek", typeof(decimal));
+        partnerTabla.Columns.Add(CreateBoolColumn("aktiv", true));
+        partnerTabla.Columns.Add(CreateBoolColumn("hasznalva", true));
+        partnerTabla.PrimaryKey = new DataColumn[] { partnerSorszamColumn };
+        ds.Tables.Add(partnerTabla);
 
         // --- BESZÁLLÍTÓ TÁBLA ---
-        var table5 = new DataTable("beszallitok");
-        table5.Columns.Add("beszallito_id", typeof(int));
-        table5.Columns.Add("beszallito_nev", typeof(string));
-        table5.Columns.Add("adoszam", typeof(string));
-        ds.Tables.Add(table5);
+        var beszallitoTabla = new DataTable("beszallitok");
+        beszallitoTabla.Columns.Add("beszallito_id", typeof(int));
+        beszallitoTabla.Columns.Add("beszallito_nev", typeof(string));
+        beszallitoTabla.Columns.Add("adoszam", typeof(string));
+        ds.Tables.Add(beszallitoTabla);
 
         // --- BEFORRÁS TÁBLA ---
-        var table6 = new DataTable("beforr");
-        table6.Columns.Add("sorsz", typeof(int));
-        table6.Columns.Add("beforr", typeof(string));
-        ds.Tables.Add(table6);
+        var beforrTabla = new DataTable("beforr");
+        beforrTabla.Columns.Add("sorsz", typeof(int));
+        beforrTabla.Columns.Add("beforr", typeof(string));
+        ds.Tables.Add(beforrTabla);
 
         // --- LOGI TÁBLA ---
-        var table7 = new DataTable("logi");
-        table7.Columns.Add("log", typeof(string));
-        table7.Columns.Add("log_int", typeof(int));
-        ds.Tables.Add(table7);
+        var logiTabla = new DataTable("logi");
+        logiTabla.Columns.Add("log", typeof(string));
+        logiTabla.Columns.Add("log_int", typeof(int));
+        ds.Tables.Add(logiTabla);
 
         NormalizeDatabaseSchema(ds);
         return ds;
