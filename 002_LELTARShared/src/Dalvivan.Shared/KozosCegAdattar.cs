@@ -39,7 +39,7 @@ public sealed class KozosCegAdattar {
                 try { File.Move(ujra, ut); } catch (IOException) when (File.Exists(ut)) { }
             } finally { if (File.Exists(ujra)) File.Delete(ujra); }
         }
-        using var ellen = Megnyit();
+        using var kapcsolat = Megnyit();
     }
 
     void EllenorizUt() { for (string p = ut; p != null; p = Path.GetDirectoryName(p)) if (File.Exists(p) || Directory.Exists(p)) { if ((File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Átirányított cégtár-útvonal nem használható."); } }
@@ -95,7 +95,7 @@ public sealed class KozosCegAdattar {
         ArgumentNullException.ThrowIfNull(a);
         if (a.Azonosito == Guid.Empty || string.IsNullOrWhiteSpace(a.Nev)) throw new ArgumentException("A cégnév és cégazonosító szükséges.");
         string t = Torzs(a.Adoszam);
-        using (var driftq = Q(c, tx, "SELECT COUNT(*) FROM cegek WHERE torzs=$tax AND id<>$id", ("$tax", t), ("$id", a.Azonosito.ToString("N")))) if (Convert.ToInt64(driftq.ExecuteScalar()) != 0) throw new InvalidOperationException("Ezzel az adótörzsszámmal már van cég a közös cégtárban.");
+        using (var torzsUtkozes = Q(c, tx, "SELECT COUNT(*) FROM cegek WHERE torzs=$tax AND id<>$id", ("$tax", t), ("$id", a.Azonosito.ToString("N")))) if (Convert.ToInt64(torzsUtkozes.ExecuteScalar()) != 0) throw new InvalidOperationException("Ezzel az adótörzsszámmal már van cég a közös cégtárban.");
         using (var k = Q(c, tx, "SELECT COUNT(*) FROM leltar_kotes WHERE ceg_id=$id AND fuggo=1", ("$id", a.Azonosito.ToString("N")))) if (Convert.ToInt64(k.ExecuteScalar()) != 0) throw new InvalidOperationException("Folyamatban lévő vagy bizonytalan számlamentés alatt a cégadatok nem módosíthatók.");
         KozosCegAdatok e = a with { Nev = a.Nev.Trim(), Adoszam = a.Adoszam.Trim(), Revizio = uj ? 1 : checked(a.Revizio + 1) };
         using var q = Q(c, tx, uj ? "INSERT INTO cegek(id,torzs,rev,adat) VALUES($id,$tax,$next,$data)" : "UPDATE cegek SET rev=$next,adat=$data WHERE id=$id AND rev=$old AND torzs=$tax", ("$id", a.Azonosito.ToString("N")), ("$tax", t), ("$next", e.Revizio), ("$old", a.Revizio), ("$data", JsonSerializer.SerializeToUtf8Bytes(e)));
