@@ -27,14 +27,14 @@ public static class SajatVonalkodKezelo
     {
         var kod = VonalkodKezelo.Normalizal(vonalkod);
         if (kod.Length != 8 || kod.Any(karakter => karakter is < '0' or > '9')) return false;
-        var toto = 0;
+        var sulyozottOsszeg = 0;
         for (var i = 0; i < 7; i++)
         {
             var szamjegy = kod[i] - '0';
-            toto += i % 2 == 0 ? szamjegy * 3 : szamjegy;
+            sulyozottOsszeg += i % 2 == 0 ? szamjegy * 3 : szamjegy;
         }
 
-        var elvart = (10 - toto % 10) % 10;
+        var elvart = (10 - sulyozottOsszeg % 10) % 10;
         return kod[7] - '0' == elvart;
     }
 
@@ -389,7 +389,7 @@ public static class SajatVonalkodKezelo
         {
             parancs.Transaction = tranzakcio;
             parancs.CommandText = "PRAGMA index_list(\"leltar\");";
-            var onalló = false;
+            var indexMegvan = false;
             using var olvasó = parancs.ExecuteReader();
             while (olvasó.Read())
             {
@@ -399,12 +399,12 @@ public static class SajatVonalkodKezelo
                 if (string.Equals(nev, EgyediIndexNev, StringComparison.Ordinal)
                     && egyedi && reszleges)
                 {
-                    onalló = true;
+                    indexMegvan = true;
                     break;
                 }
             }
 
-            if (!onalló) return false;
+            if (!indexMegvan) return false;
         }
 
         using (var second = kapcsolat.CreateCommand())
@@ -553,13 +553,13 @@ public static class SajatVonalkodKezelo
     private static string Ean8Kod(int hetSzamjegyuTorzs)
     {
         var torzs = hetSzamjegyuTorzs.ToString("D7", CultureInfo.InvariantCulture);
-        var toto = 0;
+        var sulyozottOsszeg = 0;
         for (var i = 0; i < torzs.Length; i++)
         {
             var szamjegy = torzs[i] - '0';
-            toto += i % 2 == 0 ? szamjegy * 3 : szamjegy;
+            sulyozottOsszeg += i % 2 == 0 ? szamjegy * 3 : szamjegy;
         }
-        var ellenorzo = (10 - toto % 10) % 10;
+        var ellenorzo = (10 - sulyozottOsszeg % 10) % 10;
         return torzs + ellenorzo.ToString(CultureInfo.InvariantCulture);
     }
 

@@ -299,7 +299,7 @@ public static class VonalkodKezelo
                 }
                 else
                 {
-                    if (kapcsolatok.TryGetValue(kod, out DataRow? ujkori) && !ujkori.IsNull(TermekIdOszlop) && Convert.ToInt32(ujkori[TermekIdOszlop]) != termekId)
+                    if (kapcsolatok.TryGetValue(kod, out DataRow? meglevoKapcsolat) && !meglevoKapcsolat.IsNull(TermekIdOszlop) && Convert.ToInt32(meglevoKapcsolat[TermekIdOszlop]) != termekId)
                     {
                         utkozoKodok.Add(kod);
                     }

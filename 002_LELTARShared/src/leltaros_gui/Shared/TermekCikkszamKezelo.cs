@@ -145,12 +145,12 @@ public static class TermekCikkszamKezelo
             throw new ArgumentNullException(nameof(munkamenet));
         }
 
-        if (!munkamenet.SorokTermekenkent.TryGetValue(termekId, out var terekSorok))
+        if (!munkamenet.SorokTermekenkent.TryGetValue(termekId, out var termekSorok))
         {
             return Array.Empty<string>();
         }
 
-        return terekSorok.Values
+        return termekSorok.Values
             .Where(sor => sor.RowState != DataRowState.Deleted
                 && sor.RowState != DataRowState.Detached
                 && !sor.IsNull(EredetiOszlop)
@@ -479,13 +479,13 @@ public static class TermekCikkszamKezelo
 
     private static IReadOnlyDictionary<int, string> KeszitBeszallitoNevIndexet(DataSet? adatbazis)
     {
-        var indexFelepitet = new Dictionary<int, string>();
+        var beszallitoNevek = new Dictionary<int, string>();
         var beszallitokTabla = adatbazis?.Tables["beszallitok"];
         if (beszallitokTabla == null
             || !beszallitokTabla.Columns.Contains(BeszallitoIdOszlop)
             || !beszallitokTabla.Columns.Contains("beszallito_nev"))
         {
-            return indexFelepitet;
+            return beszallitoNevek;
         }
 
         foreach (DataRow sor in beszallitokTabla.Rows)
@@ -500,13 +500,13 @@ public static class TermekCikkszamKezelo
 
             var beszallitoId = Convert.ToInt32(sor[BeszallitoIdOszlop]);
             var beszallitoNev = Convert.ToString(sor["beszallito_nev"])?.Trim() ?? "";
-            if (beszallitoNev.Length > 0 && !indexFelepitet.ContainsKey(beszallitoId))
+            if (beszallitoNev.Length > 0 && !beszallitoNevek.ContainsKey(beszallitoId))
             {
-                indexFelepitet.Add(beszallitoId, beszallitoNev);
+                beszallitoNevek.Add(beszallitoId, beszallitoNev);
             }
         }
 
-        return indexFelepitet;
+        return beszallitoNevek;
     }
 
     public static DataRow? BiztositTermekBeszallitoKapcsolatot(DataSet? adatbazis, int termekId, int? beszallitoId)
