@@ -238,11 +238,11 @@ public static class BizonylatSorOsszevono
             if (egyezok.Sum(s => s.Mennyiseg) * elojel < Math.Abs(forras.Mennyiseg))
                 throw new InvalidOperationException("A NAV-forrássor nem egyezik az aktív bevételezési tranzakciókkal.");
 
-            OsszevontSor elsoElojelesajat = egyezok.First(s => s.Mennyiseg * elojel > 0);
+            OsszevontSor elsoAzonosElojelu = egyezok.First(s => s.Mennyiseg * elojel > 0);
             decimal lefoglalandoVisszavonas = Math.Abs(forras.Mennyiseg)
                 - egyezok.Where(s => s.Mennyiseg * elojel < 0).Sum(s => s.Mennyiseg * elojel);
-            foreach (OsszevontSor sajatIranyt in egyezok.Where(s => s.Mennyiseg * elojel < 0))
-                sajatIranyt.Mennyiseg = 0;
+            foreach (OsszevontSor ellentetesSor in egyezok.Where(s => s.Mennyiseg * elojel < 0))
+                ellentetesSor.Mennyiseg = 0;
             foreach (OsszevontSor level in egyezok.Where(s => s.Mennyiseg * elojel > 0))
             {
                 decimal lefoglalva = Math.Min(level.Mennyiseg * elojel, lefoglalandoVisszavonas);
@@ -252,15 +252,15 @@ public static class BizonylatSorOsszevono
             }
             var normalSor = new OsszevontSor
             {
-                Sorrend = elsoElojelesajat.Sorrend,
+                Sorrend = elsoAzonosElojelu.Sorrend,
                 TermekId = forras.TermekId,
                 TermekNev = forras.Nev,
                 Me = forras.Me,
                 Mennyiseg = forras.Mennyiseg,
                 NettoEgysegar = forras.NettoEgysegar,
-                BruttoEgysegar = elsoElojelesajat.BruttoEgysegar,
+                BruttoEgysegar = elsoAzonosElojelu.BruttoEgysegar,
                 Afa = forras.Afa,
-                AfaJelleg = elsoElojelesajat.AfaJelleg
+                AfaJelleg = elsoAzonosElojelu.AfaJelleg
             };
             normalSor.AtveszForrasErtekeket(forras);
             osszevontak.Add(normalSor);

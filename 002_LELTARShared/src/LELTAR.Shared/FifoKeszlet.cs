@@ -407,14 +407,14 @@ public static class FifoKeszletErtekelo
                     continue;
                 }
 
-                decimal? erték = null;
+                decimal? ertek = null;
                 if (reteg.Ar.HasValue)
                 {
-                    erték = BizonylatSorOsszevono.BeszerzesiSorErtekek(
+                    ertek = BizonylatSorOsszevono.BeszerzesiSorErtekek(
                         reteg.Mennyiseg,
                         reteg.Ar.Value,
                         0m, false).Netto;
-                    ismert += erték.Value;
+                    ismert += ertek.Value;
                 }
                 else
                 {
@@ -427,7 +427,7 @@ public static class FifoKeszletErtekelo
                     reteg.Forras.ForrasMegnevezes ?? "",
                     reteg.Mennyiseg,
                     reteg.Ar,
-                    erték));
+                    ertek));
             }
 
             return new FifoKeszletEredmeny(

@@ -197,10 +197,10 @@ public static class NapiKeszletertekTortenetiSzamito
                         .ToArray();
                 }
 
-                FifoKeszletTermekAdat tipuskaru = new(termekId, ertekelendo.Termek.Nev, "",
+                FifoKeszletTermekAdat termekAdat = new(termekId, ertekelendo.Termek.Nev, "",
                     ertekelendo.Termek.Me, ertekelendo.Mennyiseg, [], ertekelendo.Forrashibak);
                 ertekelendo.Eredmeny = ArvisszakeresesesFifoKeszletJelentesKezelo.SzamolTermeket(
-                    tipuskaru, ertekelendo.RendezettRetegek, false, cancellationToken);
+                    termekAdat, ertekelendo.RendezettRetegek, false, cancellationToken);
                 termekErtekelesekSzama += 1;
                 nettoErtek += ertekelendo.Eredmeny.IsmertNettoErtek;
                 if (!ertekelendo.Eredmeny.Teljes)

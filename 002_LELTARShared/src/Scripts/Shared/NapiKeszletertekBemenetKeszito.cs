@@ -82,7 +82,7 @@ public static class NapiKeszletertekBemenetKeszito
             kapcsoltak[tipus] = ids;
         }
         var tranzakciok = new HashSet<int>();
-        var mennyiegyenleg = new Dictionary<int, decimal>();
+        var mennyisegEgyenleg = new Dictionary<int, decimal>();
         foreach (var r in Sorok("tranzakciok"))
         {
             var tranzakcioAzonosito = Ertek<int>(r, "tranzakcio_id") ?? 0;
@@ -113,11 +113,11 @@ public static class NapiKeszletertekBemenetKeszito
                 r.Sorszam,
                 idopont));
             if (keszletvaltozas.HasValue)
-                mennyiegyenleg[termekAzonosito] = mennyiegyenleg.GetValueOrDefault(termekAzonosito) + keszletvaltozas.Value;
+                mennyisegEgyenleg[termekAzonosito] = mennyisegEgyenleg.GetValueOrDefault(termekAzonosito) + keszletvaltozas.Value;
         }
         foreach (var t in termekek.Values)
             if (!t.MaiMennyiseg.HasValue ||
-                t.MaiMennyiseg.Value != mennyiegyenleg.GetValueOrDefault(t.TermekId))
+                t.MaiMennyiseg.Value != mennyisegEgyenleg.GetValueOrDefault(t.TermekId))
                 hibak.Add("A teljes mozgástörténet és a mai mennyiség eltér: #" + t.TermekId + ".");
         if (csakMennyiseg)
         {
@@ -128,7 +128,7 @@ public static class NapiKeszletertekBemenetKeszito
                     if (!csoport.Any(e => e.TaroltIdopont is null || e.Keszlethatas is null))
                     {
                         var bizony = new TortenetiBevetelDatumBizonyitas();
-                        foreach (var esz in csoport) bizony.Hozzaad(esz);
+                        foreach (var esemeny in csoport) bizony.Hozzaad(esemeny);
                         var idő = bizony.IgazoltIdopont();
                         if (idő.HasValue && f.AruBeerkezese != idő.Value) hibak.Add(
                             "A fejléc és a megmaradt mozgás időpontja ellentmond: #" + f.BevetelezesId + ".");
