@@ -485,10 +485,10 @@ namespace LELTAR.Shared
                 oszlopParameterek.Add(oszlop, paramObj);
             }
             parancs.Prepare();
-            foreach (var sorRes in reszlegesSorok ?? tabla.Rows.Cast<DataRow>().Where(sor => sor.RowState != DataRowState.Deleted).Select((sor, index) => new KeyValuePair<DataRow, long>(sor, index)))
+            foreach (var sorEsSorrend in reszlegesSorok ?? tabla.Rows.Cast<DataRow>().Where(sor => sor.RowState != DataRowState.Deleted).Select((sor, index) => new KeyValuePair<DataRow, long>(sor, index)))
             {
-                var sor = sorRes.Key;
-                sorrendParam.Value = sorRes.Value;
+                var sor = sorEsSorrend.Key;
+                sorrendParam.Value = sorEsSorrend.Value;
                 foreach (DataColumn oszlop in perzisztaltOszlopok)
                     oszlopParameterek[oszlop].Value = SqliteErtek(sor[oszlop], oszlop.DataType);
                 parancs.ExecuteNonQuery();
