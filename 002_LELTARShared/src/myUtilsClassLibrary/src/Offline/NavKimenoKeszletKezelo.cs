@@ -68,7 +68,7 @@ public static class NavKimenoKeszletKezelo
         if (ujSorok.Count == 0 && !korrigalobizt) return 0;
         var idopont = most ?? DateTime.Now;
         if (idopont == DateTime.MinValue) throw Hiba("A készletmozgás rögzítési időpontja hiányzik.");
-        var ideiMal = ujSorok.Select(t => t.Item2).Distinct().Select(DataRowAllapotKezelo.Rogzit).ToArray();
+        var sorAllapotok = ujSorok.Select(t => t.Item2).Distinct().Select(DataRowAllapotKezelo.Rogzit).ToArray();
         var idoAllapotok = new[] { FejlecId, TetelId, "tranzakcio_id" }.Select(n => IdSzamlaloKezelo.RogzitAllapot(szamlalok, n)).ToArray();
         var ujSorokLista = new List<DataRow>();
         bool mentveBefogadva = false;
@@ -124,7 +124,7 @@ public static class NavKimenoKeszletKezelo
             if (mentveBefogadva && ujSorokLista.Any(s => s.RowState != DataRowState.Added)) throw;
             for (int i = ujSorokLista.Count - 1; i >= 0; i--)
                 DataRowAllapotKezelo.EltavolitMuveletSor(ujSorokLista[i]);
-            foreach (var a in ideiMal) DataRowAllapotKezelo.Visszaallit(a);
+            foreach (var a in sorAllapotok) DataRowAllapotKezelo.Visszaallit(a);
             foreach (var szamlaloAllapot in idoAllapotok) IdSzamlaloKezelo.VisszaallitAllapot(szamlalok, szamlaloAllapot);
             throw;
         }
@@ -152,9 +152,9 @@ public static class NavKimenoKeszletKezelo
         var fejlecId = new HashSet<int>();
         var fejlecKulcsok = new Dictionary<(string, string, string, int), DataRow>();
         var korrekciosFejlecek = new Dictionary<int, DataRow>();
-        var revenueAzonositok = new HashSet<(string, string, string)>();
+        var bizonylatAzonositok = new HashSet<(string, string, string)>();
         if (kertForras?.Tipus is OfflineBizonylatTipus.Szamla or OfflineBizonylatTipus.Nyugta)
-            revenueAzonositok.Add((kertForras.NaploKornyezet, kertForras.KibocsatoAdoszam, kertForras.Szamlaszam));
+            bizonylatAzonositok.Add((kertForras.NaploKornyezet, kertForras.KibocsatoAdoszam, kertForras.Szamlaszam));
         foreach (var f in AktivSorok(fejlec))
         {
             int id = Convert.ToInt32(f[FejlecId]);
@@ -163,7 +163,7 @@ public static class NavKimenoKeszletKezelo
                 !fejlecKulcsok.TryAdd((kornyezet, Convert.ToString(f["kibocsato_adoszam"])!, Convert.ToString(f["szamlaszam"])!, Convert.ToInt32(f["koteg_index"])), f))
                 throw Hiba("Ismételt vagy hibás NAV-kimenő készletfejléc.");
             if (NavKimenoKeszletForras.KorrekcioTipus(kornyezet, out _) != null) korrekciosFejlecek.Add(id, f);
-            else revenueAzonositok.Add((kornyezet, Convert.ToString(f["kibocsato_adoszam"])!, Convert.ToString(f["szamlaszam"])!));
+            else bizonylatAzonositok.Add((kornyezet, Convert.ToString(f["kibocsato_adoszam"])!, Convert.ToString(f["szamlaszam"])!));
         }
         var tetelId = new HashSet<int>(); var hivatkozottTranzakcio = new HashSet<int>();
         var fejlecenkentiSorok = new HashSet<(int, int)>();
@@ -190,7 +190,7 @@ public static class NavKimenoKeszletKezelo
         bool validalniKell = korrekciosFejlecek.Count > 0 ||
             (kertForras != null && NavKimenoKeszletForras.KorrekcioTipus(kertForras.NaploKornyezet, out _) != null);
         if (!validalniKell) return;
-        var soroksKulcsok = AktivSorok(sor).ToLookup(k => Convert.ToInt32(k[FejlecId]));
+        var sorokFejlecenkent = AktivSorok(sor).ToLookup(k => Convert.ToInt32(k[FejlecId]));
         var korrekciosMozgasok = new List<(string, OfflineSzamlaMozgas, int?)>();
         var visszaruazottSztornok = new HashSet<(bool, string, string, string)>();
         foreach (var (fid, f) in korrekciosFejlecek.OrderBy(k => k.Key))
@@ -226,7 +226,7 @@ public static class NavKimenoKeszletKezelo
                 eredetiMozgas.Adotorzs != adotorzs || eredetiMozgas.Szamlaszam != eredetiBizonylatszam)
                 throw Hiba("Az eredeti SZÁMLÁZÓ-bizonylat azonossága nem igazolható.");
             EllenorizAzonosForrast(eredeti, OfflineSzamlaKeszletAtvetel.Forras(eredetiMozgas, kornyezet));
-            EllenorizBizonylatSorokat(eredetiMozgas.Tetelek, soroksKulcsok[Convert.ToInt32(eredeti[FejlecId])], tr, false);
+            EllenorizBizonylatSorokat(eredetiMozgas.Tetelek, sorokFejlecenkent[Convert.ToInt32(eredeti[FejlecId])], tr, false);
             var mozgasSorai = eredetiMozgas.Tetelek.ToDictionary(t => t.Sorszam);
             var visszavehetoMennyiseg = eredetiMozgas.Tetelek.ToDictionary(t => t.Sorszam, t => t.Mennyiseg);
             string eredetiLenyomat = OfflineSzamlaAtadas.MozgasLenyomat(eredetiMozgas);
@@ -234,15 +234,15 @@ public static class NavKimenoKeszletKezelo
             bool sztorno = false;
             foreach (var (_, k, mezo) in csoport)
             {
-                if (revenueAzonositok.Contains((origKornyezet, adotorzs, k.Szamlaszam)))
+                if (bizonylatAzonositok.Contains((origKornyezet, adotorzs, k.Szamlaszam)))
                     throw Hiba("A SZÁMLÁZÓ korrekciós bizonylata külön készletkiadásként nem könyvelhető.");
                 if (sztorno || k.KorrekcioSorszam.GetValueOrDefault(1) != elvart)
                     throw Hiba("A korrekció előtt hiányzó, ismételt vagy már lezárt készletátvételi előzmény van.");
-                string attadas = k.EredetiMozgasSha256 ?? OfflineSzamlaAtadas.MozgasLenyomat(
+                string mozgasLenyomat = k.EredetiMozgasSha256 ?? OfflineSzamlaAtadas.MozgasLenyomat(
                     eredetiMozgas with { SzamlaKelte = k.EredetiBizonylatKelte!.Value, Tetelek = k.Tetelek });
                 if (k.Hatokor != eredetiMozgas.Hatokor ||
                     k.EredetiBizonylatKelte != eredetiMozgas.SzamlaKelte ||
-                    !string.Equals(attadas, eredetiLenyomat, StringComparison.OrdinalIgnoreCase))
+                    !string.Equals(mozgasLenyomat, eredetiLenyomat, StringComparison.OrdinalIgnoreCase))
                     throw Hiba("A korrekció eltér az eredeti SZÁMLÁZÓ-bizonylat készletátadásától.");
                 foreach (var tetel in k.Tetelek)
                 {
@@ -256,7 +256,7 @@ public static class NavKimenoKeszletKezelo
                 if (sztorno && visszavehetoMennyiseg.Values.Any(q => q != 0m))
                     throw Hiba("A sztornó nem vezeti vissza az eredeti bizonylat teljes megmaradt mennyiségét.");
                 if (mezo is int korrekcioFejlecId)
-                    EllenorizBizonylatSorokat(k.Tetelek, soroksKulcsok[korrekcioFejlecId], tr, true);
+                    EllenorizBizonylatSorokat(k.Tetelek, sorokFejlecenkent[korrekcioFejlecId], tr, true);
                 elvart++;
             }
         }
