@@ -435,11 +435,10 @@ internal static class LeltarSzamlaNavAdatKeszito
     private static TaxNumberParts KeszitPillanatkepKibocsatoAdoszamot(
         LELTAR.Shared.SzamlaPillanatkepFejlecAdatok pillanatkep)
     {
-        TaxNumberParts retek = default;
         if (LELTAR.NAV.NavSzamlaXmlKeszito.TryParseTaxNumber(
-                pillanatkep.KibocsatoAdoszam, out retek))
+                pillanatkep.KibocsatoAdoszam, out TaxNumberParts reszek))
         {
-            return retek;
+            return reszek;
         }
 
         throw new InvalidOperationException(
