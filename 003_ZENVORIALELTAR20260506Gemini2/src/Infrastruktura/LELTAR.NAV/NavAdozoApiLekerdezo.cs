@@ -44,8 +44,8 @@ public sealed class NavAdozoApiLekerdezo
         NavAdozoSzerep szerep, string azonosito, CancellationToken ct)
     {
         var adoalany = Adoalany(szerep, azonosito);
-        var konvert = apiKey.Trim().Split('-');
-        if (konvert.Length != 4 || konvert.Any(r => r.Length == 0 || !r.All(char.IsAsciiLetterOrDigit)))
+        var kulcsReszek = apiKey.Trim().Split('-');
+        if (kulcsReszek.Length != 4 || kulcsReszek.Any(r => r.Length == 0 || !r.All(char.IsAsciiLetterOrDigit)))
             throw new ArgumentException("Az ÜPO-tól kapott, négy részből álló M2M API-key szükséges.");
         using var zar = Lefoglal();
         if (VanFuggoAktivacio)
@@ -53,10 +53,10 @@ public sealed class NavAdozoApiLekerdezo
         var kliensHttp = http();
         try
         {
-            var fiok = new NavM2mFiok(clientId.Trim(), clientSecret.Trim(), konvert[0], konvert[1], "");
+            var fiok = new NavM2mFiok(clientId.Trim(), clientSecret.Trim(), kulcsReszek[0], kulcsReszek[1], "");
             var regisztracio = new Rogzites(Verzio, ceg, cegAdoszam, kornyezet, Guid.NewGuid(), Guid.NewGuid(),
                 szerep, adoalany, fiok);
-            var kulcsolt = await Kliens(kliensHttp, regisztracio).KulcsKiegesziteseAsync(konvert[3], konvert[2], ct)
+            var kulcsolt = await Kliens(kliensHttp, regisztracio).KulcsKiegesziteseAsync(kulcsReszek[3], kulcsReszek[2], ct)
                 .ConfigureAwait(false);
             var rogzitett = regisztracio with { Fiok = kulcsolt };
             Ir(FuggoUt, rogzitett);

@@ -52,15 +52,15 @@ public static class NavTesztBekuldo
         string? vartAdotorzs = null)
     {
         EllenorizLekerdezesiKornyezetet(kornyezet);
-        NavSettings hitelesities = fuggosegek.BeallitasBetolto(kornyezet);
-        EllenorizHelyiCeghezTartozoHitelesitest(hitelesities.TaxNumber, vartAdotorzs);
+        NavSettings hitelesites = fuggosegek.BeallitasBetolto(kornyezet);
+        EllenorizHelyiCeghezTartozoHitelesitest(hitelesites.TaxNumber, vartAdotorzs);
         NavSettings settings = new NavSettings
         {
-            TaxNumber = hitelesities.TaxNumber,
-            TechnicalUser = hitelesities.TechnicalUser,
-            Password = hitelesities.Password,
-            SigningKey = hitelesities.SigningKey,
-            ExchangeKey = hitelesities.ExchangeKey
+            TaxNumber = hitelesites.TaxNumber,
+            TechnicalUser = hitelesites.TechnicalUser,
+            Password = hitelesites.Password,
+            SigningKey = hitelesites.SigningKey,
+            ExchangeKey = hitelesites.ExchangeKey
         };
         NavBejovoValaszArchivum? archivum = kimeno
             ? null : Archivum(fuggosegek, settings.TaxNumber, kornyezet);
@@ -154,8 +154,8 @@ public static class NavTesztBekuldo
                             System.Globalization.CultureInfo.InvariantCulture,
                             System.Globalization.DateTimeStyles.AssumeUniversal
                             | System.Globalization.DateTimeStyles.AdjustToUniversal,
-                            out DateTime ins) || ins < iktatas.Value.ToL.AddMilliseconds(-1)
-                            || ins > iktatas.Value.IgL.AddMilliseconds(1)
+                            out DateTime iktatasIdo) || iktatasIdo < iktatas.Value.ToL.AddMilliseconds(-1)
+                            || iktatasIdo > iktatas.Value.IgL.AddMilliseconds(1)
                             || szamla.PartnerAdoszam.Length != 8
                             || !szamla.PartnerAdoszam.All(char.IsAsciiDigit)
                             || string.IsNullOrWhiteSpace(szamla.Bizonylatszam))
@@ -632,12 +632,12 @@ public static class NavTesztBekuldo
             NavKriptografia.CryptoSelfTest();
             NavSettings settings = fuggosegek.BeallitasBetolto(kornyezet);
             using HttpClient http = fuggosegek.HttpKliensLetrehozo(kornyezet);
-            bool tranzakciotKeses = string.Equals(
+            bool annulalas = string.Equals(
                 (muvelet ?? "").Trim(), "ANNUL", StringComparison.OrdinalIgnoreCase);
             NavWorkflowHelyreallitasEredmeny eredmeny =
                 await NavWorkflowKliens.KeresSzamlaTranzakciotAsync(
                     bizonylatszam, requestId, vartTechnicalUser,
-                    tranzakciotKeses,
+                    annulalas,
                     (szamlaszam, technikaiUser, token) => QueryInvoiceDataKivonatAsync(
                         http, settings, szamlaszam, technikaiUser, token),
                     (oldal, tol, ig, token) => QueryTransactionListOldalAsync(
