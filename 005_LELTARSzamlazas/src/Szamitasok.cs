@@ -190,25 +190,25 @@ public static class MagyarOsszegSzoveg
             var harom = (int)(szam % 1000);
             if (harom != 0)
             {
-                var negyres = HaromJegy(harom);
+                var csoportSzoveg = HaromJegy(harom);
                 if (helyiertek > 0)
                 {
                     if (harom == 1 && helyiertek == 1)
                     {
-                        negyres = string.Empty;
+                        csoportSzoveg = string.Empty;
                     }
                     else
                     {
-                        if (negyres.EndsWith("kettő", StringComparison.Ordinal))
+                        if (csoportSzoveg.EndsWith("kettő", StringComparison.Ordinal))
                         {
-                            negyres = negyres[..^5] + "két";
+                            csoportSzoveg = csoportSzoveg[..^5] + "két";
                         }
                     }
 
-                    negyres += Nagysagrendek[helyiertek];
+                    csoportSzoveg += Nagysagrendek[helyiertek];
                 }
 
-                reszek.Insert(0, negyres);
+                reszek.Insert(0, csoportSzoveg);
             }
 
             szam /= 1000;

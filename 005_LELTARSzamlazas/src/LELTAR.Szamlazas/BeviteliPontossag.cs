@@ -14,19 +14,19 @@ public static class BeviteliPontossag
     {
         var normalizalt = Normalizal(szoveg);
         if (normalizalt.Length == 0 || normalizalt == "+" || normalizalt == "-") return true;
-        var tizedesovesSzam = true;
+        var ervenyesSzamforma = true;
         var tizedesjelIndex = -1;
         for (var i = 0; i < normalizalt.Length; i++)
         {
             var karakter = normalizalt[i];
-            if (karakter is '+' or '-') { tizedesovesSzam &= i == 0; continue; }
+            if (karakter is '+' or '-') { ervenyesSzamforma &= i == 0; continue; }
             if (char.IsDigit(karakter)) continue;
-            if (karakter is ',' or '.') { tizedesovesSzam &= tizedesjelIndex < 0; tizedesjelIndex = i; continue; }
-            tizedesovesSzam = false;
+            if (karakter is ',' or '.') { ervenyesSzamforma &= tizedesjelIndex < 0; tizedesjelIndex = i; continue; }
+            ervenyesSzamforma = false;
         }
-        if (!tizedesovesSzam) return false;
+        if (!ervenyesSzamforma) return false;
         var tizedesjegyek = MegengedettTizedesjegyek(osztaly);
-        return tizedesovesSzam && (!tizedesjegyek.HasValue || tizedesjelIndex < 0 || normalizalt.Length - tizedesjelIndex - 1 <= tizedesjegyek.Value);
+        return ervenyesSzamforma && (!tizedesjegyek.HasValue || tizedesjelIndex < 0 || normalizalt.Length - tizedesjelIndex - 1 <= tizedesjegyek.Value);
     }
 
     public static bool ErvenyesTizedesszam(string? szoveg, BeviteliMezoosztaly osztaly)

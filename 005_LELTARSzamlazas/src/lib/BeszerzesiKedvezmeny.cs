@@ -20,8 +20,8 @@ public static class BeszerzesiKedvezmeny
         if (kedvezmenyArany is < 0m or > 1m) throw new ArgumentOutOfRangeException(nameof(kedvezmenyArany));
         var kedvezmeny = kedvezmenyOsszeg ?? mennyiseg * nettoEgysegar * kedvezmenyArany.GetValueOrDefault();
 
-        var nettoem = nettoEgysegar - (kedvezmeny / mennyiseg);
-        if (nettoem < 0m) throw new ArgumentOutOfRangeException(nameof(kedvezmenyOsszeg));
-        return (nettoem, kedvezmeny);
+        var kedvezmenyesEgysegar = nettoEgysegar - (kedvezmeny / mennyiseg);
+        if (kedvezmenyesEgysegar < 0m) throw new ArgumentOutOfRangeException(nameof(kedvezmenyOsszeg));
+        return (kedvezmenyesEgysegar, kedvezmeny);
     }
 }
