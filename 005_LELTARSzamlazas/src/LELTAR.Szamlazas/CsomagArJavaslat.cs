@@ -3,17 +3,17 @@ namespace LELTAR.Szamlazas;
 public static class CsomagArJavaslat
 {
     /// <summary>Kizárólag egész szorzóra kerekíthető ismert egységár esetén ad javaslatot.</summary>
-    public static (bool UjAtMenyiseg, int Szorzo)? Keres(decimal ujNettoAr, decimal korabbiNettoAr)
+    public static (bool Csomagolas, int Szorzo)? Keres(decimal ujNettoAr, decimal korabbiNettoAr)
     {
         if (ujNettoAr <= 0m || korabbiNettoAr <= 0m) return null;
         try
         {
-            var ujAtMenyiseg = ujNettoAr < korabbiNettoAr;
-            var szorzo = ujAtMenyiseg ? korabbiNettoAr / ujNettoAr : ujNettoAr / korabbiNettoAr;
+            var csomagolas = ujNettoAr < korabbiNettoAr;
+            var szorzo = csomagolas ? korabbiNettoAr / ujNettoAr : ujNettoAr / korabbiNettoAr;
             var kerekitett = decimal.Round(szorzo, 0, MidpointRounding.AwayFromZero);
             return kerekitett >= 2m && kerekitett <= int.MaxValue &&
                    Math.Abs(szorzo - kerekitett) / kerekitett <= 0.05m
-                ? (ujAtMenyiseg, (int) kerekitett)
+                ? (csomagolas, (int) kerekitett)
                 : null;
         }
         catch (OverflowException)
