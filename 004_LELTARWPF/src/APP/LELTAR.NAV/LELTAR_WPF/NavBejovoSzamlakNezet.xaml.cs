@@ -396,7 +396,7 @@ namespace LELTAR_WPF
                 return;
             mezo.Text = BevetelezesiEladasiArSzovege(tetel.NavBruttoEladasiAr);
             BeviteliKorlatKezelo.Korlatoz(
-                mezo, BeviteliMezoosztaly.AlapertelmezettÁr);
+                mezo, BeviteliMezoosztaly.AlapertelmezettAr);
             mezo.Focus();
             mezo.SelectAll();
         }

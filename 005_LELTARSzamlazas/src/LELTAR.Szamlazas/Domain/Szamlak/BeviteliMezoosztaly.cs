@@ -31,7 +31,7 @@ public enum BeviteliMezoosztaly
     TetelAr = Egysegar,
     EladasiAr = Egysegar,
     Nettoar = Egysegar,
-    AlapertelmezettÁr = Egysegar,
+    AlapertelmezettAr = Egysegar,
     MaxHuszonotTizedes = Egysegar,
     Alap = Egysegar,
     Alapertelmezett = Egysegar,
