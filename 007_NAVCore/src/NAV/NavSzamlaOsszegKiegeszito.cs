@@ -24,43 +24,43 @@ public static class NavSzamlaOsszegKiegeszito {
             Utak sorUt = simple ? EgyszeruSor : NormalSor;
             Utak csoportUt = simple ? EgyszeruCsoport : NormalCsoport;
             Utak fejlecUt = simple ? EgyszeruFejlec : NormalFejlec;
-            var smod = inv.Elements().Where(e => e.Name.LocalName == "invoiceLines").ToArray();
-            var sorok = smod.SelectMany(c => c.Elements().Where(e => e.Name.LocalName == "line")).ToArray();
+            var sorBlokkok = inv.Elements().Where(e => e.Name.LocalName == "invoiceLines").ToArray();
+            var sorok = sorBlokkok.SelectMany(c => c.Elements().Where(e => e.Name.LocalName == "line")).ToArray();
             foreach (var l in sorok)
                 Azonossag(l, sorUt, Forditott(VatRate(l)));
-            var ificio = Gyerek(inv, "invoiceSummary");
-            var blocok = simple
-                ? (ificio is null ? null : ificio.Elements().Where(e => e.Name.LocalName == "summarySimplified"))?.ToArray()
-                : Gyerek(ificio, "summaryNormal") is { } n ? n.Elements().Where(e => e.Name.LocalName == "summaryByVatRate")?.ToArray() : null;
-            var csoportok = blocok ?? Array.Empty<XElement>();
+            var osszesito = Gyerek(inv, "invoiceSummary");
+            var osszesitoBlokkok = simple
+                ? (osszesito is null ? null : osszesito.Elements().Where(e => e.Name.LocalName == "summarySimplified"))?.ToArray()
+                : Gyerek(osszesito, "summaryNormal") is { } n ? n.Elements().Where(e => e.Name.LocalName == "summaryByVatRate")?.ToArray() : null;
+            var csoportok = osszesitoBlokkok ?? Array.Empty<XElement>();
             bool hasRef = Gyerek(inv, "invoiceReference") != null
                 || sorok.Any(l => l.Descendants().Any(e => e.Name.LocalName == "lineModificationReference"));
-            bool maxEgyInvoiceLines = !hasRef && smod.Length == 1 && sorok.Length > 0;
+            bool maxEgyInvoiceLines = !hasRef && sorBlokkok.Length == 1 && sorok.Length > 0;
             var keys = sorok.Select(l => Kulcs(VatRate(l))).ToArray();
-            bool csokVanKulcs = maxEgyInvoiceLines && keys.All(k => k != null);
+            bool sorKulcsokHasznalhatok = maxEgyInvoiceLines && keys.All(k => k != null);
             if (sorok.Any(l => Hibas(l, sorUt) || !BizonylatOsszesito.EllentmondasmentesForrasOsszegek(Olvas(l, sorUt)))) continue; // hibás vagy ellentmondásos sor esetén nem pótlunk
-            bool csBelasg = false;
+            bool csoportHibas = false;
             foreach (var g in csoportok) {
                 var vr = Gyerek(g, "vatRate");
                 var key = Kulcs(vr);
                 if (Hibas(g, csoportUt) || !BizonylatOsszesito.EllentmondasmentesForrasOsszegek(Olvas(g, csoportUt)))
-                    { csBelasg = true; continue; }
-                var ls = csokVanKulcs && key != null
+                    { csoportHibas = true; continue; }
+                var ls = sorKulcsokHasznalhatok && key != null
                     ? sorok.Where((l, i) => keys[i] == key).ToArray() : Array.Empty<XElement>();
                 if (ls.Length > 0) try {
                     var s = BizonylatOsszesito.OsszesitForrasOsszegeket(ls.Select(l => Olvas(l, sorUt)));
                     var c = Olvas(g, csoportUt);
                     if (!Egyezik(csoportUt.Egyszerusitett ? c : BizonylatOsszesito.KiegeszitForrasOsszegeket(c.Netto, c.Afa, c.Brutto, Forditott(vr)), s))
-                    { csBelasg = true; continue; }
-                } catch (OverflowException) { csBelasg = true; continue; }
+                    { csoportHibas = true; continue; }
+                } catch (OverflowException) { csoportHibas = true; continue; }
                 Azonossag(g, csoportUt, Forditott(vr));
                 if (ls.Length > 0) Osszegez(g, csoportUt, ls.Select(l => Olvas(l, sorUt)));
                 Azonossag(g, csoportUt, Forditott(vr));
             }
             if (hasRef) { Azonossag(inv, fejlecUt); continue; }
-            if (csBelasg || Hibas(inv, fejlecUt)) continue;
+            if (csoportHibas || Hibas(inv, fejlecUt)) continue;
             var csKulcsok = csoportok.Select(g => Kulcs(Gyerek(g, "vatRate"))!).ToArray();
-            bool kesz = csokVanKulcs && csoportok.Length > 0 && csKulcsok.All(k => k != null) && csKulcsok.Distinct().Count() == csoportok.Length && new HashSet<AdoKulcs>(csKulcsok).SetEquals(keys);
+            bool kesz = sorKulcsokHasznalhatok && csoportok.Length > 0 && csKulcsok.All(k => k != null) && csKulcsok.Distinct().Count() == csoportok.Length && new HashSet<AdoKulcs>(csKulcsok).SetEquals(keys);
             try {
                 ReszlegesBizonylatOsszegek? s = maxEgyInvoiceLines ? BizonylatOsszesito.OsszesitForrasOsszegeket(sorok.Select(l => Olvas(l, sorUt))) : null;
                 ReszlegesBizonylatOsszegek? c = kesz
