@@ -56,9 +56,9 @@ public sealed class NavEafaKliens
     private async Task<XElement> KuldAsync(string muvelet,CancellationToken token,params XElement?[] torzs)
     { token.ThrowIfCancellationRequested(); string lokalis=char.ToUpperInvariant(muvelet[0])+muvelet[1..];
         string id=Guid.NewGuid().ToString("N")[..30]; DateTime most=DateTime.UtcNow;
-        XDocument kerés=NavKeresXmlKeszito.Keszit(Api,"1.0",lokalis+"Request",most,id,azonositas,szoftver,null,torzs);
+        XDocument keres=NavKeresXmlKeszito.Keszit(Api,"1.0",lokalis+"Request",most,id,azonositas,szoftver,null,torzs);
         Trace.TraceInformation($"eÁFA {most:O} {kornyezet} {muvelet} {id} KÉRÉS");
-        NavHttpValasz valasz=await NavHttpKuldo.KuldAsync(http,cim+muvelet,kerés,token).ConfigureAwait(false);
+        NavHttpValasz valasz=await NavHttpKuldo.KuldAsync(http,cim+muvelet,keres,token).ConfigureAwait(false);
         XElement? gyoker=null; try{ gyoker=NavValaszFeldolgozo.OlvasXml(valasz.ValaszSzoveg).Root; }catch(XmlException)when(!valasz.Sikeres){} catch(XmlException){throw SemaHiba(lokalis+"Response");}
         XElement? eredmenyElem=gyoker?.Element(Common+"result"); string? funkció=(string?)eredmenyElem?.Element(Common+"funcCode"); string? eredmenyKod=(string?)eredmenyElem?.Element(Common+"errorCode");
         if(eredmenyKod!=null && (eredmenyKod.Length>100 || !eredmenyKod.All(c=>char.IsAsciiLetterOrDigit(c)||c=='_'))) eredmenyKod=null;
