@@ -161,10 +161,10 @@ namespace LELTAR_WPF
         }
 
         void FeliratkozikVonalkodBevitelre() => new VonalkodBevitelKezelo(this,
-            this.Vk_esemeny,
+            this.VonalkodBeolvasva,
             () => this.IsActive && this.IsEnabled);
 
-        private void Vk_esemeny(string beolvasottVonalkod)
+        private void VonalkodBeolvasva(string beolvasottVonalkod)
         {
             if ((keszletErtekAblak?.IsActive ?? false) || (arvisszakeresesesKeszletErtekAblak?.IsActive ?? false) || (napiKeszletertekGrafikonAblak?.IsActive ?? false))
                 return;
@@ -206,33 +206,33 @@ namespace LELTAR_WPF
             if (this.tablaMegjelenitoPanel.Visibility != Visibility.Visible && !this.munkalapKezelo.OsszecsukBevetelezesiSortVonalkodhoz())
                 return;
 
-            List<DataRow> találatok = MunkalapUzletiLogika.KeresTermekeketVonalkodAlapjan(this._adatbazis, beolvasottVonalkod).Distinct().ToList();
+            List<DataRow> talalatok = MunkalapUzletiLogika.KeresTermekeketVonalkodAlapjan(this._adatbazis, beolvasottVonalkod).Distinct().ToList();
 
             if (this.tablaMegjelenitoPanel.Visibility == Visibility.Visible)
             {
-                if (találatok.Count > 0)
+                if (talalatok.Count > 0)
                 {
                     Application.Current.Dispatcher.InvokeAsync(() =>
                     {
                         this.termekTablaSorSzerkeszto?.Szerkeszto?.MutatTablaResztBeolvasottVonalkoddal();
-                        this.termekTablaSorSzerkeszto?.Szerkeszto?.TalaloVonalkodBeirasaUtemezve(találatok[0], beolvasottVonalkod);
+                        this.termekTablaSorSzerkeszto?.Szerkeszto?.TalaloVonalkodBeirasaUtemezve(talalatok[0], beolvasottVonalkod);
                     });
                 }
             }
-            else if (találatok.Count > 1)
+            else if (talalatok.Count > 1)
                 Application.Current.Dispatcher.InvokeAsync(() =>
                     FelhasznaloiUzenetMegjelenitese(
                         "A beolvasott vonalkód több termékhez tartozik. Válaszd ki a terméket kézzel.",
                         "Vonalkód",
                         MessageBoxImage.Warning));
-            else if (találatok.Count == 1)
+            else if (talalatok.Count == 1)
             {
                 if (this.munkalapKezelo.AktivNyitottBevetelezesLatszik)
-                    this.munkalapKezelo.MutatBeolvasottTermekTetelAdatbevitelt(találatok[0]);
+                    this.munkalapKezelo.MutatBeolvasottTermekTetelAdatbevitelt(talalatok[0]);
                 else Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    if (!this.munkalapKezelo.KivalasztEladasiTermeket(találatok[0]))
-                        MegnyitTermekModositoKartyat(találatok[0]);
+                    if (!this.munkalapKezelo.KivalasztEladasiTermeket(talalatok[0]))
+                        MegnyitTermekModositoKartyat(talalatok[0]);
                 });
             }
         }
