@@ -48,8 +48,8 @@ namespace LELTAR_WPF
             InitializeComponent();
             PartnerTipusValaszto.ItemsSource = PartnerTipusFeliratok;
             PartnerTipusValaszto.SelectedValue = kezdetiAdatok?.PartnerTipus ?? "vevo";
-            PartnerTipusValaszto.SelectionChanged += (_, _) => kontrolfrissitese();
-            kontrolfrissitese();
+            PartnerTipusValaszto.SelectionChanged += (_, _) => FrissitRovidNevLathatosagat();
+            FrissitRovidNevLathatosagat();
             MegseButton.IsCancel = !panelben;
 
             if (_mod == PartnerAblakMod.Modositas)
@@ -82,7 +82,7 @@ namespace LELTAR_WPF
             Loaded += (_, _) => NevTextBox.Focus();
         }
 
-        private void kontrolfrissitese()
+        private void FrissitRovidNevLathatosagat()
         {
             var lathatosag = Equals(PartnerTipusValaszto.SelectedValue, "beszallito")
                 ? Visibility.Visible
