@@ -155,7 +155,7 @@ public sealed class NapiKeszletertekFeldolgozo : IDisposable
             }, token).ConfigureAwait(false);
             await UiAsync(() =>
             {
-                if (!UiAzonoso(keres, forras, token)) return;
+                if (!AktualisKeres(keres, forras, token)) return;
                 Sorok = szamitas.Sorok;
                 NyitokeszletVizsgalat = szamitas.NyitokeszletVizsgalat;
                 MennyisegiVizsgalat = szamitas.MennyisegiVizsgalat;
@@ -171,7 +171,7 @@ public sealed class NapiKeszletertekFeldolgozo : IDisposable
         {
             await UiAsync(() =>
             {
-                if (!UiAzonoso(keres, forras, token)) return;
+                if (!AktualisKeres(keres, forras, token)) return;
                 Hiba = ex.Message;
                 Elavult = Sorok.Count > 0 || MennyisegiVizsgalat is not null;
                 Naploz(ex);
@@ -223,7 +223,7 @@ public sealed class NapiKeszletertekFeldolgozo : IDisposable
         Fut = false;
     }
 
-    private bool UiAzonoso(long keres, System.Data.DataSet? forras, System.Threading.CancellationToken token)
+    private bool AktualisKeres(long keres, System.Data.DataSet? forras, System.Threading.CancellationToken token)
     {
         return !eldobva && keres == keresAzonosito && ReferenceEquals(adatbazis, forras)
             && !token.IsCancellationRequested;
