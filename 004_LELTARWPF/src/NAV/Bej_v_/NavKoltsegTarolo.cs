@@ -22,7 +22,7 @@ internal sealed class NavKoltsegTarolo
         var suffix = "-" + NavAdatszolgaltatasiBeallitasTarolo.Kod(kornyezet);
         var torzs = PartnerBeszerzesiForrasKezelo.Torzsszam(cegAdoszam);
         if (torzs.Length == 8)
-            return Athalakit(new NavKoltsegTarolo(gyoker, torzs + suffix, adatbazisKulcs).Betolt());
+            return Atalakit(new NavKoltsegTarolo(gyoker, torzs + suffix, adatbazisKulcs).Betolt());
         var keyPart = suffix + "|" + adatbazisKulcs;
         NavKoltsegAllapot? match = null;
         foreach (var path in Directory.EnumerateFiles(gyoker, "*.json").OrderBy(p => p, StringComparer.Ordinal))
@@ -56,10 +56,10 @@ internal sealed class NavKoltsegTarolo
                     "Több NAV-cég költségpartnerei tartoznak az adatbázishoz. A migráció előtt állítsd be az aktív NAV-cég adószámát a korábbi verzióban.");
             match = allapot;
         }
-        return match is null ? [] : Athalakit(match);
+        return match is null ? [] : Atalakit(match);
     }
 
-    private static LegacyKoltsegPartner[] Athalakit(NavKoltsegAllapot allapot) => allapot.Partnerek
+    private static LegacyKoltsegPartner[] Atalakit(NavKoltsegAllapot allapot) => allapot.Partnerek
         .Select(p => new LegacyKoltsegPartner(p.Adoszam, p.MegjelenitettNev)).ToArray();
 
     internal NavKoltsegTarolo(string gyoker, string navAzonossag, string adatbazisKulcs)
