@@ -79,7 +79,7 @@ internal sealed class TermekInaktivalasKezelo
         string termekNev, TermekInaktivalasCallbackok callbackok)
     {
         var eredetiTermekAllapot = DataRowAllapotKezelo.Rogzit(termekSor);
-        var eredetiLeltarry = DataRowAllapotKezelo.Rogzit(KeszletKorrekcioKezelo.AktivLeltarkampanySorKeresese(adatbazis));
+        var eredetiKampanyAllapot = DataRowAllapotKezelo.Rogzit(KeszletKorrekcioKezelo.AktivLeltarkampanySorKeresese(adatbazis));
 
         try
         {
@@ -93,7 +93,7 @@ internal sealed class TermekInaktivalasKezelo
         catch (Exception ex)
         {
             DataRowAllapotKezelo.Visszaallit(eredetiTermekAllapot);
-            DataRowAllapotKezelo.Visszaallit(eredetiLeltarry);
+            DataRowAllapotKezelo.Visszaallit(eredetiKampanyAllapot);
             callbackok.RollbackUtanFrissites?.Invoke();
             Uzenet(callbackok, "A termék inaktiválása nem történt meg:\r\n\r\n" + ex.Message,
                 "Termék inaktiválása", TermekInaktivalasUzenetTipus.Hiba);
