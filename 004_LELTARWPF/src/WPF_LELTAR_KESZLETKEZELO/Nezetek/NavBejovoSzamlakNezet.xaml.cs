@@ -171,7 +171,7 @@ namespace LELTAR_WPF
             var ids = kapcsolatok?.Kapcsolatok.Where(k =>
                 jeloltek.Contains(k.NavSzamlaKulcs))
                 .Select(k => k.BevetelezesId).ToHashSet();
-            var treff = OsszesBevetelezessor.Where(r =>
+            var talalatok = OsszesBevetelezessor.Where(r =>
                     ids?.Contains(r.BevetelezesId) == true
                     && !r.Bizonylat.Ervenytelenitve && kapcsolatok.Kapcsolatok.Any(k =>
                     k.BevetelezesId == r.BevetelezesId
@@ -180,7 +180,7 @@ namespace LELTAR_WPF
                         == NavBevetelezesParositasTarolo.BevetelezesKulcs(
                             r.Bizonylat)))
                 .ToArray();
-            return treff.Length == 1 ? treff[0] : null;
+            return talalatok.Length == 1 ? talalatok[0] : null;
         }
 
         private NavBevetelezesListaSor NyitottNavBevetelezes()
