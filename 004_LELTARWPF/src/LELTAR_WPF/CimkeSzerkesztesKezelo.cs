@@ -86,8 +86,8 @@ internal static class CimkeSzerkesztesKezelo
         }
 
         int rendelkezesreAlloWidth = safe.Width - vonalkod.X;
-        int legnagyobbBetelko = CimkeVonalkodGeometria.LegnagyobbBeleferoPxPerModule(minta, rendelkezesreAlloWidth);
-        if (legnagyobbBetelko < 1)
+        int legnagyobbPxPerModul = CimkeVonalkodGeometria.LegnagyobbBeleferoPxPerModule(minta, rendelkezesreAlloWidth);
+        if (legnagyobbPxPerModul < 1)
         {
             throw new InvalidOperationException("A vonalkód nem fér el a biztonságos területen.");
         }
@@ -95,7 +95,7 @@ internal static class CimkeSzerkesztesKezelo
         int kertWidth = Math.Max(1, ModellDelta(kertKepernyoSzelesseg, zoom));
         int legjobbPx = 1;
         int legjobbElteres = Math.Abs(minta.TeljesModulhossz - kertWidth);
-        for (int pxKeres = 2; pxKeres <= legnagyobbBetelko; pxKeres++)
+        for (int pxKeres = 2; pxKeres <= legnagyobbPxPerModul; pxKeres++)
         {
             int elteres = Math.Abs(minta.TeljesModulhossz * pxKeres - kertWidth);
             if (elteres < legjobbElteres)
