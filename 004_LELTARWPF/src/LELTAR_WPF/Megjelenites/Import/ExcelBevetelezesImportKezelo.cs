@@ -132,10 +132,10 @@ internal static partial class ExcelBevetelezesImportKezelo
 
 		sor.LeltarTermekNev = Szoveg(termek, "nev");
 		sor.LeltarCikkszam = TermekCikkszamKezelo.EredetiCikkszamListaSzoveg(adatbazis, termekId);
-		bool fadRaktarTerm = termek.Table.Columns.Contains("fad")
+		bool termekFad = termek.Table.Columns.Contains("fad")
 			&& !termek.IsNull("fad")
 			&& Convert.ToBoolean(termek["fad"]);
-		sor.LeltarAfa = fadRaktarTerm ? "FAD" : Szoveg(termek, "afa");
+		sor.LeltarAfa = termekFad ? "FAD" : Szoveg(termek, "afa");
 		sor.LeltarMertekegyseg = Szoveg(termek, "me");
 		sor.LeltarVonalkodok = TermekVonalkodok(adatbazis, termekId);
 		decimal? bruttoAr = DecimalErtek(termek, "ar");
@@ -147,13 +147,13 @@ internal static partial class ExcelBevetelezesImportKezelo
 	internal static void BontTermekKapcsolatot(ExcelBevetelezesSorModel sor)
 	{
 		if (sor == null) return;
-		bool arregenTukrozte = TryDecimal(sor.JelenlegiBruttoEladasiAr, out decimal jelenlegi)
+		bool arValtozatlan = TryDecimal(sor.JelenlegiBruttoEladasiAr, out decimal jelenlegi)
 			&& TryDecimal(sor.UjBruttoEladasiAr, out decimal uj)
 			&& jelenlegi == uj;
 		sor.KezzelKotott = false;
 		BeallitNemAzonitott(sor, "Nincs termékhez kötve.");
 		sor.TermekKotesKezzelBontva = true;
-		if (arregenTukrozte)
+		if (arValtozatlan)
 			sor.UjBruttoEladasiAr = "";
 	}
 
