@@ -329,10 +329,10 @@ public partial class LorritraOsszehasonlitoWindow : Window
            && (!mentett.TermekId.HasValue || database != null && mentett.TermekKulcs == TermekParositasKulcs(database, mentett.TermekId.Value));
     private IReadOnlyList<LorritraOsszehasonlitasSor> KeszitParositottSorokat(LorritraLetoltesEredmeny? eredmeny)
     {
-        var kanak = eredmeny?.Termekek ?? Array.Empty<LorritraTermek>();
+        var termekek = eredmeny?.Termekek ?? Array.Empty<LorritraTermek>();
         Allapot.KoteseketTorol();
         bontottKotesek.Clear();
-        var sorok = kanak.Select(forras =>
+        var sorok = termekek.Select(forras =>
         {
             var kulcs = LorritraOsszehasonlitasAllapot.Kulcs(forras);
             var ikerutkozes = eredmeny!.Utkozesek.Any(c =>
