@@ -217,9 +217,9 @@ public partial class NavBejovoSzamlakNezet : UserControl
                 return $"{tetelSorokJobb[balIndex].Tetel.Sorszam}. {tetelSorokJobb[balIndex].TetelMegnevezes} ↔ {helyi.TermekNev} ({indok})";
             var balsorok = csoport.Select(j => tetelSorokJobb[j.balIndex]).ToArray();
             string sorszambol = string.Join(" + ", balsorok.Select(s => s.Tetel.Sorszam));
-            string menynyisegbol = string.Join(" + ", balsorok.Select(s => s.Mennyiseg));
+            string mennyisegekbol = string.Join(" + ", balsorok.Select(s => s.Mennyiseg));
             return $"{sorszambol}. {balsorok[0].TetelMegnevezes} ↔ {helyi.TermekNev} "
-                    + $"({menynyisegbol} = {PenzugyiSzabalyok.FormazMennyisegetMegjelenitesre(helyi.Mennyiseg)} {helyi.Me}, {indok})";
+                    + $"({mennyisegekbol} = {PenzugyiSzabalyok.FormazMennyisegetMegjelenitesre(helyi.Mennyiseg)} {helyi.Me}, {indok})";
         }));
         var kiválasztottKulcs = kiválasztott
                 .Select(j => KeziTetelPar(tetelSorokJobb[j.balIndex],
