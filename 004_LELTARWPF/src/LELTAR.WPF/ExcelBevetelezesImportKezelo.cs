@@ -184,12 +184,12 @@ namespace LELTAR_WPF
                 }
             }
 
-            bool fontosTorzzsj = (bejovoFontosSzavak ?? Array.Empty<string>()).Any(fontosSzo =>
+            bool fontosTorzsSzo = (bejovoFontosSzavak ?? Array.Empty<string>()).Any(fontosSzo =>
                 torzsSzavak.Any(torzsSzo => NevSzoValoszinuEgyezes(torzsSzo, fontosSzo)));
             bool fontosKategoria = (bejovoFontosSzavak ?? Array.Empty<string>()).Any(fontosSzo =>
                 kategoriaSzavak.Any(torzsSzo => NevSzoValoszinuEgyezes(torzsSzo, fontosSzo)));
             bool tobbBejovoSzoEgyezett = egyezoSzavak >= 2;
-            if (fontosTorzzsj || fontosKategoria || tobbBejovoSzoEgyezett)
+            if (fontosTorzsSzo || fontosKategoria || tobbBejovoSzoEgyezett)
             {
                 if (eredmeny == 0) eredmeny = 100;
                 eredmeny += 220;
