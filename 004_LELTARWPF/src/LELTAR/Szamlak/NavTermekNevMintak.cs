@@ -48,8 +48,8 @@ internal static class NavTermekNevMintak
         elotag = Szavak(elotag); utotag = Szavak(utotag);
         if (nav && elotag == "KO UC S LAPOS PRO FAST" && (ellenorzott == 5 || ellenorzott == 6 || ellenorzott == 8))
         {
-            decimal szamertke = ellenorzott * 5;
-            string szam = szamertke.ToString("0", CultureInfo.InvariantCulture);
+            decimal szamErtek = ellenorzott * 5;
+            string szam = szamErtek.ToString("0", CultureInfo.InvariantCulture);
             if (utotag == "ES LAPOSFEJŰ FORGÁCSLAPCSAVAR TORX " + szam || utotag == "ES LAPOSFEJŰ FAFORGÁCSLAPCSAVAR TORX " + szam)
                 utotag = "ES LAPOSFEJŰ FORGÁCSLAPCSAVAR TORX#";
         }
