@@ -258,10 +258,10 @@ namespace LELTAR_WPF
         {
             frissitesUtemezve = false;
             var legnagyobb = 0;
-            var soraok = new HashSet<System.ComponentModel.INotifyPropertyChanged>(ReferenceEqualityComparer.Instance);
+            var latottSorok = new HashSet<System.ComponentModel.INotifyPropertyChanged>(ReferenceEqualityComparer.Instance);
             foreach (var sor in racs.Items)
             {
-                if (sor is System.ComponentModel.INotifyPropertyChanged ertesitettSor && soraok.Add(ertesitettSor) && !figyeltSorok.Contains(ertesitettSor))
+                if (sor is System.ComponentModel.INotifyPropertyChanged ertesitettSor && latottSorok.Add(ertesitettSor) && !figyeltSorok.Contains(ertesitettSor))
                 {
                     System.ComponentModel.PropertyChangedEventManager.AddHandler(ertesitettSor, SorErtekeValtozott, figyeltTulajdonsag);
                 }
@@ -271,12 +271,12 @@ namespace LELTAR_WPF
 
             foreach (var regiSor in figyeltSorok)
             {
-                if (!soraok.Contains(regiSor))
+                if (!latottSorok.Contains(regiSor))
                 {
                     System.ComponentModel.PropertyChangedEventManager.RemoveHandler(regiSor, SorErtekeValtozott, figyeltTulajdonsag);
                 }
             }
-            figyeltSorok = soraok;
+            figyeltSorok = latottSorok;
             oszlop.SetValue(PenzErtekMegjelenito.IgazitasiTizedesjegyekProperty, legnagyobb);
             pontossagFrissitese?.Invoke(legnagyobb, racs.Items.Count > 0);
         }
