@@ -54,10 +54,10 @@ internal static class NavElolegFelismero
                     @"\b(?:ELSZAM\w*|BESZAM\w*|LEVON\w*|VISSZAFIZET\w*|VISSZAUTAL\w*)\b",
                     RegexOptions.CultureInvariant)))
                 return NavElolegJeloles.Nincs;
-            int elolegs = szovegek.Count(n => Regex.IsMatch(n,
+            int elolegTetelekSzama = szovegek.Count(n => Regex.IsMatch(n,
                 @"^\s*ELOLEG(?:SZAMLA)?\b", RegexOptions.CultureInvariant));
-            return elolegs == 0 ? NavElolegJeloles.Nincs :
-                elolegs == szovegek.Length ? NavElolegJeloles.ElolegGyanus :
+            return elolegTetelekSzama == 0 ? NavElolegJeloles.Nincs :
+                elolegTetelekSzama == szovegek.Length ? NavElolegJeloles.ElolegGyanus :
                 NavElolegJeloles.ElolegtetelGyanus;
         }
         catch (Exception ex) when (ex is XmlException
