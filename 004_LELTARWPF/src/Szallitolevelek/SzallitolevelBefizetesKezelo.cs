@@ -19,8 +19,8 @@ namespace LELTAR_WPF
             DataRow? sor = db?.Tables["szallitolevelek"]?.Rows.Find(id);
             if (sor is null || sor.RowState == DataRowState.Deleted)
                 throw new InvalidOperationException("A szállítólevél nem található.");
-            string[] lezarasc = ["nyugta_id", "szamla_id"];
-            if (lezarasc.Any(c => !sor.IsNull(c)) ||
+            string[] lezarasOszlopok = ["nyugta_id", "szamla_id"];
+            if (lezarasOszlopok.Any(c => !sor.IsNull(c)) ||
                 (!sor.IsNull("lezart") && Convert.ToBoolean(sor["lezart"])))
                 throw new InvalidOperationException(
                     "Csak nyitott, még nem nyugtázott vagy számlázott szállítólevélhez rögzíthető befizetés.");
