@@ -616,10 +616,10 @@ namespace LELTAR_WPF
             }
             string aktivAdatbazisUt = fajlUt ?? AktivAdatbazisUt();
             PiszkozatLezarasiKontextus? piszkozatKontextus = piszkozatLezaras;
-            bool lezarasClearPiszkozatokkal = piszkozatKontextus != null
+            bool lezarasPiszkozatokkal = piszkozatKontextus != null
                 && ReferenceEquals(piszkozatKontextus.Adatbazis, adatbazis)
                 && !piszkozatKontextus.CommitSikerult;
-            if (lezarasClearPiszkozatokkal)
+            if (lezarasPiszkozatokkal)
             {
                 EllenorizNincsFuggoPiszkozat(adatbazis.Tables["munkalap_piszkozatok"]!);
                 foreach (string kulcs in piszkozatKontextus!.Kulcsok)
@@ -636,7 +636,7 @@ namespace LELTAR_WPF
             else
                 Mentes(null);
 
-            if (lezarasClearPiszkozatokkal)
+            if (lezarasPiszkozatokkal)
                 piszkozatKontextus!.CommitSikerult = true;
             LezarMentestCommitUtan(adatbazis, erintettTablak, muveletNev, aktivAdatbazisUt);
 
