@@ -266,9 +266,9 @@ namespace LELTAR_WPF
             var afaOszlop = tetelTabla.Columns.Add("afa_szazalek", typeof(decimal));
             afaOszlop.DefaultValue = 0m;
             afaOszlop.ColumnMapping = MappingType.Hidden;
-            var fordittotAfaOszlop = tetelTabla.Columns.Add("forditott_afa", typeof(bool));
-            fordittotAfaOszlop.DefaultValue = false;
-            fordittotAfaOszlop.ColumnMapping = MappingType.Hidden;
+            var forditottAfaOszlop = tetelTabla.Columns.Add("forditott_afa", typeof(bool));
+            forditottAfaOszlop.DefaultValue = false;
+            forditottAfaOszlop.ColumnMapping = MappingType.Hidden;
             tetelTabla.Columns.Add("mentett_tranzakcio_id", typeof(int)).ColumnMapping = MappingType.Hidden;
             var megjegyzesOszlop = tetelTabla.Columns.Add("megjegyzes", typeof(string));
             megjegyzesOszlop.DefaultValue = "";

@@ -58,13 +58,13 @@ namespace LELTAR_WPF
                 && Application.Current is App mainApp
                 && mainApp.ElozoFutasSzabalyosanZarult == false;
             elozoFutasJelzeseMegjelent = true;
-            string elozotFutasUzenet = figyelmeztes
+            string elozoFutasUzenet = figyelmeztes
                 ? "Az előző futás szabályos bezárása nem igazolt. A program megszakadhatott, vagy a lezárási jelzés nem mentődött el.\r\n\r\n"
                 : "";
             if (piszkozatok.Length == 0)
             {
                 if (figyelmeztes)
-                    FelhasznaloiUzenetMegjelenitese(elozotFutasUzenet.Trim() + "\r\n\r\nNincs visszaállítható munkalap-piszkozat.",
+                    FelhasznaloiUzenetMegjelenitese(elozoFutasUzenet.Trim() + "\r\n\r\nNincs visszaállítható munkalap-piszkozat.",
                         "Az előző futás ellenőrzése", MessageBoxImage.Warning);
                 return;
             }
@@ -101,7 +101,7 @@ namespace LELTAR_WPF
             if (hibak.Count > 0)
                 JelziPiszkozatHelyreallitasHibat(string.Join(Environment.NewLine, hibak));
             else if (figyelmeztes)
-                FelhasznaloiUzenetMegjelenitese(elozotFutasUzenet.Trim()
+                FelhasznaloiUzenetMegjelenitese(elozoFutasUzenet.Trim()
                     + (navJavitas ? "\r\n\r\nA NAV-bevételezés a Bejövő számlák nézet megfelelő sorára dupla kattintva folytatható." : "\r\n\r\nA mentett munkalapok automatikusan folytatódnak."),
                     "Az előző futás ellenőrzése", MessageBoxImage.Warning);
         }

@@ -488,7 +488,7 @@ namespace LELTAR_WPF
             bool betonfuroVan = BetonfuroNev(sor.TermekNev);
             MarkaJellemzo bejovoMarka = betonfuroVan ? KeresMarkat(sor.TermekNev, KeszitMarkaIndexet(eszrevetlenInaktivTalalatok)) : null;
             List<string> bejovoLexikaiSzavak = NevLexikaiSzavak(bejovoRangsorolasiNev);
-            NevMeretProfil bejovoMerettProfil = NevMeretProfilja(bejovoRangsorolasiNev);
+            NevMeretProfil bejovoMeretProfil = NevMeretProfilja(bejovoRangsorolasiNev);
             Dictionary<string, int> nevSzoGyakorisag = KeszitNevSzoGyakorisagot(eszrevetlenInaktivTalalatok, true);
             List<string> fontosReferenciaSzavak = KeresBejovoFontosSzavakat(bejovoLexikaiSzavak, eszrevetlenInaktivTalalatok, true, true);
             Dictionary<int, List<CikkszamIndexBejegyzes>> normalizaltCikkszamIndex = KeszitNormalizaltCikkszamIndexet(adatbazis);
@@ -575,7 +575,7 @@ namespace LELTAR_WPF
                 {
                     NevMeretEgyezes meretEgyezes = OsszevetNevMereteket(
                         NevMeretProfilja(termekRangsorolasiNev),
-                        bejovoMerettProfil,
+                        bejovoMeretProfil,
                         (FafuroNev(termekRangsorolasiNev) || FafuroNev(Szoveg(termek, "kat_str"))) && FafuroNev(sor.TermekNev));
 
                     switch (meretEgyezes)
