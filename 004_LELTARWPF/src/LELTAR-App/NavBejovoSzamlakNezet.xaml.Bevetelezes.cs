@@ -115,7 +115,7 @@ public partial class NavBejovoSzamlakNezet
                 return;
             }
 
-            var futottotHavilistasbol = KijeloltBevetelezesiSorKibontva();
+            var kibontott = KijeloltBevetelezesiSorKibontva();
             var javitas = termekJavitas!;
             var termekSor = adatbazis!.Tables["leltar"]!.Rows.Find(javitottCsomag!.Value.Sor.Field<int>("termek_id"))
                 ?? throw new InvalidOperationException("A kiválasztott termék már nem található.");
@@ -146,7 +146,7 @@ public partial class NavBejovoSzamlakNezet
                 NavMentettForrasParosito.MegorzottForrasKulcs(szamla!, javitottCsomag.Value.Potolt.Tetel.Sorszam, KivalasztottKotegIndex,
                     javitottCsomag.Value.Sor.Field<int>("termek_id"), BevetelezesNavForras.Ervenyes(javitottCsomag.Value.Sor)?.Kulcs));
             ValtozottJavitasiPiszkozat(true);
-            MutatPotoltSort(javitottCsomag.Value.Potolt.Tetel.Sorszam, futottotHavilistasbol);
+            MutatPotoltSort(javitottCsomag.Value.Potolt.Tetel.Sorszam, kibontott);
         }
         catch (Exception ex)
         {
@@ -190,7 +190,7 @@ public partial class NavBejovoSzamlakNezet
         var kijeloltSor = bevetelezesLista.SelectedItem as NavBevetelezesListaSor;
         var javitas = termekJavitas!;
         var (_, sor, termekId) = BetoltBevetelezesiJavitasiSort(kijelolt);
-        var futottotHavilistasbol = KijeloltBevetelezesiSorKibontva();
+        var kibontott = KijeloltBevetelezesiSorKibontva();
         var csomag = csomagolas ? null : BevetelezesCsomagAdatok.Olvas(sor);
         if (csomag != null)
         {
@@ -253,7 +253,7 @@ public partial class NavBejovoSzamlakNezet
         }
 
         MunkalapUzletiLogika.FrissitBevetelezesiSorErtekeket(sor);
-        FrissitJavitottBevetelezesiSort(javitas, sor, kijelolt, termekId, futottotHavilistasbol);
+        FrissitJavitottBevetelezesiSort(javitas, sor, kijelolt, termekId, kibontott);
         return true;
     }
 
