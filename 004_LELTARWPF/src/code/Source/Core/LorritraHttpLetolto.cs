@@ -51,10 +51,10 @@ internal sealed class LorritraHttpLetolto : IDisposable
                 {
                     if (lastStart is { } prev)
                     {
-                        var muulas = Stopwatch.GetElapsedTime(prev);
-                        var jitter = (p: this.spacing.Ticks * 50 / 100, n: this.spacing.Ticks * 100 / 100);
+                        var eltelt = Stopwatch.GetElapsedTime(prev);
+                        var jitter = (p: this.spacing.Ticks * 50 / 100, n: this.spacing.Ticks);
                         var varakozando = jitter.p + Random.Shared.NextInt64(jitter.n - jitter.p + 1);
-                        var hatralevo = TimeSpan.FromTicks(varakozando) - muulas;
+                        var hatralevo = TimeSpan.FromTicks(varakozando) - eltelt;
                         if (hatralevo > TimeSpan.Zero) await delay(hatralevo, cancellationToken).ConfigureAwait(false);
                     }
                     ++requests; var kezd = Stopwatch.GetTimestamp();
