@@ -275,9 +275,9 @@ public partial class NavBejovoSzamlakNezet
             EllenorizAdatbazisCseret();
             if (!TorolhetoPotlas(out var sorszam, out var ujTermek))
             {
-                if (VisszavonhatoMentettSorkotes(out var visszavonatSor,
+                if (VisszavonhatoMentettSorkotes(out var visszavonandoSor,
                     out var korabbiNavSor))
-                    VisszavonMentettSorkotest(visszavonatSor, korabbiNavSor);
+                    VisszavonMentettSorkotest(visszavonandoSor, korabbiNavSor);
                 return;
             }
             bevetelezesTetelLista.CancelEdit(System.Windows.Controls.DataGridEditingUnit.Cell);
@@ -285,14 +285,14 @@ public partial class NavBejovoSzamlakNezet
             var termekId = ujTermek.Field<int>("termek_id");
             var hozzaadtSzerkesztest = termekJavitas!.HozzaadottKodok.ContainsKey(sorszam)
                 || termekJavitas.HozzaadottVonalkodok.ContainsKey(sorszam);
-            var ujTermekisSor = LetrehozottTermekId(ujTermek) == termekId;
-            var javitas = hozzaadtSzerkesztest || ujTermekisSor
+            var ujTermekesSor = LetrehozottTermekId(ujTermek) == termekId;
+            var javitas = hozzaadtSzerkesztest || ujTermekesSor
                 ? MasolJavitast(termekJavitas!) : termekJavitas!;
             javitas.Potlasok[sorszam].Delete();
             javitas.Potlasok.Remove(sorszam);
             javitas.KezzelJavitottPotlasok.Remove(sorszam);
             javitas.KihagyottNavSorok.Add(sorszam);
-            if (ujTermekisSor)
+            if (ujTermekesSor)
             {
                 var mentes = UjTermekBontasMentese
                     ?? throw new InvalidOperationException("Az új termék törlése nem érhető el.");
@@ -311,7 +311,7 @@ public partial class NavBejovoSzamlakNezet
                         new LELTAR.Shared.BevetelezesNavForras.KodKotes(ujKodok, ujVonalkodok)));
             }
             termekJavitas = javitas;
-            if (!hozzaadtSzerkesztest && !ujTermekisSor)
+            if (!hozzaadtSzerkesztest && !ujTermekesSor)
                 ValtozottJavitasiPiszkozat(true);
             FrissitBevetelezesTeteleket();
         }
