@@ -99,8 +99,8 @@ namespace LELTAR_WPF
             using (var nyomtatoKiszolgalo = new LocalPrintServer())
             using (var nyomtato = nyomtatoKiszolgalo.GetPrintQueue(nyomtatoNev))
             {
-                double kezdeticMagassag = NyugtaDokumentumKeszito.MerEsRendez(NyugtaDokumentumKeszito.Keszit(adatok));
-                var kezdetiJegy = KeszitNyomtatasiJegyet(nyomtato, kezdeticMagassag);
+                double kezdetiMagassag = NyugtaDokumentumKeszito.MerEsRendez(NyugtaDokumentumKeszito.Keszit(adatok));
+                var kezdetiJegy = KeszitNyomtatasiJegyet(nyomtato, kezdetiMagassag);
                 double? nyomtatoSzelesseg = null;
                 try
                 {

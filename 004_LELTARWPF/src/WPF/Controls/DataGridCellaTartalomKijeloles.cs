@@ -111,10 +111,10 @@ namespace LELTAR_WPF
          if (sor is null || oszlop is null)
             return null;
 
-         if (KeresGyermek<DataGridCellsPresenter>(sor) is not { } prezenterter)
+         if (KeresGyermek<DataGridCellsPresenter>(sor) is not { } cellaPrezenter)
             return null;
 
-         return prezenterter.ItemContainerGenerator.ContainerFromIndex(oszlop.DisplayIndex) as DataGridCell;
+         return cellaPrezenter.ItemContainerGenerator.ContainerFromIndex(oszlop.DisplayIndex) as DataGridCell;
       }
 
       private static T? KeresSzulo<T>(DependencyObject? elem) where T : DependencyObject
