@@ -54,19 +54,19 @@ public static class DataGridTeljesSorKattintas
 
     private static void KivalasztSort(DataGrid racs, DataGridRow sor)
     {
-        object? adattete = sor.Item;
-        if (adattete == null)
+        object? adatElem = sor.Item;
+        if (adatElem == null)
             return;
 
         ModifierKeys mod = Keyboard.Modifiers;
 
         if (racs.SelectionMode == DataGridSelectionMode.Single)
         {
-            racs.SelectedItem = adattete;
+            racs.SelectedItem = adatElem;
         }
         else if ((mod & ModifierKeys.Shift) != 0)
         {
-            int celIndex = racs.Items.IndexOf(adattete);
+            int celIndex = racs.Items.IndexOf(adatElem);
             int jelenlegIndex = racs.Items.IndexOf(racs.CurrentItem);
             if (celIndex >= 0)
             {
@@ -95,7 +95,7 @@ public static class DataGridTeljesSorKattintas
             sor.IsSelected = true;
         }
 
-        racs.CurrentItem = adattete;
+        racs.CurrentItem = adatElem;
         racs.Focus();
     }
 
