@@ -93,7 +93,7 @@ internal static class BevetelezesFolytatasKezelo
                     return Hibas("A NAV-forrássor metaadata hibás.", true, false);
                 }
 
-                List<DataRow> forrasaenySorok = tetelek.AsEnumerable()
+                List<DataRow> egyezoSorok = tetelek.AsEnumerable()
                     .Where(r =>
                         LELTAR.Shared.BevetelezesNavForras.Olvas(r) == null &&
                         r.Field<int>("termek_id") == termekId &&
@@ -107,9 +107,9 @@ internal static class BevetelezesFolytatasKezelo
                             munkalapCsomag.Azonosito == meta.Csomag.Azonosito &&
                             munkalapCsomag.NettoEgysegar == meta.Csomag.NettoEgysegar &&
                             munkalapCsomag.Darabszam == meta.Csomag.Darabszam)).ToList();
-                if (Math.Abs(forrasaenySorok.Sum(r => r.Field<decimal>("Mennyiség"))) < Math.Abs(mennyiseg) ||
+                if (Math.Abs(egyezoSorok.Sum(r => r.Field<decimal>("Mennyiség"))) < Math.Abs(mennyiseg) ||
                     (meta.Csomag != null &&
-                     forrasaenySorok.Sum(r => LELTAR.Shared.BevetelezesCsomagAdatok.Olvas(r)!.Mennyiseg) < meta.Csomag.Mennyiseg))
+                     egyezoSorok.Sum(r => LELTAR.Shared.BevetelezesCsomagAdatok.Olvas(r)!.Mennyiseg) < meta.Csomag.Mennyiseg))
                 {
                     return Hibas("A NAV-forrássor nem egyezik a bevételezés aktuális tranzakcióival.", true, false);
                 }
@@ -129,37 +129,37 @@ internal static class BevetelezesFolytatasKezelo
                 { Csomag = meta.Csomag, NavNev = meta.NavNev };
 
                 DataRow uj = tetelek.NewRow();
-                uj.ItemArray = forrasaenySorok[0].ItemArray;
+                uj.ItemArray = egyezoSorok[0].ItemArray;
                 uj["Mennyiség"] = mennyiseg;
                 LELTAR.Shared.BevetelezesCsomagAdatok.Ir(uj, meta.Csomag);
                 LELTAR.Shared.BevetelezesNavForras.Ir(uj, forras);
                 MunkalapUzletiLogika.FrissitBevetelezesiSorErtekeket(uj);
                 decimal maradekForras = mennyiseg;
-                foreach (DataRow aenySor in forrasaenySorok)
+                foreach (DataRow egyezoSor in egyezoSorok)
                 {
-                    decimal aenyMennyiseg = aenySor.Field<decimal>("Mennyiség");
-                    decimal elvesz = Math.Sign(maradekForras) * Math.Min(Math.Abs(aenyMennyiseg), Math.Abs(maradekForras));
-                    decimal aenyMaradek = aenyMennyiseg - elvesz;
-                    LELTAR.Shared.BevetelezesCsomagAdatok? aenyCsomag =
-                        LELTAR.Shared.BevetelezesCsomagAdatok.Olvas(aenySor);
-                    if (aenyMaradek == 0m)
+                    decimal sorMennyiseg = egyezoSor.Field<decimal>("Mennyiség");
+                    decimal elvesz = Math.Sign(maradekForras) * Math.Min(Math.Abs(sorMennyiseg), Math.Abs(maradekForras));
+                    decimal sorMaradek = sorMennyiseg - elvesz;
+                    LELTAR.Shared.BevetelezesCsomagAdatok? sorCsomag =
+                        LELTAR.Shared.BevetelezesCsomagAdatok.Olvas(egyezoSor);
+                    if (sorMaradek == 0m)
                     {
-                        tetelek.Rows.Remove(aenySor);
+                        tetelek.Rows.Remove(egyezoSor);
                     }
                     else
                     {
-                        aenySor["Mennyiség"] = aenyMaradek;
-                        if (aenyCsomag != null)
+                        egyezoSor["Mennyiség"] = sorMaradek;
+                        if (sorCsomag != null)
                         {
                             LELTAR.Shared.BevetelezesCsomagAdatok.Ir(
-                                aenySor,
-                                aenyCsomag with
+                                egyezoSor,
+                                sorCsomag with
                                 {
-                                    Mennyiseg = aenyCsomag.Mennyiseg * aenyMaradek / aenyMennyiseg
+                                    Mennyiseg = sorCsomag.Mennyiseg * sorMaradek / sorMennyiseg
                                 });
                         }
 
-                        MunkalapUzletiLogika.FrissitBevetelezesiSorErtekeket(aenySor);
+                        MunkalapUzletiLogika.FrissitBevetelezesiSorErtekeket(egyezoSor);
                     }
 
                     maradekForras -= elvesz;
@@ -223,8 +223,8 @@ internal static class BevetelezesFolytatasKezelo
         string aktualisSzamlaszam = Szoveg(bevetelezesSor, "szamla_szam");
         LELTAR.Shared.BevetelezesJarulekosKoltsegek aktualisJarulekosKoltsegek =
             LELTAR.Shared.BevetelezesJarulekosKoltsegKezelo.Olvas(bevetelezesSor, true);
-        ExcelBevetelezesImportAllapot? adatbaziseletExcelAllapot = null;
-        string? adatbaziseletExcelAllapotJson = null;
+        ExcelBevetelezesImportAllapot? adatbazisbeliExcelAllapot = null;
+        string? adatbazisbeliExcelAllapotJson = null;
         if (!lezart)
         {
             string? excelAllapotJson = bevetelezekTabla.Columns.Contains("excel_import_allapot_json") &&
@@ -233,13 +233,13 @@ internal static class BevetelezesFolytatasKezelo
                 : null;
             if (!string.IsNullOrWhiteSpace(excelAllapotJson))
             {
-                adatbaziseletExcelAllapot = ExcelBevetelezesImportAllapotSzerializalo
+                adatbazisbeliExcelAllapot = ExcelBevetelezesImportAllapotSzerializalo
                     .Deszerializal(excelAllapotJson, adatbazis!, aktualisBeszallitoId);
-                if (adatbaziseletExcelAllapot != null)
+                if (adatbazisbeliExcelAllapot != null)
                 {
-                    adatbaziseletExcelAllapot.FrissitAutomatikusKoteseketUjranyitaskor();
-                    adatbaziseletExcelAllapotJson =
-                        ExcelBevetelezesImportAllapotSzerializalo.Szerializal(adatbaziseletExcelAllapot);
+                    adatbazisbeliExcelAllapot.FrissitAutomatikusKoteseketUjranyitaskor();
+                    adatbazisbeliExcelAllapotJson =
+                        ExcelBevetelezesImportAllapotSzerializalo.Szerializal(adatbazisbeliExcelAllapot);
                 }
             }
         }
@@ -264,8 +264,8 @@ internal static class BevetelezesFolytatasKezelo
             MentettJarulekosKoltsegek = aktualisJarulekosKoltsegek,
             SzamlaVegosszegek = LELTAR.Shared.BevetelezesSzamlaVegosszegek.Olvas(bevetelezesSor),
             MentettSzamlaVegosszegek = LELTAR.Shared.BevetelezesSzamlaVegosszegek.Olvas(bevetelezesSor),
-            ExcelImportAllapot = adatbaziseletExcelAllapot,
-            MentettExcelImportAllapotJson = adatbaziseletExcelAllapotJson
+            ExcelImportAllapot = adatbazisbeliExcelAllapot,
+            MentettExcelImportAllapotJson = adatbazisbeliExcelAllapotJson
         };
         return new BevetelezesFolytatasEredmeny { Sikeres = true, Adatok = adatok };
     }
