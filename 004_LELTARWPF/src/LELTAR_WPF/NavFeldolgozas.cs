@@ -43,14 +43,14 @@ internal sealed class NavAutomatikusFuggosegIndex
             forrasId.ToString()
         };
         string navKulcs = NavBejovoTarolo.SzamlaKulcs(nav.Kivonat);
-        var forrasidk = BeszerzesiForrasAdoszamKezelo.Keres(db, nav.Szamla.BeszallitoAzonositoAdoszam);
-        ertekek.Add(JsonSerializer.Serialize(forrasidk.OrderBy(id => id)));
+        var forrasIdk = BeszerzesiForrasAdoszamKezelo.Keres(db, nav.Szamla.BeszallitoAzonositoAdoszam);
+        ertekek.Add(JsonSerializer.Serialize(forrasIdk.OrderBy(id => id)));
         ertekek.Add(SorKulcs(Sorok("beszallitok").FirstOrDefault(r => r.Field<int>("beszallito_id") == forrasId)));
         ertekek.Add(SorKulcs(db.Tables["bevetelezesek"].Rows.Find(bevetelezesId)));
-        DataRow[] biztostartott = pillanatkepek[bevetelezesId].Concat(tranzakciok[bevetelezesId]).ToArray();
-        ertekek.AddRange(biztostartott.Select(SorKulcs).OrderBy(k => k, StringComparer.Ordinal));
+        DataRow[] bevetelezesSorok = pillanatkepek[bevetelezesId].Concat(tranzakciok[bevetelezesId]).ToArray();
+        ertekek.AddRange(bevetelezesSorok.Select(SorKulcs).OrderBy(k => k, StringComparer.Ordinal));
 
-        var ids = biztostartott.Select(r => r.Field<int?>("termek_id") ?? 0).Where(id => id > 0).ToHashSet();
+        var ids = bevetelezesSorok.Select(r => r.Field<int?>("termek_id") ?? 0).Where(id => id > 0).ToHashSet();
         var kodok = nav.Szamla.Tetelek
             .SelectMany(t => t.SajatKodok.Concat(t.TermekKodok.Where(k => k.Fajta is "OTHER" or "BARCODE" or "GTIN").Select(k => k.Ertek)))
             .Select(k => k?.Trim() ?? "")
