@@ -469,7 +469,6 @@ internal static class NavTortenetiEgyezteto
         IReadOnlyList<NavSzamlaKivonat> navKivonatok = kivonatok ?? [];
         IReadOnlyDictionary<int, NavTortenetiKozvetlenLekerdezesEredmeny> kozvetlenLekerdezesek =
             kozvetlenEredmenyek ?? new Dictionary<int, NavTortenetiKozvetlenLekerdezesEredmeny>();
-        IReadOnlyDictionary<int, NavTortenetiDoneIgazolas>? doneIgazolasaiok = doneIgazolasok;
         NavTortenetiIdoszakAlkalmazas eredmeny = new();
         IReadOnlyDictionary<int, DataRow> legutobbiNavSorok = KeszitLegutobbiNavSorIndexet(adatbazis, kornyezet);
         HashSet<int> elesDoneSzamlaIdk = KeszitElesDoneSzamlaIdIndexet(adatbazis);
@@ -531,8 +530,8 @@ internal static class NavTortenetiEgyezteto
                 continue;
             }
 
-            if (doneIgazolasaiok is not null
-                && (!doneIgazolasaiok.TryGetValue(szamlaId, out NavTortenetiDoneIgazolas? doneIgazolas)
+            if (doneIgazolasok is not null
+                && (!doneIgazolasok.TryGetValue(szamlaId, out NavTortenetiDoneIgazolas? doneIgazolas)
                 || !doneIgazolas.Done))
             {
                 string hiba = $"NAV transactionId: {talalat.TransactionId}. {doneIgazolas?.Uzenet ?? "A transactionId megtalálható, de a DONE állapot nem volt igazolható."}";
@@ -551,7 +550,7 @@ internal static class NavTortenetiEgyezteto
             List<string> ervenyIgazolasok = kozvetlenTalalat
                 ? ["NAV INFO KÖZVETLEN_BIZONYLATSZÁM_EGYEZTETÉS: a transactionId közvetlen NAV-számlalekérdezésből származik."]
                 : KeszitElteresFigyelmezteteseket(szamla, talalat);
-            if (doneIgazolasaiok is not null)
+            if (doneIgazolasok is not null)
                 ervenyIgazolasok.Add("NAV INFO DONE_IGAZOLT: a transactionId külön queryTransactionStatus lekérdezéssel DONE állapotú.");
 
             DataRow navSor = NavTranzakcioKezelo.HozzaadTortenetiEgyeztetest(
@@ -560,7 +559,7 @@ internal static class NavTortenetiEgyezteto
                 talalat.TransactionId!,
                 talalat.Index,
                 string.IsNullOrWhiteSpace(talalat.Muvelet) ? HelyiMuvelet(szamla) : talalat.Muvelet!,
-                doneIgazolasaiok is not null && doneIgazolasaiok.TryGetValue(szamlaId, out NavTortenetiDoneIgazolas? igazolas)
+                doneIgazolasok is not null && doneIgazolasok.TryGetValue(szamlaId, out NavTortenetiDoneIgazolas? igazolas)
                     ? igazolas.StatuszValaszXml
                     : talalat.NyersXml,
                 ervenyIgazolasok,
