@@ -45,13 +45,13 @@ namespace LELTAR_WPF
             _rogzitett = rogzitett;
             hibaText.Text = "";
 
-            var elsoRaszereltek = _tetelek
+            var ujabbTetelek = _tetelek
                 .Skip(_hatar)
                 .ToList();
 
-            var datumosak = elsoRaszereltek.All(tetel => tetel.ElsoIdopont.HasValue);
+            var datumosak = ujabbTetelek.All(tetel => tetel.ElsoIdopont.HasValue);
             datumText.Text = datumosak
-                ? "Az újabb szállítólevél kezdődátuma: " + KijelzesiFormatumKezelo.FormazDatumot(elsoRaszereltek.Min(tetel => tetel.ElsoIdopont!.Value)) + (rogzitett ? "" : " – kattintással rögzítsd")
+                ? "Az újabb szállítólevél kezdődátuma: " + KijelzesiFormatumKezelo.FormazDatumot(ujabbTetelek.Min(tetel => tetel.ElsoIdopont!.Value)) + (rogzitett ? "" : " – kattintással rögzítsd")
                 : "Az elválasztó alatt dátum nélküli tétel van.";
 
             mentesGomb.IsEnabled = rogzitett && datumosak;
