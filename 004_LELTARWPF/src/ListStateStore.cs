@@ -141,13 +141,13 @@ namespace LELTAR_WPF
             var szamlak = db?.Tables["nav_kimeno_keszletek"]?.Rows.Cast<DataRow>()
                 .Where(sor => sor.RowState is not (DataRowState.Detached or DataRowState.Added or
                     DataRowState.Deleted));
-            var onrevizio = db?.Tables["nyugtak"]?.Rows.Cast<DataRow>()
+            var nyugtak = db?.Tables["nyugtak"]?.Rows.Cast<DataRow>()
                 .Where(sor => sor.RowState is not (DataRowState.Detached or DataRowState.Added or
                     DataRowState.Deleted) && sor.Table.Columns.Contains("kibocsato_adoszam")
                     && !sor.IsNull("kibocsato_adoszam"));
             return SajatSzamlak(db)
                 .Concat(szamlak ?? [])
-                .Concat(onrevizio ?? [])
+                .Concat(nyugtak ?? [])
                 .Select(sor => LeltarKibocsatoAdatbazis.Adotorzs(
                     sor.Field<string?>("kibocsato_adoszam")))
                 .Distinct()
@@ -234,15 +234,15 @@ namespace LELTAR_WPF
                 MentHelyben(aktualis with { Revizio = adatok.Helyi.Revizio });
                 return true;
             }
-            var ujda = aktualis is null
+            var mentett = aktualis is null
                 ? tarolo.Uj(adatok.Helyi with { Revizio = 0 })
                 : tarolo.Ment(adatok.Helyi with
                 {
                     Azonosito = aktualis.Azonosito,
                     Revizio = aktualis.Revizio
                 });
-            if (ujda.Azonosito != adatok.Helyi.Azonosito)
-                MentHelyben(adatok.Helyi with { Azonosito = ujda.Azonosito });
+            if (mentett.Azonosito != adatok.Helyi.Azonosito)
+                MentHelyben(adatok.Helyi with { Azonosito = mentett.Azonosito });
             return false;
         }
 
