@@ -115,9 +115,9 @@ internal static class SzovegHatterBiztosito
             return false;
         }
 
-        if (ecset is SolidColorBrush szileCsobesecset)
+        if (ecset is SolidColorBrush tomorEcset)
         {
-            return szileCsobesecset.Color.A >= 64;
+            return tomorEcset.Color.A >= 64;
         }
 
         if (ecset is GradientBrush gradiens)
