@@ -152,15 +152,15 @@ internal static class NavKimenoTermekKotesSzolgaltatas
         {
             throw new InvalidOperationException("A számla NAV-környezete nem azonosítható.");
         }
-        var varositottAdoszam = PartnerAdoszamKezelo.MagyarTorzsszam(cegAdoszam);
+        var cegTorzsszam = PartnerAdoszamKezelo.MagyarTorzsszam(cegAdoszam);
         if (adat?.Kivonat == null || adat.Reszlet == null || !string.IsNullOrEmpty(adat.Hiba) || string.IsNullOrWhiteSpace(adat.Reszlet.NyersXml))
         {
             throw new InvalidOperationException("Előbb a számla teljes tételes adatait kell letölteni.");
         }
 
-        NavKimenoSzamlaAzonossag.Ellenoriz(adat.Kivonat, varositottAdoszam);
+        NavKimenoSzamlaAzonossag.Ellenoriz(adat.Kivonat, cegTorzsszam);
         var visszaolvasott = Ujraolvas(adat);
-        NavKimenoSzamlaAzonossag.Ellenoriz(visszaolvasott, varositottAdoszam);
+        NavKimenoSzamlaAzonossag.Ellenoriz(visszaolvasott, cegTorzsszam);
         if (visszaolvasott.Bizonylatszam != adat.Reszlet.Bizonylatszam
             || visszaolvasott.BeszallitoAzonositoAdoszam != adat.Reszlet.BeszallitoAzonositoAdoszam
             || JsonSerializer.Serialize(visszaolvasott.Tetelek) != JsonSerializer.Serialize(adat.Reszlet.Tetelek))
