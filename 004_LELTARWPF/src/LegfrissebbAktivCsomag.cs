@@ -34,13 +34,13 @@ internal static class LegfrissebbAktivCsomag
         VisszavaltasiFajlok.EllenorizUtat(root);
         Directory.CreateDirectory(root);
         using FileStream lock_ = new(Path.Combine(root, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-        using var multicell = new ProgramCsomagTarolo(Path.Combine(root, "versions"), LELTAR.Shared.LeltarProgramValtozatKezelo.Felhasznaloi).Zar(programId);
+        using var ujCsomag = new ProgramCsomagTarolo(Path.Combine(root, "versions"), LELTAR.Shared.LeltarProgramValtozatKezelo.Felhasznaloi).Zar(programId);
         if (File.Exists(Path.Combine(root, "current.json")))
         {
             using var aktualis = Olvas(root);
-            if (!Version.TryParse(multicell.Model.Verzio, out Version? ujVerzio)
-                || !Version.TryParse(aktualis.Model.Verzio, out Version? reginVerzio)
-                || ujVerzio < reginVerzio)
+            if (!Version.TryParse(ujCsomag.Model.Verzio, out Version? ujVerzio)
+                || !Version.TryParse(aktualis.Model.Verzio, out Version? regiVerzio)
+                || ujVerzio < regiVerzio)
                 throw new InvalidDataException("Régebbi vagy ismeretlen változat nem írhatja felül a legfrissebbet.");
         }
         VisszavaltasiFajlok.IrAtomikusan(Path.Combine(root, "current.json"), new LegfrissebbValtozat { Formatum = 1, ProgramId = programId });
