@@ -39,26 +39,26 @@ namespace LELTAR_WPF
             }
 
             bool savos = !szabadGeometria && sablon.Elrendezes == CimkeElrendezes.Savos;
-            int latharosSavok = savos
+            int lathatoSavok = savos
                 ? System.Linq.Enumerable.Count(sablon.Objektumok, o => o.Lathato)
                 : 0;
-            decimal latharoMagassagOsszeg = savos
+            decimal lathatoMagassagOsszeg = savos
                 ? sablon.Objektumok.Where(o => o.Lathato).Sum(o => (decimal)o.Height)
                 : 0m;
-            if (latharosSavok > cel.Height)
+            if (lathatoSavok > cel.Height)
             {
                 throw new InvalidOperationException(
                     "A látható objektumok sávjai nem férnek el a címkén.");
             }
             int savAlso = 0;
             int savBevitel = 0;
-            decimal latharoSavOsszeg = 0m;
+            decimal lathatoSavOsszeg = 0m;
             foreach (CimkeObjektum objektum in sablon.Objektumok)
             {
                 if (savos && objektum.Lathato)
                 {
-                    latharoSavOsszeg += objektum.Height;
-                    int savTeteje = ++savBevitel + (int)((cel.Height - latharosSavok) * latharoSavOsszeg / latharoMagassagOsszeg);
+                    lathatoSavOsszeg += objektum.Height;
+                    int savTeteje = ++savBevitel + (int)((cel.Height - lathatoSavok) * lathatoSavOsszeg / lathatoMagassagOsszeg);
                     objektumok.Add(SzarmaztatObjektum(
                         objektum,
                         new CimkeTeglalap(0, savAlso, cel.Width, savTeteje - savAlso),
@@ -232,10 +232,10 @@ namespace LELTAR_WPF
 
             if (objektum is CimkeVonalkodObjektum vonalkod && vonalkod.PxPerModule > 0)
             {
-                long felsEld = 10L * vonalkod.PxPerModule;
-                return objektum.X + felsEld < 0L ||
+                long quietZonePx = CimkeCode128C.QuietZoneModulok * (long)vonalkod.PxPerModule;
+                return objektum.X + quietZonePx < 0L ||
                        objektum.Y < 0 ||
-                       objektum.X + 110L * vonalkod.PxPerModule - felsEld > safe.Width ||
+                       objektum.X + 110L * vonalkod.PxPerModule - quietZonePx > safe.Width ||
                        objektum.Y + (long)objektum.Height > safe.Height;
             }
 
