@@ -54,7 +54,7 @@ namespace LELTAR_WPF
                 szamlatHasonlit);
             bool nincsKapcsolat = !BevetelezesiMunkalapMod &&
                                   kapcsolat is null;
-            bool nincsEgyAetelPar = nincsKapcsolat &&
+            bool nincsEgyTetelPar = nincsKapcsolat &&
                                      bal.Length > 0 &&
                                      szamlaLista.SelectedItem
                                          is NavBejovoSzamlaListaSor
@@ -76,7 +76,7 @@ namespace LELTAR_WPF
                 kivalasztottBevetelezes.Bizonylat is { Lezart: true } biz &&
                 !biz.Ervenytelenitve;
             tetelLista.SetValue(AlsoTetelMasodikSzintSzinezesePropertyKey,
-                szamlatHasonlit || nincsEgyAetelPar);
+                szamlatHasonlit || nincsEgyTetelPar);
             bevetelezesTetelLista.SetValue(AlsoTetelMasodikSzintSzinezesePropertyKey,
                 szamlatHasonlit || bevetelezesKapcsolatTetelHasonlit);
             bool mentett = MasodikSzintEllenorzott(kapcsolat, bal, jobb);
