@@ -85,9 +85,9 @@ internal static class TermekTablaCikkszamMegjelenitesKezelo
 
     private static IReadOnlyDictionary<int, string> KeszitBeszallitoNevIndexet(DataSet adatbazis)
     {
-        var indx = new Dictionary<int, string>();
+        var beszallitoNevek = new Dictionary<int, string>();
         var tabla = adatbazis?.Tables["beszallitok"];
-        if (tabla == null || !tabla.Columns.Contains("beszallito_id") || !tabla.Columns.Contains("beszallito_nev")) return indx;
+        if (tabla == null || !tabla.Columns.Contains("beszallito_id") || !tabla.Columns.Contains("beszallito_nev")) return beszallitoNevek;
         foreach (DataRow sor in tabla.Rows)
         {
             if (sor.RowState == DataRowState.Deleted || sor.RowState == DataRowState.Detached ||
@@ -97,9 +97,9 @@ internal static class TermekTablaCikkszamMegjelenitesKezelo
             }
             int azonosito = Convert.ToInt32(sor["beszallito_id"]);
             string nev = Convert.ToString(sor["beszallito_nev"])?.Trim() ?? "";
-            if (nev.Length > 0 && !indx.ContainsKey(azonosito)) indx.Add(azonosito, nev);
+            if (nev.Length > 0 && !beszallitoNevek.ContainsKey(azonosito)) beszallitoNevek.Add(azonosito, nev);
         }
-        return indx;
+        return beszallitoNevek;
     }
 }
 
