@@ -7,16 +7,16 @@ namespace LELTAR_WPF
     {
         internal static SzamlaKimenetiUt Kivalaszt(string szamlaKategoria)
         {
-            string kateg = SzamlaKategoriaKezelo.Normalizal(szamlaKategoria);
+            string kategoria = SzamlaKategoriaKezelo.Normalizal(szamlaKategoria);
 
-            if (string.Equals(kateg, "NORMAL", StringComparison.Ordinal))
+            if (string.Equals(kategoria, "NORMAL", StringComparison.Ordinal))
                 return SzamlaKimenetiUt.A4;
 
-            if (string.Equals(kateg, "SIMPLIFIED", StringComparison.Ordinal))
+            if (string.Equals(kategoria, "SIMPLIFIED", StringComparison.Ordinal))
                 return SzamlaKimenetiUt.Blokk80Mm;
 
             throw new InvalidOperationException(
-                "Ismeretlen számlakategóriához nem választható nyomtatási út: " + kateg + ".");
+                "Ismeretlen számlakategóriához nem választható nyomtatási út: " + kategoria + ".");
         }
 
         internal static string GombFelirat(string szamlaKategoria)
