@@ -172,9 +172,9 @@ namespace LELTAR_WPF
 
             panel.Children.Add(KeszitKulcsErtekSort("ÖSSZESEN:", FormazPenzFt(adatok.BruttoVegosszeg),
                 PontDipre(11), FontWeights.Bold));
-            bool karosDokumentum = adatok.KorrekcioTeljesBrutto.HasValue &&
+            bool korrekciosFizetessel = adatok.KorrekcioTeljesBrutto.HasValue &&
                 adatok.KorrekcioKorabbanFizetett.HasValue;
-            if (karosDokumentum)
+            if (korrekciosFizetessel)
             {
                 decimal modositottTeljesBrutto = adatok.KorrekcioTeljesBrutto.Value;
                 panel.Children.Add(KeszitKulcsErtekSort("Módosított teljes bruttó:",
@@ -185,7 +185,7 @@ namespace LELTAR_WPF
                 panel.Children.Add(KeszitKulcsErtekSort("Korábban ténylegesen fizetett:",
                     FormazPenzFt(adatok.KorrekcioKorabbanFizetett.Value), PontDipre(9), FontWeights.Normal));
             }
-            if (!adatok.NavAdatNezet && (karosDokumentum || adatok.FizetendoOsszeg != adatok.BruttoVegosszeg))
+            if (!adatok.NavAdatNezet && (korrekciosFizetessel || adatok.FizetendoOsszeg != adatok.BruttoVegosszeg))
             {
                 Grid fizetendoSor = KeszitKulcsErtekSort(
                     adatok.FizetendoOsszeg < 0 ? "VISSZAJÁRÓ:" : "FIZETENDŐ:",
