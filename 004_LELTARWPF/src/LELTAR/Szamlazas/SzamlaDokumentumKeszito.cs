@@ -556,11 +556,11 @@ internal static class SzamlaDokumentumKeszito
             BorderThickness = new Thickness(0, 1.5, 0, 1.5)
         };
 
-        var lapi = new Table { CellSpacing = 0 };
+        var fizetendoTabla = new Table { CellSpacing = 0 };
         double kiemeltSzamOszlopSzelesseg = MerPenzOszlopSzelesseget(
             adatok.FizetendoOsszeg, KiemeltVegosszegBetumeret, FontWeights.Bold);
-        lapi.Columns.Add(new TableColumn { Width = new GridLength(Math.Max(1, szelesseg - 16 - kiemeltSzamOszlopSzelesseg)) });
-        lapi.Columns.Add(new TableColumn { Width = new GridLength(kiemeltSzamOszlopSzelesseg) });
+        fizetendoTabla.Columns.Add(new TableColumn { Width = new GridLength(Math.Max(1, szelesseg - 16 - kiemeltSzamOszlopSzelesseg)) });
+        fizetendoTabla.Columns.Add(new TableColumn { Width = new GridLength(kiemeltSzamOszlopSzelesseg) });
         var sor = new TableRow();
         sor.Cells.Add(KeszitOsszesitoCellat(adatok.FizetendoOsszeg < 0 ? "Visszajáró végösszeg:" : "Fizetendő végösszeg:", TextAlignment.Right, FontWeights.Bold, KiemeltVegosszegBetumeret, 3));
         sor.Cells.Add(KeszitOsszesitoPenzCellat(adatok.FizetendoOsszeg, FontWeights.Bold, KiemeltVegosszegBetumeret, 3));
@@ -572,8 +572,8 @@ internal static class SzamlaDokumentumKeszito
 
         var csoport = new TableRowGroup();
         csoport.Rows.Add(sor);
-        lapi.RowGroups.Add(csoport);
-        keret.Blocks.Add(lapi);
+        fizetendoTabla.RowGroups.Add(csoport);
+        keret.Blocks.Add(fizetendoTabla);
         keret.Blocks.Add(new Paragraph(new Run("Azaz: " + MagyarOsszegSzoveg.Formaz(adatok.FizetendoOsszeg)))
         {
             Margin = new Thickness(5, 4, 5, 0),
