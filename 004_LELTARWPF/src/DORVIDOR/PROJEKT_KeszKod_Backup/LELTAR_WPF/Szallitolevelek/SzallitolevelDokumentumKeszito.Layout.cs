@@ -313,12 +313,12 @@ internal static class SzallitolevelDokumentumKeszito
         TableRowGroup torzs = new();
         if (tetelek == null || tetelek.Count == 0)
         {
-            TableRow ureSor = new();
-            TableCell ureCella = KeszitTablaCellat("A szállítólevél még nem tartalmaz tételt.", TextAlignment.Center);
-            ureCella.ColumnSpan = fejlecek.Length;
-            ureCella.Padding = new Thickness(8, 18, 8, 18);
-            ureSor.Cells.Add(ureCella);
-            torzs.Rows.Add(ureSor);
+            TableRow uresSor = new();
+            TableCell uresCella = KeszitTablaCellat("A szállítólevél még nem tartalmaz tételt.", TextAlignment.Center);
+            uresCella.ColumnSpan = fejlecek.Length;
+            uresCella.Padding = new Thickness(8, 18, 8, 18);
+            uresSor.Cells.Add(uresCella);
+            torzs.Rows.Add(uresSor);
         }
         else
         {
@@ -351,13 +351,13 @@ internal static class SzallitolevelDokumentumKeszito
         bool afaTablaKell = A4OsszesitoSzabaly.KellKulcsonkentiAfaTabla(afaSavokSzama);
         string egyetlenAfaFelirat = afaSavokSzama == 1 ? adatok.AfaOsszesitesek[0].AfaFelirat : "";
 
-        Table atlo = new()
+        Table osszesitoTabla = new()
         {
             CellSpacing = 0,
             Margin = new Thickness(0, 0, 0, 16)
         };
-        atlo.Columns.Add(new TableColumn { Width = new GridLength(3, GridUnitType.Star) });
-        atlo.Columns.Add(new TableColumn { Width = new GridLength(2, GridUnitType.Star) });
+        osszesitoTabla.Columns.Add(new TableColumn { Width = new GridLength(3, GridUnitType.Star) });
+        osszesitoTabla.Columns.Add(new TableColumn { Width = new GridLength(2, GridUnitType.Star) });
 
         TableRowGroup csoport = new();
         TableRow sor = new();
@@ -428,8 +428,8 @@ internal static class SzallitolevelDokumentumKeszito
         ertekTabla.RowGroups.Add(ertekCsoport);
         sor.Cells.Add(new TableCell(ertekTabla) { Padding = new Thickness(10, 0, 0, 0) });
         csoport.Rows.Add(sor);
-        atlo.RowGroups.Add(csoport);
-        return atlo;
+        osszesitoTabla.RowGroups.Add(csoport);
+        return osszesitoTabla;
     }
 
     private static void HozzaadTartozasSort(TableRowGroup csoport, SzallitolevelMegjelenitesiAdatok adatok)
