@@ -404,7 +404,7 @@ internal static partial class NavMasodikSzintKezelo
 
             TortenetiOsszegek helyiCsoportonkent = default;
             TortenetiOsszegek elteresOsszesen = default;
-            int tenyEgysorosCsoportok = 0;
+            int elteroCsoportok = 0;
             var afaCsoportok = new Dictionary<(decimal Kulcs, bool Fad), (int Sorok, TortenetiOsszegek Osszeg)>();
             foreach (var csoport in parok.GroupBy(p => p.Jobb))
             {
@@ -420,7 +420,7 @@ internal static partial class NavMasodikSzintKezelo
                 helyiCsoportonkent += helyiOsszeg;
                 if (elteres != default)
                 {
-                    tenyEgysorosCsoportok++;
+                    elteroCsoportok++;
                     elteresOsszesen += elteres;
                     var forditottAfa = NavBevetelezesTermekPotlasKezelo.ForditottAfa(nav.Tetel);
                     var kulcs = (forditottAfa ? 0m : helyi.Afa, forditottAfa);
@@ -438,7 +438,7 @@ internal static partial class NavMasodikSzintKezelo
             }
 
             var vegEltero = new TortenetiOsszegek(netto, afa, brutto).AbszolutElteres(helyiCsoportonkent);
-            var vegHatar = TortenetiElteresHatar(tenyEgysorosCsoportok);
+            var vegHatar = TortenetiElteresHatar(elteroCsoportok);
             return vegEltero.HataronBelul(vegHatar)
                 && elteresOsszesen.HataronBelul(vegHatar)
                 && afaCsoportok.Values.All(csoport =>
@@ -665,11 +665,11 @@ internal static partial class NavMasodikSzintKezelo
             return false;
         try
         {
-            var navNettotorles = Math.Abs(mennyiseg);
+            var abszolutMennyiseg = Math.Abs(mennyiseg);
             var navNetto = egysegar;
             var kozoltKedvezmeny = kedvezmeny.Osszeg * Math.Sign(mennyiseg);
             var becsultKedvezmenyesNavNetto = BeszerzesiKedvezmeny.Szamol(
-                navNettotorles, navNetto, kozoltKedvezmeny, kedvezmeny.Arany).EgysegarNetto;
+                abszolutMennyiseg, navNetto, kozoltKedvezmeny, kedvezmeny.Arany).EgysegarNetto;
             var becsultNavNetto = mennyiseg == helyi.Mennyiseg
                 ? becsultKedvezmenyesNavNetto
                 : becsultKedvezmenyesNavNetto * mennyiseg / helyi.Mennyiseg;
@@ -814,9 +814,9 @@ internal static partial class NavMasodikSzintKezelo
             return null;
         }
 
-        var mindentol_fuggetlenul_egyezik = netto_fogadhato || kedvezmenyesNettoEgyezik
+        var egyezik = netto_fogadhato || kedvezmenyesNettoEgyezik
             || csomagbanEgyezik || csomagetEgyezes;
-        if (!netto || (!mindentol_fuggetlenul_egyezik && (!kedvezmenyesEgysegarIlletekezik || !meny
+        if (!netto || (!egyezik && (!kedvezmenyesEgysegarIlletekezik || !meny
                 || !KerekitettSorNettoEgyezik(nav, helyi))))
             return $"A(z) {nav.Sorszam}. tételnél eltér a mennyiség, a nettó egységár vagy a nettó sorösszeg.";
 
