@@ -13,10 +13,10 @@ internal sealed class NavKategoriaHatterFenyKonverter : IValueConverter
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         var keret = new RectangleGeometry(new Rect(0, 0, 1, 1));
-        var recept = new DrawingGroup();
-        recept.Children.Add(new GeometryDrawing(value as Brush, null, keret));
-        recept.Children.Add(new GeometryDrawing(new SolidColorBrush(Color.FromArgb(0x2E, 0xFF, 0xFF, 0xFF)), null, keret));
-        return new DrawingBrush(recept);
+        var rajz = new DrawingGroup();
+        rajz.Children.Add(new GeometryDrawing(value as Brush, null, keret));
+        rajz.Children.Add(new GeometryDrawing(new SolidColorBrush(Color.FromArgb(0x2E, 0xFF, 0xFF, 0xFF)), null, keret));
+        return new DrawingBrush(rajz);
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
