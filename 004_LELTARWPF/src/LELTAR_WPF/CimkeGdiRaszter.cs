@@ -343,10 +343,10 @@ internal static class CimkeGdiRaszter
             }
             var kivalasztottHatar = (double)fontPixelMagassag * (hatar.Felso - hatar.Also);
             var kivalasztottHatarPixelben = Math.Ceiling(kivalasztottHatar);
-            var szoveg_hianyzik_nyomtatasi_szelessegbol =
+            var szovegKilog =
                 meret.Width > objektum.Width
                 || kivalasztottHatarPixelben > objektum.Height;
-            var hianyTxt = szoveg_hianyzik_nyomtatasi_szelessegbol ? "A szöveg nem fér el a címkén." : null;
+            var hianyTxt = szovegKilog ? "A szöveg nem fér el a címkén." : null;
             int rajzX = meret.Width > objektum.Width
                 && objektum is CimkeRenderSzovegObjektum { Adatforras: CimkeAdatforras.TermekNev }
                 ? objektum.X

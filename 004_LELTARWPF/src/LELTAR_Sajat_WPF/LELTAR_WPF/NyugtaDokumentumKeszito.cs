@@ -100,11 +100,11 @@ namespace LELTAR_WPF
                     ? driverNyomtathatoSzelessegDip.Value
                     : MillimeterDipre(AlapertelmezettNyomtathatoSzelessegMillimeter);
 
-            double biztonsagoSzelesseg =
+            double biztonsagosSzelesseg =
                 Math.Min(PapirSzelessegDip, nyomtathatoSzelesseg) -
                 MillimeterDipre(NyomtatasiBiztonsagiMargoMillimeter);
 
-            return Math.Max(MillimeterDipre(58.0), biztonsagoSzelesseg);
+            return Math.Max(MillimeterDipre(58.0), biztonsagosSzelesseg);
         }
 
         internal static double PontDipre(double pont)

@@ -205,7 +205,7 @@ namespace LELTAR_WPF
         internal static string KeszitCimet(string orszag, string iranyitoszam, string varos, string cim)
         {
             List<string> sorok = new List<string>();
-            string kodosTelepules = string.Join(
+            string iranyitoszamosTelepules = string.Join(
                 " ",
                 new[] { Tisztit(iranyitoszam), Tisztit(varos) }.Where(ertek => !string.IsNullOrWhiteSpace(ertek)));
 
@@ -213,7 +213,7 @@ namespace LELTAR_WPF
             string utcaSor = Tisztit(cim);
 
             if (!string.IsNullOrWhiteSpace(orszagSor)) sorok.Add(orszagSor);
-            if (!string.IsNullOrWhiteSpace(kodosTelepules)) sorok.Add(kodosTelepules);
+            if (!string.IsNullOrWhiteSpace(iranyitoszamosTelepules)) sorok.Add(iranyitoszamosTelepules);
             if (!string.IsNullOrWhiteSpace(utcaSor)) sorok.Add(utcaSor);
 
             return string.Join("\n", sorok);

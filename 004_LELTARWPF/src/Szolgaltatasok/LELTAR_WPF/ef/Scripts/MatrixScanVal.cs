@@ -225,14 +225,14 @@ sealed class CimkeNyomtatoPlatform : ICimkeNyomtatoPlatform
                 DeleteDC(_dc);
                 _dc = IntPtr.Zero;
 
-                CimkePapirMeret eletMeret;
+                CimkePapirMeret hordozoMeret;
                 bool alkalmazva;
                 using (var converter = new PrintTicketConverter(nyomtatoNev, 1))
                 using (var inStream = converter.ConvertDevModeToPrintTicket(devmodeBytes).GetXmlStream()) {
                     var ticket = System.Xml.Linq.XDocument.Load(inStream);
                     var aktualis = CimkeDriverMeretKezelo.Kiolvas(ticket);
-                    eletMeret = CimkeDriverMeretKezelo.HordozoMeret(meret, aktualis, alapPapirMeret);
-                    alkalmazva = eletMeret.SzelessegMm == meret.SzelessegMm && eletMeret.MagassagMm == meret.MagassagMm;
+                    hordozoMeret = CimkeDriverMeretKezelo.HordozoMeret(meret, aktualis, alapPapirMeret);
+                    alkalmazva = hordozoMeret.SzelessegMm == meret.SzelessegMm && hordozoMeret.MagassagMm == meret.MagassagMm;
                     var ticketDoc = CimkeDriverMeretKezelo.Beallit(ticket, meret);
                     using (var outStream = new MemoryStream()) {
                         ticketDoc.Save(outStream);
@@ -254,8 +254,8 @@ sealed class CimkeNyomtatoPlatform : ICimkeNyomtatoPlatform
                 {
                     devmode.Fields = (devmode.Fields & ~DmForm) | DmPaperSize | DmPaperLength | DmPaperWidth;
                     devmode.Paper = 0;
-                    devmode.Length = (short)(eletMeret.MagassagMm * 10m);
-                    devmode.Width = (short)(eletMeret.SzelessegMm * 10m);
+                    devmode.Length = (short)(hordozoMeret.MagassagMm * 10m);
+                    devmode.Width = (short)(hordozoMeret.SzelessegMm * 10m);
                     devmode.Form = "";
                 }
                 devmode.Scale = 100;
@@ -282,7 +282,7 @@ sealed class CimkeNyomtatoPlatform : ICimkeNyomtatoPlatform
                     ? devmode.Width / 10m : (decimal)fizikaiSzelessegMm;
                 PapirMagassagMm = (devmode.Fields & DmPaperLength) != 0 && devmode.Length > 0
                     ? devmode.Length / 10m : (decimal)fizikaiMagassagMm;
-                CimkeDriverMeretKezelo.Ellenoriz(eletMeret, new CimkePapirMeret(PapirSzelessegMm, PapirMagassagMm));
+                CimkeDriverMeretKezelo.Ellenoriz(hordozoMeret, new CimkePapirMeret(PapirSzelessegMm, PapirMagassagMm));
                 Check(Math.Abs(fizikaiSzelessegMm - (double)PapirSzelessegMm) < 0.3 &&
                       Math.Abs(fizikaiMagassagMm - (double)PapirMagassagMm) < 0.3,
                     "A driver fizikai papírmérete eltér az elfogadott hordozómérettől. Ellenőrizd a nyomtató papírbeállításait.");
