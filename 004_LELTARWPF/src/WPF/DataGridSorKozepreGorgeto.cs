@@ -162,12 +162,12 @@ internal sealed class DataGridSorKozepreGorgeto
         object utolsoElem = racs.Items[racs.Items.Count - 1];
         foreach (KeyValuePair<DataGridRow, Thickness> eredeti in eredetiMargok.ToArray())
         {
-            Thickness liveJelenMargo = eredeti.Value;
+            Thickness eredetiMargo = eredeti.Value;
             Thickness ujMargo = new(
-                liveJelenMargo.Left,
-                liveJelenMargo.Top + (ReferenceEquals(eredeti.Key.Item, elsoElem) ? felezo : 0),
-                liveJelenMargo.Right,
-                liveJelenMargo.Bottom + (ReferenceEquals(eredeti.Key.Item, utolsoElem) ? felezo : 0));
+                eredetiMargo.Left,
+                eredetiMargo.Top + (ReferenceEquals(eredeti.Key.Item, elsoElem) ? felezo : 0),
+                eredetiMargo.Right,
+                eredetiMargo.Bottom + (ReferenceEquals(eredeti.Key.Item, utolsoElem) ? felezo : 0));
             if (eredeti.Key.Margin != ujMargo) eredeti.Key.SetCurrentValue(FrameworkElement.MarginProperty, ujMargo);
         }
     }

@@ -105,12 +105,12 @@ namespace LELTAR_WPF
             var jobb = tulajdonosHelye.X + tulajdonos.ActualWidth - KulsoMargo - szelesseg;
             var felso = tulajdonosHelye.Y + KulsoMargo;
             var also = tulajdonosHelye.Y + tulajdonos.ActualHeight - KulsoMargo - magassag;
-            var koztepeX = tulajdonosHelye.X + (tulajdonos.ActualWidth - szelesseg) / 2;
-            var koztepeY = tulajdonosHelye.Y + (tulajdonos.ActualHeight - magassag) / 2;
+            var kozepX = tulajdonosHelye.X + (tulajdonos.ActualWidth - szelesseg) / 2;
+            var kozepY = tulajdonosHelye.Y + (tulajdonos.ActualHeight - magassag) / 2;
 
             ablak.WindowStartupLocation = WindowStartupLocation.Manual;
-            ablak.Left = Korlatoz(koztepeX, bal, jobb);
-            ablak.Top = Korlatoz(koztepeY, felso, also);
+            ablak.Left = Korlatoz(kozepX, bal, jobb);
+            ablak.Top = Korlatoz(kozepY, felso, also);
         }
 
         private static Point TulajdonosBalFelso(Window tulajdonos)
