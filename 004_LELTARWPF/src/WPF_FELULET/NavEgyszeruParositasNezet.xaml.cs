@@ -184,9 +184,9 @@ public partial class NavEgyszeruParositasNezet : UserControl
     private NavEgyszeruParok AutomatikusanKot(NavEgyszeruParok state)
     {
         NavEgyszeruPar[] eloParok = EloParok(state);
-        NavEgyszeruPar[] autParok = NavEgyszeruParosito.AutomatikusParok(
+        NavEgyszeruPar[] automatikusParok = NavEgyszeruParosito.AutomatikusParok(
             Aruszamlak, bevetelezesek, eloParok, state.Kizarasok);
-        return state with { Parok = [.. eloParok, .. autParok] };
+        return state with { Parok = [.. eloParok, .. automatikusParok] };
     }
 
     private void MutatListakat()

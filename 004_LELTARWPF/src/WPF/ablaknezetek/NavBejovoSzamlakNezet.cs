@@ -87,10 +87,10 @@ public partial class NavBejovoSzamlakNezet : System.Windows.Controls.UserControl
         }
         if (valtozott)
         {
-            var munkMentesiHiba = MentFuggoJavitasiPiszkozatot();
-            if (munkMentesiHiba != null)
+            var mentesiHiba = MentFuggoJavitasiPiszkozatot();
+            if (mentesiHiba != null)
             {
-                hatterAllapotSzoveg.Text = munkMentesiHiba;
+                hatterAllapotSzoveg.Text = mentesiHiba;
                 return;
             }
             UritJavitasiPiszkozatot();
