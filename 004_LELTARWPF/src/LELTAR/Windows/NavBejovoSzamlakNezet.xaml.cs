@@ -28,7 +28,7 @@ public partial class NavBejovoSzamlakNezet : UserControl
         var ujMunkalap = munkalap.Adatok;
         ujMunkalap.BeszallitoId = javaslat.ForrasId;
         ujMunkalap.Szamlaszam = javaslat.Nav.Szamla.Bizonylatszam;
-        if (javaslat.Nav.Szamla.KiallitasDatuma is { } kelet) ujMunkalap.SzamlaKelte = kelet.Date;
+        if (javaslat.Nav.Szamla.KiallitasDatuma is { } kelte) ujMunkalap.SzamlaKelte = kelte.Date;
         ujMunkalap.SzamlaVegosszegek = new BevetelezesSzamlaVegosszegek(vegosszegek.Netto, vegosszegek.Brutto);
         var kedvezmenyek = NavBejovoSzamlaOlvaso.OlvasTetelekKedvezmenyeit(szamla, javaslat.Nav.Kivonat.KotegIndex);
         var munkasorok = new Dictionary<int, DataRow>();
@@ -50,18 +50,18 @@ public partial class NavBejovoSzamlakNezet : UserControl
         foreach (var par in tetelek.Parok.Where(par => tetelek.Jobb[par.Jobb].TermekId > 0))
         {
             var munkasor = munkasorok[par.Jobb];
-            var konyvesor = tetelek.Bal[par.Bal].Tetel;
+            var navTetel = tetelek.Bal[par.Bal].Tetel;
             var leltarSor = adatbazis.Tables["leltar"].Rows.Find(tetelek.Jobb[par.Jobb].TermekId)!;
-            var csomagKeszlet = kedvezmenyek.GetValueOrDefault(konyvesor.Sorszam);
+            var csomagKeszlet = kedvezmenyek.GetValueOrDefault(navTetel.Sorszam);
             var szabalyKulcs = CsomagSzabalyKulcs(tetelek.Bal[par.Bal], leltarSor, javaslat.ForrasId);
             var csomagszabaly = kapcsolatok?.CsomagSzabalyok.FirstOrDefault(szabaly => szabaly.Kulcs == szabalyKulcs)?.Atvaltas;
-            var ujSor = NavBevetelezesAdatatveteliKezelo.AtveteliCsomagvaltas(konyvesor, munkasor, csomagszabaly, csomagKeszlet);
+            var ujSor = NavBevetelezesAdatatveteliKezelo.AtveteliCsomagvaltas(navTetel, munkasor, csomagszabaly, csomagKeszlet);
             using var mintaTabla = ujMunkalap.TetelTabla.Clone();
             var elotte = NavBevetelezesTermekPotlasKezelo.Elokeszit(
                 new BevetelezesiMunkalapAdatok(mintaTabla) { Lezart = true, BevetelezesId = ujMunkalap.BevetelezesId },
-                leltarSor, konyvesor, ujSor, csomagKeszlet, true,
+                leltarSor, navTetel, ujSor, csomagKeszlet, true,
                 (munkasor.Field<decimal>("Áfa"), munkasor.Field<bool>("FAD")),
-                NavMentettForrasParosito.MegorzottForrasKulcs(javaslat.Nav.Szamla, konyvesor.Sorszam, javaslat.Nav.Kivonat.KotegIndex, tetelek.Jobb[par.Jobb].TermekId,
+                NavMentettForrasParosito.MegorzottForrasKulcs(javaslat.Nav.Szamla, navTetel.Sorszam, javaslat.Nav.Kivonat.KotegIndex, tetelek.Jobb[par.Jobb].TermekId,
                     BevetelezesNavForras.Ervenyes(munkasor)?.Kulcs));
             if (BevetelezesEladasiArEllenorzo.TetelHiba(elotte, leltarSor) is not null) return null;
             if (BevetelezesCsomagAdatok.Olvas(elotte) is { } ujCsomag &&
@@ -79,16 +79,16 @@ public partial class NavBejovoSzamlakNezet : UserControl
         var ujtetelek = new Dictionary<int, DataRow>();
         foreach (var (balSor, ujtermekId) in helyettesitok)
         {
-            var konyvesor = tetelek.Bal[balSor];
+            var navSor = tetelek.Bal[balSor];
             var leltarSor = adatbazis.Tables["leltar"].Rows.Find(ujtermekId)!;
-            var szabalyKulcs = CsomagSzabalyKulcs(konyvesor, leltarSor, javaslat.ForrasId);
+            var szabalyKulcs = CsomagSzabalyKulcs(navSor, leltarSor, javaslat.ForrasId);
             var csomagszabaly = kapcsolatok?.CsomagSzabalyok
                 .FirstOrDefault(szabaly => szabaly.Kulcs == szabalyKulcs)?.Atvaltas;
-            var ujtetel = NavBevetelezesTermekPotlasKezelo.Elokeszit(ujMunkalap, leltarSor, konyvesor.Tetel, csomagszabaly,
-                kedvezmenyek.GetValueOrDefault(konyvesor.Tetel.Sorszam),
+            var ujtetel = NavBevetelezesTermekPotlasKezelo.Elokeszit(ujMunkalap, leltarSor, navSor.Tetel, csomagszabaly,
+                kedvezmenyek.GetValueOrDefault(navSor.Tetel.Sorszam),
                 true,
                 null,
-                NavBevetelezesKoltsegPotlasKezelo.ForrasKulcs(szamla, konyvesor.Tetel.Sorszam, javaslat.Nav.Kivonat.KotegIndex));
+                NavBevetelezesKoltsegPotlasKezelo.ForrasKulcs(szamla, navSor.Tetel.Sorszam, javaslat.Nav.Kivonat.KotegIndex));
             if (BevetelezesEladasiArEllenorzo.TetelHiba(ujtetel, leltarSor) is not null) return null;
             ujMunkalap.TetelTabla.Rows.Add(ujtetel);
             ujtetelek.Add(balSor, ujtetel);
