@@ -37,7 +37,7 @@ internal static class NavEgyszeruParosito
     {
         HashSet<string> foglaltSzamlak = mentett.Select(p => p.SzamlaKulcs).ToHashSet();
         HashSet<int> foglaltBevetelezesek = mentett.Select(p => p.BevetelezesId).ToHashSet();
-        HashSet<NavEgyszeruPar> tiltottPairok = kizarasok.ToHashSet();
+        HashSet<NavEgyszeruPar> tiltottParok = kizarasok.ToHashSet();
 
         ILookup<int?, BevetelezesListaElem> boltAllomany = bevetelezesek
             .Where(b => b is not null && !b.Ervenytelenitve
@@ -59,7 +59,7 @@ internal static class NavEgyszeruParosito
 
                 NavEgyszeruPar par = new(nav.Kulcs, bv.BevetelezesId,
                     NavBevetelezesParositasTarolo.BevetelezesKulcs(bv));
-                if (tiltottPairok.Contains(par))
+                if (tiltottParok.Contains(par))
                 {
                     continue;
                 }
@@ -94,15 +94,15 @@ internal static class NavEgyszeruParosito
             IEnumerable<NavEgyszeruJelolt> bevOldalrol = jeloltek
                 .GroupBy(j => j.Par.BevetelezesId).SelectMany(EgyertelmuLegjobb);
 
-            NavEgyszeruPar[] testi = szamlaOldalrol.Intersect(bevOldalrol).Select(j => j.Par).ToArray();
-            if (testi.Length == 0)
+            NavEgyszeruPar[] kozosParok = szamlaOldalrol.Intersect(bevOldalrol).Select(j => j.Par).ToArray();
+            if (kozosParok.Length == 0)
             {
                 break;
             }
 
-            eredmeny.AddRange(testi);
-            HashSet<string> szamlakKotve = testi.Select(p => p.SzamlaKulcs).ToHashSet();
-            HashSet<int> bevetelezesekKotve = testi.Select(p => p.BevetelezesId).ToHashSet();
+            eredmeny.AddRange(kozosParok);
+            HashSet<string> szamlakKotve = kozosParok.Select(p => p.SzamlaKulcs).ToHashSet();
+            HashSet<int> bevetelezesekKotve = kozosParok.Select(p => p.BevetelezesId).ToHashSet();
             jeloltek = jeloltek
                 .Where(j => !szamlakKotve.Contains(j.Par.SzamlaKulcs)
                             && !bevetelezesekKotve.Contains(j.Par.BevetelezesId))
