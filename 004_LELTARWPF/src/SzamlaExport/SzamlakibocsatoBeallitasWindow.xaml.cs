@@ -277,9 +277,9 @@ namespace LELTAR_WPF
                 ablak.Content = tartalom;
                 if (ablak.ShowDialog() == true && irany is not null)
                 {
-                    var teszesKell = kapcsolat!.Egyeztet(egyeztetes, irany.Value);
+                    var atveve = kapcsolat!.Egyeztet(egyeztetes, irany.Value);
                     BetoltMezoket(kapcsolat.Betolt());
-                    helyiAdatAtveve |= teszesKell;
+                    helyiAdatAtveve |= atveve;
                 }
             }
             catch (Exception ex)
