@@ -273,14 +273,14 @@ namespace LELTAR_WPF
 
             bool vanHitelesTetel = osszegzes.MeglevoTetelReszek.Any(r =>
                 string.Equals((r.ElviteliRendezes ?? "").Trim(), "hitel", StringComparison.OrdinalIgnoreCase));
-            bool vanSelfSzamuraTetel = osszegzes.MeglevoTetelReszek.Any(r =>
+            bool vanNemHitelesTetel = osszegzes.MeglevoTetelReszek.Any(r =>
                 !string.IsNullOrWhiteSpace(r.ElviteliRendezes) &&
                 !string.Equals((r.ElviteliRendezes ?? "").Trim(), "hitel", StringComparison.OrdinalIgnoreCase));
 
             osszegzes.FizetesiModValaszthato =
                 letrehozas ||
                 osszegzes.MeglevoTetelReszek.Count == 0 ||
-                (vanHitelesTetel && !vanSelfSzamuraTetel);
+                (vanHitelesTetel && !vanNemHitelesTetel);
 
             if (osszegzes.MeglevoTetelReszek.Count == 0 && osszegzes.UjSorok.Count == 0)
                 return Hiba(
@@ -300,12 +300,12 @@ namespace LELTAR_WPF
                 || tetelReszek.Any(resz => string.IsNullOrWhiteSpace(resz.ElviteliRendezes));
             var vanHitelesTetel = tetelReszek.Any(
                 resz => string.Equals((resz.ElviteliRendezes ?? "").Trim(), "hitel", StringComparison.OrdinalIgnoreCase));
-            var vanSelfSzamuraTetel = tetelReszek.Any(
+            var vanNemHitelesTetel = tetelReszek.Any(
                 resz => !string.IsNullOrWhiteSpace(resz.ElviteliRendezes)
                         && !string.Equals((resz.ElviteliRendezes ?? "").Trim(), "hitel", StringComparison.OrdinalIgnoreCase));
 
             if (vanIsmeretlen)
-                return (vanHitelesTetel || vanSelfSzamuraTetel) ? "Részben ismeretlen" : "Ismeretlen";
+                return (vanHitelesTetel || vanNemHitelesTetel) ? "Részben ismeretlen" : "Ismeretlen";
 
             if (vanHitelesTetel)
             {
@@ -314,7 +314,7 @@ namespace LELTAR_WPF
                     szallitolevelId);
 
                 if (befizetett <= 0m)
-                    return vanSelfSzamuraTetel ? "Vegyes" : "Hitel";
+                    return vanNemHitelesTetel ? "Vegyes" : "Hitel";
 
                 var hitelesTartozas = AktualisTartozas(
                     tranzakciokTabla,
