@@ -40,7 +40,6 @@ using MouseButton = System.Windows.Input.MouseButton;
 using Orientation = System.Windows.Controls.Orientation;
 using Path = System.IO.Path;
 using Rectangle = System.Windows.Shapes.Rectangle;
-using TaskDelayTimer = System.Threading.Timer;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
 using Window = System.Windows.Window;
@@ -354,14 +353,14 @@ public partial class MunkalapKezelo : UserControl
         if (munkalap == null || !munkalap.NavBevetelezes.Ment())
             return false;
 
-        var aktivVoltA = ReferenceEquals(aktivMunkalap, munkalap);
-        MunkalapAllapot? odavalto;
-        MunkalapUzletiLogika.ZarMunkalapot(munkalapok, munkalap, out odavalto);
+        var aktivVolt = ReferenceEquals(aktivMunkalap, munkalap);
+        MunkalapAllapot? kovetkezoMunkalap;
+        MunkalapUzletiLogika.ZarMunkalapot(munkalapok, munkalap, out kovetkezoMunkalap);
         FrissitUjMunkalapGombokat();
-        if (aktivVoltA)
+        if (aktivVolt)
         {
             aktivMunkalap = null;
-            if (!AktivMunkalapKivalasztasa(odavalto, kijeloletlenulIsMaradhat: false))
+            if (!AktivMunkalapKivalasztasa(kovetkezoMunkalap, kijeloletlenulIsMaradhat: false))
                 AktivMunkalapKivalasztasa(null, kijeloletlenulIsMaradhat: true);
         }
         else
@@ -378,11 +377,11 @@ public partial class MunkalapKezelo : UserControl
         if (munkalap == null)
             return;
 
-        var aktivVoltA = ReferenceEquals(aktivMunkalap, munkalap);
-        var navNezetLatszana = aktivVoltA && AktivNavBevetelezesLatszik;
-        MunkalapAllapot? odavalto;
-        MunkalapUzletiLogika.ZarMunkalapot(munkalapok, munkalap, out odavalto);
-        if (aktivVoltA)
+        var aktivVolt = ReferenceEquals(aktivMunkalap, munkalap);
+        var navNezetLatszana = aktivVolt && AktivNavBevetelezesLatszik;
+        MunkalapAllapot? kovetkezoMunkalap;
+        MunkalapUzletiLogika.ZarMunkalapot(munkalapok, munkalap, out kovetkezoMunkalap);
+        if (aktivVolt)
             aktivMunkalap = null;
         FrissitUjMunkalapGombokat();
         if (navNezetLatszana)
