@@ -310,17 +310,17 @@ namespace LELTAR_WPF
                 {
                     continue;
                 }
-                var controllo = balrol ? bevetelezesTetelLista : tetelLista;
+                var celLista = balrol ? bevetelezesTetelLista : tetelLista;
                 object kapcsolt = balrol ? bevetelezesSorok[par.Jobb] : navSorok[par.Bal];
-                if (!controllo.Items.Contains(kapcsolt))
+                if (!celLista.Items.Contains(kapcsolt))
                 {
                     return;
                 }
                 parosTetelKijeloles = true;
                 try
                 {
-                    controllo.SelectedItem = kapcsolt;
-                    controllo.ScrollIntoView(kapcsolt);
+                    celLista.SelectedItem = kapcsolt;
+                    celLista.ScrollIntoView(kapcsolt);
                 }
                 finally
                 {
