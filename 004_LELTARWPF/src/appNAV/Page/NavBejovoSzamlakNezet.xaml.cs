@@ -59,9 +59,9 @@ namespace LELTAR_WPF
                     ertekek["Áfa"] = panel.Afa.SelectedItem;
 
                 var nev = panel.TermekNev.Text.Trim();
-                var merteknor = panel.Mertekegyseg.Text.Trim();
+                var mertekegyseg = panel.Mertekegyseg.Text.Trim();
                 var nevValtozott = nev != p.Eredeti.Nev.Trim();
-                var meValtozott = merteknor != p.Eredeti.Me.Trim();
+                var meValtozott = mertekegyseg != p.Eredeti.Me.Trim();
                 var cikkszamok = panel.Cikkszamok;
                 var cikkszamValtozott = cikkszamok?.VanValtozas ?? false;
                 if (NavForrasmezokRogzitettek(jobb) &&
@@ -73,7 +73,7 @@ namespace LELTAR_WPF
 
                 if (nevValtozott && nev.Length == 0)
                     throw new InvalidOperationException("A termék nevét meg kell adni.");
-                if (meValtozott && merteknor.Length == 0)
+                if (meValtozott && mertekegyseg.Length == 0)
                     throw new InvalidOperationException("A mértékegységet meg kell adni.");
                 if (ertekek.Count == 0 && !nevValtozott && !meValtozott && !cikkszamValtozott)
                 { MutatSorSzerkesztoHibat(panel, null); return; }
@@ -99,12 +99,12 @@ namespace LELTAR_WPF
                         if (nevValtozott)
                             sor["Termék"] = nev;
                         if (meValtozott)
-                            sor["Mértékegység"] = merteknor;
+                            sor["Mértékegység"] = mertekegyseg;
                         termekKezelo.MentBevetelezesiTermekAdatokat(
                             termek,
                             nevValtozott ? nev : termek.Field<string>("nev"),
                             javitas.Adatok.BeszallitoId,
-                            meValtozott ? merteknor : null,
+                            meValtozott ? mertekegyseg : null,
                             cikkszamValtozott ? cikkszamok : null);
                     }
                 }
@@ -311,8 +311,8 @@ namespace LELTAR_WPF
         }
         private string TermekkotesAkadaly()
         {
-            var kapcsolthatosagHiba = TermekParositasAkadaly();
-            if (kapcsolthatosagHiba is not null) return kapcsolthatosagHiba;
+            var akadaly = TermekParositasAkadaly();
+            if (akadaly is not null) return akadaly;
             if (tetelLista.SelectedItem is not NavBejovoTetelSor { Tetel.Jelleg: not "SERVICE" } bal)
                 return "Jelölj ki egy NAV-terméktételt a bal oldalon.";
             if (bevetelezesTetelLista.SelectedItem is not BevetelezesTetelElem { TermekId: > 0 } jobb)
@@ -351,8 +351,8 @@ namespace LELTAR_WPF
 
         private string BevetelezesJavitasiAkadaly()
         {
-            var kapcsolthatosagHiba = TermekParositasAkadaly();
-            if (kapcsolthatosagHiba is not null) return kapcsolthatosagHiba;
+            var akadaly = TermekParositasAkadaly();
+            if (akadaly is not null) return akadaly;
             if (BevetelezesJavitasMentese is null)
                 return "A bevételezés javítása nem érhető el.";
             if (termekJavitasMenteseFut)
