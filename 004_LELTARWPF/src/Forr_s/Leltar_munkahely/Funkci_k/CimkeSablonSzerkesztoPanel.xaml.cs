@@ -83,7 +83,7 @@ public partial class CimkeSablonSzerkesztoPanel
         szovegAdatforrasComboBox.ItemsSource = Enum.GetValues<CimkeAdatforras>();
         fontWeightComboBox.ItemsSource = Enum.GetValues<CimkeFontVastagsag>();
         igazitasComboBox.ItemsSource = Enum.GetValues<CimkeIgazitas>();
-        BetoltFelületet();
+        BetoltFeluletet();
 
         Loaded += (_, _) =>
         {
@@ -144,7 +144,7 @@ public partial class CimkeSablonSzerkesztoPanel
         FrissitElonezetet();
     }
 
-    private void BetoltFelületet()
+    private void BetoltFeluletet()
     {
         frissitesAlatt = true;
         try
@@ -1146,10 +1146,10 @@ public partial class CimkeSablonSzerkesztoPanel
     private CimkeTeglalap MagneshezIgazit(CimkeTeglalap teglalap, CimkeTeglalap safe)
     {
         var kozepre = CimkeSzerkesztesKezelo.KozepreIgazit(teglalap, safe);
-        var vonzasModellpont = (vezerlo.KivalasztottSablon?.ReferenciaRaszterOsztalyDpi ?? 200) / 100.0;
+        var magnesTavolsag = (vezerlo.KivalasztottSablon?.ReferenciaRaszterOsztalyDpi ?? 200) / 100.0;
 
-        var x = xMagnesAktiv && Math.Abs(teglalap.X - kozepre.X) <= vonzasModellpont ? kozepre.X : teglalap.X;
-        var y = yMagnesAktiv && Math.Abs(teglalap.Y - kozepre.Y) <= vonzasModellpont ? kozepre.Y : teglalap.Y;
+        var x = xMagnesAktiv && Math.Abs(teglalap.X - kozepre.X) <= magnesTavolsag ? kozepre.X : teglalap.X;
+        var y = yMagnesAktiv && Math.Abs(teglalap.Y - kozepre.Y) <= magnesTavolsag ? kozepre.Y : teglalap.Y;
         return new CimkeTeglalap(x, y, teglalap.Width, teglalap.Height);
     }
 
