@@ -532,8 +532,8 @@ namespace LELTAR_WPF
             }, out var hiba))
             {
                 FelhasznaloiUzenetMegjelenitese(hiba, "Excelből bevételezés", MessageBoxImage.Warning);
-                var hianyzoTermekResidensEgyAggregalo = allapot.Sorok.FirstOrDefault(sor => sor.TermekId.HasValue && _adatbazis.Tables["leltar"].Rows.Find(sor.TermekId.Value) == null);
-                if (hianyzoTermekResidensEgyAggregalo != null) munkalapKezelo.MutatHianyzoExcelTermeket(allapot, hianyzoTermekResidensEgyAggregalo);
+                var hianyzoTermekuSor = allapot.Sorok.FirstOrDefault(sor => sor.TermekId.HasValue && _adatbazis.Tables["leltar"].Rows.Find(sor.TermekId.Value) == null);
+                if (hianyzoTermekuSor != null) munkalapKezelo.MutatHianyzoExcelTermeket(allapot, hianyzoTermekuSor);
                 return false;
             }
             bevetelezesiAdatok.ExcelImportAllapot = null;
