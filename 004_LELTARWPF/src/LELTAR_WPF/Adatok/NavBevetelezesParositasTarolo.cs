@@ -108,15 +108,15 @@ internal sealed class NavBevetelezesParositasTarolo
         if (bev is null || !bev.Lezart || bev.Ervenytelenitve || bev.BeszallitoId is not null || számla is null
             || forrasId <= 0 || terv is not null && (terv.ForrasId != forrasId || terv.Kodok is not { Length: 0 }))
             throw new InvalidOperationException("A történeti kapcsolat nem rögzíthető.");
-        string bkulcs = BevetelezesKulcs(bev), nkulcs = NavBejovoTarolo.SzamlaKulcs(számla);
-        var re = állapot.Kapcsolatok.Where(k
-            => k.BevetelezesId == bev.BevetelezesId || k.NavSzamlaKulcs == nkulcs).ToArray();
-        if (re.Length == 0)
+        string bevetelezesKulcs = BevetelezesKulcs(bev), szamlaKulcs = NavBejovoTarolo.SzamlaKulcs(számla);
+        var erintett = állapot.Kapcsolatok.Where(k
+            => k.BevetelezesId == bev.BevetelezesId || k.NavSzamlaKulcs == szamlaKulcs).ToArray();
+        if (erintett.Length == 0)
             return Ment(állapot, állapot.Kapcsolatok.Append(new(
-                bev.BevetelezesId, bkulcs, nkulcs, terv, terv is not null) {
+                bev.BevetelezesId, bevetelezesKulcs, szamlaKulcs, terv, terv is not null) {
                 TortenetiForrasId = forrasId
             }).ToArray());
-        if (re is not [{ } k] || k.BevetelezesKulcs != bkulcs || k.NavSzamlaKulcs != nkulcs
+        if (erintett is not [{ } k] || k.BevetelezesKulcs != bevetelezesKulcs || k.NavSzamlaKulcs != szamlaKulcs
             || k.TortenetiForrasId != forrasId || k.Megosztott)
             throw new InvalidOperationException("A számlának vagy bevételezésnek már van másik kapcsolata.");
         return terv is null ? állapot : RogzitMasodikSzintet(állapot, k, terv);
