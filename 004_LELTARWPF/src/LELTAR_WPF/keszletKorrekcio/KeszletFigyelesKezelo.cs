@@ -33,17 +33,17 @@ namespace LELTAR_WPF
             DataTable? termekTabla = adatbazis.Tables["leltar"];
             if (termekTabla == null || !termekTabla.Columns.Contains(oszlop))
                 throw new InvalidOperationException("Hiányzik a készletfigyelés terméktörzse vagy mezője.");
-            List<DataRow> kivaltaSorok = [];
+            List<DataRow> kijeloltSorok = [];
             foreach (int termekId in termekAzonositok.Distinct())
             {
                 DataRow? sor = termekTabla.Rows.Find(termekId);
                 if (sor == null || sor.RowState == DataRowState.Deleted)
                     throw new InvalidOperationException("A kijelölt termék már nem található: #" + termekId.ToString() + ".");
-                kivaltaSorok.Add(sor);
+                kijeloltSorok.Add(sor);
             }
-            List<DataRow> tenylegesenValtozoSorok = kivaltaSorok.Where(sor => !Equals(sor[oszlop], ertek)).ToList();
+            List<DataRow> tenylegesenValtozoSorok = kijeloltSorok.Where(sor => !Equals(sor[oszlop], ertek)).ToList();
             if (tenylegesenValtozoSorok.Count == 0) return 0;
-            List<DataRowAllapotPillanatkep> kivaltaPillanatkepek = kivaltaSorok.Select(DataRowAllapotKezelo.Rogzit).ToList();
+            List<DataRowAllapotPillanatkep> kijeloltPillanatkepek = kijeloltSorok.Select(DataRowAllapotKezelo.Rogzit).ToList();
             try
             {
                 foreach (DataRow sor in tenylegesenValtozoSorok)
@@ -52,7 +52,7 @@ namespace LELTAR_WPF
             }
             catch
             {
-                foreach (DataRowAllapotPillanatkep pillanatkep in kivaltaPillanatkepek)
+                foreach (DataRowAllapotPillanatkep pillanatkep in kijeloltPillanatkepek)
                     DataRowAllapotKezelo.Visszaallit(pillanatkep);
                 throw;
             }
