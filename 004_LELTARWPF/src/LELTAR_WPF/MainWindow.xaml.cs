@@ -309,16 +309,16 @@ public partial class MainWindow : Window
 
     private void BeallitAsztalHatterMeretezest()
     {
-        PresentationSource? wpfOsszetetelvegcel = PresentationSource.FromVisual(this);
+        PresentationSource? prezentacioForras = PresentationSource.FromVisual(this);
         if (asztalHatterForrasKep is null
             || !IsLoaded
-            || wpfOsszetetelvegcel?.CompositionTarget is null)
+            || prezentacioForras?.CompositionTarget is null)
         {
             return;
         }
 
         Point atlatszoHordozoKepernyoKezdete = AtlatszoHordozo.PointToScreen(new Point(0, 0));
-        IntPtr monitorKezeloAkinMA = MonitorFromWindow(
+        IntPtr monitorKezelo = MonitorFromWindow(
             new WindowInteropHelper(this).Handle,
             2u);
 
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
         {
             Meret = Marshal.SizeOf<MonitorInfo>()
         };
-        if (monitorKezeloAkinMA == IntPtr.Zero || !GetMonitorInfo(monitorKezeloAkinMA, ref monitorListaElem))
+        if (monitorKezelo == IntPtr.Zero || !GetMonitorInfo(monitorKezelo, ref monitorListaElem))
         {
             return;
         }
@@ -337,11 +337,11 @@ public partial class MainWindow : Window
             return;
         }
 
-        Matrix pixelekreSzerintiFormazo = wpfOsszetetelvegcel.CompositionTarget.TransformFromDevice;
-        Point monitorBalFelsoWpfkoordinatan = pixelekreSzerintiFormazo.Transform(new Point(
+        Matrix eszkozbolWpfbe = prezentacioForras.CompositionTarget.TransformFromDevice;
+        Point monitorBalFelsoWpfkoordinatan = eszkozbolWpfbe.Transform(new Point(
             monitorListaElem.MonitorTerulet.Bal - atlatszoHordozoKepernyoKezdete.X,
             monitorListaElem.MonitorTerulet.Felso - atlatszoHordozoKepernyoKezdete.Y));
-        Point monitorJobbAljaWpfkoordinatan = pixelekreSzerintiFormazo.Transform(new Point(
+        Point monitorJobbAljaWpfkoordinatan = eszkozbolWpfbe.Transform(new Point(
             monitorListaElem.MonitorTerulet.Jobb - atlatszoHordozoKepernyoKezdete.X,
             monitorListaElem.MonitorTerulet.Also - atlatszoHordozoKepernyoKezdete.Y));
 
@@ -607,9 +607,9 @@ public partial class MainWindow : Window
             monitorAdat.Munkaterulet.Jobb,
             monitorAdat.Munkaterulet.Also));
 
-        double munkaterulletSzelesseg = altalakitottMasodikPont.X - altalakitottElsoPont.X;
-        double munkaterulletMagassag = altalakitottMasodikPont.Y - altalakitottElsoPont.Y;
-        if (munkaterulletSzelesseg <= 0 || munkaterulletMagassag <= 0)
+        double munkateruletSzelesseg = altalakitottMasodikPont.X - altalakitottElsoPont.X;
+        double munkateruletMagassag = altalakitottMasodikPont.Y - altalakitottElsoPont.Y;
+        if (munkateruletSzelesseg <= 0 || munkateruletMagassag <= 0)
         {
             return false;
         }
@@ -617,8 +617,8 @@ public partial class MainWindow : Window
         munkaterulet = new Rect(
             altalakitottElsoPont.X,
             altalakitottElsoPont.Y,
-            munkaterulletSzelesseg,
-            munkaterulletMagassag);
+            munkateruletSzelesseg,
+            munkateruletMagassag);
         return true;
     }
 
@@ -655,16 +655,16 @@ public partial class MainWindow : Window
             return;
         }
 
-        bool abYfrissitFomasizdo = maximizedMode || WindowState == WindowState.Maximized;
+        bool teljesMeretu = maximizedMode || WindowState == WindowState.Maximized;
 
         if (ablakMozgatoSav is not null)
         {
             ablakMozgatoSav.Cursor = maximizedMode ? Cursors.Arrow : Cursors.SizeAll;
         }
 
-        ablakDiszKeret.Visibility = abYfrissitFomasizdo ? Visibility.Collapsed : Visibility.Visible;
-        atmeretezoKeret.Visibility = abYfrissitFomasizdo ? Visibility.Collapsed : Visibility.Visible;
-        belsoAtmeretezoFogantyuk.Visibility = abYfrissitFomasizdo ? Visibility.Collapsed : Visibility.Visible;
+        ablakDiszKeret.Visibility = teljesMeretu ? Visibility.Collapsed : Visibility.Visible;
+        atmeretezoKeret.Visibility = teljesMeretu ? Visibility.Collapsed : Visibility.Visible;
+        belsoAtmeretezoFogantyuk.Visibility = teljesMeretu ? Visibility.Collapsed : Visibility.Visible;
     }
     private void PrepareStartupFade()
     {
