@@ -24,7 +24,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using TextBox = System.Windows.Controls.TextBox;
 using Path = System.IO.Path;
-using WindowsApplication = System.Windows.Application;
 
 namespace LELTAR_WPF
 {
@@ -148,7 +147,7 @@ namespace LELTAR_WPF
                 true,
                 null,
                 db => SqliteAdatbazisService.MentCsoportosTermekAdatmodositastAtomikusan(db, null),
-                (WindowsApplication.Current as App)?.LorritraKatalogus,
+                (Application.Current as App)?.LorritraKatalogus,
                 null,
                 () => new LorritraParositasTarolo(Path.Combine(
                     LeltarKozosUtvonalak.GyokerKonyvtarUt,
@@ -754,7 +753,7 @@ namespace LELTAR_WPF
             bool kontrasztos =
                 ListaNezetBeallitasTarolo.BetoltFajlbol(navNezetBeallitasFajlUt).KontrasztosNezet;
             kontrasztosNezetGomb.IsChecked = kontrasztos;
-            if (WindowsApplication.Current is { } alkalmazas)
+            if (Application.Current is { } alkalmazas)
             {
                 KontrasztosUiEroforrasok.Kapcsol(alkalmazas, kontrasztos);
             }
@@ -767,7 +766,7 @@ namespace LELTAR_WPF
         {
             if (!(sender is ToggleButton gomb)
                 || e.Source != gomb
-                || !(WindowsApplication.Current is { } alkalmazas))
+                || !(Application.Current is { } alkalmazas))
             {
                 return;
             }
