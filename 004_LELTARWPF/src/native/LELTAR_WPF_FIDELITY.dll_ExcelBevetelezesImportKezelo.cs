@@ -69,8 +69,8 @@ namespace LELTAR_WPF
                 .Where(termek => KeresMarkaElofordulast(Szoveg(termek, "nev"), bejovoMarka) != null)
                 .Where(termek =>
                 {
-                    var terméknev = Szoveg(termek, "nev");
-                    var termekJelzoSzavak = KiemeltNevAzonositasSzavai(terméknev, bejovoMarka);
+                    var termekNev = Szoveg(termek, "nev");
+                    var termekJelzoSzavak = KiemeltNevAzonositasSzavai(termekNev, bejovoMarka);
                     if (!bejovoJelzoSzavak.SetEquals(termekJelzoSzavak) ||
                         !bejovoFontosSzavak.All(termekJelzoSzavak.Contains))
                     {
@@ -78,10 +78,10 @@ namespace LELTAR_WPF
                     }
 
                     var fafuroSzemantika =
-                        (FafuroNev(terméknev) || FafuroNev(Szoveg(termek, "kat_str"))) &&
+                        (FafuroNev(termekNev) || FafuroNev(Szoveg(termek, "kat_str"))) &&
                         FafuroNev(bejovoNev);
                     return BiztosKiemeltNevMeretEgyezes(
-                        NevMeretProfilja(terméknev),
+                        NevMeretProfilja(termekNev),
                         bejovoMeretek,
                         fafuroSzemantika);
                 })

@@ -32,32 +32,32 @@ namespace LELTAR_WPF
             muveletY = cimkek.DesiredSize.Height + Hezag;
 	            if (cimkek is TermekCimkekPanel cimkePanel)
             {
-                bool üres = cimkePanel.Children.OfType<TextBlock>().All(t => t.Visibility == Visibility.Collapsed);
-                if (üres)
+                bool ures = cimkePanel.Children.OfType<TextBlock>().All(t => t.Visibility == Visibility.Collapsed);
+                if (ures)
                 {
-                    double sorSzélesség = 0;
-                    double sorMagasság = 0;
+                    double sorSzelesseg = 0;
+                    double sorMagassag = 0;
                     double sorY = 0;
                     foreach (UIElement elem in cimkePanel.CimkeGombok.Children)
                     {
                         if (elem.Visibility == Visibility.Collapsed) continue;
-                        if (sorSzélesség > 0 && sorSzélesség + elem.DesiredSize.Width > szelesseg)
+                        if (sorSzelesseg > 0 && sorSzelesseg + elem.DesiredSize.Width > szelesseg)
                         {
-                            sorY += sorMagasság;
-                            sorSzélesség = 0;
-                            sorMagasság = 0;
+                            sorY += sorMagassag;
+                            sorSzelesseg = 0;
+                            sorMagassag = 0;
 	                        }
-	                        sorSzélesség += elem.DesiredSize.Width;
-	                        sorMagasság = Math.Max(sorMagasság, elem.DesiredSize.Height);
+	                        sorSzelesseg += elem.DesiredSize.Width;
+	                        sorMagassag = Math.Max(sorMagassag, elem.DesiredSize.Height);
 	                    }
-                    if (sorSzélesség + Hezag + muvelet.DesiredSize.Width <= szelesseg)
+                    if (sorSzelesseg + Hezag + muvelet.DesiredSize.Width <= szelesseg)
                     {
-                        muveletY = sorY + Math.Max(0, sorMagasság - muvelet.DesiredSize.Height);
+                        muveletY = sorY + Math.Max(0, sorMagassag - muvelet.DesiredSize.Height);
                     }
                 }
             }
-            double szélsőSzélesség = Math.Min(szelesseg, osszes);
-            return new Size(szélsőSzélesség,
+            double szelsoSzelesseg = Math.Min(szelesseg, osszes);
+            return new Size(szelsoSzelesseg,
                 Math.Max(cimkek.DesiredSize.Height, muveletY + muvelet.DesiredSize.Height));
 	        }
 
@@ -69,12 +69,12 @@ namespace LELTAR_WPF
             }
             UIElement cimkek = InternalChildren[0];
             UIElement muvelet = InternalChildren[1];
-	            double muveletSzélesség = Math.Min(finalSize.Width,
+	            double muveletSzelesseg = Math.Min(finalSize.Width,
 	                muvelet.DesiredSize.Width);
 	            cimkek.Arrange(new Rect(0, 0, finalSize.Width, cimkek.DesiredSize.Height));
-	            muvelet.Arrange(new Rect(Math.Max(0, finalSize.Width - muveletSzélesség),
+	            muvelet.Arrange(new Rect(Math.Max(0, finalSize.Width - muveletSzelesseg),
 	                muveletY,
-	                muveletSzélesség,
+	                muveletSzelesseg,
 	                muvelet.DesiredSize.Height));
 	            return finalSize;
 	        }

@@ -256,14 +256,14 @@ internal static class NavArMennyisegParosito
     private static IEnumerable<(int Bal, int Jobb)> SzoParok(string[] bal, string[] jobb, Func<int, int, bool> osszeferek, bool szamokkal = false)
     {
         var jobbSzavak = jobb
-            .SelectMany((nev, i) => HagyományosSzavak(nev).Select(szo => (Szo: szo, Index: i)))
+            .SelectMany((nev, i) => HagyomanyosSzavak(nev).Select(szo => (Szo: szo, Index: i)))
             .ToLookup(item => item.Szo, item => item.Index, StringComparer.Ordinal);
         var balLegjobb = new (int Index, int Pont)[bal.Length];
         var jobbLegjobb = new (int Index, int Pont)[jobb.Length];
 
         for (int i = 0; i < bal.Length; i++)
         {
-            foreach (IGrouping<int, int> talalat in HagyományosSzavak(bal[i])
+            foreach (IGrouping<int, int> talalat in HagyomanyosSzavak(bal[i])
                 .SelectMany(szo => jobbSzavak[szo])
                 .GroupBy(index => index))
             {
@@ -288,7 +288,7 @@ internal static class NavArMennyisegParosito
             }
         }
 
-        IEnumerable<string> HagyományosSzavak(string nev) => szamokkal
+        IEnumerable<string> HagyomanyosSzavak(string nev) => szamokkal
             ? Szavak(nev).Concat(Szamok(nev).Select(szam => "#" + szam))
             : Szavak(nev);
     }

@@ -21,7 +21,7 @@ internal sealed class LorritraParositasTarolo
         if(!root.TryGetProperty("Parositasok",out var parositasok)) throw Hibas("Hiányzó párosítások.");
         ObjektumEllenorzes(parositasok);
         foreach(var p in parositasok.EnumerateObject())
-        { ObjektumEllenorzes(p.Value); var par=new LorritraMentettParositas(Szoveg(p.Value,"Cikkszam"),Szoveg(p.Value,"Nev"),Azonosito(p.Value),OpcionálisSzoveg(p.Value,"TermekKulcs")); Ellenoriz(p.Name,par); allapot.Add(p.Name,par); }
+        { ObjektumEllenorzes(p.Value); var par=new LorritraMentettParositas(Szoveg(p.Value,"Cikkszam"),Szoveg(p.Value,"Nev"),Azonosito(p.Value),OpcionalisSzoveg(p.Value,"TermekKulcs")); Ellenoriz(p.Name,par); allapot.Add(p.Name,par); }
         } catch(FileNotFoundException) { } catch(DirectoryNotFoundException) { } catch(JsonException ex) { throw new InvalidDataException("A LORRITRA-párosításfájl sérült.",ex); } catch(InvalidOperationException ex) { throw new InvalidDataException("A LORRITRA-párosításfájl szerkezete hibás.",ex); }
         return (new ReadOnlyDictionary<string,LorritraMentettParositas>(allapot), szuro);
     }
@@ -57,8 +57,8 @@ internal sealed class LorritraParositasTarolo
         if(element.ValueKind!=JsonValueKind.Object) throw Hibas("JSON-objektum szükséges.");
         var nevek=new HashSet<string>(StringComparer.Ordinal); foreach(var p in element.EnumerateObject()) if(!nevek.Add(p.Name)) throw Hibas("Ismétlődő JSON-kulcs: "+p.Name);
     }
-    private static string Szoveg(JsonElement element,string nev)=>OpcionálisSzoveg(element,nev)??throw Hibas("Hiányzó mező: "+nev);
-    private static string? OpcionálisSzoveg(JsonElement element,string nev)
+    private static string Szoveg(JsonElement element,string nev)=>OpcionalisSzoveg(element,nev)??throw Hibas("Hiányzó mező: "+nev);
+    private static string? OpcionalisSzoveg(JsonElement element,string nev)
     { if(!element.TryGetProperty(nev,out var v)) throw Hibas("Hiányzó mező: "+nev); if(v.ValueKind==JsonValueKind.Null) return null; if(v.ValueKind!=JsonValueKind.String) throw Hibas("Hibás szövegmező: "+nev); return v.GetString(); }
     private static int? Azonosito(JsonElement element) { if(!element.TryGetProperty("TermekId",out var v)) throw Hibas("Hiányzó termékazonosító."); if(v.ValueKind==JsonValueKind.Null) return null; if(v.ValueKind!=JsonValueKind.Number||!v.TryGetInt32(out var id)) throw Hibas("Hibás termékazonosító."); return id; }
     private static InvalidDataException Hibas(string uzenet)=>new("A LORRITRA-párosításfájl hibás: "+uzenet);
