@@ -5,7 +5,7 @@ using System.Diagnostics;
 
 namespace LELTAR_WPF
 {
-    #region Automatikus NAV-történeti hátréunka állapota
+    #region Automatikus NAV-történeti háttérmunka állapota
 
     internal sealed class NavTortenetiHattermunkaHiba
     {
@@ -44,7 +44,7 @@ namespace LELTAR_WPF
     /// </summary>
     internal sealed class NavTortenetiEgyeztetesHattermunka
     {
-        #region Függõségek és állapot
+        #region Függőségek és állapot
 
         /// <summary>
         /// Felhasználói változatban az éles, egyébként a teszt környezetet kérdezi le.
@@ -64,7 +64,7 @@ namespace LELTAR_WPF
 
         #endregion
 
-        #region Konstruktor és publikus mûvelet
+        #region Konstruktor és publikus művelet
 
         internal NavTortenetiEgyeztetesHattermunka()
             : this((adatbazis, kornyezet, alkalmazhato, haladas) => kornyezet != NavKornyezet.Teszt
