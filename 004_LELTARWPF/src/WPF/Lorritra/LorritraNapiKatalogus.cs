@@ -42,19 +42,16 @@ internal sealed class LorritraNapiKatalogus : IDisposable
         {
             if (disposed)
             {
-                var lezart = Task.CompletedTask;
-                return lezart;
+                return Task.CompletedTask;
             }
             if (running is not null && !running.IsCompleted)
             {
-                var aktiv = running;
-                return aktiv;
+                return running;
             }
             today = DateOnly.FromDateTime(now());
             if (!kezi && loaded && state.Tarolt.ProbaltNap >= today)
             {
-                var kesz = Task.CompletedTask;
-                return kesz;
+                return Task.CompletedTask;
             }
             var source = new CancellationTokenSource();
             cancellation = source;
