@@ -1,557 +1,483 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Data;
-using System.Diagnostics;
+using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Runtime.InteropServices;
-using System.Text.Json;
+using System.Printing;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
-using LELTAR.NAV;
-using LELTAR.Szamlazas;
-using LELTAR.Shared;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
+using ExcelDataReader;
+using LELTAR.Import;
+using LELTAR.NAV;
+using LELTAR.Shared;
+using LELTAR.Szamlazas;
+using Brushes = System.Windows.Media.Brushes;
+using FontFamily = System.Windows.Media.FontFamily;
+using Color = System.Windows.Media.Color;
+using MessageBox = System.Windows.MessageBox;
 
-namespace LELTAR_WPF
+namespace LELTAR_WPF;
+
+public partial class NavBejovoSzamlakNezet : UserControl
 {
-    public partial class NavBejovoSzamlakNezet : UserControl
+    internal void UtemezBeolvasottVonalkodot(string kod)
     {
-        private bool ArazasiSorKattintas(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        var db = adatbazis;
+        var szamla = this.szamla;
+        var bevetelezesId = munkalapBevetelezesId;
+        Dispatcher.InvokeAsync(() =>
         {
-            if (!(arazasKapcsolo.IsChecked == true && BevetelezesiMunkalapMod) ||
-                sender is not DataGridCell cella ||
-                cella.DataContext is not BevetelezesTetelElem sor ||
-                !ArazhatoSor(sor))
+            if (!bezarva && IsVisible && bevetelezesId.HasValue &&
+                munkalapBevetelezesId == bevetelezesId &&
+                ReferenceEquals(this.szamla, szamla) &&
+                ReferenceEquals(adatbazis, db) &&
+                ReferenceEquals(forras(), db))
             {
-                return false;
+                KezelBeolvasottVonalkodot(kod);
             }
+        });
+    }
 
-            if (ReferenceEquals(cella.Column, bevetelezesiEladasiArOszlop) && cella.IsEditing)
-            {
-                return false;
-            }
-
-            ArazasiSortValaszt(sor);
-            e.Handled = true;
-            return true;
+    internal void KezelBeolvasottVonalkodot(string vonalkod)
+    {
+        var kod = VonalkodKezelo.Normalizal(vonalkod);
+        if (kod.Length == 0)
+        {
+            return;
         }
 
-        private void BevetelezesiAr_PreviewKeyDown(object sender, KeyEventArgs e)
+        MegszakitVonalkodSorvalasztast();
+        if (!EgylistasNavBevetelezes || !NyitottBevetelezesKijelolve)
         {
-            if ((e.Key != Key.Up && e.Key != Key.Down) ||
-                Keyboard.Modifiers != ModifierKeys.None ||
-                !(arazasKapcsolo.IsChecked == true && BevetelezesiMunkalapMod) ||
-                sender is not TextBox arSzoveg ||
-                arSzoveg.DataContext is not BevetelezesTetelElem sor)
+            KijelolBeolvasottTetelt(kod);
+            return;
+        }
+
+        try
+        {
+            if (!RogzitAktivCellatMentesElott())
             {
                 return;
             }
-            if (!ReferenceEquals(bevetelezesTetelLista.CurrentCell.Item, sor))
-                return;
-
-            ItemCollection sorok = bevetelezesTetelLista.Items;
-            int kiindulas = sorok.IndexOf(sor);
-            if (kiindulas < 0)
+            if (bevetelezesTetelLista.SelectedItem is BevetelezesTetelElem elozo &&
+                bevetelezesTetelLista.Items.Contains(elozo))
             {
+                bevetelezesTetelLista.SetDetailsVisibilityForItem(
+                    elozo, Visibility.Collapsed);
+            }
+
+            var ids = VonalkodKezelo.KeresTermekIds(adatbazis, kod);
+            if (ids.Count > 1)
+            {
+                MutatVonalkodPanelt($"A(z) „{kod}” vonalkód több termékhez tartozik " +
+                    $"(#{string.Join(", #", ids)}).");
                 return;
             }
 
-            e.Handled = true;
-            int lepes = e.Key == Key.Up ? -1 : 1;
-            for (int i = kiindulas + lepes; i >= 0 && i < sorok.Count; i += lepes)
+            var navSorok = bevetelezesTetelLista.Items.OfType<BevetelezesTetelElem>()
+                .Where(s => !s.NavUresHely);
+            if (ids.Count == 1)
             {
-                if (sorok[i] is BevetelezesTetelElem celSor && ArazhatoSor(celSor))
+                var meglevoSor = navSorok.FirstOrDefault(s => s.TermekId == ids[0]);
+                if (meglevoSor is not null)
                 {
-                    ArazasiSortValaszt(celSor);
-                    break;
-                }
-            }
-        }
-
-        private void ArazasiSortValaszt(BevetelezesTetelElem sor)
-        {
-            bevetelezesTetelLista.SelectedItem = sor;
-            if (ReferenceEquals(bevetelezesTetelLista.SelectedItem, sor))
-            {
-                UtemezArazasiFokuszt();
-            }
-        }
-
-        private void UtemezArazasiFokuszt()
-        {
-            int fokuszKeres = ++arazasiFokuszKeres;
-            if (!(arazasKapcsolo.IsChecked == true && BevetelezesiMunkalapMod) || bezarva ||
-                bevetelezesTetelLista.SelectedItem is not BevetelezesTetelElem sor || !ArazhatoSor(sor))
-            {
-                return;
-            }
-
-            var keresAdatbazisa = adatbazis;
-            var keresSzamlaja = szamla;
-            var keresBizonylata = munkalapBevetelezesId;
-            var keresNavKulcsa = munkalapNavKulcs;
-            Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
-            {
-                if (fokuszKeres != arazasiFokuszKeres || !ReferenceEquals(keresAdatbazisa, adatbazis) ||
-                    !ReferenceEquals(keresSzamlaja, szamla) || keresBizonylata != munkalapBevetelezesId ||
-                    keresNavKulcsa != munkalapNavKulcs ||
-                    !ReferenceEquals(bevetelezesTetelLista.SelectedItem, sor) ||
-                    !bevetelezesTetelLista.IsKeyboardFocusWithin)
-                {
+                    KijelolVonalkodosSort(meglevoSor);
                     return;
                 }
 
-                if (bevetelezesTetelLista.IsKeyboardFocusWithin && ArazhatoSor(sor))
+                var termek = adatbazis.Tables["leltar"].Rows.Find(ids[0]);
+                InditVonalkodSorvalasztast(kod, ids[0],
+                    $"Vonalkód: {kod}\r\n" +
+                    $"Meglévő termék: {MunkalapKezelo.TermekHivatkozas(termek)}\r\n" +
+                    "Kattints arra a NAV-sorra, amelyet ehhez a termékhez kötsz.");
+                return;
+            }
+
+            if (BevetelezesiTermekKezelo?.MasikExcelBevetelezesVonalkodja(adatbazis, kod) == true)
+            {
+                MutatVonalkodPanelt("A(z) „" + kod + "” vonalkód már szerepel egy nyitott vagy félretett Excel-bevételezésben.");
+                return;
+            }
+            var forgalmiSorok = navSorok.Where(
+                s => s.NavVonalkodok
+                    .Concat(s.NavSzamlatetel?.Vonalkodok ?? Array.Empty<string>())
+                    .Any(v =>
+                        string.Equals(kod, VonalkodKezelo.Normalizal(v),
+                            StringComparison.OrdinalIgnoreCase)))
+                .Take(2).ToArray();
+            if (forgalmiSorok.Length == 1)
+            {
+                var sor = forgalmiSorok[0];
+                KijelolVonalkodosSort(sor);
+                if (sor.NavHianyzoTermek && UjTermekLetrehozasa is not null)
                 {
-                    bevetelezesTetelLista.ScrollIntoView(sor, bevetelezesiEladasiArOszlop);
-                    bevetelezesTetelLista.CurrentCell = new DataGridCellInfo(sor, bevetelezesiEladasiArOszlop);
-                    bevetelezesTetelLista.BeginEdit();
+                    HozzarendelBeolvasottVonalkodot(sor, kod, null);
                 }
-            });
-        }
-
-        private NavAutomatikusKodUtkozesKezelo KeszitKodUtkozesIndexet(NavBevetelezesKapcsolatok allapot, IReadOnlyList<NavAutomatikusParJavaslat> jeloltek)
-        {
-            Dictionary<string, NavSzamlaKivonat> kivonatok = OsszesSzamlasor.Select(s => s.Kivonat).ToDictionary(NavBejovoTarolo.SzamlaKulcs);
-            NavBejovoTarolo cache = tarolo;
-            DataSet db = adatbazis;
-            return new NavAutomatikusKodUtkozesKezelo(allapot, jeloltek, link =>
-                kivonatok.TryGetValue(link.NavSzamlaKulcs, out NavSzamlaKivonat kivonat) && cache?.VanReszlet(kivonat) == true
-                    ? NavAutomatikusKodUtkozesKezelo.IgazoltMentettCikkszamok(link, cache.Reszlet(kivonat),
-                        BevetelezesListaKezelo.KeszitReszletet(db, link.BevetelezesId, false))
-                    : Array.Empty<NavMasodikSzintKod>());
-        }
-
-        private string RogzitAutomatikusMasodikSzintet(NavBevetelezesParositasTarolo store, NavBevetelezesKapcsolat link,
-            NavMasodikSzintTerv terv, NavAutomatikusKodUtkozesKezelo kodUtkozesek)
-        {
-            string hiba = kodUtkozesek.Akadaly(link.NavSzamlaKulcs, terv);
-            if (hiba is not null)
-            {
-                return hiba;
-            }
-            NavMasodikSzintKezelo.EllenorizTermekKodokat(adatbazis, terv);
-            kapcsolatok = store.RogzitMasodikSzintet(kapcsolatok, link, terv);
-            tomegesKapcsolatiRevizio = kapcsolatok.Revizio;
-            return null;
-        }
-
-        internal bool AutomatikusEgyeztetesEngedelyezett { get; set; }
-
-        private void KovetTomegesAdatbazist()
-        {
-            if (ReferenceEquals(tomegesKovetettAdatbazis, adatbazis))
-                return;
-            LeallitTomegesEgyeztetest();
-            tomegesKovetettAdatbazis = adatbazis;
-            if (adatbazis == null)
-                return;
-            // Csak az automatikus párosításhoz is szükséges adatokat figyeljük.
-            foreach (string tablaNev in new[] { "bevetelezesek", "bizonylat_tetelek", "tranzakciok",
-                                                "beszallitok", "partnerek", "leltar",
-                                                "termek_cikkszamok", "vonalkod", "beforr" })
-            {
-                DataTable tabla = adatbazis.Tables[tablaNev];
-                if (tabla == null)
-                    continue;
-                tabla.RowChanged += TomegesAdatValtozott;
-                tabla.RowDeleted += TomegesAdatValtozott;
-                tabla.TableCleared += TomegesTablaUritve;
-                tomegesKovetettTablak.Add(tabla);
-            }
-        }
-
-        private void LeallitTomegesEgyeztetest()
-        {
-            tomegesBemenetVerzio++;
-            tomegesEgyeztetesIdozito?.Stop();
-            foreach (DataTable tabla in tomegesKovetettTablak)
-            {
-                tabla.RowChanged -= TomegesAdatValtozott;
-                tabla.RowDeleted -= TomegesAdatValtozott;
-                tabla.TableCleared -= TomegesTablaUritve;
-            }
-            tomegesKovetettTablak.Clear();
-            tomegesKovetettAdatbazis = null;
-            tomegesVedettJeloltek.Clear();
-            if (automatikusParositasAllapot != null)
-                automatikusParositasAllapot.Visibility = Visibility.Collapsed;
-        }
-
-        private void TomegesAdatValtozott(object sender, DataRowChangeEventArgs e)
-        {
-            if (tomegesSajatMentes ||
-                (e.Action == DataRowAction.Commit && !tomegesMentesreVar) ||
-                (e.Action == DataRowAction.Change && !tomegesMentesreVar &&
-                 !TomegesMentesreVaroValtozas(e.Row)))
-            {
                 return;
             }
-            tomegesMentesreVar = false;
-            tomegesBemenetVerzio++;
-            UtemezTomegesEgyeztetest();
-        }
-
-        // Az importálási állapotoszlopok automatikus visszatöltése csak betöltési változás; a tételek
-        // ürítése viszont valódi mentésigényt jelez.
-        private static bool TomegesMentesreVaroValtozas(DataRow sor)
-        {
-            return sor.RowState != DataRowState.Modified
-                ? sor.RowState is DataRowState.Added or DataRowState.Deleted
-                : sor.Table.Columns.Cast<DataColumn>().Any(oszlop =>
-                    (sor.Table.TableName != "leltar" || oszlop.ColumnName != "cikkszamok") &&
-                    !Equals(sor[oszlop, DataRowVersion.Original], sor[oszlop, DataRowVersion.Current]));
-        }
-
-        private void TomegesTablaUritve(object sender, DataTableClearEventArgs e)
-        {
-            if (tomegesSajatMentes)
-                return;
-            tomegesBemenetVerzio++;
-            UtemezTomegesEgyeztetest();
-        }
-
-        private void KovetTomegesKapcsolatokat()
-        {
-            if (kapcsolatok == null || tomegesKapcsolatiRevizio == kapcsolatok.Revizio)
-                return;
-            tomegesKapcsolatiRevizio = kapcsolatok.Revizio;
-            if (!tomegesSajatMentes)
+            if (forgalmiSorok.Length == 0)
             {
-                tomegesBemenetVerzio++;
-                UtemezTomegesEgyeztetest();
-            }
-        }
-
-        internal void FelfuggesztReszletesEgyeztetest()
-        {
-            AutomatikusEgyeztetesEngedelyezett = false;
-            tomegesEgyeztetesIdozito?.Stop();
-            tomegesBemenetVerzio++;
-        }
-
-        private void UtemezTomegesEgyeztetest()
-        {
-            if (!AutomatikusEgyeztetesEngedelyezett || BevetelezesiMunkalapMod || bezarva ||
-                !IsLoaded || tomegesEgyeztetesFut ||
-                (tomegesUtolsokentVizsgalt == tomegesBemenetVerzio && tomegesVedettJeloltek.Count == 0) ||
-                tarolo == null || parositasTarolo == null || kapcsolatok == null || LicencCsakOlvashato)
-            {
+                InditVonalkodSorvalasztast(kod, null,
+                    "Új vonalkód: " + kod + "\r\n" +
+                    "Kattints arra a NAV-sorra, amelyhez hozzárendeled.");
                 return;
             }
-            tomegesEgyeztetesIdozito ??= new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Background,
-                TomegesEgyeztetesIdozito_Tick, Dispatcher);
-            tomegesEgyeztetesIdozito.Interval = tomegesUtolsokentVizsgalt == tomegesBemenetVerzio
-                ? TimeSpan.FromSeconds(2)
-                : TimeSpan.FromMilliseconds(500);
-            tomegesEgyeztetesIdozito.Stop();
-            tomegesEgyeztetesIdozito.Start();
+            MutatVonalkodPanelt("A(z) „" + kod + "” vonalkód több NAV-tételsoron szerepel. " +
+                "Ellenőrizd a számla tételeit.");
         }
-
-        private async void TomegesEgyeztetesIdozito_Tick(object sender, EventArgs e)
+        catch (Exception ex)
         {
-            tomegesEgyeztetesIdozito.Stop();
-            if (BevetelezesiMunkalapMod)
-                return;
-            try
-            {
-                // A várakozó munkalapok a tábláik ideiglenes globális ürítését is jelzik. Az utolsó várakozás
-                // csak akkor állítja vissza a továbbra is nyitva lévő oldal adatait.
-                if (tomegesUtolsokentVizsgalt == tomegesBemenetVerzio && tomegesVedettJeloltek.Count > 0)
-                {
-                    HashSet<int> vedettek = TomegesVedettBevetelezesek();
-                    if (tomegesVedettJeloltek.All(id =>
-                            vedettek.Contains(id) || BevetelezesiSzerkesztesNyitva?.Invoke(id) == true))
-                    {
-                        UtemezTomegesEgyeztetest();
-                        return;
-                    }
-
-                    // Az adatok már nem felelnek meg a várakozó munkalap pillanatképének.
-                    tomegesBemenetVerzio++;
-                }
-                await FuttatTomegesEgyeztetesiCiklustAsync();
-            }
-            catch (Exception hiba)
-            {
-                // Hiba esetén sem indítjuk újra végtelenül; csak a következő tényleges változás hoz mentést.
-                Trace.TraceWarning("Az automatikus NAV-egyeztetés nem indítható: {0}", hiba);
-                tomegesEgyeztetesIdozito.Stop();
-                tomegesUtolsokentVizsgalt = tomegesBemenetVerzio;
-                tomegesVedettJeloltek.Clear();
-                automatikusParositasAllapot.Text = "Az automatikus egyeztetés megállt: " + hiba.Message;
-                automatikusParositasAllapot.Visibility = Visibility.Visible;
-            }
+            MutatVonalkodPanelt("A beolvasott vonalkód nem kezelhető. " + ex.Message);
         }
+    }
 
-        private HashSet<int> TomegesVedettBevetelezesek()
+    private void InditVonalkodSorvalasztast(string kod, int? termekId, string uzenet)
+    {
+        vonalkodSorvalasztas = new(adatbazis, szamla, munkalapBevetelezesId,
+            kod, termekId);
+        MutatVonalkodPanelt(uzenet);
+    }
+
+    private void MutatVonalkodPanelt(string uzenet)
+    {
+        if (navVonalkodHozzarendelesHost.Content is null)
         {
-            HashSet<int> vedettek = mentendoNavPiszkozatok.Keys.Select(p => p.BevetelezesId).ToHashSet();
-            if (termekJavitas?.Adatok.BevetelezesId is int id)
-                vedettek.Add(id);
-            foreach (DataRow piszkozat in MunkalapPiszkozatSorKezelo.Olvas(adatbazis))
-            {
-                if (piszkozat.Field<string>("tipus") is not ("Bevetelezes" or "BevetelezesAr" or "NavBevetelezesJavitas"))
-                    continue;
-                MunkalapPiszkozatSzerializalo.Allapot allapot = MunkalapPiszkozatSzerializalo.Olvas(new MunkalapPiszkozat(
-                    piszkozat.Field<string>("kulcs"), piszkozat.Field<string>("tipus"), piszkozat.Field<string>("allapot_json")));
-                if (allapot.ForrasId is int azonosito)
-                    vedettek.Add(azonosito);
-            }
-            return vedettek;
+            vonalkodTermekMuveletek = new WrapPanel { Margin = new(0, 8, 0, 0) };
+            var panel = BevetelezesiVonalkodHozzarendelesPanel.Letrehoz(
+                MegszakitVonalkodSorvalasztast, out vonalkodHozzarendelesUzenet,
+                vonalkodTermekMuveletek);
+            panel.Visibility = Visibility.Visible;
+            navVonalkodHozzarendelesHost.Content = panel;
         }
+        vonalkodTermekMuveletek.Children.Clear();
+        vonalkodHozzarendelesUzenet.Text = uzenet;
+        navVonalkodHozzarendelesHost.Visibility = Visibility.Visible;
+    }
 
-        private bool TomegesPiszkozatMellettKothet(NavAutomatikusParJavaslat javaslat)
+    private void MegszakitVonalkodSorvalasztast()
+    {
+        vonalkodSorvalasztas = null;
+        vonalkodTermekMuveletek?.Children.Clear();
+        if (navVonalkodHozzarendelesHost is not null)
         {
-            if (javaslat.Megosztott != null ||
-                javaslat.Tetelek is not { TeljesTermekAzonossag: true, TeljesPenzugyiEgyezes: true } ||
-                javaslat.Bevetelezes.BeszallitoId != javaslat.ForrasId)
-            {
-                return false;
-            }
-
-            int id = javaslat.Bevetelezes.BevetelezesId;
-            string kulcs = NavBejovoTarolo.SzamlaKulcs(javaslat.Nav.Kivonat);
-            if (termekJavitas?.Adatok.BevetelezesId == id && termekJavitas.NavKulcs != kulcs ||
-                mentendoNavPiszkozatok.Keys.Any(p => p.BevetelezesId == id && p.NavKulcs != kulcs))
-            {
-                return false;
-            }
-
-            foreach (DataRow piszkozat in MunkalapPiszkozatSorKezelo.Olvas(adatbazis))
-            {
-                if (piszkozat.Field<string>("tipus") is not ("Bevetelezes" or "BevetelezesAr" or "NavBevetelezesJavitas"))
-                    continue;
-                MunkalapPiszkozatSzerializalo.Allapot allapot = MunkalapPiszkozatSzerializalo.Olvas(new MunkalapPiszkozat(
-                    piszkozat.Field<string>("kulcs"), piszkozat.Field<string>("tipus"), piszkozat.Field<string>("allapot_json")));
-                if (allapot.ForrasId != id)
-                    continue;
-                // Ugyanarra a NAV-számlára vonatkozó saját javítás nem akadályozhatja önmagát.
-                if (allapot.Tipus == "NavBevetelezesJavitas" && allapot.NavJavitas?.SzamlaKulcs == kulcs)
-                    continue;
-                return false;
-            }
-            return true;
+            navVonalkodHozzarendelesHost.Visibility = Visibility.Collapsed;
         }
+    }
 
-        internal Func<string, bool> AutomatikusJavitasJovahagyasa { get; set; }
-
-        private void UtemezAutomatikusJavitasMentest(bool visszatoltott = false)
+    private void NavVonalkodPanel_Billentyu(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter && navVonalkodHozzarendelesHost?.Visibility == Visibility.Visible)
         {
-            if (bezarva || termekJavitas == null || automatikusJavitasMentesFut || termekJavitasMenteseFut)
-                return;
-            automatikusanMentendoJavitas = termekJavitas;
-            automatikusMentesAdatbazis = adatbazis;
-            automatikusMentesVisszatoltesbol = visszatoltott;
-            automatikusJavitasMentesHiba = null;
-            automatikusJavitasMentesIdozito ??= new DispatcherTimer(TimeSpan.FromMilliseconds(500),
-                DispatcherPriority.Background, (_, _) => ProbalAutomatikusJavitasMentest(true), Dispatcher);
-            automatikusJavitasMentesIdozito.Stop();
-            if (!visszatoltott || (BevetelezesiMunkalapMod && IsVisible))
-                automatikusJavitasMentesIdozito.Start();
+            MegszakitVonalkodSorvalasztast();
+            e.Handled = true;
         }
+    }
 
-        private void LeallitAutomatikusJavitasMentest()
+    internal bool KezelVonalkodosSorvalasztast(BevetelezesTetelElem sor)
+    {
+        var valasztas = vonalkodSorvalasztas;
+        if (valasztas is null)
         {
-            automatikusJavitasMentesIdozito?.Stop();
-            automatikusanMentendoJavitas = null;
-            automatikusMentesAdatbazis = null;
-            automatikusMentesVisszatoltesbol = false;
-            automatikusJavitasMentesHiba = null;
-            elutasitottAutomatikusJovahagyas = null;
-        }
-
-        private bool VanFolyamatbanBevetelezesiBevitel()
-        {
-            DataGridCellInfo aktualisCella = bevetelezesTetelLista.CurrentCell;
-            if (aktualisCella.IsValid)
-            {
-                for (DependencyObject parent = aktualisCella.Column.GetCellContent(aktualisCella.Item); parent != null;
-                     parent = VisualTreeHelper.GetParent(parent))
-                {
-                    if (parent is not DataGridCell cella)
-                        continue;
-                    if (!cella.IsEditing)
-                        break;
-                    return true;
-                }
-            }
-
-            NyitottSorSzerkeszto szerkesztes = nyitottSorSzerkeszto;
-            if (szerkesztes?.Betoltve == true && szerkesztes.Panel is { IsVisible: true } &&
-                ((szerkesztes.Panel.Cimkek?.SablonValasztoPopup.IsOpen ?? false) ||
-                 VanNavSorBeviteliValtozas(szerkesztes.Panel, szerkesztes.Eredeti)))
-            {
-                return true;
-            }
             return false;
         }
-
-        private void ProbalAutomatikusJavitasMentest(bool hatterben = false)
+        MegszakitVonalkodSorvalasztast();
+        if (!EgylistasNavBevetelezes || !NyitottBevetelezesKijelolve ||
+            !ReferenceEquals(valasztas.Adatbazis, forras()) ||
+            !ReferenceEquals(valasztas.Szamla, szamla) ||
+            valasztas.BevetelezesId != munkalapBevetelezesId ||
+            !bevetelezesTetelLista.Items.Contains(sor))
         {
-            automatikusJavitasMentesIdozito?.Stop();
-            if (automatikusJavitasMentesFut || termekJavitasMenteseFut ||
-                automatikusanMentendoJavitas == null || LicencCsakOlvashato)
-            {
-                return;
-            }
-            if (bezarva || !ReferenceEquals(automatikusanMentendoJavitas, termekJavitas) ||
-                !ReferenceEquals(automatikusMentesAdatbazis, adatbazis) ||
-                !ReferenceEquals(adatbazis, forras()) || !JavitasAktivParhozTartozik())
-            {
-                LeallitAutomatikusJavitasMentest();
-                return;
-            }
-            if (automatikusMentesVisszatoltesbol && (!BevetelezesiMunkalapMod || !IsVisible))
-                return;
-            if (hatterben && VanFolyamatbanBevetelezesiBevitel())
-            {
-                automatikusJavitasMentesIdozito?.Start();
-                return;
-            }
-            if (hatterben && !IsVisible)
-                return;
-
-            Action megorzottSorVegetOvatlanul = hatterben ? MegorizNavMunkalapSorHelyet(true) : null;
-            automatikusJavitasMentesFut = true;
-            try
-            {
-                string hiba = RogzitAktivCellatMentesElott() ? MentFuggoJavitasiPiszkozatot() :
-                    "Az éppen szerkesztett érték még nem menthető.";
-                if (hiba == null && mentendoNavPiszkozatok.ContainsKey(JavitasiParja(termekJavitas)))
-                    hiba = "A javítás piszkozata még nem menthető.";
-                hiba ??= JavitasMenteseAkadaly() ?? ElsoBevetelezesiArHiba().Hiba;
-                BevetelezesKerekitesJovahagyas jovahagyas = null;
-                if (hiba is null && termekJavitas.Adatok.Lezart)
-                {
-                    BevetelezesiMunkalapAdatok aktualis = termekJavitas.Adatok;
-                    aktualis.SzamlaVegosszegek = NavSzamlaVegosszegek(aktualis);
-                    BevetelezesSzamlaEllenorzes ellenorzes = BevetelezesSzamlaEllenorzo.Ellenoriz(
-                        aktualis, adatbazis.Tables["leltar"]);
-                    if (!ellenorzes.Engedelyezett)
-                    {
-                        jovahagyas = ellenorzes.Jovahagyas;
-                        hiba = jovahagyas is null || AutomatikusJavitasJovahagyasa is null ||
-                               elutasitottAutomatikusJovahagyas?.Egyezik(jovahagyas) == true ? ellenorzes.Uzenet : null;
-                    }
-                }
-                if (hiba == null)
-                {
-                    bool MentesJovahagyasa(string uzenet)
-                    {
-                        bool jovahagyva = AutomatikusJavitasJovahagyasa?.Invoke(uzenet) == true;
-                        if (!jovahagyva)
-                            elutasitottAutomatikusJovahagyas = jovahagyas;
-                        return jovahagyva;
-                    }
-                    if (!MentBevetelezesJavitast(MentesJovahagyasa))
-                        hiba = "Az automatikus javításmentés sikertelen. A módosítások piszkozatként megmaradtak.";
-                }
-                automatikusJavitasMentesHiba = hiba;
-                MutatBevetelezesiArHibat(hiba);
-                allapotSzoveg.Text = hiba ?? "A módosítások automatikusan mentve.";
-            }
-            catch (Exception ex)
-            {
-                automatikusJavitasMentesHiba = "Az automatikus javításmentés sikertelen: " + ex.Message;
-                MutatBevetelezesiArHibat(automatikusJavitasMentesHiba);
-                allapotSzoveg.Text = automatikusJavitasMentesHiba;
-            }
-            finally
-            {
-                automatikusJavitasMentesFut = false;
-                megorzottSorVegetOvatlanul?.Invoke();
-            }
-        }
-
-        private bool JovahagyCsomagArJavaslatokat()
-        {
-            NavBejovoSzamlakNezet.TermekJavitas javitas = termekJavitas;
-            foreach (var (sorszam, potlas) in javitas.Potlasok.ToArray())
-            {
-                NavBejovoTetelSor tetelSor = tetelLista.Items.OfType<NavBejovoTetelSor>()
-                    .SingleOrDefault(t => t.Tetel.Sorszam == sorszam);
-                if (tetelSor is null || LELTAR.Shared.BevetelezesCsomagAdatok.Olvas(potlas) is not null ||
-                    javitas.KezzelJavitottPotlasok.Contains(sorszam))
-                {
-                    continue;
-                }
-                DataRow termek = adatbazis.Tables["leltar"].Rows.Find(potlas.Field<int>("termek_id"));
-                if (termek is null)
-                {
-                    continue;
-                }
-                NavCsomagSzabalyKulcs szabalyKulcs = CsomagSzabalyKulcs(tetelSor, termek);
-                if (KeresCsomagSzabalyt(szabalyKulcs) is not null)
-                    continue;
-                decimal ujNettoAr = potlas.Field<decimal>(BevetelezesiNettoArOszlop);
-                decimal korabbiNettoAr = potlas.Field<decimal?>("Korábbi nettó beszerzési ár") ?? 0;
-                if (LELTAR.Szamlazas.CsomagArJavaslat.Keres(ujNettoAr, korabbiNettoAr) is not (bool jelolt, int darabszam))
-                {
-                    continue;
-                }
-                if (!NavBevetelezesTermekPotlasKezelo.Atvalthato(CsomagEgyseg(tetelSor.Tetel.Mertekegyseg),
-                        CsomagEgyseg(termek.Field<string>("me")), jelolt))
-                {
-                    continue;
-                }
-                var ellenorzes = (javitas.NavKulcs, sorszam, potlas.Field<int>("termek_id"), ujNettoAr,
-                    korabbiNettoAr, potlas.Field<decimal>(BevetelezesiMennyisegOszlop));
-                if (ellenorzottAraranyok.Contains(ellenorzes))
-                {
-                    continue;
-                }
-
-                string Ft(decimal ertek) => $"{LELTAR.Szamlazas.PenzugyiSzabalyok.FormazMegjelenitesre(ertek)} Ft";
-                MessageBoxResult valasz = HangtalanMessageBox.Show(Window.GetWindow(this),
-                    $"{tetelSor.Tetel.Nev}\nKorábbi nettó egységár: {Ft(korabbiNettoAr)}\nMostani nettó egységár: {Ft(ujNettoAr)}\n\n" +
-                    $"Az árarány alapján {darabszam} darabos kiszerelés lehetséges. " +
-                    $"{(jelolt ? "Megnyitod a csomagolást?" : "Megnyitod a csomagbontást?")}",
-                    "Kiszerelés ellenőrzése", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
-                if (valasz == MessageBoxResult.Cancel)
-                {
-                    return false;
-                }
-                if (valasz == MessageBoxResult.No)
-                {
-                    ellenorzottAraranyok.Add(ellenorzes);
-                    continue;
-                }
-
-                (decimal?, decimal?)? kedvezmeny = NavTetelKedvezmenye(sorszam);
-                LELTAR.NAV.NavBejovoTetel navTetel = NavBevetelezesTermekPotlasKezelo.NormalizalNavTetelt(tetelSor.Tetel, kedvezmeny, true);
-                (NavCsomagAtvaltas atvaltas, bool beallitasMentve) = CsomagMeretetKer(navTetel, jelolt, darabszam,
-                    szabalyKulcs is not null);
-                if (atvaltas is null)
-                {
-                    return false;
-                }
-                EllenorizAdatbazisCseret(false);
-                if (!ReferenceEquals(javitas, termekJavitas))
-                    throw new InvalidOperationException("A bevételezés időközben megváltozott.");
-                EllenorizJavitasAlapjat(javitas, BevetelezesListaKezelo.KeszitMetaadatot(adatbazis, javitas.Adatok.BevetelezesId.Value));
-                NavBevetelezesTermekPotlasKezelo.AlkalmazAtvaltast(
-                    potlas, tetelSor.Tetel, atvaltas,
-                    beallitasMentve ? () => MentCsomagSzabalyt(new NavCsomagSzabaly(szabalyKulcs, atvaltas)) : null,
-                    kedvezmeny,
-                    NavMentettForrasParosito.MegorzottForrasKulcs(
-                        szamla, sorszam, KivalasztottKotegIndex, potlas.Field<int>("termek_id"),
-                        LELTAR.Shared.BevetelezesNavForras.Ervenyes(potlas)?.Kulcs));
-                ellenorzottAraranyok.Add(ellenorzes);
-                ValtozottJavitasiPiszkozat(true);
-                FrissitBevetelezesTeteleket();
-                allapotSzoveg.Text = "Az átváltás előkészítve. Ellenőrizd a mennyiséget és az eladási árat, majd véglegesítsd a bevételezést.";
-                return false;
-            }
             return true;
         }
+
+        try
+        {
+            var ids = VonalkodKezelo.KeresTermekIds(adatbazis, valasztas.Kod);
+            if (ids.Count != (valasztas.TermekId.HasValue ? 1 : 0) ||
+                ids.Count == 1 && ids[0] != valasztas.TermekId.GetValueOrDefault())
+            {
+                KezelBeolvasottVonalkodot(valasztas.Kod);
+                return true;
+            }
+            if (valasztas.TermekId is null &&
+                BevetelezesiTermekKezelo?.MasikExcelBevetelezesVonalkodja(
+                    adatbazis, valasztas.Kod) == true)
+            {
+                MutatVonalkodPanelt("A(z) „" + valasztas.Kod + "” vonalkód időközben megjelent egy Excel-bevételezésben.");
+                return true;
+            }
+            if (valasztas.TermekId is null && sor.NavHianyzoTermek &&
+                UjTermekLetrehozasa is not null)
+            {
+                ValasztUjVonalkodosTermekmuveletet(sor, valasztas);
+            }
+            else
+            {
+                HozzarendelBeolvasottVonalkodot(sor, valasztas.Kod, valasztas.TermekId);
+            }
+        }
+        catch (Exception ex)
+        {
+            MutatVonalkodPanelt("A vonalkód hozzárendelése nem sikerült. " + ex.Message);
+        }
+        return true;
+    }
+
+    private void ValasztUjVonalkodosTermekmuveletet(
+        BevetelezesTetelElem sor, VonalkodSorvalasztas valasztas)
+    {
+        KijelolVonalkodosSort(sor, false);
+        if (!ReferenceEquals(bevetelezesTetelLista.SelectedItem, sor) ||
+            sor.NavSzamlatetel is not { } forras)
+        {
+            return;
+        }
+        string? akadaly = HianyzoTermektetelAkadaly();
+        if (akadaly is not null) throw new InvalidOperationException(akadaly);
+        MutatVonalkodPanelt("Új vonalkód: " + valasztas.Kod +
+            "\r\n" + forras.TetelMegnevezes);
+        HozzaadVonalkodosTermekmuveletet(sor, valasztas, "", false);
+        HozzaadVonalkodosTermekmuveletet(sor, valasztas, "", true);
+    }
+
+    private void HozzarendelBeolvasottVonalkodot(
+        BevetelezesTetelElem sor, string kod, int? termekId)
+    {
+        KijelolVonalkodosSort(sor, false);
+        if (!ReferenceEquals(bevetelezesTetelLista.SelectedItem, sor))
+        {
+            return;
+        }
+
+        if (sor.NavHianyzoTermek && sor.NavSzamlatetel is { } navSor)
+        {
+            if (termekId is { } ismert)
+            {
+                HianyzoTermekteteltElokeszit(tabla => tabla.Rows.Find(ismert), true, null);
+                return;
+            }
+            if (UjTermekLetrehozasa is null)
+            {
+                throw new InvalidOperationException("Az új termék felvitele nem érhető el.");
+            }
+            HianyzoTermekteteltElokeszit(tabla =>
+            {
+                int? letrehozott = LetrehozNavTermeket(
+                    tabla, navSor, bevetelezesTetelForras!.Value,
+                    Window.GetWindow(this), null, kod);
+                return letrehozott is { } id ? tabla.Rows.Find(id) : null;
+            }, false, null);
+            return;
+        }
+
+        if (termekId is not null || sor.TermekId <= 0)
+        {
+            throw new InvalidOperationException("Válassz termékkötés nélküli NAV-terméksort.");
+        }
+        if (KulsoVonalkodHozzaadasa is null)
+        {
+            throw new InvalidOperationException("A vonalkód mentése nem érhető el.");
+        }
+        var termekSor = adatbazis.Tables["leltar"].Rows.Find(sor.TermekId);
+        if (termekSor is null or { RowState: DataRowState.Detached or DataRowState.Deleted })
+        {
+            throw new InvalidOperationException("A kiválasztott termék már nem található.");
+        }
+        if (KulsoVonalkodHozzaadasa(termekSor, kod))
+        {
+            FrissitBevetelezesiTermekAzonositokat(sor.TermekId);
+        }
+    }
+
+    private void KijelolVonalkodosSort(BevetelezesTetelElem sor, bool arazas = true)
+    {
+        bevetelezesTetelLista.SelectedItem = sor;
+        if (!ReferenceEquals(bevetelezesTetelLista.SelectedItem, sor))
+        {
+            return;
+        }
+        bevetelezesTetelLista.ScrollIntoView(sor);
+        if (arazas)
+        {
+            bevetelezesTetelLista.Focus();
+            UtemezArazasiFokuszt();
+        }
+    }
+
+    public static bool GetKapcsoltSorKijelolve(DependencyObject elem) => (bool)elem.GetValue(KapcsoltSorKijelolveProperty);
+    public static void SetKapcsoltSorKijelolve(DependencyObject elem, bool ertek) => elem.SetValue(KapcsoltSorKijelolveProperty, ertek);
+    public static bool GetSavozottKijeloles(DependencyObject elem) => (bool)elem.GetValue(SavozottKijelolesProperty);
+    public static void SetSavozottKijeloles(DependencyObject elem, bool ertek) => elem.SetValue(SavozottKijelolesProperty, ertek);
+
+    private void Szamlasor_LathatovaTetele(object sender, RequestBringIntoViewEventArgs e)
+    {
+        if (sender is not DataGridRow row || !ReferenceEquals(e.TargetObject, row) ||
+            !e.TargetRect.IsEmpty || szamlaLista.Template?.FindName("DG_ScrollViewer", szamlaLista)
+                is not ScrollViewer listaGorgeto ||
+            listaGorgeto.Template?.FindName("PART_ScrollContentPresenter", listaGorgeto)
+                is not ScrollContentPresenter kivagas ||
+            kivagas.ActualWidth < 2 || row.ActualHeight <= 0)
+        {
+            return;
+        }
+        double x = kivagas.TranslatePoint(
+            new Point(kivagas.ActualWidth / 2, 0), row).X;
+        if (x < 0 || x + 1 > row.ActualWidth)
+        {
+            return;
+        }
+        e.Handled = true;
+        row.BringIntoView(new Rect(x, 0, 1, row.ActualHeight));
+    }
+
+    internal event Action? FrissitesKerve;
+    internal event Action? MegszakitasKerve;
+    internal Func<string, NavKornyezet, CancellationToken, Task<NavAdozoAdatok>> ForrasAdozoLekerdezo { get; set; }
+        = NavTesztBekuldo.LekerdezAdozotAsync;
+
+    public NavBejovoSzamlakNezet(Func<DataSet?> forras, Action<DataSet> mentes)
+        : this(forras, mentes, null, null) { }
+
+    long tomegesUtolsokentVizsgalt = -1;
+    long tomegesKapcsolatiRevizio = -1;
+    readonly List<DataTable> tomegesKovetettTablak = [];
+    readonly HashSet<int> tomegesVedettJeloltek = [];
+    readonly HashSet<(string, int, int, decimal, decimal, decimal)> ellenorzottAraranyok = [];
+    readonly HashSet<JavitasiPar> elfogadottTetelparositasok = [];
+    HashSet<NavBejovoTetelSor> szurtSzamlatetelek = [];
+    HashSet<BevetelezesTetelElem> szurtBevetelezesiTetelek = [];
+    private ForrasSzuroElem aktivForrasSzuro = MindenForras;
+    private readonly HashSet<int> koltseghezKapcsoltBevetelezesek = [];
+    readonly MunkalapAutomatikusMentesKezelo navPiszkozatMentes = new();
+    readonly Dictionary<JavitasiPar, TermekJavitas> mentendoNavPiszkozatok = [];
+    HashSet<string> jeloltKoltsegAdoszamok = new(StringComparer.Ordinal);
+    IReadOnlyList<NavTetelPar> tetelParok = Array.Empty<NavTetelPar>();
+    NavBejovoNezetKijeloles mentettKijeloles = new();
+    string parositasHiba = "";
+    HashSet<(int bevetelezesId, string navszam, bool osszes)> jeloltKapcsolatok = new();
+    HashSet<(int bevetelezesId, string navszam, bool osszes)> osszesitettKapcsolatok = new();
+    int[] kozosBevetelezesIds = Array.Empty<int>();
+    NavUgyletBizonylat[] ugyletBizonylatok = Array.Empty<NavUgyletBizonylat>();
+    IReadOnlyList<string> kivonatok = Array.Empty<string>();
+    HashSet<string> nemElerhetoSzamlak = new(StringComparer.Ordinal);
+
+    GridLength foListaMagassag = new(4, GridUnitType.Star);
+    GridLength tetelPanelMagassag = new(1, GridUnitType.Star);
+
+    NavKornyezet Kornyezet { get; } = NavAdatszolgaltatasiBeallitasTarolo.BetoltAktivKornyezet();
+
+    internal NavBejovoSzamlakNezet(Func<DataSet?> forras, Action<DataSet> mentes,
+        Func<NavSzamlaKivonat, NavKornyezet, CancellationToken, Task<NavBejovoSzamla>>? reszletLekero,
+        Func<string>? adatbazisKulcsLekero = null, string? kapcsolatokGyokere = null,
+        Action<DataSet>? forrasKapcsolatMentese = null,
+        Action<DataSet>? ujForrasMentese = null,
+        Action<DataSet>? koltsegPotlasMentese = null,
+        Action? mentestKovetoFrissites = null, Action<DataSet, bool>? partnerMentes = null)
+    {
+        this.forras = forras ?? throw new ArgumentNullException(nameof(forras));
+        this.mentes = mentes ?? throw new ArgumentNullException(nameof(mentes));
+        this.forrasKapcsolatMentese = forrasKapcsolatMentese ??
+            (db => SqliteAdatbazisService.MentBeszallitoAdoszamotAtomikusan(db));
+        this.ujForrasMentese = ujForrasMentese ??
+            (db => SqliteAdatbazisService.MentUjBeszallitotAtomikusan(db));
+        this.koltsegPotlasMentese = koltsegPotlasMentese ?? (db =>
+            SqliteAdatbazisService.MentNavBevetelezesKoltsegetAtomikusan(db));
+        this.mentestKovetoFrissites = mentestKovetoFrissites;
+        this.partnerMentes = partnerMentes ?? NavKoltsegBesorolas.MentPartner;
+        this.adatbazisKulcsLekero = adatbazisKulcsLekero ??
+            (() => NavAdatbazisHatokor.Olvas(
+                AktivAdatbazisFajlKezelo.AktivAdatbazisUt()));
+        this.kapcsolatokGyokere = kapcsolatokGyokere ??
+            Path.Combine(LeltarKozosUtvonalak.GyokerKonyvtarUt,
+                "NAV-bevetelezes-kapcsolatok");
+        koltsegGyoker = kapcsolatokGyokere is null
+            ? NavKoltsegTarolo.AlapertelmezettGyoker
+            : Path.Combine(kapcsolatokGyokere, "KoltsegBesorolas");
+        this.reszletLekero = reszletLekero ?? ((item, _, ct) => Task.Run(() =>
+        {
+            ct.ThrowIfCancellationRequested();
+            return tarolo is { } teljesTarolo && teljesTarolo.VanReszlet(item)
+                ? teljesTarolo.Reszlet(item)
+                : throw new InvalidOperationException(
+                    "A számlatételek még nincsenek letöltve. A háttérfrissítés után megnyithatók.");
+        }, ct));
+        this.InitializeComponent();
+
+        DataGridKotesCella.AddAktivalasHandler(
+            bevetelezesTetelLista, NavMunkalapKotesAktivalva);
+        BeszallitoValasztoKereses.Csatol<BeszallitoAdat>(
+            beszallitoValaszto, f => f.Nev, f => f.Felirat);
+        BeszallitoValasztoKereses.Csatol<ForrasSzuroElem>(
+            forrasSzuroValaszto, f => f.TeljesNev, f => f.Felirat);
+        InicializalMunkalapOszlopKijelzest();
+        LayoutUpdated += MeretezAttekintoFejleceket;
+        DataGridKozosFejlec.Csatol(tetelLista, kedvezmenyAranyOszlop, kedvezmenyOsszegOszlop,
+            "Kedvezmény");
+        bevetelezesTetelLista.Items.Filter = elem =>
+            elem is not BevetelezesTetelElem s ||
+            (BevetelezesiTetelAlapbolLathato(s) && !szurtBevetelezesiTetelek.Contains(s));
+        ((INotifyCollectionChanged)bevetelezesTetelLista.Items).CollectionChanged += BevetelezesiTetelSorrendValtozott;
+        InicializalSplittereket(kapcsolatokGyokere is null
+            ? null : Path.Combine(kapcsolatokGyokere, "datagrid_oszlopsorrend.json"));
+        listaNezetBeallitasFajlUt = kapcsolatokGyokere is null
+            ? null : Path.Combine(kapcsolatokGyokere, "lista_nezetek.json");
+        KoltsegSzuro = ListaNezetBeallitasTarolo.BetoltFajlbol(
+            listaNezetBeallitasFajlUt).NavBejovoKoltsegNezet;
+        BetoltParositasSzurot();
+        FrissitKategoriaGombokat();
+        FrissitKategoriaElrendezest();
+
+        if (Kornyezet == NavKornyezet.Teszt) tesztNavFelirat.Visibility = Visibility.Visible;
+        EllenorizAdatbazisCseret(false);
+        Loaded += (_, _) =>
+        {
+            EllenorizAdatbazisCseret(true);
+            FolytatVaroSzamlaparKijelolest();
+            UtemezTomegesEgyeztetest();
+        };
+        IsVisibleChanged += (_, _) =>
+        {
+            if (!IsVisible)
+            {
+                MegszakitVonalkodSorvalasztast();
+                return;
+            }
+            BetoltParositas(true);
+            BetoltKoltseg(true);
+            FolytatVaroSzamlaparKijelolest();
+            if (automatikusanMentendoJavitas is not null && ReferenceEquals(
+                    automatikusanMentendoJavitas, termekJavitas))
+            {
+                UtemezAutomatikusJavitasMentest(automatikusMentesVisszatoltesbol);
+            }
+        };
+        szamlaLista.PreviewMouseDown += (_, _) => varoBevetelezesId = null;
+        szamlaLista.PreviewMouseWheel += (_, _) => varoBevetelezesId = null;
+        szamlaLista.PreviewKeyDown += (_, _) => varoBevetelezesId = null;
+    }
+
+    internal void Leallit()
+    {
+        MegszakitVonalkodSorvalasztast();
+        TorolHalasztottBevetelezesiTetelfrissitest();
+        LeallitAutomatikusJavitasMentest();
+        MentNezetKijelolest(mentettKijeloles);
+        bezarva = true;
+        LayoutUpdated -= MeretezAttekintoFejleceket;
+        forrasAdozoKereses?.Cancel();
+        LeallitTomegesEgyeztetest();
+        Megszakit();
+        datumGorgeto?.Leallit();
     }
 }

@@ -220,7 +220,7 @@ public sealed class StartTests : IDisposable
         static IEnumerable<string> Kulcsok(XDocument dok, XNamespace x) =>
             dok.Descendants().Select(elem => (string?)elem.Attribute(x + "Key")).OfType<string>();
         string wpf = Path.Combine(gyoker, "004_LELTARWPF");
-        var alkalmazas = Kulcsok(XDocument.Load(Path.Combine(wpf, "src", "Reszletezo", "LELTAR-WPF", "App.xaml")), x).ToHashSet();
+        var alkalmazas = Kulcsok(XDocument.Load(Path.Combine(wpf, "src", "LELTAR_WPF", "App.xaml")), x).ToHashSet();
 
         foreach (string csoport in new[] { "Panel", "Informacio", "Figyelmeztetes" })
             Assert.Contains(UiStilusEroforrasKezelo.FeluletStilusKulcs(csoport), alkalmazas);
