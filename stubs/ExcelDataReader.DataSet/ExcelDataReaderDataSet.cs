@@ -1,5 +1,5 @@
 // Replacement of the ExcelDataReader.DataSet package, which is not served here.
-// Holds only what LELTAR.Import (ExcelImportReader) and LELTAR_WPF (BevetelezListaOszlop_wpf) call:
+// Holds only what LELTAR.Import (ExcelImportReader) and LELTAR_WPF (ExcelBevetelezesFajlOlvaso) call:
 // ExcelDataSetConfiguration, ExcelDataTableConfiguration and IExcelDataReader.AsDataSet, which fills a
 // DataSet from the real ExcelDataReader 3.6.0 reader (one DataTable per sheet).
 using System.Data;
