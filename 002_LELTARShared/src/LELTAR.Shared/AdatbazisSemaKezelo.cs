@@ -56,15 +56,15 @@ public static class AdatbazisSemaKezelo
         ds.Tables.Add(vonalkodTabla);
 
         // --- AZONOS ÉRTÉKŰ TERMÉK CIKKSZÁMAI ---
-        var table2b = new DataTable("termek_cikkszamok");
-        var cikkszamAzonositoColumn = table2b.Columns.Add("termek_cikkszam_id", typeof(int));
+        var cikkszamTabla = new DataTable("termek_cikkszamok");
+        var cikkszamAzonositoColumn = cikkszamTabla.Columns.Add("termek_cikkszam_id", typeof(int));
         cikkszamAzonositoColumn.AllowDBNull = false;
         cikkszamAzonositoColumn.Unique = true;
-        table2b.Columns.Add("termek_id", typeof(int)).AllowDBNull = false;
-        table2b.Columns.Add("eredeti_cikkszam", typeof(string)).AllowDBNull = false;
-        table2b.Columns.Add("beszallito_id", typeof(int));
-        table2b.PrimaryKey = [cikkszamAzonositoColumn];
-        ds.Tables.Add(table2b);
+        cikkszamTabla.Columns.Add("termek_id", typeof(int)).AllowDBNull = false;
+        cikkszamTabla.Columns.Add("eredeti_cikkszam", typeof(string)).AllowDBNull = false;
+        cikkszamTabla.Columns.Add("beszallito_id", typeof(int));
+        cikkszamTabla.PrimaryKey = [cikkszamAzonositoColumn];
+        ds.Tables.Add(cikkszamTabla);
 
         // --- KATEGÓRIA TÁBLA ---
         var kategoriaTabla = new DataTable("kategoria");

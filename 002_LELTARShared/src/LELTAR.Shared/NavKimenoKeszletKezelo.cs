@@ -69,7 +69,7 @@ public static class NavKimenoKeszletKezelo
         var idopont = most ?? DateTime.Now;
         if (idopont == DateTime.MinValue) throw Hiba("A készletmozgás rögzítési időpontja hiányzik.");
         var sorAllapotok = ujSorok.Select(t => t.Item2).Distinct().Select(DataRowAllapotKezelo.Rogzit).ToArray();
-        var idoAllapotok = new[] { FejlecId, TetelId, "tranzakcio_id" }.Select(n => IdSzamlaloKezelo.RogzitAllapot(szamlalok, n)).ToArray();
+        var szamlaloAllapotok = new[] { FejlecId, TetelId, "tranzakcio_id" }.Select(n => IdSzamlaloKezelo.RogzitAllapot(szamlalok, n)).ToArray();
         var ujSorokLista = new List<DataRow>();
         bool mentveBefogadva = false;
         try
@@ -125,7 +125,7 @@ public static class NavKimenoKeszletKezelo
             for (int i = ujSorokLista.Count - 1; i >= 0; i--)
                 DataRowAllapotKezelo.EltavolitMuveletSor(ujSorokLista[i]);
             foreach (var a in sorAllapotok) DataRowAllapotKezelo.Visszaallit(a);
-            foreach (var szamlaloAllapot in idoAllapotok) IdSzamlaloKezelo.VisszaallitAllapot(szamlalok, szamlaloAllapot);
+            foreach (var szamlaloAllapot in szamlaloAllapotok) IdSzamlaloKezelo.VisszaallitAllapot(szamlalok, szamlaloAllapot);
             throw;
         }
         int Kov(DataTable tabla, string id)
@@ -217,12 +217,12 @@ public static class NavKimenoKeszletKezelo
         foreach (var csoport in korrekciosMozgasok.GroupBy(k => (k.Item1, k.Item2.Adotorzs,
             k.Item2.EredetiBizonylatszam, NavKimenoKeszletForras.Nyugtakorrekcio(k.Item2.Tipus))))
         {
-            (string kornyezet, string adotorzs, string eredetiBizonylatszam, bool revenueDoc) = csoport.Key;
-            string origKornyezet = revenueDoc ? $"NYUGTA_{kornyezet}" : kornyezet;
+            (string kornyezet, string adotorzs, string eredetiBizonylatszam, bool nyugtaBizonylat) = csoport.Key;
+            string origKornyezet = nyugtaBizonylat ? $"NYUGTA_{kornyezet}" : kornyezet;
             if (!fejlecKulcsok.TryGetValue((origKornyezet, adotorzs, eredetiBizonylatszam, 0), out var eredeti))
                 throw Hiba("Először az eredeti SZÁMLÁZÓ-bizonylatot kell átvenni.");
             var eredetiMozgas = OfflineSzamlaKeszletAtvetel.OlvasMozgast(eredeti);
-            if (eredetiMozgas.Tipus != (revenueDoc ? OfflineBizonylatTipus.Nyugta : OfflineBizonylatTipus.Szamla) ||
+            if (eredetiMozgas.Tipus != (nyugtaBizonylat ? OfflineBizonylatTipus.Nyugta : OfflineBizonylatTipus.Szamla) ||
                 eredetiMozgas.Adotorzs != adotorzs || eredetiMozgas.Szamlaszam != eredetiBizonylatszam)
                 throw Hiba("Az eredeti SZÁMLÁZÓ-bizonylat azonossága nem igazolható.");
             EllenorizAzonosForrast(eredeti, OfflineSzamlaKeszletAtvetel.Forras(eredetiMozgas, kornyezet));

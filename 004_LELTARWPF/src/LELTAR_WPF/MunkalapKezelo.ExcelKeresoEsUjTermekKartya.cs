@@ -143,10 +143,10 @@ namespace LELTAR_WPF
             // A kereső panel pozícióját az aktív DataGrid oszlopainak ténylegesen kirendezett pozíciója
             // határozza meg. Így a Név oszlop valódi szélessége és a szövegekből következő viselkedése
             // miatt sem kell előre fix panel-szélességet, méretfixet vagy manuális korrekciót rögzíteni.
-            double oszlopokUtanilVizszintes = racs.BorderThickness.Left;
+            double oszlopokUtaniVizszintes = racs.BorderThickness.Left;
             if (szuloElem?.IsAncestorOf(racs) == true)
             {
-                oszlopokUtanilVizszintes += racs.TranslatePoint(new Point(), szuloElem).X;
+                oszlopokUtaniVizszintes += racs.TranslatePoint(new Point(), szuloElem).X;
             }
 
             foreach (DataGridColumn oszlop in racs.Columns.OrderBy(egyOszlop => egyOszlop.DisplayIndex))
@@ -157,10 +157,10 @@ namespace LELTAR_WPF
                 }
 
                 double oszlopSzelesseg = oszlop.ActualWidth > 0.0 ? oszlop.ActualWidth : oszlop.Width.DisplayValue;
-                oszlopokUtanilVizszintes += Math.Max(0.0, oszlopSzelesseg);
+                oszlopokUtaniVizszintes += Math.Max(0.0, oszlopSzelesseg);
             }
 
-            oszlopokUtanilVizszintes -= gorgeto?.HorizontalOffset ?? 0.0;
+            oszlopokUtaniVizszintes -= gorgeto?.HorizontalOffset ?? 0.0;
 
             double panelSzelesseg = excelTermekKeresoPanel.Child!.DesiredSize.Width;
             if (excelTermekKeresoRacs?.IsVisible == true && excelUjTermekKartya?.Visibility != Visibility.Visible && double.IsFinite(excelTermekKeresoRacs.Width))
@@ -169,7 +169,7 @@ namespace LELTAR_WPF
             }
             panelSzelesseg += keretVizszintes;
             double legnagyobbBalMargo = Math.Max(0.0, szuloSzelesseg - panelSzelesseg);
-            double panelBalraHatar = Math.Min(Math.Max(0.0, oszlopokUtanilVizszintes), legnagyobbBalMargo);
+            double panelBalraHatar = Math.Min(Math.Max(0.0, oszlopokUtaniVizszintes), legnagyobbBalMargo);
             excelTermekKeresoPanel.Margin = new Thickness(panelBalraHatar, 0, 0, 0);
             excelTermekKeresoPanel.MaxWidth = Math.Max(0.0, szuloSzelesseg - panelBalraHatar);
             excelTermekKeresoPanel.MaxHeight = Math.Max(0.0, szuloElem?.ActualHeight ?? racs.ActualHeight);

@@ -238,13 +238,12 @@ public partial class MunkalapKezelo : UserControl
    {
     BevetelezesSzamlaEllenorzes szamlaEllenorzes = BevetelezesSzamlaEllenorzo.Ellenoriz(this.adatok, this.kezelo.termekTabla);
     this.allapot.Text = szamlaEllenorzes.Uzenet;
-    TextBlock allapot = this.allapot;
     object stilusKulcs;
     if (!szamlaEllenorzes.Engedelyezett)
      stilusKulcs = "UiHibaStilus";
     else
      stilusKulcs = typeof (TextBlock);
-    allapot.Style = UiStilusEroforrasKezelo.Kotelezo(stilusKulcs);
+    this.allapot.Style = UiStilusEroforrasKezelo.Kotelezo(stilusKulcs);
     string felirat;
     if (this.adatok.SzamlaVegosszegek.Netto.HasValue && this.adatok.SzamlaVegosszegek.Brutto.HasValue)
      felirat = "A számlát ellenőriztem, a levezetett kerekítési eltérést elfogadom.";
