@@ -249,7 +249,7 @@ namespace LELTAR_WPF
             tartalom.Tag = allapot;
             var szerkeszto = new BevetelezesSorReszletSzerkesztoKornyezet { kezelo = this, munkalap = munkalap, allapot = allapot, mennyiseg = mennyiseg, netto = netto, hiba = hiba, frissitGombok = allapot.FrissitGombok };
             if (excelSor != null)
-                tartalom.LostKeyboardFocus += (_, _) => OsszecsukBevetelezesiSortVonalkodhoz();
+                tartalom.LostKeyboardFocus += (_, _) => { if (!tartalom.IsKeyboardFocusWithin) OsszecsukBevetelezesiSortVonalkodhoz(); };
             osszezar.Click += (_, _) =>
             {
                 if (!MentBevetelezesSorReszletSzerkesztot(allapot, allapot.ExcelSor == null, true))
