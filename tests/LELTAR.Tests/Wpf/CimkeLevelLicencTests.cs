@@ -218,7 +218,7 @@ public sealed class CimkeLevelLicencTests : IDisposable
         internal SmtpTesztKiszolgalo()
         {
             using var rsa = RSA.Create(2048);
-            var keres = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var keres = new CertificateRequest("CN=LELTAR SMTP teszt", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             var nevek = new SubjectAlternativeNameBuilder();
             nevek.AddIpAddress(IPAddress.Loopback);
             nevek.AddDnsName("localhost");
